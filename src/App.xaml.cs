@@ -1,0 +1,11 @@
+namespace Zalvovex
+{
+    using System.Windows;
+
+    /// <summary>
+    /// App
+    /// </summary>
+    public partial class App : System.Windows.Application
+    {
+    }
+}

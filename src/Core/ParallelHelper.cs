@@ -1,0 +1,86 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Zalvovex.Core {
+    public static class ParallelHelper {
+        private static Action<int> el;
+
+        public static ParallelLoopResult For<TLocal>(int fromInclusive, int toExclusive,
+            Func<TLocal> localInit, Func<int, TLocal, TLocal> body) {
+            // Parallel.For runs bodies on pool threads, so the caller's priority is captured here
+            // and applied to each worker in localInit.
+            ThreadPriority parnetThreadPriority = System.Threading.Thread.CurrentThread.Priority;
+
+            return Parallel.For<TLocal>(fromInclusive, toExclusive,
+                () => {
+                    // localInit runs once per worker task, so the priority is set once per thread
+                    // rather than per index; the pool thread keeps this priority afterward.
+                    System.Threading.Thread.CurrentThread.Priority = parnetThreadPriority;
+                    return localInit();
+                },
+                (index, po, local) => {
+                    return body(index, local);
+                },
+                (x) => { }
+            );
+        }
+
+        public static ParallelLoopResult For<TLocal>(int fromInclusive, int toExclusive,
+            Func<TLocal> localInit, Func<int, TLocal, TLocal> body, Action<TLocal> final) {
+            ThreadPriority parnetThreadPriority = System.Threading.Thread.CurrentThread.Priority;
+
+            return Parallel.For<TLocal>(fromInclusive, toExclusive,
+                () => {
+                    System.Threading.Thread.CurrentThread.Priority = parnetThreadPriority;
+                    return localInit();
+                },
+                (index, po, local) => {
+                    return body(index, local);
+                },
+                (x) => { final(x); }
+            );
+        }
+
+        public static ParallelLoopResult For(int fromInclusive, int toExclusive, Action<int> body) {
+            ThreadPriority parnetThreadPriority = System.Threading.Thread.CurrentThread.Priority;
+
+            // At Normal priority no adjustment is needed, so the plain overload avoids the
+            // per-task local state.
+            if (parnetThreadPriority == ThreadPriority.Normal) {
+                //Change Nothing Using Normal Function
+                return Parallel.For(fromInclusive, toExclusive, body);
+            } else {
+                //Adapt Child Threads Priority
+                return Parallel.For<int>(fromInclusive, toExclusive,
+                    () => {
+                        System.Threading.Thread.CurrentThread.Priority = parnetThreadPriority;
+                        // The int local carries no data; it exists only so localInit can set the
+                        // priority.
+                        return 0;
+                    },
+                    (index, po, nullObject) => {
+                        body(index);
+                        return 0;
+                    },
+                    (x) => { }
+                );
+            }
+        }
+        /// <summary>
+        /// 获取按处理器数量平均分配的起始位置数组
+        /// </summary>
+        /// <param name="height">范围</param>
+        public static int[] GetThreadArray(int height) {
+            // Rows are split evenly by core count; the remainder goes to no start entry. For
+            // example, height 10 on 4 cores gives avergHeight 2 and starts 0, 2, 4, 6.
+            int processorCount = Environment.ProcessorCount;
+            int avergHeight = height / processorCount;
+            int[] array = new int[processorCount];
+            for (int i = 0; i < processorCount; i++) {
+                array[i] = avergHeight * i;
+            }
+            return array;
+        }
+    }
+}

@@ -1,0 +1,512 @@
+using Zalvovex.Core;
+
+using System;
+using System.Globalization;
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Data;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Shapes;
+
+namespace Zalvovex {
+    /// <summary>
+    /// One card in the culling view: thumbnail image, rate row, exposure grid, size row, editable
+    /// file name, capture date row and tags row, stacked top to bottom. Each info row binds its
+    /// Visibility to a shared VisiblitySource element, so all cards show or hide a row together.
+    /// </summary>
+    public class Thumbnail : StackPanel, ISelectable {
+        private DockPanel ratePanel;
+        private OpacityImage rateImage;
+        private TextBox fileName;
+        private static double thumbnailFontSize;
+        public int CreateOrder {
+            get;
+            set;
+        }
+        public Zalvovex.Core.Photo Photo {
+            get;
+            set;
+        }
+        public Zalvovex.Core.OpacityImage EditedImage {
+            get;
+            set;
+        }
+        public TextBox TagsEdit {
+            get;
+            set;
+        }
+        public double ImageLeft {
+            get;
+            set;
+        }
+        public double RateTop {
+            get;
+            set;
+        }
+        public ExactImage SelectableImage {
+            get;
+            set;
+        }
+        public Canvas ImagePanel {
+            get;
+            set;
+        }
+        public TargetPanel ParntPanel {
+            get {
+                // Assumes the card sits directly in a WrapPanel whose parent is the TargetPanel;
+                // the cast throws if the card is not parented that way. ChangeTargetPanel and the
+                // context menu walk the tree through a Grid instead.
+                return (TargetPanel)((WrapPanel)this.Parent).Parent;
+            }
+        }
+        /// <summary>
+        /// Must run before any Thumbnail is built, since every text size below derives from
+        /// thumbnailFontSize. Starting from the default TextBlock size, it shrinks in 0.125 steps
+        /// until a worst-case size line "8888 x 8888 88.8MB" fits in Macro.ThumbnailWidth. If
+        /// nothing fits, the loop stops at 0.
+        /// </summary>
+        public static void Init() {
+            TextBlock textBlock = new TextBlock();
+            textBlock.Text = "8888 x 8888 88.8MB";
+            thumbnailFontSize = textBlock.FontSize;
+            while (thumbnailFontSize > 0.0) {
+                textBlock.FontSize = thumbnailFontSize;
+                textBlock.Measure(Macro.MaxSize);
+                if (textBlock.DesiredSize.Width <= (double)Macro.ThumbnailWidth)
+                    break;
+                thumbnailFontSize -= 0.125;
+            }
+        }
+        /// <summary>
+        /// Builds the whole card once; the text rows are fixed at construction and only the rate
+        /// mark, edited mark, file name and tags change later.
+        /// </summary>
+        public Thumbnail(Zalvovex.Core.Photo photo) {
+            this.Photo = photo;
+            this.Width = (double)Macro.ThumbnailWidth;
+            this.Margin = Macro.ThumbnailMargin;
+            this.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+            this.SelectableImage = new ExactImage(photo.Info.Thumbnail);
+            this.SelectableImage.IsEmbedded = true;
+            // Mouse move, leave and left click on the image go to the main window, which handles
+            // selection. The cast assumes the main window is a MainWindow.
+            this.SelectableImage.MouseMove += new System.Windows.Input.MouseEventHandler((Application.Current.MainWindow as MainWindow).MouseMoveMethod);
+            this.SelectableImage.MouseLeave += new System.Windows.Input.MouseEventHandler((Application.Current.MainWindow as MainWindow).MouseLeaveMethod);
+            this.SelectableImage.MouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler((Application.Current.MainWindow as MainWindow).LeftButtonDown);
+            this.ImagePanel = new Canvas();
+            this.ImagePanel.Margin = new System.Windows.Thickness(0.0, 0.0, 0.0, 4.0);
+            // The Canvas does not size itself to its children, so it takes the image size
+            // explicitly.
+            this.ImagePanel.Width = this.SelectableImage.Width;
+            this.ImagePanel.Height = this.SelectableImage.Height;
+            this.ImagePanel.Children.Add((System.Windows.UIElement)this.SelectableImage);
+            this.Children.Add((System.Windows.UIElement)this.ImagePanel);
+            this.ratePanel = new DockPanel();
+            this.ratePanel.Margin = new System.Windows.Thickness(0.0, 6.0, 0.0, 0.0);
+            this.ratePanel.LastChildFill = false;
+            this.ratePanel.SetBinding(System.Windows.UIElement.VisibilityProperty, (BindingBase)VisiblitySource.RateBind);
+            this.Children.Add((System.Windows.UIElement)this.ratePanel);
+            this.EditedImage = new OpacityImage();
+            this.EditedImage.SetResourceReference(Shape.FillProperty, (object)"ButtonBackround");
+            this.EditedImage.OpacityMaskBrush = "EditedBrush";
+            this.EditedImage.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+            DockPanel.SetDock((System.Windows.UIElement)this.EditedImage, Dock.Right);
+            this.ratePanel.Children.Add((System.Windows.UIElement)this.EditedImage);
+            // SetRate also writes the config file and updates visibility through the main window,
+            // so the main window must already exist here.
+            this.SetRate(photo.ConfigInfo.RA);
+            Grid grid = new Grid();
+            grid.SetBinding(System.Windows.UIElement.VisibilityProperty, (BindingBase)VisiblitySource.ExposureBind);
+            grid.Margin = new System.Windows.Thickness(0.0, 6.0, 0.0, 0.0);
+            this.Children.Add((System.Windows.UIElement)grid);
+            // Columns: label, value (takes the remaining width), second label, second value. EV
+            // and ISO go in columns 0-1, aperture and shutter in columns 2-3.
+            grid.ColumnDefinitions.Add(new ColumnDefinition()
+            {
+                Width = new GridLength(0.0, GridUnitType.Auto)
+            });
+            grid.ColumnDefinitions.Add(new ColumnDefinition()
+            {
+                Width = new GridLength(1.0, GridUnitType.Star)
+            });
+            grid.ColumnDefinitions.Add(new ColumnDefinition()
+            {
+                Width = new GridLength(0.0, GridUnitType.Auto)
+            });
+            grid.ColumnDefinitions.Add(new ColumnDefinition()
+            {
+                Width = new GridLength(0.0, GridUnitType.Auto)
+            });
+            grid.RowDefinitions.Add(new RowDefinition()
+            {
+                Height = new GridLength(0.0, GridUnitType.Auto)
+            });
+            grid.RowDefinitions.Add(new RowDefinition()
+            {
+                Height = new GridLength(0.0, GridUnitType.Auto)
+            });
+            TextBlock textBlock1 = new TextBlock();
+            // Unit labels are drawn at three quarters of the value size, rounded; for a 12.0 size
+            // that gives 9.
+            textBlock1.FontSize = Math.Round(thumbnailFontSize * 0.75);
+            textBlock1.Text = "EV ";
+            textBlock1.FontStyle = System.Windows.FontStyles.Italic;
+            textBlock1.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+            Grid.SetColumn((System.Windows.UIElement)textBlock1, 0);
+            Grid.SetRow((System.Windows.UIElement)textBlock1, 0);
+            grid.Children.Add((System.Windows.UIElement)textBlock1);
+            TextBlock textBlock2 = new TextBlock();
+            textBlock2.FontSize = thumbnailFontSize;
+            textBlock2.Text = photo.Info.EVString;
+            textBlock2.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            Grid.SetColumn((System.Windows.UIElement)textBlock2, 1);
+            Grid.SetRow((System.Windows.UIElement)textBlock2, 0);
+            grid.Children.Add((System.Windows.UIElement)textBlock2);
+            TextBlock textBlock3 = new TextBlock();
+            textBlock3.FontSize = thumbnailFontSize;
+            textBlock3.Text = "ISO ";
+            textBlock3.FontStyle = System.Windows.FontStyles.Italic;
+            textBlock3.FontSize = Math.Round(thumbnailFontSize * 0.75);
+            textBlock3.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+            Grid.SetColumn((System.Windows.UIElement)textBlock3, 0);
+            Grid.SetRow((System.Windows.UIElement)textBlock3, 1);
+            grid.Children.Add((System.Windows.UIElement)textBlock3);
+            TextBlock textBlock4 = new TextBlock();
+            textBlock4.FontSize = thumbnailFontSize;
+            textBlock4.Text = photo.Info.IsoString;
+            textBlock4.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            Grid.SetColumn((System.Windows.UIElement)textBlock4, 1);
+            Grid.SetRow((System.Windows.UIElement)textBlock4, 1);
+            grid.Children.Add((System.Windows.UIElement)textBlock4);
+            TextBlock textBlock5 = new TextBlock();
+            textBlock5.FontSize = Math.Round(thumbnailFontSize * 0.75);
+            textBlock5.Text = "ƒ";
+            textBlock5.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+            Grid.SetColumn((System.Windows.UIElement)textBlock5, 2);
+            Grid.SetRow((System.Windows.UIElement)textBlock5, 0);
+            grid.Children.Add((System.Windows.UIElement)textBlock5);
+            TextBlock textBlock6 = new TextBlock();
+            textBlock6.Text = photo.Info.ApertureString;
+            textBlock6.FontSize = thumbnailFontSize;
+            textBlock6.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            Grid.SetColumn((System.Windows.UIElement)textBlock6, 3);
+            Grid.SetRow((System.Windows.UIElement)textBlock6, 0);
+            grid.Children.Add((System.Windows.UIElement)textBlock6);
+            // The "1/" prefix only appears for shutter times shorter than one second. Otherwise
+            // the label cell at column 2, row 1 stays empty.
+            if (photo.Info.ShutterLessOne) {
+                TextBlock textBlock7 = new TextBlock();
+                textBlock7.Text = "1/";
+                textBlock7.FontSize = Math.Round(thumbnailFontSize * 0.75);
+                textBlock7.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+                Grid.SetColumn((System.Windows.UIElement)textBlock7, 2);
+                Grid.SetRow((System.Windows.UIElement)textBlock7, 1);
+                grid.Children.Add((System.Windows.UIElement)textBlock7);
+            }
+            TextBlock textBlock8 = new TextBlock();
+            textBlock8.Text = photo.Info.ShutterString;
+            textBlock8.FontSize = thumbnailFontSize;
+            textBlock8.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            Grid.SetColumn((System.Windows.UIElement)textBlock8, 3);
+            Grid.SetRow((System.Windows.UIElement)textBlock8, 1);
+            grid.Children.Add((System.Windows.UIElement)textBlock8);
+            DockPanel dockPanel1 = new DockPanel();
+            dockPanel1.Margin = new System.Windows.Thickness(0.0, 6.0, 0.0, 0.0);
+            dockPanel1.LastChildFill = false;
+            dockPanel1.SetBinding(System.Windows.UIElement.VisibilityProperty, (BindingBase)VisiblitySource.FileBind);
+            this.Children.Add((System.Windows.UIElement)dockPanel1);
+            TextBlock textBlock9 = new TextBlock();
+            textBlock9.Text = photo.Info.Width.ToString() + " x " + photo.Info.Height.ToString();
+            textBlock9.FontSize = thumbnailFontSize;
+            DockPanel.SetDock((System.Windows.UIElement)textBlock9, Dock.Left);
+            dockPanel1.Children.Add((System.Windows.UIElement)textBlock9);
+            TextBlock textBlock10 = new TextBlock();
+            textBlock10.Text = "MB";
+            textBlock10.FontSize = Math.Round(thumbnailFontSize * 0.75);
+            textBlock10.FontStyle = System.Windows.FontStyles.Italic;
+            DockPanel.SetDock((System.Windows.UIElement)textBlock10, Dock.Right);
+            dockPanel1.Children.Add((System.Windows.UIElement)textBlock10);
+            TextBlock textBlock11 = new TextBlock();
+            // Integer megabytes are used to choose the format. From 10 MB up, whole megabytes are
+            // shown, for example 23 for 24,500,000 bytes. Below that, one decimal is shown, padded
+            // to width 3, for example "3.4" for 3,600,000 bytes. The invariant culture keeps the
+            // decimal point a dot.
+            long num = photo.Info.Length / 1024L / 1024L;
+            textBlock11.Text = num >= 10L ? num.ToString((IFormatProvider)CultureInfo.InvariantCulture) : string.Format((IFormatProvider)CultureInfo.InvariantCulture, "{0,3:0.0}", new object[1]
+            {
+        (object) ((double) photo.Info.Length / 1024.0 / 1024.0)
+            });
+            textBlock11.FontSize = thumbnailFontSize;
+            DockPanel.SetDock((System.Windows.UIElement)textBlock11, Dock.Right);
+            dockPanel1.Children.Add((System.Windows.UIElement)textBlock11);
+            StackPanel stackPanel = new StackPanel();
+            stackPanel.Orientation = System.Windows.Controls.Orientation.Horizontal;
+            stackPanel.SetBinding(System.Windows.UIElement.VisibilityProperty, (BindingBase)VisiblitySource.FileBind);
+            this.Children.Add((System.Windows.UIElement)stackPanel);
+            TextBox fileExt = new TextBox();
+            fileExt.FontSize = thumbnailFontSize;
+            // The extension is shown but cannot be clicked, so only the base name can be edited.
+            // It is appended again on rename.
+            fileExt.IsHitTestVisible = false;
+            fileExt.Background = (System.Windows.Media.Brush)Brushes.Transparent;
+            fileExt.BorderThickness = Macro.Thickness0;
+            fileExt.Text = System.IO.Path.GetExtension(photo.Info.FullName);
+            this.fileName = new TextBox();
+            this.fileName.FontSize = thumbnailFontSize;
+            this.fileName.Background = (System.Windows.Media.Brush)Brushes.Transparent;
+            this.fileName.BorderThickness = Macro.Thickness0;
+            this.fileName.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+            this.fileName.Text = System.IO.Path.GetFileNameWithoutExtension(photo.Info.FullName);
+            // Every keystroke renames the file on disk at once, and FullName is updated afterwards
+            // so the next rename starts from the new path. MoveTo throws if the target already
+            // exists or the name is invalid, including an empty name. In that case FullName keeps
+            // the old path.
+            this.fileName.TextChanged += (TextChangedEventHandler)((S, E) =>
+            {
+                FileInfo fileInfo = new FileInfo(photo.Info.FullName);
+                // The extension comes from fileExt, which is captured by the closure.
+                string str = fileInfo.DirectoryName + "\\" + this.fileName.Text + fileExt.Text;
+                fileInfo.MoveTo(str);
+                photo.Info.FullName = str;
+            });
+            this.fileName.GotKeyboardFocus += (KeyboardFocusChangedEventHandler)((S, E) => this.fileName.Background = Macro.TextBoxEditingBrush);
+            this.fileName.LostKeyboardFocus += (KeyboardFocusChangedEventHandler)((S, E) => this.fileName.Background = (System.Windows.Media.Brush)Brushes.Transparent);
+            stackPanel.Children.Add((System.Windows.UIElement)this.fileName);
+            stackPanel.Children.Add((System.Windows.UIElement)fileExt);
+            DockPanel dockPanel2 = new DockPanel();
+            dockPanel2.LastChildFill = false;
+            dockPanel2.Margin = new System.Windows.Thickness(0.0, 6.0, 0.0, 0.0);
+            dockPanel2.SetBinding(System.Windows.UIElement.VisibilityProperty, (BindingBase)VisiblitySource.OriginalBind);
+            this.Children.Add((System.Windows.UIElement)dockPanel2);
+            TextBlock textBlock12 = new TextBlock();
+            textBlock12.Text = photo.Info.OriginalDate;
+            textBlock12.FontSize = thumbnailFontSize;
+            DockPanel.SetDock((System.Windows.UIElement)textBlock12, Dock.Left);
+            dockPanel2.Children.Add((System.Windows.UIElement)textBlock12);
+            TextBlock textBlock13 = new TextBlock();
+            textBlock13.Text = photo.Info.OriginalTime;
+            textBlock13.FontSize = thumbnailFontSize;
+            DockPanel.SetDock((System.Windows.UIElement)textBlock13, Dock.Right);
+            dockPanel2.Children.Add((System.Windows.UIElement)textBlock13);
+            DockPanel dockPanel3 = new DockPanel();
+            dockPanel3.Margin = new System.Windows.Thickness(0.0, 6.0, 0.0, 0.0);
+            dockPanel3.SetBinding(System.Windows.UIElement.VisibilityProperty, (BindingBase)VisiblitySource.OriginalBind);
+            this.Children.Add((System.Windows.UIElement)dockPanel3);
+            OpacityImage iv = new OpacityImage();
+            iv.SetResourceReference(Shape.FillProperty, (object)"ButtonBackround");
+            iv.OpacityMaskBrush = "TagsBrush";
+            DockPanel.SetDock((System.Windows.UIElement)iv, Dock.Left);
+            iv.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+            // Clicking the tags icon moves keyboard focus into the tags box. TagsEdit is assigned
+            // below, before any click can happen.
+            iv.MouseDown += (MouseButtonEventHandler)((s, e) => Keyboard.Focus((IInputElement)this.TagsEdit));
+            iv.SetResourceReference(FrameworkElement.ToolTipProperty, (object)"Tags");
+            dockPanel3.Children.Add((System.Windows.UIElement)iv);
+            this.TagsEdit = new TextBox();
+            this.TagsEdit.FontSize = thumbnailFontSize;
+            this.TagsEdit.Text = photo.ConfigInfo.TA;
+            this.TagsEdit.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
+            this.TagsEdit.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+            this.TagsEdit.Background = (System.Windows.Media.Brush)Brushes.Transparent;
+            this.TagsEdit.BorderThickness = new System.Windows.Thickness(0.0);
+            this.TagsEdit.TextChanged += (TextChangedEventHandler)((sender, e) =>
+            {
+                string text = (sender as TextBox).Text;
+                // Empty text is stored as null rather than an empty string. Other text is trimmed.
+                // The config is rewritten on every change.
+                photo.ConfigInfo.TA = string.IsNullOrEmpty(text) ? (string)null : text.Trim();
+                Tool.WriteConfigFile(photo);
+            });
+            this.TagsEdit.GotKeyboardFocus += (KeyboardFocusChangedEventHandler)((S, E) => this.TagsEdit.Background = Macro.TextBoxEditingBrush);
+            this.TagsEdit.LostKeyboardFocus += (KeyboardFocusChangedEventHandler)((S, E) => this.TagsEdit.Background = (System.Windows.Media.Brush)Brushes.Transparent);
+            DockPanel.SetDock((System.Windows.UIElement)this.TagsEdit, Dock.Right);
+            dockPanel3.Children.Add((System.Windows.UIElement)this.TagsEdit);
+            // The menu is rebuilt each time it opens, so the enabled state of the group moves
+            // matches the current position.
+            this.SelectableImage.ContextMenuOpening += new ContextMenuEventHandler(this.SelectableImage_ContextMenuOpening);
+        }
+        /// <summary>
+        /// Clears tags, the action list and the rating, and removes any group assignment. The
+        /// target panels are only refreshed when a group assignment existed.
+        /// </summary>
+        public void Reset() {
+            this.Photo.ConfigInfo.TA = (string)null;
+            this.Photo.ConfigInfo.SetActList(null);
+            this.SetRate((short)0);
+            // Setting the text fires TagsEdit.TextChanged, which stores null and writes the config
+            // file again.
+            this.TagsEdit.Text = (string)null;
+            MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
+            if (this.Photo.ConfigInfo.TN != null) {
+                this.Photo.ConfigInfo.TN = (string)null;
+                mainWindow.UpdateTargetPanel();
+            }
+
+            this.SetEdited();
+            if (mainWindow.SelectedThumbnail != this)
+                return;
+
+            // Re-runs the selection handler with null event args so the main window redisplays the
+            // photo whose state just changed. This happens only when this card is the selected
+            // one.
+            mainWindow.LeftButtonDown((object)this.SelectableImage, (MouseButtonEventArgs)null);
+        }
+        /// <summary>
+        /// Moves the photo to the neighbouring group, move positions away in GroupStack; -1 is the
+        /// previous group and 1 the next. Out-of-range moves are ignored.
+        /// </summary>
+        public void ChangeTargetPanel(int move) {
+            TargetPanel targetPanel = (((this.Parent as WrapPanel).Parent as Grid).Parent as TargetPanel);
+            MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
+            int i = mainWindow.GroupStack.Children.IndexOf((UIElement)targetPanel) + move;
+            if (i < 0 || i >= mainWindow.GroupStack.Children.Count)
+                return;
+            TargetPanel child = mainWindow.GroupStack.Children[i] as TargetPanel;
+            // The group is recorded by its target photo's file name, or "e" when that group has no
+            // target photo.
+            this.Photo.ConfigInfo.TN = child.TargetPhoto == null
+                ? "e"
+                : System.IO.Path.GetFileName(child.TargetPhoto.Info.FullName);
+            Zalvovex.Core.Tool.WriteConfigFile(this.Photo);
+            mainWindow.UpdateTargetPanel();
+            if (mainWindow.SelectedThumbnail != this)
+                return;
+            mainWindow.LeftButtonDown((object)this.SelectableImage, (MouseButtonEventArgs)null);
+        }
+        private void SelectableImage_ContextMenuOpening(object sender, ContextMenuEventArgs e) {
+            ContextMenu contextMenu = new ContextMenu();
+            contextMenu.HasDropShadow = true;
+            MenuItem resetItem = new MenuItem();
+            resetItem.SetResourceReference(HeaderedItemsControl.HeaderProperty, (object)"ResetMenu");
+            resetItem.Click += new RoutedEventHandler((object S, RoutedEventArgs R) => this.Reset());
+            contextMenu.Items.Add((object)resetItem);
+            int num;
+            // Group moves are offered only when Macro.Ver is 0 or 4, and only when there is more
+            // than one group.
+            if (Macro.Ver == 0 || Macro.Ver == 4) {
+                MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
+                if (mainWindow.GroupStack.Children.Count > 1) {
+                    TargetPanel targetPanel = (((this.Parent as WrapPanel).Parent as Grid).Parent as TargetPanel);
+
+                    num = mainWindow.GroupStack.Children.IndexOf((UIElement)targetPanel);
+                    contextMenu.Items.Add((object)new Separator());
+                    MenuItem menuItem1 = new MenuItem();
+                    menuItem1.SetResourceReference(HeaderedItemsControl.HeaderProperty, (object)"PreviousMenu");
+                    MenuItem menuItem2 = new MenuItem();
+                    menuItem2.SetResourceReference(HeaderedItemsControl.HeaderProperty, (object)"NextMenu");
+                    menuItem1.Click += new RoutedEventHandler((object S, RoutedEventArgs R) =>
+                    {
+                        this.ChangeTargetPanel(-1);
+                        this.SetEdited();
+                    });
+                    menuItem2.Click += new RoutedEventHandler((object S, RoutedEventArgs R) =>
+                    {
+                        this.ChangeTargetPanel(1);
+                        this.SetEdited();
+                    });
+                    // The first group disables Previous and the last group disables Next, matching
+                    // the range check in ChangeTargetPanel.
+                    menuItem1.IsEnabled = num > 0;
+                    menuItem2.IsEnabled = num < mainWindow.GroupStack.Children.Count - 1;
+                    contextMenu.Items.Add((object)menuItem1);
+                    contextMenu.Items.Add((object)menuItem2);
+                }
+            }
+            contextMenu.Items.Add((object)new Separator());
+
+            MenuItem menuItem3 = new MenuItem();
+            menuItem3.SetResourceReference(HeaderedItemsControl.HeaderProperty, (object)"RejectMenu");
+            menuItem3.Click += new RoutedEventHandler((object S, RoutedEventArgs R) => this.SetRate((short)-1));
+            contextMenu.Items.Add((object)menuItem3);
+
+            MenuItem menuItem4 = new MenuItem();
+            menuItem4.SetResourceReference(HeaderedItemsControl.HeaderProperty, (object)"NoneMenu");
+            menuItem4.Click += new RoutedEventHandler((object S, RoutedEventArgs R) => this.SetRate((short)0));
+            contextMenu.Items.Add((object)menuItem4);
+
+            MenuItem menuItem5 = new MenuItem();
+            Grid grid1 = new Grid();
+            TextBlock textBlock1 = new TextBlock();
+            // Each rating item shows Wingdings glyphs with the number tab-aligned over them in the
+            // same Grid cell.
+            textBlock1.FontFamily = new System.Windows.Media.FontFamily("Wingdings");
+            textBlock1.Text = "«";
+            grid1.Children.Add((UIElement)textBlock1);
+            TextBlock textBlock2 = new TextBlock();
+            textBlock2.Text = "\t\t1";
+            grid1.Children.Add((UIElement)textBlock2);
+            menuItem5.Header = (object)grid1;
+            menuItem5.Click += new RoutedEventHandler((object S, RoutedEventArgs R) => this.SetRate((short)1));
+            contextMenu.Items.Add((object)menuItem5);
+            MenuItem menuItem6 = new MenuItem();
+            Grid grid2 = new Grid();
+            TextBlock textBlock3 = new TextBlock();
+            textBlock3.FontFamily = new System.Windows.Media.FontFamily("Wingdings");
+            textBlock3.Text = "««";
+            grid2.Children.Add((UIElement)textBlock3);
+            TextBlock textBlock4 = new TextBlock();
+            textBlock4.Text = "\t\t2";
+            grid2.Children.Add((UIElement)textBlock4);
+            menuItem6.Header = (object)grid2;
+            menuItem6.Click += new RoutedEventHandler((object S, RoutedEventArgs R) => this.SetRate((short)2));
+            contextMenu.Items.Add((object)menuItem6);
+            MenuItem menuItem7 = new MenuItem();
+            Grid grid3 = new Grid();
+            TextBlock textBlock5 = new TextBlock();
+            textBlock5.FontFamily = new System.Windows.Media.FontFamily("Wingdings");
+            textBlock5.Text = "«««";
+            grid3.Children.Add((UIElement)textBlock5);
+            TextBlock textBlock6 = new TextBlock();
+            textBlock6.Text = "\t\t3";
+            grid3.Children.Add((UIElement)textBlock6);
+            menuItem7.Header = (object)grid3;
+            menuItem7.Click += new RoutedEventHandler((object S, RoutedEventArgs R) => this.SetRate((short)3));
+            contextMenu.Items.Add((object)menuItem7);
+            // The menu is opened explicitly because it is created during the opening event. It is
+            // then attached to the sender for later opens.
+            contextMenu.IsOpen = true;
+            (sender as FrameworkElement).ContextMenu = contextMenu;
+        }
+        /// <summary>
+        /// Rating rules: 0 is none and hides the mark, negative values mean reject, and 1 to 3
+        /// select resources "RateBrush1" to "RateBrush3". The mark image is created only the first
+        /// time a nonzero rating is set. The value is always persisted, and the main window
+        /// re-evaluates this card's visibility, which may depend on rating.
+        /// </summary>
+        public void SetRate(short val) {
+            this.Photo.ConfigInfo.RA = val;
+            if (this.Photo.ConfigInfo.RA == (short)0) {
+                // Hidden rather than Collapsed keeps the rate row height stable.
+                if (this.rateImage != null)
+                    this.rateImage.Visibility = Visibility.Hidden;
+            }
+            else {
+                if (this.rateImage == null) {
+                    this.rateImage = new OpacityImage();
+                    this.rateImage.SetResourceReference(Shape.FillProperty, (object)"ButtonBackround");
+                    this.rateImage.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+                    DockPanel.SetDock((System.Windows.UIElement)this.rateImage, Dock.Left);
+                    this.ratePanel.Children.Add((System.Windows.UIElement)this.rateImage);
+                }
+                if (this.Photo.ConfigInfo.RA < (short)0)
+                    this.rateImage.OpacityMaskBrush = "RejectBrush";
+                else {
+                    OpacityImage rateImage = this.rateImage;
+                    short ra = this.Photo.ConfigInfo.RA;
+                    string str = "RateBrush" + ra.ToString();
+                    rateImage.OpacityMaskBrush = str;
+                }
+                this.rateImage.Visibility = Visibility.Visible;
+            }
+            (Application.Current.MainWindow as MainWindow).SetThumbnailVisibility(this);
+            Zalvovex.Core.Tool.WriteConfigFile(this.Photo);
+        }
+        public void SetEdited() {
+            // Hidden keeps the slot so the row layout does not shift.
+            this.EditedImage.Visibility = this.Photo.ConfigInfo.IsEdited ? Visibility.Visible : Visibility.Hidden;
+        }
+    }
+}
