@@ -109,7 +109,10 @@ namespace Zalvovex
             // The window is dimmed while the modal details window is open. ShowDialog blocks until
             // it closes, and then the opacity is restored.
             Tool.FastDoubleAnimation(this, OpacityProperty, 0.5, 250);
-            new EventWindow(this) { textBox = { Text = string.Format(System.Globalization.CultureInfo.InvariantCulture, "Zalvovex {0}\n{1}\n", VersionText.Text, Expires.Text) } }.ShowDialog();
+            // The header goes before the log that EventWindow's constructor has filled in.
+            EventWindow eventWindow = new EventWindow(this);
+            eventWindow.textBox.Text = string.Format(System.Globalization.CultureInfo.InvariantCulture, "Zalvovex {0}\n{1}\n", VersionText.Text, Expires.Text) + eventWindow.textBox.Text;
+            eventWindow.ShowDialog();
             Tool.FastDoubleAnimation(this, OpacityProperty, 1, 250);
         }
     }

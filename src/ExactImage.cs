@@ -222,7 +222,7 @@ namespace Zalvovex
                             // A scale of 1 gives exposure 0; any other scale gives an exposure
                             // offset from the logarithm of scale times pi/2 in base pi/2.
                             if (ViewTargetPanel.TargetPhoto.Target.Scale > 1) cop.Exposure = Math.Log(ViewTargetPanel.TargetPhoto.Target.Scale * Math.PI * 0.5, 1.5707963267948966192313216916398) - 1;
-                            else if (ViewTargetPanel.TargetPhoto.Target.Scale < 1) cop.Exposure = 1 - Math.Log(ViewTargetPanel.TargetPhoto.Target.Scale * Math.PI * 0.5, 1.5707963267948966192313216916398);
+                            else if (ViewTargetPanel.TargetPhoto.Target.Scale < 1) cop.Exposure = Math.Log(ViewTargetPanel.TargetPhoto.Target.Scale * Math.PI * 0.5, 1.5707963267948966192313216916398) - 1;
                             else cop.Exposure = 0;
                             targetPhoto.SetCat(ViewTargetPanel.TargetPhoto.Target.GetCat());
                             cop.IsCorrection = false;

@@ -89,7 +89,7 @@ namespace Zalvovex
                     Point p = xe.GetPosition(this);
                     // Dragging the dot maps the panel's top edge to +100 green–magenta and its
                     // left edge to -100 blue–yellow. This is the mirror of SetAdjustPoint.
-                    double gm = Tool.GetRangeValue(0, this.Width, Math.Min(this.Height, Math.Max(0, p.Y)), 100, -100);
+                    double gm = Tool.GetRangeValue(0, this.Height, Math.Min(this.Height, Math.Max(0, p.Y)), 100, -100);
                     double by = Tool.GetRangeValue(0, this.Width, Math.Min(this.Width, Math.Max(0, p.X)), -100, 100);
                     MainWindow main = Application.Current.MainWindow as MainWindow;
                     main.GreenMagentaSlider.SetValue(gm, true);

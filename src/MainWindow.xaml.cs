@@ -13,6 +13,9 @@ using System.Windows.Media.Effects;
 using System.Windows.Media.Animation;
 using System.Windows.Controls.Primitives;
 using Microsoft.Win32;
+using System.Globalization;
+using System.Threading;
+using System.Windows.Media.Imaging;
 using Zalvovex.Core;
 
 namespace Zalvovex
@@ -22,6 +25,156 @@ namespace Zalvovex
     /// </summary>
     public partial class MainWindow : Window
     {
+        #region Start
+
+        /// <summary>
+        /// 当前选中的对象（缩略图或分组）
+        /// </summary>
+        ISelectable selectedObject;
+
+        /// <summary>
+        /// 当前鼠标高亮的对象
+        /// </summary>
+        ISelectable preselectedObject;
+
+        /// <summary>
+        /// Raised when the window background changes; every BoxSlider redraws its track then.
+        /// </summary>
+        public event RoutedEventHandler BackroundChange;
+
+        /// <summary>
+        /// The ratings (ConfigInfo.RA) whose cards are shown.
+        /// </summary>
+        public HashSet<int> ShowSet { get; private set; }
+
+        /// <summary>
+        /// The thread that loads the open folder's photos; null before the first folder.
+        /// </summary>
+        public Thread LoadThread { get; private set; }
+
+        /// <summary>
+        /// The cache folder of the open folder, ending in '\'.
+        /// </summary>
+        public string CachePathName { get; private set; }
+
+        // Each folder load takes a new number, and a load thread stops once the number has moved
+        // on.
+        volatile int loadVersion;
+
+        // Set while the tabs are filled from a photo, so their change events record no act.
+        bool settingPhoto;
+
+        public MainWindow()
+        {
+            // Sizes, strings and the controls' tables must be ready before any control is built.
+            using (System.Drawing.Graphics graphics = System.Drawing.Graphics.FromHwnd(IntPtr.Zero))
+            {
+                Tool.DpiRatio = graphics.DpiX / 96.0;
+            }
+            Application.Current.Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("Language/" + Macro.Single.LanguageThreeName + ".xaml", UriKind.Relative) });
+            FloatImage.Init();
+            ExactImage.Init();
+            GrayImage.Init();
+            VisiblitySource.Init();
+            Thumbnail.Init();
+            ShowSet = new HashSet<int> { -1, 0, 1, 2, 3 };
+
+            InitializeComponent();
+
+            zoomView.LumBarHistogram = lumHistogram;
+            zoomView.HueBarHistogram = hueBarHistogram;
+            zoomView.HueHistogram = hueHistogram;
+            zoomView.TempSlider = TempSlider;
+            cropView.RotateSlider = RotateSlider;
+            // Consecutive crop acts replace each other, so one drag leaves one history step.
+            cropView.CropEventHandler = act =>
+            {
+                cropView.CropPhoto.AddAct(act);
+                SetHistoryAndEdited();
+            };
+            // The dot on the hue wheel follows the two balance sliders.
+            RoutedEventHandler moveDot = (s, e) => hueHistogram.SetAdjustPoint(BlueYellowSlider.DoubleValue, GreenMagentaSlider.DoubleValue);
+            GreenMagentaSlider.ValueChange += moveDot;
+            BlueYellowSlider.ValueChange += moveDot;
+            customABox.DoubleValue = Macro.Single.CustomA;
+            customBBox.DoubleValue = Macro.Single.CustomB;
+            // Every rating is shown at start, and so is the rate row of the cards.
+            foreach (TextCheckBox box in showSetPanel.Children)
+            {
+                box.IsChecked = true;
+            }
+            rateCheck.IsChecked = true;
+            CommonButton.IsChecked = true;
+            LoadPreset();
+
+            // GetDirectoryItem tries these three roots first.
+            AddItem(tv.Items, "FolderBrush", "PicturesFolder", true, new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures)));
+            AddItem(tv.Items, "FolderBrush", "DesktopFolder", true, new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.Desktop)));
+            AddItem(tv.Items, "FolderBrush", "DocumentsFolder", true, new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)));
+            UpdateDrive(null, null);
+            if (Directory.Exists(Macro.Single.LastSelectPath))
+            {
+                TreeViewItem item = GetDirectoryItem(new DirectoryInfo(Macro.Single.LastSelectPath));
+                if (item != null)
+                {
+                    item.IsSelected = true;
+                }
+            }
+        }
+
+        /// <summary>
+        /// 关闭窗口时保存设置
+        /// </summary>
+        private void WindowClosing(object sender, System.ComponentModel.CancelEventArgs e)
+        {
+            // The load thread stops before its next photo; the views' threads are background
+            // threads and end with the program.
+            loadVersion++;
+            Tool.WriteObject(Macro.SetupPath, Macro.Single);
+        }
+
+        /// <summary>
+        /// 键盘：左右键切换照片，F11幻灯片
+        /// </summary>
+        private void WindowKeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key == Key.F11)
+            {
+                ShowSlideshow();
+                e.Handled = true;
+                return;
+            }
+
+            // The arrows move between the cards only while a card, the window or the spare text
+            // box (where the sliders leave the focus) has it; text boxes, lists and the folder
+            // tree keep them.
+            if (!(e.OriginalSource is Canvas) && e.OriginalSource != this && e.OriginalSource != EmtryFocusTextBox)
+            {
+                return;
+            }
+            Thumbnail thumb;
+            switch (e.Key)
+            {
+                case Key.Left:
+                case Key.Up:
+                    thumb = SelectedThumbnail == null ? GetFirstThumb() : GetPreThumb(SelectedThumbnail);
+                    break;
+                case Key.Right:
+                case Key.Down:
+                    thumb = SelectedThumbnail == null ? GetFirstThumb() : GetNextThumb(SelectedThumbnail);
+                    break;
+                default:
+                    return;
+            }
+            if (thumb != null)
+            {
+                LeftButtonDown(thumb.SelectableImage, null);
+                thumb.BringIntoView();
+            }
+            e.Handled = true;
+        }
+
+        #endregion
         #region Binding
 
         /// <summary>
@@ -610,6 +763,276 @@ namespace Zalvovex
         }
 
         #endregion
+        #region Folder
+
+        /// <summary>
+        /// 选中文件夹时载入其中的照片
+        /// </summary>
+        private void TreeSelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        {
+            TreeViewItem item = tv.SelectedItem as TreeViewItem;
+            if (item != null)
+            {
+                LoadFolder(item.Tag as DirectoryInfo);
+            }
+        }
+
+        /// <summary>
+        /// 清空分组与选择，并在LoadThread中载入文件夹的照片
+        /// </summary>
+        private void LoadFolder(DirectoryInfo folder)
+        {
+            int version = ++loadVersion;
+            GroupStack.Children.Clear();
+            selectedObject = preselectedObject = null;
+            zoomView.Visibility = cropView.Visibility = targetView.Visibility = thumbnailView.Visibility = viewTagPanel.Visibility = Visibility.Hidden;
+            CommonButton.IsEnabled = TransformButton.IsEnabled = DetailButton.IsEnabled = SplitButton.IsEnabled
+                = CommonPanel.IsEnabled = TransformPanel.IsEnabled = DetailPanel.IsEnabled = SplitPanel.IsEnabled = false;
+            SetHistoryAndEdited();
+
+            Macro.Single.LastSelectPath = folder.FullName;
+            if (Macro.Single.EnableLastDirectory)
+            {
+                // The most recent folder comes first, and the list keeps the eight latest.
+                Macro.Single.LastDirectory.Remove(folder.FullName);
+                Macro.Single.LastDirectory.Insert(0, folder.FullName);
+                while (Macro.Single.LastDirectory.Count > 8)
+                {
+                    Macro.Single.LastDirectory.RemoveAt(8);
+                }
+            }
+
+            // The views look for the preview under the same folder hash.
+            CachePathName = Macro.CachePath + string.Format(CultureInfo.InvariantCulture, @"{0:X}\", folder.FullName.GetHashCode());
+            Directory.CreateDirectory(CachePathName);
+            Tool.CheckCacheNumber();
+
+            string cachePath = CachePathName;
+            int previewSize = Tool.GetPhysicsSize(Math.Max(SystemParameters.PrimaryScreenWidth, SystemParameters.PrimaryScreenHeight));
+            LoadThread = new Thread(() => LoadPhotos(folder, version, cachePath, previewSize)) { IsBackground = true, Priority = ThreadPriority.BelowNormal };
+            LoadThread.Start();
+        }
+
+        /// <summary>
+        /// LoadThread的工作：先为每张照片建卡片，再逐张填写信息、查找色卡并写预览缓存
+        /// </summary>
+        private void LoadPhotos(DirectoryInfo folder, int version, string cachePath, int previewSize)
+        {
+            try
+            {
+                List<Photo> photos = new List<Photo>();
+                foreach (FileInfo file in folder.EnumerateFiles())
+                {
+                    if (version != loadVersion)
+                    {
+                        return;
+                    }
+                    if (Tool.GetTypeByFileName(file.Name) == PhotoFileType.None)
+                    {
+                        continue;
+                    }
+                    try
+                    {
+                        Photo photo = new Photo(file);
+                        photo.ReadConfigFile();
+                        Dispatcher.Invoke(new Action(() =>
+                        {
+                            if (version == loadVersion)
+                            {
+                                AddToGroup(new Thumbnail(photo));
+                            }
+                        }));
+                        photos.Add(photo);
+                    }
+                    catch (Exception ex)
+                    {
+                        Tool.WriteEvent("Open photo error.", ex);
+                    }
+                }
+
+                foreach (Photo photo in photos)
+                {
+                    if (version != loadVersion)
+                    {
+                        return;
+                    }
+                    bool needFill = !photo.Info.IsFill;
+                    try
+                    {
+                        if (needFill)
+                        {
+                            photo.FillInfo(false, (Macro.Ver == 0 || Macro.Ver == 4) ? new ChartSearcher(SlideshowWindow.WhiteBalanceStd) : null);
+                        }
+                        WritePreviewCache(photo, cachePath + photo.Info.PreviewName, previewSize);
+                    }
+                    catch (Exception ex)
+                    {
+                        Tool.WriteEvent("Fill photo error.", ex);
+                    }
+                    Dispatcher.Invoke(new Action(() =>
+                    {
+                        if (version != loadVersion)
+                        {
+                            return;
+                        }
+                        // A photo holding a chart starts its own group.
+                        if (photo.Target != null)
+                        {
+                            UpdateTargetPanel();
+                        }
+                        // A card selected before its info was filled shows only its thumbnail
+                        // until now.
+                        if (needFill && SelectedThumbnail != null && SelectedThumbnail.Photo == photo)
+                        {
+                            LeftButtonDown(SelectedThumbnail.SelectableImage, null);
+                        }
+                    }));
+                }
+            }
+            catch (Exception ex)
+            {
+                Tool.WriteEvent("Open folder error.", ex);
+            }
+        }
+
+        /// <summary>
+        /// 写预览缓存：缩到屏幕大小的线性数据JPEG，视图在整张照片载入前先显示它
+        /// </summary>
+        private static void WritePreviewCache(Photo photo, string fileName, int previewSize)
+        {
+            if (File.Exists(fileName))
+            {
+                return;
+            }
+            // CreateBitmapSource writes the linear values unchanged, as the views read a cache
+            // file back.
+            BitmapSource preview = FloatImage.Create(photo.Info, false, false).Resize(previewSize, previewSize).CreateBitmapSource();
+            JpegBitmapEncoder encoder = new JpegBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(preview));
+            using (FileStream stream = File.Create(fileName))
+            {
+                encoder.Save(stream);
+            }
+        }
+
+        /// <summary>
+        /// 重新分组：有色卡的照片各开一组，其余照片按TN或拍摄时间归组
+        /// </summary>
+        public void UpdateTargetPanel()
+        {
+            // Existing groups are kept, so a selected group stays selected.
+            List<Thumbnail> thumbs = new List<Thumbnail>();
+            Dictionary<Photo, TargetPanel> oldGroups = new Dictionary<Photo, TargetPanel>();
+            TargetPanel noneGroup = null;
+            foreach (TargetPanel group in GroupStack.Children)
+            {
+                thumbs.AddRange(group.ContPanel.Children.Cast<Thumbnail>());
+                group.ContPanel.Children.Clear();
+                if (group.TargetPhoto == null)
+                {
+                    noneGroup = group;
+                }
+                else
+                {
+                    oldGroups[group.TargetPhoto] = group;
+                }
+            }
+            GroupStack.Children.Clear();
+
+            // The group without a chart comes first, then one group per chart photo, in the
+            // cards' order (model, then capture time).
+            GroupStack.Children.Add(noneGroup ?? new TargetPanel(null));
+            foreach (Thumbnail thumb in thumbs.Where(t => t.Photo.Target != null).OrderBy(t => t.Photo.Info, Comparer<CameraInfo>.Create((a, b) => a.CompareInfo(b))))
+            {
+                TargetPanel group;
+                if (!oldGroups.TryGetValue(thumb.Photo, out group))
+                {
+                    group = new TargetPanel(thumb.Photo);
+                }
+                GroupStack.Children.Add(group);
+            }
+
+            foreach (Thumbnail thumb in thumbs)
+            {
+                AddToGroup(thumb);
+            }
+        }
+
+        /// <summary>
+        /// 把卡片放进所属的分组：TN所指的组（"e"为无色卡组），否则拍摄时间最近的组
+        /// </summary>
+        private void AddToGroup(Thumbnail thumb)
+        {
+            if (GroupStack.Children.Count == 0)
+            {
+                GroupStack.Children.Add(new TargetPanel(null));
+            }
+            // The group without a chart is nearer than any unmatched one (TargetPanel.GetTimeSpan).
+            TargetPanel nearest = null;
+            foreach (TargetPanel group in GroupStack.Children)
+            {
+                string name = group.TargetPhoto == null ? "e" : System.IO.Path.GetFileName(group.TargetPhoto.Info.FullName);
+                if (name.Equals(thumb.Photo.ConfigInfo.TN))
+                {
+                    nearest = group;
+                    break;
+                }
+                if (nearest == null || group.GetTimeSpan(thumb.Photo.Info).Duration() < nearest.GetTimeSpan(thumb.Photo.Info).Duration())
+                {
+                    nearest = group;
+                }
+            }
+            // The card takes the keyboard focus when it is selected, so the arrows reach the
+            // window.
+            thumb.ImagePanel.Focusable = true;
+            nearest.AddThumbnail(thumb);
+        }
+
+        /// <summary>
+        /// 按ShowSet显示或隐藏卡片
+        /// </summary>
+        public void SetThumbnailVisibility(Thumbnail thumb)
+        {
+            thumb.Visibility = ShowSet.Contains(thumb.Photo.ConfigInfo.RA) ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// 评级选择框：改变ShowSet
+        /// </summary>
+        private void ShowSetChange(object sender, RoutedEventArgs e)
+        {
+            TextCheckBox box = sender as TextCheckBox;
+            int rate = int.Parse((string)box.Tag, CultureInfo.InvariantCulture);
+            if (box.IsChecked)
+            {
+                ShowSet.Add(rate);
+            }
+            else
+            {
+                ShowSet.Remove(rate);
+            }
+            foreach (TargetPanel group in GroupStack.Children)
+            {
+                foreach (Thumbnail thumb in group.ContPanel.Children)
+                {
+                    SetThumbnailVisibility(thumb);
+                }
+            }
+        }
+
+        /// <summary>
+        /// 卡片信息行的显示开关
+        /// </summary>
+        private void ShowElementChange(object sender, RoutedEventArgs e)
+        {
+            UIElement element = sender == rateCheck ? VisiblitySource.Rate
+                : sender == exposureCheck ? VisiblitySource.ExposureElement
+                : sender == originalCheck ? VisiblitySource.OriginalElement
+                : VisiblitySource.FileElement;
+            element.Visibility = (sender as TextCheckBox).IsChecked ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        #endregion
         #region Tool
 
         /// <summary>
@@ -830,6 +1253,305 @@ namespace Zalvovex
         }
 
         #endregion
+        #region Tab
+
+        /// <summary>
+        /// 选项卡按钮：显示对应的面板
+        /// </summary>
+        private void TabButtonChecked(object sender, RoutedEventArgs e)
+        {
+            // The button that is being unchecked raises this too.
+            if (!(sender as TextRadioBox).IsChecked)
+            {
+                return;
+            }
+            CommonPanel.Visibility = CommonButton.IsChecked ? Visibility.Visible : Visibility.Collapsed;
+            TransformPanel.Visibility = TransformButton.IsChecked ? Visibility.Visible : Visibility.Collapsed;
+            DetailPanel.Visibility = DetailButton.IsChecked ? Visibility.Visible : Visibility.Collapsed;
+            SplitPanel.Visibility = SplitButton.IsChecked ? Visibility.Visible : Visibility.Collapsed;
+            TabControl_SelectionChanged();
+        }
+
+        /// <summary>
+        /// 切换到选项卡对应的视图，并刷新显示的选项卡
+        /// </summary>
+        private void TabControl_SelectionChanged()
+        {
+            if (SelectedThumbnail == null || !SelectedThumbnail.Photo.Info.IsFill)
+            {
+                return;
+            }
+            Photo photo = SelectedThumbnail.Photo;
+            // The transform tab edits in the crop view and the others in the zoom view. A view
+            // already showing the photo is only refreshed by its caller.
+            if (TransformPanel.Visibility == Visibility.Visible)
+            {
+                if (cropView.Visibility != Visibility.Visible || cropView.CropPhoto != photo)
+                {
+                    cropView.CropPhoto = photo;
+                    cropView.ViewCropFit(false);
+                }
+                cropTab_SetPhoto();
+            }
+            else
+            {
+                if (zoomView.Visibility != Visibility.Visible || zoomView.ViewPhoto != photo)
+                {
+                    zoomView.ViewPhoto = photo;
+                    zoomView.ViewFit();
+                }
+                if (CommonPanel.Visibility == Visibility.Visible)
+                {
+                    baseTab_SetPhoto();
+                }
+                else if (DetailPanel.Visibility == Visibility.Visible)
+                {
+                    lensTab_SetPhoto();
+                }
+                else
+                {
+                    splitTab_SetPhoto();
+                }
+            }
+        }
+
+        /// <summary>
+        /// 把面板里每个滑块设为预置中的值，不触发ValueChange
+        /// </summary>
+        private static void SetSliders(Panel panel, Preset preset)
+        {
+            foreach (UIElement child in panel.Children)
+            {
+                BoxSlider slider = child as BoxSlider;
+                if (slider != null)
+                {
+                    slider.SetValue(Convert.ToDouble(typeof(Preset).GetProperty(Macro.ActData[slider.KeyName].Field).GetValue(preset, null), CultureInfo.InvariantCulture));
+                }
+                else if (child is Panel)
+                {
+                    SetSliders(child as Panel, preset);
+                }
+            }
+        }
+
+        /// <summary>
+        /// 基本选项卡：预置、色调、颜色与细节
+        /// </summary>
+        private void baseTab_SetPhoto()
+        {
+            Photo photo = SelectedThumbnail.Photo;
+            Preset preset = photo.CreatePreset();
+            settingPhoto = true;
+            // The photo's preset keeps the name of the preset it was built from.
+            ComboBoxItem selected = null;
+            foreach (ComboBoxItem item in presetsList.Items)
+            {
+                if (string.Equals((item.Tag as Preset).Name, preset.Name))
+                {
+                    selected = item;
+                    StyleLevelSlider.Default = (item.Tag as Preset).StyleLevel;
+                    break;
+                }
+            }
+            presetsList.SelectedItem = selected;
+            settingPhoto = false;
+            SetSliders(CommonPanel, preset);
+
+            // With a camera temperature the slider shows kelvin (the preset keeps the offset from
+            // the camera's value), without one the offset itself, as ZoomViewport sets it.
+            if (photo.Info.ColorTemperature != null)
+            {
+                TempSlider.Minimum = 2000;
+                TempSlider.Maximum = 12000;
+                TempSlider.Default = photo.Info.ColorTemperature.Value;
+                TempSlider.SetValue(photo.Info.ColorTemperature.Value + preset.ColorTemp);
+            }
+            else
+            {
+                TempSlider.Minimum = -5000;
+                TempSlider.Maximum = 5000;
+                TempSlider.Default = 0;
+                TempSlider.SetValue(preset.ColorTemp);
+            }
+            ExposureSlider.AutoPoint = photo.Info.AutoExposure;
+            BlackSlider.AutoPoint = photo.Info.AutoBlack;
+            BrightnessSlider.AutoPoint = photo.Info.AutoBrightness;
+            TempSlider.AutoPoint = photo.Info.AutoTemperature;
+            hueHistogram.SetAdjustPoint(BlueYellowSlider.DoubleValue, GreenMagentaSlider.DoubleValue);
+        }
+
+        /// <summary>
+        /// 细节选项卡：锐化、模糊与镜头
+        /// </summary>
+        private void lensTab_SetPhoto()
+        {
+            SetSliders(DetailPanel, SelectedThumbnail.Photo.CreatePreset());
+        }
+
+        /// <summary>
+        /// 分离色调选项卡
+        /// </summary>
+        private void splitTab_SetPhoto()
+        {
+            SetSliders(SplitPanel, SelectedThumbnail.Photo.CreatePreset());
+        }
+
+        /// <summary>
+        /// 变换选项卡：比例、旋转、透视与色卡校正
+        /// </summary>
+        private void cropTab_SetPhoto()
+        {
+            Photo photo = SelectedThumbnail.Photo;
+            Preset preset = photo.CreatePreset();
+            settingPhoto = true;
+            // The slider turns the photo up to 45 degrees either way from its quarter turn.
+            double baseAngle = Tool.GetBaseAngle(preset.Rotate);
+            RotateSlider.Minimum = baseAngle - 45;
+            RotateSlider.Maximum = baseAngle + 45;
+            RotateSlider.Default = baseAngle;
+            SetSliders(TransformPanel, preset);
+            foreach (UIElement child in ratioPanel.Children)
+            {
+                if (preset.RatioStatus.ToString().Equals((child as TextRadioBox).Tag))
+                {
+                    (child as TextRadioBox).IsChecked = true;
+                }
+            }
+            if (preset.RatioStatus == RatioType.Rcustom)
+            {
+                customABox.DoubleValue = preset.RatioCustomA;
+                customBBox.DoubleValue = preset.RatioCustomB;
+            }
+            // The correction needs the chart found for the photo's group.
+            correctionCheck.IsChecked = preset.IsCorrection;
+            correctionCheck.IsEnabled = photo.ReadCA() != null;
+            settingPhoto = false;
+        }
+
+        /// <summary>
+        /// 色温滑块：有相机色温时记录与其之差
+        /// </summary>
+        private void TempSlider_SliderChanged(object sender, RoutedEventArgs e)
+        {
+            Photo photo = zoomView.ViewPhoto;
+            double offset = photo.Info.ColorTemperature != null ? photo.Info.ColorTemperature.Value : 0;
+            photo.AddAct(new AD(TempSlider.KeyName, TempSlider.DoubleValue - offset));
+            zoomView.UpdateZoomView(false);
+            SetHistoryAndEdited();
+        }
+
+        /// <summary>
+        /// 在选中的照片上记录一步，并刷新视图与选项卡
+        /// </summary>
+        private void AddPhotoAct(IAct act)
+        {
+            SelectedThumbnail.Photo.AddAct(act);
+            SetHistoryAndEdited();
+            UpdateView();
+        }
+
+        /// <summary>
+        /// 载入预置列表
+        /// </summary>
+        private void LoadPreset()
+        {
+            settingPhoto = true;
+            presetsList.Items.Clear();
+            foreach (Preset preset in Macro.Single.PresetList)
+            {
+                TextBlock name = new TextBlock();
+                preset.SetTextBlock(name);
+                presetsList.Items.Add(new ComboBoxItem { Content = name, Tag = preset, ToolTip = preset.CreateToolTip() });
+            }
+            settingPhoto = false;
+        }
+
+        /// <summary>
+        /// 选择预置
+        /// </summary>
+        private void PresetsListSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            ComboBoxItem item = presetsList.SelectedItem as ComboBoxItem;
+            if (!settingPhoto && item != null && SelectedThumbnail != null)
+            {
+                AddPhotoAct(new AP(item.Tag as Preset));
+            }
+        }
+
+        /// <summary>
+        /// 选择裁剪比例
+        /// </summary>
+        private void RatioChecked(object sender, RoutedEventArgs e)
+        {
+            TextRadioBox box = sender as TextRadioBox;
+            if (settingPhoto || !box.IsChecked)
+            {
+                return;
+            }
+            RatioType ratio = (RatioType)Enum.Parse(typeof(RatioType), (string)box.Tag);
+            ActRatio act = ratio == RatioType.Rcustom ? new ActRatio(Macro.Single.CustomA, Macro.Single.CustomB) : new ActRatio(ratio);
+            Photo photo = cropView.CropPhoto;
+            photo.AddAct(act);
+            // The new ratio starts with the largest crop it allows.
+            cropView.SetMaxBound();
+            act.SetCrop(cropView.CropX, cropView.CropY, cropView.CropW, cropView.CropH);
+            Tool.WriteConfigFile(photo);
+            SetHistoryAndEdited();
+            UpdateView();
+        }
+
+        /// <summary>
+        /// 自定义比例改变
+        /// </summary>
+        private void CustomRatioChange(object sender, RoutedEventArgs e)
+        {
+            Macro.Single.CustomA = customABox.DoubleValue;
+            Macro.Single.CustomB = customBBox.DoubleValue;
+            if (customRadio.IsChecked)
+            {
+                RatioChecked(customRadio, e);
+            }
+        }
+
+        /// <summary>
+        /// 旋转±90度
+        /// </summary>
+        private void RotateClick(object sender, RoutedEventArgs e)
+        {
+            // Kept in (-180, 180], as the slideshow turns a photo.
+            double angle = Tool.GetBaseAngle(SelectedThumbnail.Photo.CreatePreset().Rotate) + double.Parse((string)(sender as Button).Tag, CultureInfo.InvariantCulture);
+            if (angle <= -180)
+            {
+                angle += 360;
+            }
+            else if (angle > 180)
+            {
+                angle -= 360;
+            }
+            AddPhotoAct(new ActRotate(angle, SelectedThumbnail.Photo));
+        }
+
+        /// <summary>
+        /// 色卡校正开关
+        /// </summary>
+        private void CorrectionChange(object sender, RoutedEventArgs e)
+        {
+            if (!settingPhoto)
+            {
+                AddPhotoAct(new ActCorrColor(correctionCheck.IsChecked));
+            }
+        }
+
+        /// <summary>
+        /// 白平衡吸管开关
+        /// </summary>
+        private void PickChange(object sender, RoutedEventArgs e)
+        {
+            zoomView.IsPick = pickCheck.IsChecked;
+            zoomView.Cursor = pickCheck.IsChecked ? Cursors.Cross : null;
+        }
+
+        #endregion
         #region Just Do It.
 
         /// <summary>
@@ -912,6 +1634,97 @@ namespace Zalvovex
 
             // Returns null when no visible thumbnail follows cur.
             return null;
+        }
+
+        #endregion
+
+        #region Windows
+
+        private void FullViewClick(object sender, RoutedEventArgs e)
+        {
+            ShowSlideshow();
+        }
+
+        /// <summary>
+        /// Renders every photo chosen in the export window at full size, or fitted inside
+        /// ExportLast's MaxWidth and MaxHeight where they are not 0, and writes it into the chosen
+        /// folder as JPEG or TIFF under the photo's own name.
+        /// </summary>
+        private void ExportClick(object sender, RoutedEventArgs e)
+        {
+            Tool.FastDoubleAnimation(this, OpacityProperty, 0.5, 250);
+            ExportWindow ew = new ExportWindow(this);
+            bool? result = ew.ShowDialog();
+            Tool.FastDoubleAnimation(this, OpacityProperty, 1, 250);
+            if (result != true)
+            {
+                return;
+            }
+
+            // ExportWindow stores its choices in ExportLast when the folder check passes.
+            ExportSetup es = Macro.Single.ExportLast;
+            Mouse.OverrideCursor = Cursors.Wait;
+            foreach (ExportThumb thumb in ew.SelectedPanel.Children)
+            {
+                Photo photo = thumb.SourceThumb.Photo;
+                try
+                {
+                    Preset preset = photo.CreatePreset();
+                    TargetSize size = new TargetSize(photo, es.MaxWidth == 0 ? int.MaxValue : es.MaxWidth, es.MaxHeight == 0 ? int.MaxValue : es.MaxHeight, true, false);
+                    var bmp = (System.Windows.Media.Imaging.BitmapSource)photo.GetEffect(PhotoObjectType.BitmapSource, preset, true, size, preset.Rotate, 0, 0, 0, es.ColorSpace, es.Format != ExportFormat.Tiff16);
+                    System.Windows.Media.Imaging.BitmapEncoder encoder;
+                    string extension;
+                    if (es.Format == ExportFormat.Jpeg)
+                    {
+                        encoder = new System.Windows.Media.Imaging.JpegBitmapEncoder { QualityLevel = es.CompressLevel };
+                        extension = ".jpg";
+                    }
+                    else
+                    {
+                        encoder = new System.Windows.Media.Imaging.TiffBitmapEncoder();
+                        extension = ".tif";
+                    }
+                    encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bmp));
+                    using (FileStream fs = File.Create(ew.ExportDirectoryTextBox.Text + @"\" + System.IO.Path.GetFileNameWithoutExtension(photo.Info.FullName) + extension))
+                    {
+                        encoder.Save(fs);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Tool.WriteEvent("Export error " + photo.Info.FullName, ex);
+                }
+            }
+            Mouse.OverrideCursor = null;
+        }
+
+        private void BatchClick(object sender, RoutedEventArgs e)
+        {
+            Tool.FastDoubleAnimation(this, OpacityProperty, 0.5, 250);
+            new BatchWindow(this).ShowDialog();
+            Tool.FastDoubleAnimation(this, OpacityProperty, 1, 250);
+        }
+
+        private void AboutClick(object sender, RoutedEventArgs e)
+        {
+            Tool.FastDoubleAnimation(this, OpacityProperty, 0.5, 250);
+            new AboutWindow(this).ShowDialog();
+            Tool.FastDoubleAnimation(this, OpacityProperty, 1, 250);
+        }
+
+        /// <summary>
+        /// Starts the slideshow at the selected photo. Aborting ShowThread with no state ends it
+        /// once the window closes.
+        /// </summary>
+        private void ShowSlideshow()
+        {
+            if (SelectedThumbnail == null)
+            {
+                return;
+            }
+            SlideshowWindow sw = new SlideshowWindow { Owner = this };
+            sw.Closed += (xs, xe) => sw.ShowThread.Abort();
+            sw.Slideshow(SelectedThumbnail);
         }
 
         #endregion

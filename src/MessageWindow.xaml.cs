@@ -15,5 +15,19 @@ namespace Zalvovex
             InitializeComponent();
             Owner = ownerWindow;
         }
+
+        /// <summary>
+        /// The text shown above the OK button.
+        /// </summary>
+        public string Message
+        {
+            get { return MessageText.Text; }
+            set { MessageText.Text = value; }
+        }
+
+        private void OkClick(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
     }
 }

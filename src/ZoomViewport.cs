@@ -540,9 +540,9 @@ namespace Zalvovex
                                 HueBarClipGeometry = new StreamGeometry();
                                 using (StreamGeometryContext sgc = HueBarClipGeometry.Open())
                                 {
-                                    sgc.BeginFigure(new Point(0, ActualHeight), true, true);
+                                    sgc.BeginFigure(new Point(0, HueBarHistogram.ActualHeight), true, true);
                                     sgc.PolyLineTo(barHuePoint, true, false);
-                                    sgc.LineTo(new Point(ActualWidth, ActualHeight), true, false);
+                                    sgc.LineTo(new Point(HueBarHistogram.ActualWidth, HueBarHistogram.ActualHeight), true, false);
                                 }
                                 HueBarClipGeometry.Freeze();
 

@@ -2029,9 +2029,7 @@ namespace Zalvovex.Core
                         if (pos2 < constartLevel.Length - 1)
                         {
                             double offst = temp - pos2;
-                            // The interpolation weights are swapped: offst multiplies the lower
-                            // entry, which goes against the usual order.
-                            ipt[i].IC = (offst * constartLevel[pos2]) + ((1 - offst) * constartLevel[pos2 + 1]);
+                            ipt[i].IC = ((1 - offst) * constartLevel[pos2]) + (offst * constartLevel[pos2 + 1]);
                         }
                         else
                         {

@@ -753,7 +753,7 @@ namespace Zalvovex.Core {
             if (Info.TargetExposureScale > 1)
                 Info.AutoExposure = Math.Log(Info.TargetExposureScale * Math.PI * 0.5, Math.PI * 0.5) - 1;
 			else if (Info.TargetExposureScale < 1)
-                Info.AutoExposure = 1 - Math.Log(Info.TargetExposureScale * Math.PI * 0.5, Math.PI * 0.5);
+                Info.AutoExposure = Math.Log(Info.TargetExposureScale * Math.PI * 0.5, Math.PI * 0.5) - 1;
 			else Info.AutoExposure = 0;
             Info.AutoExposure = Math.Min(5.0, Info.AutoExposure);
             // Histograms are taken at fit size 1024, both without the auto exposure and with it.
@@ -780,16 +780,16 @@ namespace Zalvovex.Core {
             // powers above 1 (darker), positive ones to powers below 1 (brighter).
             for (int i = 0; i < 8; i++)
             {
-                double power = (r + l) / 2;
-                power = power < 0 ? 0.5 * -power + 1 : 1 / (0.5 * power + 1);
+                double mid = (r + l) / 2;
+                double power = mid < 0 ? 0.5 * -mid + 1 : 1 / (0.5 * mid + 1);
                 double curSum = 0;
                 for (int j = 0; j < curHis.Length; j++)
                 {
                     curSum += Math.Pow(1.0 * j / (curHis.Length - 1), power) * curHis[j];
                 }
                 if (curSum > sum)
-                    l = power;
-                else r = power;
+                    l = mid;
+                else r = mid;
             }
             double power1 = (r + l) / 2;
 

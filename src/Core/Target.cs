@@ -1,3 +1,4 @@
+using Zalvovex.Library;
 using System;
 using System.Linq;
 using System.Text;
