@@ -175,9 +175,9 @@ namespace Zalvovex
             { "BlueYellowGreen", new ActFormat("BlueYellowGreen", "BlueYellowGreenPanel", "BlueYellowGreenAct", "BlueYellowGreenIcon", "{0:F0}") },
             { "BlueYellowYellow", new ActFormat("BlueYellowYellow", "BlueYellowYellowPanel", "BlueYellowYellowAct", "BlueYellowYellowIcon", "{0:F0}") },
             { "BlueYellowMagenta", new ActFormat("BlueYellowMagenta", "BlueYellowMagentaPanel", "BlueYellowMagentaAct", "BlueYellowMagentaIcon", "{0:F0}") },
-            // Sliders of the export and batch windows: no Preset property and no history name.
-            { "CompressLevel", new ActFormat(null, "CompressLevelPanel", null, "CompressLevelIcon", null) },
-            { "MaxCacheNumber", new ActFormat(null, "MaxCacheNumberPanel", null, "MaxCacheNumberIcon", null) },
+            // Sliders of the export and batch windows: only the thumb, no Preset property, label or history name.
+            { "CompressLevel", new ActFormat(null, null, null, "CompressLevelIcon", null) },
+            { "MaxCacheNumber", new ActFormat(null, null, null, "MaxCacheNumberIcon", null) },
         };
 
         #region Layout
