@@ -156,7 +156,7 @@ namespace Zalvovex
                                                 {
                                                     Img.Lock();
                                                     Img.SetBackBuffer(D3DResourceType.IDirect3DSurface9, DllProxy.Surface.Ptr);
-                                                    Img.AddDirtyRect(new Int32Rect(0, 0, Img.PixelWidth, Img.PixelHeight));
+                                                    if (!DllProxy.Surface.IsInvalid) Img.AddDirtyRect(new Int32Rect(0, 0, Img.PixelWidth, Img.PixelHeight));
                                                 }
                                                 finally
                                                 {
@@ -448,7 +448,7 @@ namespace Zalvovex
                     Img.Lock();
                     Img.SetBackBuffer(D3DResourceType.IDirect3DSurface9, DllProxy.Surface.Ptr);
 
-                    Img.AddDirtyRect(new Int32Rect(0, 0, Img.PixelWidth, Img.PixelHeight));
+                    if (!DllProxy.Surface.IsInvalid) Img.AddDirtyRect(new Int32Rect(0, 0, Img.PixelWidth, Img.PixelHeight));
                 }
                 finally
                 {

@@ -1441,6 +1441,27 @@ namespace Zalvovex
         }
 
         /// <summary>
+        /// 色彩平衡滑块与色环圆点：两个值记为一步，拖动圆点只留一步历史
+        /// </summary>
+        private void BalanceSlider_SliderChanged(object sender, RoutedEventArgs e)
+        {
+            // Recorded as DoubleAct_SliderChanged records, on the photo of the visible view; the
+            // dot can be dragged with no photo shown, and then nothing is recorded.
+            ActBalance act = new ActBalance(BlueYellowSlider.DoubleValue, GreenMagentaSlider.DoubleValue);
+            if (zoomView.Visibility == Visibility.Visible)
+            {
+                zoomView.ViewPhoto.AddAct(act);
+                zoomView.UpdateZoomView(false);
+            }
+            else if (cropView.Visibility == Visibility.Visible)
+            {
+                cropView.CropPhoto.AddAct(act);
+                cropView.UpdateEvent.Set();
+            }
+            SetHistoryAndEdited();
+        }
+
+        /// <summary>
         /// 在选中的照片上记录一步，并刷新视图与选项卡
         /// </summary>
         private void AddPhotoAct(IAct act)
@@ -1489,7 +1510,8 @@ namespace Zalvovex
                 return;
             }
             RatioType ratio = (RatioType)Enum.Parse(typeof(RatioType), (string)box.Tag);
-            ActRatio act = ratio == RatioType.Rcustom ? new ActRatio(Macro.Single.CustomA, Macro.Single.CustomB) : new ActRatio(ratio);
+            // The custom ratio is the one the two boxes show (Setup's, or the photo's own).
+            ActRatio act = ratio == RatioType.Rcustom ? new ActRatio(customABox.DoubleValue, customBBox.DoubleValue) : new ActRatio(ratio);
             Photo photo = cropView.CropPhoto;
             photo.AddAct(act);
             // The new ratio starts with the largest crop it allows.

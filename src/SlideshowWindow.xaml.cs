@@ -335,7 +335,7 @@ namespace Zalvovex {
                             lock (DllProxy.Surface) {
                                 curViewport.Img.Lock();
                                 curViewport.Img.SetBackBuffer(D3DResourceType.IDirect3DSurface9, DllProxy.Surface.Ptr);
-                                curViewport.Img.AddDirtyRect(new Int32Rect(0, 0, curViewport.Img.PixelWidth, curViewport.Img.PixelHeight));
+                                if (!DllProxy.Surface.IsInvalid) curViewport.Img.AddDirtyRect(new Int32Rect(0, 0, curViewport.Img.PixelWidth, curViewport.Img.PixelHeight));
                                 curViewport.Img.Unlock();
                                 // The size is converted from device pixels to logical units so the
                                 // frame is drawn at one image pixel per device pixel.

@@ -232,7 +232,7 @@ namespace Zalvovex
                                         try
                                         {
                                             img.SetBackBuffer(D3DResourceType.IDirect3DSurface9, Core.DllProxy.Surface.Ptr);
-                                            img.AddDirtyRect(new Int32Rect(0, 0, img.PixelWidth, img.PixelHeight));
+                                            if (!Core.DllProxy.Surface.IsInvalid) img.AddDirtyRect(new Int32Rect(0, 0, img.PixelWidth, img.PixelHeight));
                                         }
                                         finally
                                         {
@@ -833,7 +833,7 @@ namespace Zalvovex
                 try
                 {
                     img.SetBackBuffer(D3DResourceType.IDirect3DSurface9, Core.DllProxy.Surface.Ptr);
-                    img.AddDirtyRect(new Int32Rect(0, 0, img.PixelWidth, img.PixelHeight));
+                    if (!Core.DllProxy.Surface.IsInvalid) img.AddDirtyRect(new Int32Rect(0, 0, img.PixelWidth, img.PixelHeight));
                 }
                 finally
                 {

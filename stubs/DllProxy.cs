@@ -1,7 +1,8 @@
 // Stand-in for the product's native library, which is not rebuilt here: its dcraw-style raw
 // decoder and its Direct3D 9 renderer, which draws the adjusted photo into the surface shown
 // through D3DImage.SetBackBuffer. This stand-in renders nothing, so the frame it reports is
-// empty, and it cannot decode raw files.
+// empty, and it cannot decode raw files. Its surface stays invalid (zero), so the views skip
+// D3DImage.AddDirtyRect, which needs a back buffer.
 using System;
 using System.IO;
 

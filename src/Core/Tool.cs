@@ -381,13 +381,20 @@ namespace Zalvovex.Core
         }
 
         /// <summary>
-        /// Saves the photo's history beside it. A null photo writes nothing.
+        /// Saves the photo's history beside it. A null photo writes nothing, and in a folder that
+        /// cannot be written (a CD, a read-only share) the history stays in memory, as
+        /// Photo.ReadConfigFile reads nothing there.
         /// </summary>
         public static void WriteConfigFile(Photo photo)
         {
             if (photo != null)
             {
-                WriteObject(photo.Info.ConfigName, photo.ConfigInfo);
+                try
+                {
+                    WriteObject(photo.Info.ConfigName, photo.ConfigInfo);
+                }
+                catch (IOException) { }
+                catch (UnauthorizedAccessException) { }
             }
         }
 
