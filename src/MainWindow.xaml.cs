@@ -1044,15 +1044,22 @@ namespace Zalvovex
             // The act is recorded on the photo of whichever view is visible. With neither view
             // visible it is not recorded.
             AD da = new AD(slider.KeyName, slider.DoubleValue);
+            AddViewAct(da);
+        }
 
+        /// <summary>
+        /// 在可见视图的照片上记录一步
+        /// </summary>
+        private void AddViewAct(IAct act)
+        {
             if (zoomView.Visibility == Visibility.Visible)
             {
-                zoomView.ViewPhoto.AddAct(da);
+                zoomView.ViewPhoto.AddAct(act);
                 zoomView.UpdateZoomView(false);
             }
             else if (cropView.Visibility == Visibility.Visible)
             {
-                cropView.CropPhoto.AddAct(da);
+                cropView.CropPhoto.AddAct(act);
                 cropView.UpdateEvent.Set();
             }
 
@@ -1445,20 +1452,8 @@ namespace Zalvovex
         /// </summary>
         private void BalanceSlider_SliderChanged(object sender, RoutedEventArgs e)
         {
-            // Recorded as DoubleAct_SliderChanged records, on the photo of the visible view; the
-            // dot can be dragged with no photo shown, and then nothing is recorded.
-            ActBalance act = new ActBalance(BlueYellowSlider.DoubleValue, GreenMagentaSlider.DoubleValue);
-            if (zoomView.Visibility == Visibility.Visible)
-            {
-                zoomView.ViewPhoto.AddAct(act);
-                zoomView.UpdateZoomView(false);
-            }
-            else if (cropView.Visibility == Visibility.Visible)
-            {
-                cropView.CropPhoto.AddAct(act);
-                cropView.UpdateEvent.Set();
-            }
-            SetHistoryAndEdited();
+            // The dot can be dragged with no photo shown, and then nothing is recorded.
+            AddViewAct(new ActBalance(BlueYellowSlider.DoubleValue, GreenMagentaSlider.DoubleValue));
         }
 
         /// <summary>
@@ -1693,20 +1688,20 @@ namespace Zalvovex
                 {
                     Preset preset = photo.CreatePreset();
                     TargetSize size = new TargetSize(photo, es.MaxWidth == 0 ? int.MaxValue : es.MaxWidth, es.MaxHeight == 0 ? int.MaxValue : es.MaxHeight, true, false);
-                    var bmp = (System.Windows.Media.Imaging.BitmapSource)photo.GetEffect(PhotoObjectType.BitmapSource, preset, true, size, preset.Rotate, 0, 0, 0, es.ColorSpace, es.Format != ExportFormat.Tiff16);
-                    System.Windows.Media.Imaging.BitmapEncoder encoder;
+                    var bmp = (BitmapSource)photo.GetEffect(PhotoObjectType.BitmapSource, preset, true, size, preset.Rotate, 0, 0, 0, es.ColorSpace, es.Format != ExportFormat.Tiff16);
+                    BitmapEncoder encoder;
                     string extension;
                     if (es.Format == ExportFormat.Jpeg)
                     {
-                        encoder = new System.Windows.Media.Imaging.JpegBitmapEncoder { QualityLevel = es.CompressLevel };
+                        encoder = new JpegBitmapEncoder { QualityLevel = es.CompressLevel };
                         extension = ".jpg";
                     }
                     else
                     {
-                        encoder = new System.Windows.Media.Imaging.TiffBitmapEncoder();
+                        encoder = new TiffBitmapEncoder();
                         extension = ".tif";
                     }
-                    encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bmp));
+                    encoder.Frames.Add(BitmapFrame.Create(bmp));
                     using (FileStream fs = File.Create(ew.ExportDirectoryTextBox.Text + @"\" + System.IO.Path.GetFileNameWithoutExtension(photo.Info.FullName) + extension))
                     {
                         encoder.Save(fs);
