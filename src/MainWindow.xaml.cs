@@ -153,15 +153,17 @@ namespace Zalvovex
                 return;
             }
             Thumbnail thumb;
+            // A selected card that the batch window removed is in no group any more.
+            Thumbnail selected = SelectedThumbnail != null && SelectedThumbnail.Parent != null ? SelectedThumbnail : null;
             switch (e.Key)
             {
                 case Key.Left:
                 case Key.Up:
-                    thumb = SelectedThumbnail == null ? GetFirstThumb() : GetPreThumb(SelectedThumbnail);
+                    thumb = selected == null ? GetFirstThumb() : GetPreThumb(selected);
                     break;
                 case Key.Right:
                 case Key.Down:
-                    thumb = SelectedThumbnail == null ? GetFirstThumb() : GetNextThumb(SelectedThumbnail);
+                    thumb = selected == null ? GetFirstThumb() : GetNextThumb(selected);
                     break;
                 default:
                     return;
@@ -407,11 +409,11 @@ namespace Zalvovex
         /// </summary>
         public void PresetLabelMouseDown(object sender, MouseButtonEventArgs e)//Mouse down, reset the strength
         {
-            // Assumes a preset item is selected and that its Tag holds a Preset.
-            Preset p = ((presetsList.SelectedItem as ComboBoxItem).Tag as Preset);
+            // Nothing is selected when the photo's preset is no longer in the list.
+            Preset p = presetsList.SelectedItem == null ? null : ((presetsList.SelectedItem as ComboBoxItem).Tag as Preset);
             // The first click restores the preset's own strength. A click when the strength
-            // already matches switches back to the default preset.
-            if (StyleLevelSlider.DoubleValue != p.StyleLevel)
+            // already matches, or with no preset selected, switches back to the default preset.
+            if (p != null && StyleLevelSlider.DoubleValue != p.StyleLevel)
             {
                 StyleLevelSlider.SetValue(p.StyleLevel, true, true, true);
             }
@@ -839,7 +841,9 @@ namespace Zalvovex
                         {
                             if (version == loadVersion)
                             {
-                                AddToGroup(new Thumbnail(photo));
+                                Thumbnail thumb = new Thumbnail(photo);
+                                thumb.SetEdited();
+                                AddToGroup(thumb);
                             }
                         }));
                         photos.Add(photo);
@@ -856,7 +860,8 @@ namespace Zalvovex
                     {
                         return;
                     }
-                    bool needFill = !photo.Info.IsFill;
+                    // A photo that a view filled first was not searched for a chart.
+                    bool needFill = !photo.Info.IsFill || photo.Target == null;
                     try
                     {
                         if (needFill)
@@ -880,8 +885,8 @@ namespace Zalvovex
                         {
                             UpdateTargetPanel();
                         }
-                        // A card selected before its info was filled shows only its thumbnail
-                        // until now.
+                        // A card selected before its info was filled (or its chart searched)
+                        // shows only its thumbnail or no chart until now.
                         if (needFill && SelectedThumbnail != null && SelectedThumbnail.Photo == photo)
                         {
                             LeftButtonDown(SelectedThumbnail.SelectableImage, null);
@@ -1524,7 +1529,9 @@ namespace Zalvovex
         {
             Macro.Single.CustomA = customABox.DoubleValue;
             Macro.Single.CustomB = customBBox.DoubleValue;
-            if (customRadio.IsChecked)
+            // Leaving a box raises this with an unchanged value too; the crop then stays.
+            Preset preset = customRadio.IsChecked ? cropView.CropPhoto.CreatePreset() : null;
+            if (preset != null && (preset.RatioStatus != RatioType.Rcustom || preset.RatioCustomA != customABox.DoubleValue || preset.RatioCustomB != customBBox.DoubleValue))
             {
                 RatioChecked(customRadio, e);
             }
@@ -1535,8 +1542,10 @@ namespace Zalvovex
         /// </summary>
         private void RotateClick(object sender, RoutedEventArgs e)
         {
+            Photo photo = SelectedThumbnail.Photo;
+            Preset preset = photo.CreatePreset();
             // Kept in (-180, 180], as the slideshow turns a photo.
-            double angle = Tool.GetBaseAngle(SelectedThumbnail.Photo.CreatePreset().Rotate) + double.Parse((string)(sender as Button).Tag, CultureInfo.InvariantCulture);
+            double angle = Tool.GetBaseAngle(preset.Rotate) + double.Parse((string)(sender as Button).Tag, CultureInfo.InvariantCulture);
             if (angle <= -180)
             {
                 angle += 360;
@@ -1545,7 +1554,20 @@ namespace Zalvovex
             {
                 angle -= 360;
             }
-            AddPhotoAct(new ActRotate(angle, SelectedThumbnail.Photo));
+            ActRotate act = new ActRotate(angle, photo);
+            if (preset.RatioStatus == RatioType.Rfree)
+            {
+                AddPhotoAct(act);
+                return;
+            }
+            // A fixed ratio keeps its crop: the largest one in the turned frame, as RatioChecked sets it.
+            photo.AddAct(act);
+            cropView.RotateControl.Angle = angle;
+            cropView.SetMaxBound();
+            act.SetCrop(cropView.CropX, cropView.CropY, cropView.CropW, cropView.CropH);
+            Tool.WriteConfigFile(photo);
+            SetHistoryAndEdited();
+            UpdateView();
         }
 
         /// <summary>
@@ -1686,6 +1708,11 @@ namespace Zalvovex
                 Photo photo = thumb.SourceThumb.Photo;
                 try
                 {
+                    // A photo that the load thread has not reached yet is filled as the slideshow fills it.
+                    if (!photo.Info.IsFill)
+                    {
+                        photo.FillInfo(false, (Macro.Ver == 0 || Macro.Ver == 4) ? new ChartSearcher(SlideshowWindow.WhiteBalanceStd) : null);
+                    }
                     Preset preset = photo.CreatePreset();
                     TargetSize size = new TargetSize(photo, es.MaxWidth == 0 ? int.MaxValue : es.MaxWidth, es.MaxHeight == 0 ? int.MaxValue : es.MaxHeight, true, false);
                     var bmp = (BitmapSource)photo.GetEffect(PhotoObjectType.BitmapSource, preset, true, size, preset.Rotate, 0, 0, 0, es.ColorSpace, es.Format != ExportFormat.Tiff16);

@@ -119,6 +119,10 @@ namespace Zalvovex
         {
             Preset p = parentWindow.SelectedThumbnail.Photo.CreatePreset();
             p.Name = NameTextBox.Text.Trim();
+            // Presets carry no geometry: the default preset and a history's first step are used whole.
+            p.Rotate = 0;
+            p.CropX = p.CropY = 0;
+            p.CropW = p.CropH = 1;
             p.UpdateId();
             Macro.Single.PresetList.Add(p);
             NameTextBox.Text = null;

@@ -300,8 +300,8 @@ namespace Zalvovex.Core
         }
 
         /// <summary>
-        /// Raw for raw files. Otherwise Gray8 for 8-bit gray pixels, Adobe RGB or ProPhoto RGB
-        /// from the embedded profile's name or the EXIF interoperability index, else sRGB.
+        /// Raw for raw files. Otherwise Adobe RGB or ProPhoto RGB from the embedded profile's name
+        /// or the EXIF interoperability index, else sRGB (grey files too: Gray8 names cache data).
         /// </summary>
         public static ColorSpace GetColorSpace(string fullName)
         {
@@ -312,10 +312,6 @@ namespace Zalvovex.Core
             using (FileStream stream = new FileStream(fullName, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 BitmapFrame frame = BitmapFrame.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.None);
-                if (frame.Format == PixelFormats.Gray8)
-                {
-                    return ColorSpace.Gray8;
-                }
                 if (frame.ColorContexts != null)
                 {
                     foreach (ColorContext context in frame.ColorContexts)
