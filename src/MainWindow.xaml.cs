@@ -1512,11 +1512,18 @@ namespace Zalvovex
             RatioType ratio = (RatioType)Enum.Parse(typeof(RatioType), (string)box.Tag);
             // The custom ratio is the one the two boxes show (Setup's, or the photo's own).
             ActRatio act = ratio == RatioType.Rcustom ? new ActRatio(customABox.DoubleValue, customBBox.DoubleValue) : new ActRatio(ratio);
-            Photo photo = cropView.CropPhoto;
-            photo.AddAct(act);
             // The new ratio starts with the largest crop it allows.
+            AddMaxBoundAct(cropView.CropPhoto, act, act.SetCrop);
+        }
+
+        /// <summary>
+        /// 记录比例或旋转一步，其裁剪取裁剪视图允许的最大范围
+        /// </summary>
+        private void AddMaxBoundAct(Photo photo, IAct act, Action<double, double, double, double> setCrop)
+        {
+            photo.AddAct(act);
             cropView.SetMaxBound();
-            act.SetCrop(cropView.CropX, cropView.CropY, cropView.CropW, cropView.CropH);
+            setCrop(cropView.CropX, cropView.CropY, cropView.CropW, cropView.CropH);
             Tool.WriteConfigFile(photo);
             SetHistoryAndEdited();
             UpdateView();
@@ -1561,13 +1568,8 @@ namespace Zalvovex
                 return;
             }
             // A fixed ratio keeps its crop: the largest one in the turned frame, as RatioChecked sets it.
-            photo.AddAct(act);
             cropView.RotateControl.Angle = angle;
-            cropView.SetMaxBound();
-            act.SetCrop(cropView.CropX, cropView.CropY, cropView.CropW, cropView.CropH);
-            Tool.WriteConfigFile(photo);
-            SetHistoryAndEdited();
-            UpdateView();
+            AddMaxBoundAct(photo, act, act.SetCrop);
         }
 
         /// <summary>
