@@ -25,9 +25,9 @@ namespace Zalvovex.Core
 		{
 			get
 			{
-				// A name starting with '*' marks an invalid patch. An empty or null name throws
-				// here.
-				return Name[0] != '*';
+				// A name starting with '*' marks an invalid patch; a patch with no name was never
+				// assigned and is not valid either.
+				return !string.IsNullOrEmpty(Name) && Name[0] != '*';
 			}
 		}
 
@@ -40,7 +40,7 @@ namespace Zalvovex.Core
 		{
 			int hash = Name == null ? 1 : Name.GetHashCode();
 			// The hash combines the name and the Lab value, matching Equals. A null name hashes to
-			// 1, but Equals on a null name throws.
+			// 1.
 			return (hash * 33) + Lab.GetHashCode();
 		}
 
@@ -49,7 +49,7 @@ namespace Zalvovex.Core
 			if (obj is Patch)
 			{
 				Patch temp = (Patch)obj;
-				if (temp.Name.Equals(Name))
+				if (string.Equals(temp.Name, Name))
 					return temp.Lab.Equals(Lab);
 				else
 					return false;
@@ -119,7 +119,7 @@ namespace Zalvovex.Core
 				for (int j = 0; j < Column; j++)
 				{
 					// Each line prints indices padded to width 2, then the patch text.
-					str.AppendFormat("[{0,2:D},{1,2:D}] {2})\n", i, j, Patchs[i, j]);
+					str.AppendFormat("[{0,2:D},{1,2:D}] {2}\n", i, j, Patchs[i, j]);
 				}
 			}
 			return str.ToString();

@@ -360,11 +360,11 @@ namespace Zalvovex.Core
             // One flag per pixel. Once set, a pixel is never seeded or grown into again.
             bool[] searchStatus = new bool[img.Height * img.Width];
 
-            // Rows are split into horizontal bands, one per worker. Each band only seeds regions
-            // that start inside it. The flood fill itself may go past the band.
+            // Rows are split into horizontal bands, taken one after another. Each band only seeds
+            // regions that start inside it. The flood fill itself may go past the band, into flags
+            // that the other bands share, so the bands do not run at the same time.
             int[] threadDim = ParallelHelper.GetThreadArray(img.Height);
-            ParallelHelper.For(0, threadDim.Length,
-            (int dimI) =>
+            for (int dimI = 0; dimI < threadDim.Length; dimI++)
                 {
                     int startY = threadDim[dimI];
                     // The last band runs to the final row, so rows left over after the split are
@@ -433,6 +433,7 @@ namespace Zalvovex.Core
                                         Math.Abs(imgData[posA + 1] - sg1) < difference &&
                                         Math.Abs(imgData[posA + 2] - sb1) < difference)
                                     {
+                                        searchStatus[posJ - img.Width] = true;
                                         searchStack.Push(new Point(pt.X, pt.Y - 1));
                                     }
                                 }
@@ -445,6 +446,7 @@ namespace Zalvovex.Core
                                         Math.Abs(imgData[posA + 1] - sg1) < difference &&
                                         Math.Abs(imgData[posA + 2] - sb1) < difference)
                                     {
+                                        searchStatus[posJ + img.Width] = true;
                                         searchStack.Push(new Point(pt.X, pt.Y + 1));
                                     }
                                 }
@@ -455,6 +457,7 @@ namespace Zalvovex.Core
                                         Math.Abs(imgData[posA + 1] - sg1) < difference &&
                                         Math.Abs(imgData[posA + 2] - sb1) < difference)
                                     {
+                                        searchStatus[posJ - 1] = true;
                                         searchStack.Push(new Point(pt.X - 1, pt.Y));
                                     }
                                 }
@@ -465,6 +468,7 @@ namespace Zalvovex.Core
                                         Math.Abs(imgData[posA + 1] - sg1) < difference &&
                                         Math.Abs(imgData[posA + 2] - sb1) < difference)
                                     {
+                                        searchStatus[posJ + 1] = true;
                                         searchStack.Push(new Point(pt.X + 1, pt.Y));
                                     }
                                 }
@@ -502,8 +506,7 @@ namespace Zalvovex.Core
                                 sq.RightDistance = double.MaxValue;
                                 sq.Flag = false;
 
-                                // Bands add squares at the same time, so the shared list is
-                                // locked.
+                                // The list is shared by every band.
                                 lock (squareList)
                                 {
                                     squareList.Add(sq);
@@ -511,7 +514,7 @@ namespace Zalvovex.Core
                             }
                         }
                     }
-                });
+                }
 
 
             // Must stay ascending. The inner loop below stops at the first square larger than its
@@ -950,7 +953,7 @@ namespace Zalvovex.Core
                                 // and the cheapest option wins.
                                 int mindis = int.MaxValue;
 
-                                if (rightX > 0 && leftRightX > 0)
+                                if (rightX >= 0 && leftRightX >= 0)
                                 {
                                     int tempup = leftRightX - rightX;
                                     if (mindis > tempup)
@@ -967,7 +970,7 @@ namespace Zalvovex.Core
                                     }
                                 }
 
-                                if (leftX > 0 && rightX > 0)
+                                if (leftX >= 0 && rightX >= 0)
                                 {
                                     int tempup = (dimX - leftX) * 2;
                                     if (mindis > tempup)
@@ -984,7 +987,7 @@ namespace Zalvovex.Core
                                     }
                                 }
 
-                                if (leftRightX > 0 && rightRightX > 0)
+                                if (leftRightX >= 0 && rightRightX >= 0)
                                 {
                                     int tempup = (rightRightX - dimX) * 2;
                                     if (mindis > tempup)
@@ -1002,7 +1005,7 @@ namespace Zalvovex.Core
                                 }
 
                                 //y find
-                                if (upY > 0 && downY > 0)
+                                if (upY >= 0 && downY >= 0)
                                 {
                                     int tempup = downY - upY;
                                     if (mindis > tempup)
@@ -1018,7 +1021,7 @@ namespace Zalvovex.Core
                                         preY = dimY;
                                     }
                                 }
-                                if (upUpY > 0 && upY > 0)
+                                if (upUpY >= 0 && upY >= 0)
                                 {
                                     int tempup = (dimY - upUpY) * 2;
                                     if (mindis > tempup)
@@ -1035,7 +1038,7 @@ namespace Zalvovex.Core
                                     }
                                 }
 
-                                if (downY > 0 && downDownY > 0)
+                                if (downY >= 0 && downDownY >= 0)
                                 {
                                     int tempup = (downDownY - dimY) * 2;
                                     if (mindis > tempup)

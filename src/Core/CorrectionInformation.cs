@@ -16,7 +16,7 @@ namespace Zalvovex.Core
         {
             get { return _VE; }
         }
-        /// <summary>記錄基礎影像旋轉角度0→1度</summary>
+        /// <summary>記錄評分：0 為無，負值為剔除，1 到 3 為星等</summary>
         public short RA { get; set; }
         /// <summary>記錄基礎影像上的文字</summary>
         public string TN { get; set; }
@@ -129,8 +129,7 @@ namespace Zalvovex.Core
             if (obj is ActFormat)
             {
                 ActFormat temp = (ActFormat)obj;
-                // Comparing a value that has a null field throws, whichever side it is on.
-                return temp.Field.Equals(Field) && temp.PanelName.Equals(PanelName) && temp.ActName.Equals(ActName) && temp.IconName.Equals(IconName) && temp.Format.Equals(Format);
+                return string.Equals(temp.Field, Field) && string.Equals(temp.PanelName, PanelName) && string.Equals(temp.ActName, ActName) && string.Equals(temp.IconName, IconName) && string.Equals(temp.Format, Format);
             }
             else
             {

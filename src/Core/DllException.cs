@@ -17,7 +17,11 @@ namespace Zalvovex.Core
         public DllException(string message, Exception innerException) : base(message, innerException) { }
         protected DllException(
             SerializationInfo info,
-            StreamingContext context) : base(info, context) { }
+            StreamingContext context) : base(info, context)
+        {
+            codeLine = info.GetInt32("codeLine");
+            win32Error = info.GetInt32("win32Error");
+        }
         /// <summary>
         /// codeLineNumber and win32ErrorNumber are stored only for display in Message.
         /// </summary>

@@ -22,6 +22,7 @@ namespace Zalvovex.Core
                 _Source = value;
                 if (_Source != null)
                     Height = Tool.GetLogicSize(_Source.PixelHeight);
+                InvalidateVisual();
             }
         }
 

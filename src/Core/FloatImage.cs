@@ -760,7 +760,7 @@ namespace Zalvovex.Core
                 int key = (int)(atmoIndex.Length * 0.75);
                 // Clamps the key so that an empty or tiny candidate set does not index out of
                 // range. An empty set still gives atmoCount 0, and Atmosphere becomes NaN.
-                key = Math.Min(Math.Max(0, key), atmoIndex.Length - 1);
+                key = Math.Max(0, Math.Min(key, atmoIndex.Length - 1));
                 
                 double rAtomos = 0;
                 double gAtomos = 0;

@@ -184,7 +184,8 @@ namespace Zalvovex.Core {
         }
         /// <summary>
         /// These caches are static, so they are shared by every Photo. ClearCacheImage must be
-        /// called whenever the source photo changes outside the surface-key check.
+        /// called whenever the source photo changes outside the surface-key check; it also resets
+        /// that key, so the next surface render decodes again.
         /// </summary>
         static FloatImage lastFullSizeImage = null;
         static FloatImage lastFitImage = null;
@@ -194,6 +195,7 @@ namespace Zalvovex.Core {
             lastResizeImage = null;
             lastFullSizeImage = null;
             lastFitImage = null;
+            DllProxy.CurSurfaceKey = int.MinValue;
         }
         public object GetEffect(PhotoObjectType objectType, //FloatImage, BitmapSource, int[] LumHistogram
             Preset preset, //processing parameters

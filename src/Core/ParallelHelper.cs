@@ -11,24 +11,27 @@ namespace Zalvovex.Core {
             // Parallel.For runs bodies on pool threads, so the caller's priority is captured here
             // and applied to each worker in localInit.
             ThreadPriority parnetThreadPriority = System.Threading.Thread.CurrentThread.Priority;
+            Thread parentThread = System.Threading.Thread.CurrentThread;
 
             return Parallel.For<TLocal>(fromInclusive, toExclusive,
                 () => {
                     // localInit runs once per worker task, so the priority is set once per thread
-                    // rather than per index; the pool thread keeps this priority afterward.
+                    // rather than per index; localFinally gives a pool thread back its Normal
+                    // priority.
                     System.Threading.Thread.CurrentThread.Priority = parnetThreadPriority;
                     return localInit();
                 },
                 (index, po, local) => {
                     return body(index, local);
                 },
-                (x) => { }
+                (x) => { RestorePriority(parentThread); }
             );
         }
 
         public static ParallelLoopResult For<TLocal>(int fromInclusive, int toExclusive,
             Func<TLocal> localInit, Func<int, TLocal, TLocal> body, Action<TLocal> final) {
             ThreadPriority parnetThreadPriority = System.Threading.Thread.CurrentThread.Priority;
+            Thread parentThread = System.Threading.Thread.CurrentThread;
 
             return Parallel.For<TLocal>(fromInclusive, toExclusive,
                 () => {
@@ -38,12 +41,13 @@ namespace Zalvovex.Core {
                 (index, po, local) => {
                     return body(index, local);
                 },
-                (x) => { final(x); }
+                (x) => { final(x); RestorePriority(parentThread); }
             );
         }
 
         public static ParallelLoopResult For(int fromInclusive, int toExclusive, Action<int> body) {
             ThreadPriority parnetThreadPriority = System.Threading.Thread.CurrentThread.Priority;
+            Thread parentThread = System.Threading.Thread.CurrentThread;
 
             // At Normal priority no adjustment is needed, so the plain overload avoids the
             // per-task local state.
@@ -63,9 +67,14 @@ namespace Zalvovex.Core {
                         body(index);
                         return 0;
                     },
-                    (x) => { }
+                    (x) => { RestorePriority(parentThread); }
                 );
             }
+        }
+        private static void RestorePriority(Thread parentThread) {
+            // The caller's own thread may run part of the loop and keeps its priority.
+            if (System.Threading.Thread.CurrentThread != parentThread)
+                System.Threading.Thread.CurrentThread.Priority = ThreadPriority.Normal;
         }
         /// <summary>
         /// 获取按处理器数量平均分配的起始位置数组

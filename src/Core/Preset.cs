@@ -210,17 +210,17 @@ namespace Zalvovex.Core {
 		/// <summary>
 		/// The start is rounded up and the size rounded down after subtracting the fractional
 		/// shift, so the integer rectangle stays inside the fractional crop. E.g. CropX 0.125 of
-		/// 1001 px gives cx 125.125, rx 126, width 0.75*1001 - (125.125-126) = 751.625, floored to
-		/// 751.
+		/// 1001 px gives cx 125.125, rx 126, width 0.75*1001 - (126-125.125) = 749.875, floored to
+		/// 749.
 		/// </summary>
 		public Int32Rect GetCropRect(int width, int height) {
 			double cx = CropX * width;
 			int rx = (int) Math.Ceiling(cx);
 			double cy = CropY * height;
 			int ry = (int) Math.Ceiling(cy);
-			double rWidthT = CropW * width - (cx - rx);
+			double rWidthT = CropW * width - (rx - cx);
 			int rWidth = (int) Math.Floor(rWidthT);
-			double rHeightT = CropH * height - (cy - ry);
+			double rHeightT = CropH * height - (ry - cy);
 			int rHeight = (int) Math.Floor(rHeightT);
 			return new Int32Rect(rx, ry, rWidth, rHeight);
 		}

@@ -31,8 +31,7 @@ namespace Zalvovex.Core
 					return "4 : 3";
 
 				case RatioType.R169:
-					// This case is labelled portrait, "9 : 16", even though the name is R169.
-					return "9 : 16";
+					return "16 : 9";
 
 				default:
 					return customA.ToString(CultureInfo.InvariantCulture) + " : " + customB.ToString(CultureInfo.InvariantCulture);

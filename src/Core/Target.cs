@@ -180,7 +180,7 @@ namespace Zalvovex.Core
 
             Result.IC = LP * 0.4 + MP * 0.4 + SP * 0.2;
             Result.PC = LP * 4.455 + MP * -4.851 + SP * 0.396;
-            Result.TC = LP * 0.8056 + MP * 0.3572 + SP * -1.1;
+            Result.TC = LP * 0.8056 + MP * 0.3572 + SP * -1.1628;
             return Result;
         }
         

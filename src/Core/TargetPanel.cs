@@ -68,8 +68,8 @@ namespace Zalvovex.Core
             if (TargetPhoto.Info.Original.Value.Equals(bInfo.Original.Value))
                 return TimeSpan.FromTicks(1);
 
-            // The result is signed; a photo taken after the reference gives a negative span.
-            return TargetPhoto.Info.Original.Value - bInfo.Original.Value;
+            // The distance is the same whether the photo was taken before or after the reference.
+            return (TargetPhoto.Info.Original.Value - bInfo.Original.Value).Duration();
         }
     }
 }

@@ -37,11 +37,12 @@ namespace Zalvovex.Core {
         }
 
         /// <summary>
-        /// Dispose is the point that waits for every band to finish.
+        /// Dispose is the point that waits for every band to finish, then closes the slots.
         /// </summary>
         public void Dispose() {
             for (int i = 0; i < are.Length; i++) {
                 are[i].WaitOne();
+                are[i].Close();
             }
             System.GC.SuppressFinalize(this);
         }

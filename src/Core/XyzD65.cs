@@ -138,11 +138,11 @@ namespace Zalvovex.Core
             var G = -0.96924*XC + 1.87597*YC + 0.04156*ZC;
             var B = 0.01344*XC - 0.11836*YC + 1.01517*ZC;
 
-            // Plain power encoding with exponent 1/2.19921875 and no linear segment: a negative
-            // linear value makes Math.Pow return NaN, and the NaN carries into R8/G8/B8.
-            var sr =   Math.Pow(R ,1/2.19921875);
-            var sg =   Math.Pow(G ,1/2.19921875);
-            var sb =   Math.Pow(B ,1/2.19921875);
+            // Plain power encoding with exponent 1/2.19921875 and no linear segment. The power is
+            // signed, so an out-of-gamut negative linear value stays negative instead of NaN.
+            var sr = R >= 0 ? Math.Pow(R ,1/2.19921875) : -Math.Pow(-R ,1/2.19921875);
+            var sg = G >= 0 ? Math.Pow(G ,1/2.19921875) : -Math.Pow(-G ,1/2.19921875);
+            var sb = B >= 0 ? Math.Pow(B ,1/2.19921875) : -Math.Pow(-B ,1/2.19921875);
 
             return new AdobeRgb(sr, sg, sb);
         }

@@ -54,6 +54,46 @@ namespace Zalvovex.Tests
         }
 
         [Fact]
+        public void PatchesAndActFormatsWithoutNamesCompare()
+        {
+            var chart = new Chart("x", 1, 2);
+            chart[0, 1] = new Patch("C1", new LabD50(50, 0, 0));
+            Assert.True(chart[0, 0] == new Patch());
+            Assert.False(chart[0, 0] == chart[0, 1]);
+            Assert.True(default(ActFormat) == default(ActFormat));
+            Assert.False(default(ActFormat) == Macro.ActData["Exposure"]);
+        }
+
+        [Fact]
+        public void InverseFitOfRawThatMatchesTheChartIsTheIdentity()
+        {
+            // Raw values that are the patches' own XYZ, read through the XYZ-to-LMS matrix of
+            // XyzD65.ToIpt: the fit from reference IPT back to raw IPT must give each patch back.
+            double[] xyzToLms = { 0.4002, 0.7075, -0.0807, -0.2280, 1.1500, 0.0612, 0, 0, 0.9184 };
+            string[] lines = ColorChecker24.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+            var chart = new Chart("ColorChecker24", 4, 6) { ValidNumber = 24 };
+            var target = new Target(chart);
+            for (int patch = 0; patch < 24; patch++)
+            {
+                string[] fields = lines[patch + 2].Split('\t');
+                var lab = new LabD50(double.Parse(fields[1], CultureInfo.InvariantCulture),
+                    double.Parse(fields[2], CultureInfo.InvariantCulture), double.Parse(fields[3], CultureInfo.InvariantCulture));
+                chart[patch / 6, patch % 6] = new Patch(fields[0], lab);
+                XyzD65 xyz = lab.ToXyz50().ToXyz65();
+                target.GetZones()[patch / 6, patch % 6] = new Zone(0, 0, 1, 1, new RawRgb(xyz.XC, xyz.YC, xyz.ZC));
+            }
+            target.MakeInvCorr(xyzToLms);
+            for (int patch = 0; patch < 24; patch++)
+            {
+                Ipt ipt = chart[patch / 6, patch % 6].Lab.ToXyz50().ToXyz65().ToIpt();
+                XyzD65 fitted = target.GetCorrColor(ipt.IC, ipt.PC, ipt.TC);
+                Assert.Equal(ipt.IC, fitted.XC, 6);
+                Assert.Equal(ipt.PC, fitted.YC, 6);
+                Assert.Equal(ipt.TC, fitted.ZC, 6);
+            }
+        }
+
+        [Fact]
         public void ChartInAPictureIsFoundAndFitted()
         {
             // A clean chart as an 8-bit sRGB picture: 60-pixel patches 10 pixels apart on black.

@@ -47,6 +47,16 @@ namespace Zalvovex.Tests
         }
 
         [Fact]
+        public void AdobeRgbOutsideTheGamutStaysNegative()
+        {
+            // A saturated cyan: its linear red is about -0.07.
+            AdobeRgb cyan = new XyzD65(0.15, 0.3, 0.6).ToAdobeRgb();
+            Assert.True(cyan.RC < 0);
+            Assert.Equal(0, cyan.R8);
+            Assert.Equal(Math.Pow(-0.96924 * 0.15 + 1.87597 * 0.3 + 0.04156 * 0.6, 1 / 2.19921875), cyan.GC, 9);
+        }
+
+        [Fact]
         public void ColorTemperatureMatchesTheWhitePoint()
         {
             Xyz white = new ColorTemperature(6500).ToXyz();

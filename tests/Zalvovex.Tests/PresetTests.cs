@@ -97,8 +97,8 @@ namespace Zalvovex.Tests
         public void CropRectStaysInsideTheFractionalCrop()
         {
             var p = new Preset("x") { CropX = 0.125, CropY = 0.25, CropW = 0.75, CropH = 0.5 };
-            // x: 125.125 rounds up to 126 and the width 750.75 + 0.875 rounds down to 751.
-            Assert.Equal(new Int32Rect(126, 100, 751, 200), p.GetCropRect(1001, 400));
+            // x: 125.125 rounds up to 126 and the width 750.75 - 0.875 rounds down to 749.
+            Assert.Equal(new Int32Rect(126, 100, 749, 200), p.GetCropRect(1001, 400));
             Assert.Equal(new Int32Rect(0, 0, 1001, 400), new Preset("x").GetCropRect(1001, 400));
         }
 
