@@ -57,6 +57,7 @@ namespace Zalvovex
         public double CropW { get; set; }
         public double CropH { get; set; }
         bool updateMaxBound;
+        volatile bool disposed;
         Rect updateLayoutRect;
 
         protected override void OnVisualParentChanged(DependencyObject oldParent)
@@ -76,139 +77,146 @@ namespace Zalvovex
                 (this.ShadowRect.Parent as Panel).Children.Remove(this.ShadowRect);
             }
 
-            // Parent mouse handlers are attached only while visible, so hidden viewports do not
-            // react to clicks and rotate-cursor tracking on the shared parent.
-            IsVisibleChanged +=
-                (sender, ea) =>
-                {
-                    if (IsVisible)
+            // The visibility handler, the event and the render thread are made on the first attach
+            // only; a later attach reuses them.
+            if (UpdateEvent == null)
+            {
+                // Parent mouse handlers are attached only while visible, so hidden viewports do not
+                // react to clicks and rotate-cursor tracking on the shared parent.
+                IsVisibleChanged +=
+                    (sender, ea) =>
                     {
-                        (this.Parent as UIElement).MouseLeftButtonDown += ParentGridMouseLeftButtonDown;
-                        (this.Parent as UIElement).MouseLeftButtonUp += ParentGridMouseLeftButtonUp;
-                        (this.Parent as UIElement).MouseMove += ParentGridMouseMove;
-                        // The drop shadow needs pixel shader 3.0; without it the shadow canvas
-                        // stays collapsed.
-                        if (RenderCapability.IsPixelShaderVersionSupported(3, 0))
-                            this.ShadowRect.Visibility = Visibility.Visible;
-                        else
-                            this.ShadowRect.Visibility = Visibility.Collapsed;
-                    }
-                    else
-                    {
-                        (this.Parent as UIElement).MouseLeftButtonDown -= ParentGridMouseLeftButtonDown;
-                        (this.Parent as UIElement).MouseLeftButtonUp -= ParentGridMouseLeftButtonUp;
-                        (this.Parent as UIElement).MouseMove -= ParentGridMouseMove;
-                        this.MaskCanvas.Visibility = this.rotateGrid.Visibility = this.ShadowRect.Visibility = Visibility.Collapsed;
-                        (this.Parent as FrameworkElement).Cursor = null;
-                    }
-                };
-
-            UpdateEvent = new ManualResetEvent(false);
-
-            // One background render thread per attach, lowest priority, looping forever; it ends
-            // only with the process since it is a background thread.
-            new Thread(
-                () =>
-                {
-                    while (true)
-                    {
-                        // Wait then Reset, so any number of Set calls made while a render is
-                        // running collapse into one further pass.
-                        UpdateEvent.WaitOne();
-                        UpdateEvent.Reset();
-
-                        // TryEnter does not block: a render proceeds even if another thread holds
-                        // the memory lock, and the lock is released in finally only when it was
-                        // actually taken here.
-                        bool lockedWhenError = Monitor.TryEnter(Tool.MemoryLocker);
-                        try
+                        if (IsVisible)
                         {
-                            Photo photo = CropPhoto;
-                            // Copy the request fields before the long GetEffect call so a
-                            // concurrent ViewCropFit cannot change width, height and scale partway
-                            // through one render.
-                            int width = updateWidth, height = updateHeight;
-                            double scale = updateScale;
-
-                            if (!photo.Info.IsFill)
-                                photo.FillInfo(false, null);
-
-                            Preset effect = photo.CreatePreset();
-                            photo.GetEffect(PhotoObjectType.Surface, effect, true, new TargetSize(0, 0, width, height, scale), 0.000, 0, 0.000, 1.000, ColorSpace.UnknownRgb, true);
-                            
-                            // WaitOne(0) tests the event without blocking; true means ViewCropFit
-                            // asked for another render while this one ran.
-                            if (!UpdateEvent.WaitOne(0))
-                                this.Dispatcher.Invoke(
-                                (Action)
-                                    delegate
-                                    {
-                                        MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
-                                        if (mainWindow.TransformPanel.IsVisible)
-                                        {
-                                            // With the preview tag showing, the surface from the
-                                            // cached JPEG path is already laid out, so only the
-                                            // back buffer is refreshed and the crop layout is left
-                                            // untouched.
-                                            if (mainWindow.viewTagPanel.IsVisible)
-                                            {
-                                                try
-                                                {
-                                                    Img.Lock();
-                                                    Img.SetBackBuffer(D3DResourceType.IDirect3DSurface9, DllProxy.Surface.Ptr);
-                                                    if (!DllProxy.Surface.IsInvalid) Img.AddDirtyRect(new Int32Rect(0, 0, Img.PixelWidth, Img.PixelHeight));
-                                                }
-                                                finally
-                                                {
-                                                    Img.Unlock();
-                                                }
-                                            }
-                                            else
-                                                ViewSurface(effect);
-
-                                            mainWindow.zoomView.Visibility = mainWindow.targetView.Visibility = mainWindow.thumbnailView.Visibility = mainWindow.viewTagPanel.Visibility = Visibility.Collapsed;
-                                            this.Visibility = Visibility.Visible;
-                                            // The render loop only marshals here when no newer
-                                            // request arrived during GetEffect; otherwise the
-                                            // stale frame is dropped and the loop renders again
-                                            // with the latest size.
-                                            mainWindow.CommonButton.IsEnabled = mainWindow.TransformButton.IsEnabled = mainWindow.DetailButton.IsEnabled = mainWindow.SplitButton.IsEnabled = mainWindow.CommonPanel.IsEnabled = mainWindow.TransformPanel.IsEnabled = mainWindow.DetailPanel.IsEnabled = mainWindow.SplitPanel.IsEnabled = true;
-                                        }
-                                    }
-                                );
+                            (this.Parent as UIElement).MouseLeftButtonDown += ParentGridMouseLeftButtonDown;
+                            (this.Parent as UIElement).MouseLeftButtonUp += ParentGridMouseLeftButtonUp;
+                            (this.Parent as UIElement).MouseMove += ParentGridMouseMove;
+                            // The drop shadow needs pixel shader 3.0; without it the shadow canvas
+                            // stays collapsed.
+                            if (RenderCapability.IsPixelShaderVersionSupported(3, 0))
+                                this.ShadowRect.Visibility = Visibility.Visible;
+                            else
+                                this.ShadowRect.Visibility = Visibility.Collapsed;
                         }
-                        catch (OutOfMemoryException)
+                        else
                         {
-                            // On the first out-of-memory failure the lock is taken (blocking),
-                            // caches are dropped and a collection is forced; the loop then waits
-                            // for the next Set. A failure while the lock was already held shows
-                            // the memory message instead.
-                            if (!lockedWhenError)
+                            (this.Parent as UIElement).MouseLeftButtonDown -= ParentGridMouseLeftButtonDown;
+                            (this.Parent as UIElement).MouseLeftButtonUp -= ParentGridMouseLeftButtonUp;
+                            (this.Parent as UIElement).MouseMove -= ParentGridMouseMove;
+                            this.MaskCanvas.Visibility = this.rotateGrid.Visibility = this.ShadowRect.Visibility = Visibility.Collapsed;
+                            (this.Parent as FrameworkElement).Cursor = null;
+                        }
+                    };
+
+                UpdateEvent = new ManualResetEvent(false);
+
+                // One background render thread, lowest priority, looping until Dispose asks it to
+                // end; as a background thread it also ends with the process.
+                new Thread(
+                    () =>
+                    {
+                        while (true)
+                        {
+                            // Wait then Reset, so any number of Set calls made while a render is
+                            // running collapse into one further pass.
+                            UpdateEvent.WaitOne();
+                            if (disposed) break;
+                            UpdateEvent.Reset();
+
+                            // TryEnter does not block: a render proceeds even if another thread holds
+                            // the memory lock, and the lock is released in finally only when it was
+                            // actually taken here.
+                            bool lockedWhenError = Monitor.TryEnter(Tool.MemoryLocker);
+                            try
                             {
+                                Photo photo = CropPhoto;
+                                // Copy the request fields before the long GetEffect call so a
+                                // concurrent ViewCropFit cannot change width, height and scale partway
+                                // through one render.
+                                int width = updateWidth, height = updateHeight;
+                                double scale = updateScale;
+
+                                if (!photo.Info.IsFill)
+                                    photo.FillInfo(false, null);
+
+                                Preset effect = photo.CreatePreset();
+                                photo.GetEffect(PhotoObjectType.Surface, effect, true, new TargetSize(0, 0, width, height, scale), 0.000, 0, 0.000, 1.000, ColorSpace.UnknownRgb, true);
+                            
+                                // WaitOne(0) tests the event without blocking; true means ViewCropFit
+                                // asked for another render while this one ran.
+                                if (!UpdateEvent.WaitOne(0))
+                                    this.Dispatcher.Invoke(
+                                    (Action)
+                                        delegate
+                                        {
+                                            MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
+                                            if (mainWindow.TransformPanel.IsVisible)
+                                            {
+                                                // With the preview tag showing, the surface from the
+                                                // cached JPEG path is already laid out, so only the
+                                                // back buffer is refreshed and the crop layout is left
+                                                // untouched.
+                                                if (mainWindow.viewTagPanel.IsVisible)
+                                                {
+                                                    try
+                                                    {
+                                                        Img.Lock();
+                                                        Img.SetBackBuffer(D3DResourceType.IDirect3DSurface9, DllProxy.Surface.Ptr);
+                                                        if (!DllProxy.Surface.IsInvalid) Img.AddDirtyRect(new Int32Rect(0, 0, Img.PixelWidth, Img.PixelHeight));
+                                                    }
+                                                    finally
+                                                    {
+                                                        Img.Unlock();
+                                                    }
+                                                }
+                                                else
+                                                    ViewSurface(effect);
+
+                                                mainWindow.zoomView.Visibility = mainWindow.targetView.Visibility = mainWindow.thumbnailView.Visibility = mainWindow.viewTagPanel.Visibility = Visibility.Collapsed;
+                                                this.Visibility = Visibility.Visible;
+                                                // The render loop only marshals here when no newer
+                                                // request arrived during GetEffect; otherwise the
+                                                // stale frame is dropped and the loop renders again
+                                                // with the latest size.
+                                                mainWindow.CommonButton.IsEnabled = mainWindow.TransformButton.IsEnabled = mainWindow.DetailButton.IsEnabled = mainWindow.SplitButton.IsEnabled = mainWindow.CommonPanel.IsEnabled = mainWindow.TransformPanel.IsEnabled = mainWindow.DetailPanel.IsEnabled = mainWindow.SplitPanel.IsEnabled = true;
+                                            }
+                                        }
+                                    );
+                            }
+                            catch (OutOfMemoryException)
+                            {
+                                // On the first out-of-memory failure the lock is taken (blocking),
+                                // caches are dropped and a collection is forced; the loop then waits
+                                // for the next Set. A failure while the lock was already held shows
+                                // the memory message instead.
                                 if (!lockedWhenError)
                                 {
-                                    Monitor.Enter(Tool.MemoryLocker);
-                                    lockedWhenError = true;
+                                    if (!lockedWhenError)
+                                    {
+                                        Monitor.Enter(Tool.MemoryLocker);
+                                        lockedWhenError = true;
+                                    }
+                                    Photo.ClearCacheImage();
+                                    GC.Collect();
                                 }
-                                Photo.ClearCacheImage();
-                                GC.Collect();
+                                else
+                                    Tool.ShowMessage(Tool.GetStr("MemoryError"));
                             }
-                            else
-                                Tool.ShowMessage(Tool.GetStr("MemoryError"));
+                            catch (Exception ex)
+                            {
+                                Tool.WriteEvent("CropViewport update error.", ex);
+                            }
+                            finally
+                            {
+                                if (lockedWhenError)
+                                    Monitor.Exit(Tool.MemoryLocker);
+                            }
                         }
-                        catch (Exception ex)
-                        {
-                            Tool.WriteEvent("CropViewport update error.", ex);
-                        }
-                        finally
-                        {
-                            if (lockedWhenError)
-                                Monitor.Exit(Tool.MemoryLocker);
-                        }
+                        UpdateEvent.Dispose();
                     }
-                }
-            )
-            { Priority = ThreadPriority.Lowest, IsBackground = true }.Start();
+                )
+                { Priority = ThreadPriority.Lowest, IsBackground = true }.Start();
+            }
             Img = new D3DImage();
 
             VerticalAlignment = VerticalAlignment.Top;
@@ -506,6 +514,9 @@ namespace Zalvovex
             string subFolder = Macro.CachePath + string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:X}\\", f.Directory.FullName.GetHashCode());
             string fileFullName = subFolder + string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:X}.jpeg", CropPhoto.Info.FileHashCode);
 
+            // Stored before the cached preview below and the render thread call ViewSurface, which
+            // applies SetMaxBound when this is true.
+            this.updateMaxBound = isMaxBound;
             // The cached JPEG is used only when the photo is not already in the object pool and
             // its info has been filled.
             if (ObjectPool.Get(CropPhoto.Info.FileHashCode) == null && File.Exists(fileFullName) && CropPhoto.Info.IsFill)
@@ -546,9 +557,6 @@ namespace Zalvovex
                 mainWindow.zoomView.Visibility = mainWindow.targetView.Visibility = mainWindow.thumbnailView.Visibility = Visibility.Collapsed;
                 mainWindow.viewTagPanel.Visibility = this.Visibility = Visibility.Visible;
             }
-            // Stored for the render thread, which calls ViewSurface and applies SetMaxBound there
-            // when this is true.
-            this.updateMaxBound = isMaxBound;
             this.UpdateEvent.Set();
         }
 
@@ -1275,7 +1283,11 @@ namespace Zalvovex
 
         public void Dispose()
         {
-            this.UpdateEvent.Dispose();
+            // The render thread wakes, sees the flag and disposes the event itself, so no wait in
+            // it meets a disposed event.
+            if (disposed) return;
+            disposed = true;
+            this.UpdateEvent.Set();
         }
     }
 }

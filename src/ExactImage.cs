@@ -67,6 +67,7 @@ namespace Zalvovex
             // 96/144 = 0.667, so a 300-pixel image gets a Width of 200 and lands on exactly 300
             // screen pixels.
             dpiRate = 96.0 / graphics.DpiX;
+            graphics.Dispose();
         }
         public ExactImage()
         {
@@ -183,6 +184,7 @@ namespace Zalvovex
         /// </summary>
         public System.Threading.ManualResetEvent UpdateEvent { get; set; }
         System.Threading.Thread drawThread;
+        volatile bool disposed;
         public TargetViewport()
         {
             DropShadowEffect dse = new DropShadowEffect();
@@ -198,7 +200,7 @@ namespace Zalvovex
             // Dispatcher.
             drawThread = new System.Threading.Thread(() =>
                 {
-                    while (UpdateEvent.WaitOne())
+                    while (UpdateEvent.WaitOne() && !disposed)
                     {
                         // The reset comes before the work, so a request that arrives during
                         // rendering sets the event again and is seen by the check at the end.
@@ -326,16 +328,19 @@ namespace Zalvovex
                         }
                         catch (Exception e) { Tool.WriteEvent("Target Error.", e); }
                     }
+                    UpdateEvent.Dispose();
                 })
                 { Priority = System.Threading.ThreadPriority.BelowNormal, IsBackground = true };
             drawThread.Start();
         }
         /// <summary>
-        /// This only disposes the event, so a later wait on it in the drawing thread throws.
+        /// Asks the drawing thread to end; it wakes, sees the flag and disposes the event itself.
         /// </summary>
         public void Dispose()
         {
-            UpdateEvent.Dispose();
+            if (disposed) return;
+            disposed = true;
+            UpdateEvent.Set();
         }
     }
 }

@@ -50,6 +50,7 @@ namespace Zalvovex
         public BoxSlider TempSlider { get; set; }
 
         ManualResetEvent histogramEvent;
+        volatile bool disposed;
         bool changeSize;
         int showSourceLeft, showSourceRight, showSourceTop, showSourceBottom;
         public int UpdateRectWidth { get { return UpdateRect.Width; } }
@@ -111,457 +112,464 @@ namespace Zalvovex
                 (previewTextPanel.Parent as Panel).Children.Remove(previewTextPanel);
             }
 
-            // Render requests are coalesced. Any number of Set calls made before the thread wakes
-            // produce a single pass.
-            UpdateEvent = new ManualResetEvent(false);
-            updateThread = new Thread(() =>
+            // The events and the two threads are made on the first attach only; a later attach
+            // reuses them.
+            if (updateThread == null)
             {
-                while (UpdateEvent.WaitOne())
+                // Render requests are coalesced. Any number of Set calls made before the thread wakes
+                // produce a single pass.
+                UpdateEvent = new ManualResetEvent(false);
+                updateThread = new Thread(() =>
                 {
-                    // Reset comes right after waking, so a Set that arrives during the render
-                    // survives and triggers one more pass.
-                    UpdateEvent.Reset();
-                    // The shared memory lock is only tried, not waited for. If another user holds
-                    // it, the render goes ahead without the lock, and the OutOfMemory handler
-                    // below takes it then.
-                    bool updateMemoryLock = System.Threading.Monitor.TryEnter(Core.Tool.MemoryLocker);
-                    try
+                    while (UpdateEvent.WaitOne() && !disposed)
                     {
-                        // ViewPhoto is read once, so a photo switch from the UI thread cannot mix
-                        // two photos inside one pass.
-                        Core.Photo tViewPhoto = ViewPhoto;
-                        Core.Preset preset;
-                        // Runs only the first time a photo is rendered. It fills the info, then
-                        // enables the sliders and seeds them from the preset. A slider that is
-                        // already enabled keeps its value.
-                        if (!tViewPhoto.Info.IsFill)
+                        // Reset comes right after waking, so a Set that arrives during the render
+                        // survives and triggers one more pass.
+                        UpdateEvent.Reset();
+                        // The shared memory lock is only tried, not waited for. If another user holds
+                        // it, the render goes ahead without the lock, and the OutOfMemory handler
+                        // below takes it then.
+                        bool updateMemoryLock = System.Threading.Monitor.TryEnter(Core.Tool.MemoryLocker);
+                        try
                         {
-                            tViewPhoto.FillInfo(false, null);
-                            preset = tViewPhoto.CreatePreset();
-                            this.Dispatcher.Invoke((Action)(() =>
+                            // ViewPhoto is read once, so a photo switch from the UI thread cannot mix
+                            // two photos inside one pass.
+                            Core.Photo tViewPhoto = ViewPhoto;
+                            Core.Preset preset;
+                            // Runs only the first time a photo is rendered. It fills the info, then
+                            // enables the sliders and seeds them from the preset. A slider that is
+                            // already enabled keeps its value.
+                            if (!tViewPhoto.Info.IsFill)
                             {
-                                MainWindow w = (Application.Current.MainWindow as MainWindow);
-                                if (!w.ExposureSlider.IsEnabled)
-                                {
-                                    w.ExposureSlider.IsEnabled = true;
-                                    w.ExposureSlider.SetValue(preset.Exposure);
-                                }
-
-                                if (!w.BlackSlider.IsEnabled)
-                                {
-                                    w.BlackSlider.IsEnabled = true;
-                                    w.BlackSlider.SetValue((double)preset.Black);
-                                }
-
-                                if (!w.BrightnessSlider.IsEnabled)
-                                {
-                                    w.BrightnessSlider.IsEnabled = true;
-                                    w.BrightnessSlider.SetValue((double)preset.Brightness);
-                                }
-
-                                if (!w.TempSlider.IsEnabled)
-                                {
-                                    w.TempSlider.IsEnabled = true;
-                                    // With a known camera temperature the slider works in absolute
-                                    // Kelvin (2000 to 12000), with the camera value as its
-                                    // default. Without one it works as a signed offset (-5000 to
-                                    // 5000) around 0. PickColorTemperature follows the same two
-                                    // modes.
-                                    if (tViewPhoto.Info.ColorTemperature != null)
-                                    {
-                                        w.TempSlider.Minimum = 2000;
-                                        w.TempSlider.Maximum = 12000;
-                                        w.TempSlider.Default = tViewPhoto.Info.ColorTemperature.Value;
-                                        w.TempSlider.SetValue(tViewPhoto.Info.ColorTemperature.Value + preset.ColorTemp);
-                                    }
-                                    else
-                                    {
-                                        w.TempSlider.Minimum = -5000;
-                                        w.TempSlider.Maximum = 5000;
-                                        w.TempSlider.Default = 0;
-                                        w.TempSlider.SetValue((double)preset.ColorTemp);
-                                    }
-                                }
-                                w.ExposureSlider.AutoPoint = tViewPhoto.Info.AutoExposure;
-                                w.BlackSlider.AutoPoint = tViewPhoto.Info.AutoBlack;
-                                w.BrightnessSlider.AutoPoint = tViewPhoto.Info.AutoBrightness;
-                                w.TempSlider.AutoPoint = tViewPhoto.Info.AutoTemperature;
-                            }));
-                        }
-                        else
-                        {
-                            preset = tViewPhoto.CreatePreset();
-                        }
-
-                        // The view state is copied before the long GetEffect call. Mouse handlers
-                        // may rewrite these fields meanwhile, and the frame must be placed with
-                        // the values it was rendered for.
-                        Core.TargetSize tUpdateRect = UpdateRect;
-                        double tUpdateViewLeft = UpdateViewLeft;
-                        double tUpdateViewTop = UpdateViewTop;
-                        double tUpdateViewScale = UpdateViewScale;
-                        tViewPhoto.GetEffect(Core.PhotoObjectType.Surface, preset, isFit, tUpdateRect, preset.Rotate, MaskType, MaskStart, MaskEnd,
-                            Core.ColorSpace.UnknownRgb, true);
-                        // For a size-change render, a frame is skipped when a newer request is
-                        // already pending. Otherwise a stale size would flash before the next one.
-                        if (!changeSize || !UpdateEvent.WaitOne(0))
-                        {
-                            // Presenting waits until all view and zoom-rectangle animations have
-                            // finished. Replacing the back buffer mid-animation would make the
-                            // image jump.
-                            while (zoomRectAnimationCount > 0 || animationCount > 0)
-                            {
-                                Thread.Yield();
-                                Thread.Sleep(1);
-                            }
-                            // The check is repeated because new requests may have arrived while
-                            // waiting for the animations.
-                            if (!changeSize || !UpdateEvent.WaitOne(0))
-                            {
+                                tViewPhoto.FillInfo(false, null);
+                                preset = tViewPhoto.CreatePreset();
                                 this.Dispatcher.Invoke((Action)(() =>
                                 {
-                                    MainWindow mainWindow = (Application.Current.MainWindow as MainWindow);
-                                    // Nothing is presented while the transform panel is shown,
-                                    // because the preview is hidden behind other views then.
-                                    if (!mainWindow.TransformPanel.IsVisible)
+                                    MainWindow w = (Application.Current.MainWindow as MainWindow);
+                                    if (!w.ExposureSlider.IsEnabled)
                                     {
-                                        // D3DImage requires Lock before SetBackBuffer and
-                                        // AddDirtyRect, and Unlock afterwards. The finally keeps
-                                        // the image from staying locked if either call throws.
-                                        img.Lock();
-                                        try
+                                        w.ExposureSlider.IsEnabled = true;
+                                        w.ExposureSlider.SetValue(preset.Exposure);
+                                    }
+
+                                    if (!w.BlackSlider.IsEnabled)
+                                    {
+                                        w.BlackSlider.IsEnabled = true;
+                                        w.BlackSlider.SetValue((double)preset.Black);
+                                    }
+
+                                    if (!w.BrightnessSlider.IsEnabled)
+                                    {
+                                        w.BrightnessSlider.IsEnabled = true;
+                                        w.BrightnessSlider.SetValue((double)preset.Brightness);
+                                    }
+
+                                    if (!w.TempSlider.IsEnabled)
+                                    {
+                                        w.TempSlider.IsEnabled = true;
+                                        // With a known camera temperature the slider works in absolute
+                                        // Kelvin (2000 to 12000), with the camera value as its
+                                        // default. Without one it works as a signed offset (-5000 to
+                                        // 5000) around 0. PickColorTemperature follows the same two
+                                        // modes.
+                                        if (tViewPhoto.Info.ColorTemperature != null)
                                         {
-                                            img.SetBackBuffer(D3DResourceType.IDirect3DSurface9, Core.DllProxy.Surface.Ptr);
-                                            if (!Core.DllProxy.Surface.IsInvalid) img.AddDirtyRect(new Int32Rect(0, 0, img.PixelWidth, img.PixelHeight));
+                                            w.TempSlider.Minimum = 2000;
+                                            w.TempSlider.Maximum = 12000;
+                                            w.TempSlider.Default = tViewPhoto.Info.ColorTemperature.Value;
+                                            w.TempSlider.SetValue(tViewPhoto.Info.ColorTemperature.Value + preset.ColorTemp);
                                         }
-                                        finally
+                                        else
                                         {
-                                            img.Unlock();
-                                        }
-                                        SetSizeAndMargin(tUpdateViewLeft, tUpdateViewTop,
-                                            Core.Tool.GetLogicSize(tUpdateRect.Width) * tUpdateViewScale,
-                                            Core.Tool.GetLogicSize(tUpdateRect.Height) * tUpdateViewScale);
-
-                                        // Source-pixel bounds of what is now shown, inclusive on
-                                        // both ends. For example, XP 100, Width 800, Scale 2 gives
-                                        // left 100 and right 100 + 1600 - 1 = 1699. The mouse
-                                        // handlers map view coordinates back into the source
-                                        // through these values.
-                                        showSourceLeft = tUpdateRect.XP;
-                                        showSourceTop = tUpdateRect.YP;
-                                        showSourceRight = showSourceLeft + (int)(tUpdateRect.Width * tUpdateRect.Scale) - 1;
-                                        showSourceBottom = showSourceTop + (int)(tUpdateRect.Height * tUpdateRect.Scale) - 1;
-
-                                        CropViewport cropView = mainWindow.cropView;
-                                        TargetViewport targetView = mainWindow.targetView;
-                                        ExactImage thumbnailView = mainWindow.thumbnailView;
-                                        Border viewTagPanel = mainWindow.viewTagPanel;
-                                        cropView.Visibility = targetView.Visibility = thumbnailView.Visibility = viewTagPanel.Visibility = Visibility.Collapsed;
-                                        this.Visibility = Visibility.Visible;
-
-                                        mainWindow.CommonButton.IsEnabled = mainWindow.TransformButton.IsEnabled = mainWindow.DetailButton.IsEnabled = mainWindow.SplitButton.IsEnabled =
-                                            mainWindow.CommonPanel.IsEnabled = mainWindow.TransformPanel.IsEnabled = mainWindow.DetailPanel.IsEnabled = mainWindow.SplitPanel.IsEnabled = true;
-
-                                        // A positive animationPrepareFit means a wheel zoom-out
-                                        // was waiting for the fit render. OnMouseWheel(null) now
-                                        // animates down by that accumulated factor.
-                                        if (animationPrepareFit > 0)
-                                        {
-                                            OnMouseWheel(null);
-                                        }
-                                        else if (animationPrepareFit < 0)
-                                        {
-                                            animationPrepareFit = 0;
-                                            animationToWidth = Core.Tool.GetLogicSize(fitRect.Width);
-                                            animationToHeight = Core.Tool.GetLogicSize(fitRect.Height);
-                                            animationToLeft = fitViewLeft;
-                                            animationToTop = fitViewTop;
-                                            BeginViewAnimation();
-                                            ViewFit();
+                                            w.TempSlider.Minimum = -5000;
+                                            w.TempSlider.Maximum = 5000;
+                                            w.TempSlider.Default = 0;
+                                            w.TempSlider.SetValue((double)preset.ColorTemp);
                                         }
                                     }
+                                    w.ExposureSlider.AutoPoint = tViewPhoto.Info.AutoExposure;
+                                    w.BlackSlider.AutoPoint = tViewPhoto.Info.AutoBlack;
+                                    w.BrightnessSlider.AutoPoint = tViewPhoto.Info.AutoBrightness;
+                                    w.TempSlider.AutoPoint = tViewPhoto.Info.AutoTemperature;
+                                }));
+                            }
+                            else
+                            {
+                                preset = tViewPhoto.CreatePreset();
+                            }
+
+                            // The view state is copied before the long GetEffect call. Mouse handlers
+                            // may rewrite these fields meanwhile, and the frame must be placed with
+                            // the values it was rendered for.
+                            Core.TargetSize tUpdateRect = UpdateRect;
+                            double tUpdateViewLeft = UpdateViewLeft;
+                            double tUpdateViewTop = UpdateViewTop;
+                            double tUpdateViewScale = UpdateViewScale;
+                            tViewPhoto.GetEffect(Core.PhotoObjectType.Surface, preset, isFit, tUpdateRect, preset.Rotate, MaskType, MaskStart, MaskEnd,
+                                Core.ColorSpace.UnknownRgb, true);
+                            // For a size-change render, a frame is skipped when a newer request is
+                            // already pending. Otherwise a stale size would flash before the next one.
+                            if (!changeSize || !UpdateEvent.WaitOne(0))
+                            {
+                                // Presenting waits until all view and zoom-rectangle animations have
+                                // finished. Replacing the back buffer mid-animation would make the
+                                // image jump.
+                                while (zoomRectAnimationCount > 0 || animationCount > 0)
+                                {
+                                    Thread.Yield();
+                                    Thread.Sleep(1);
+                                }
+                                // The check is repeated because new requests may have arrived while
+                                // waiting for the animations.
+                                if (!changeSize || !UpdateEvent.WaitOne(0))
+                                {
+                                    this.Dispatcher.Invoke((Action)(() =>
+                                    {
+                                        MainWindow mainWindow = (Application.Current.MainWindow as MainWindow);
+                                        // Nothing is presented while the transform panel is shown,
+                                        // because the preview is hidden behind other views then.
+                                        if (!mainWindow.TransformPanel.IsVisible)
+                                        {
+                                            // D3DImage requires Lock before SetBackBuffer and
+                                            // AddDirtyRect, and Unlock afterwards. The finally keeps
+                                            // the image from staying locked if either call throws.
+                                            img.Lock();
+                                            try
+                                            {
+                                                img.SetBackBuffer(D3DResourceType.IDirect3DSurface9, Core.DllProxy.Surface.Ptr);
+                                                if (!Core.DllProxy.Surface.IsInvalid) img.AddDirtyRect(new Int32Rect(0, 0, img.PixelWidth, img.PixelHeight));
+                                            }
+                                            finally
+                                            {
+                                                img.Unlock();
+                                            }
+                                            SetSizeAndMargin(tUpdateViewLeft, tUpdateViewTop,
+                                                Core.Tool.GetLogicSize(tUpdateRect.Width) * tUpdateViewScale,
+                                                Core.Tool.GetLogicSize(tUpdateRect.Height) * tUpdateViewScale);
+
+                                            // Source-pixel bounds of what is now shown, inclusive on
+                                            // both ends. For example, XP 100, Width 800, Scale 2 gives
+                                            // left 100 and right 100 + 1600 - 1 = 1699. The mouse
+                                            // handlers map view coordinates back into the source
+                                            // through these values.
+                                            showSourceLeft = tUpdateRect.XP;
+                                            showSourceTop = tUpdateRect.YP;
+                                            showSourceRight = showSourceLeft + (int)(tUpdateRect.Width * tUpdateRect.Scale) - 1;
+                                            showSourceBottom = showSourceTop + (int)(tUpdateRect.Height * tUpdateRect.Scale) - 1;
+
+                                            CropViewport cropView = mainWindow.cropView;
+                                            TargetViewport targetView = mainWindow.targetView;
+                                            ExactImage thumbnailView = mainWindow.thumbnailView;
+                                            Border viewTagPanel = mainWindow.viewTagPanel;
+                                            cropView.Visibility = targetView.Visibility = thumbnailView.Visibility = viewTagPanel.Visibility = Visibility.Collapsed;
+                                            this.Visibility = Visibility.Visible;
+
+                                            mainWindow.CommonButton.IsEnabled = mainWindow.TransformButton.IsEnabled = mainWindow.DetailButton.IsEnabled = mainWindow.SplitButton.IsEnabled =
+                                                mainWindow.CommonPanel.IsEnabled = mainWindow.TransformPanel.IsEnabled = mainWindow.DetailPanel.IsEnabled = mainWindow.SplitPanel.IsEnabled = true;
+
+                                            // A positive animationPrepareFit means a wheel zoom-out
+                                            // was waiting for the fit render. OnMouseWheel(null) now
+                                            // animates down by that accumulated factor.
+                                            if (animationPrepareFit > 0)
+                                            {
+                                                OnMouseWheel(null);
+                                            }
+                                            else if (animationPrepareFit < 0)
+                                            {
+                                                animationPrepareFit = 0;
+                                                animationToWidth = Core.Tool.GetLogicSize(fitRect.Width);
+                                                animationToHeight = Core.Tool.GetLogicSize(fitRect.Height);
+                                                animationToLeft = fitViewLeft;
+                                                animationToTop = fitViewTop;
+                                                BeginViewAnimation();
+                                                ViewFit();
+                                            }
+                                        }
+                                    }));
+                                }
+                            }
+
+                            if (HueHistogram != null || LumBarHistogram != null || HueBarHistogram != null)
+                            {
+                                // Histograms are skipped when another render is already queued,
+                                // because they would describe a frame that is about to be replaced.
+                                if (!UpdateEvent.WaitOne(0))
+                                {
+                                    this.histogramEvent.Set();
+                                }
+                            }
+                        }
+                        catch (OutOfMemoryException)
+                        {
+                            // On the first OutOfMemory, when the lock was not yet held, the lock is
+                            // taken, the image cache is cleared and a collection is forced. The
+                            // finally releases the lock. If the lock was already held, the cache could
+                            // not be freed, so the user is told.
+                            if (updateMemoryLock == false)
+                            {
+                                if (updateMemoryLock == false)
+                                {
+                                    System.Threading.Monitor.Enter(Core.Tool.MemoryLocker);
+                                    updateMemoryLock = true;
+                                }
+                                Core.Photo.ClearCacheImage();
+                                GC.Collect();
+                            }
+                            else
+                            {
+                                Core.Tool.ShowMessage(Core.Tool.GetStr("MemoryError"));
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            Core.Tool.WriteEvent("ZoomViewport update error.", ex);
+                        }
+                        finally
+                        {
+                            if (updateMemoryLock)
+                            {
+                                System.Threading.Monitor.Exit(Core.Tool.MemoryLocker);
+                            }
+                        }
+                    }
+                    UpdateEvent.Dispose();
+                });
+                updateThread.IsBackground = true;
+                updateThread.Start();
+
+                histogramEvent = new ManualResetEvent(false);
+                new Thread(() =>
+                {
+                    while (histogramEvent.WaitOne() && !disposed)
+                    {
+                        histogramEvent.Reset();
+                        try
+                        {
+                            // The four scale values give the region of the frame to count, as
+                            // fractions: 0, 0, 1, 1 is the whole frame, and a drag narrows it to the
+                            // dragged rectangle.
+                            Core.DllProxy.GetHis(lumHistogramLevel, hueHistogramLevel, hisXscale, hisYscale, hisWscale, hisHscale);
+                            int level = 0;
+                            foreach (int i in lumHistogramLevel)
+                            {
+                                level += i;
+                            }
+                            // An all-zero luminance count means there is nothing to draw yet, so the
+                            // previous shapes are kept.
+                            if (level == 0)
+                            {
+                                continue;
+                            }
+
+                            if (LumBarHistogram != null)
+                            {
+                                double actualWidth = 1, actualHeight = 1;
+                                // ActualWidth and ActualHeight belong to the UI thread, so they are
+                                // read with a blocking Invoke. The 1 defaults apply only if the Invoke
+                                // does not run.
+                                LumBarHistogram.Dispatcher.Invoke((Action)(() =>
+                                {
+                                    actualWidth = LumBarHistogram.ActualWidth;
+                                    // Panel type 1 leaves Pixel2 at the bottom for the quarter tick
+                                    // marks drawn below.
+                                    actualHeight = LumBarHistogram.PanelType == 1 ? LumBarHistogram.ActualHeight - Macro.Pixel2 : LumBarHistogram.ActualHeight;
+                                }));
+                                double[] his = Core.Tool.RecudeArray(lumHistogramLevel, Core.Tool.GetPhysicsSize(actualWidth));
+                                // Full panel height stands for four times the average bin count. For
+                                // example, 1,000,000 counted pixels in 250 bins average 4,000, so a
+                                // bin of 16,000 reaches the top. Higher bins are clamped at the top by
+                                // the Math.Max.
+                                double hisScale = level * 4.0 / his.Length;
+                                double heightScale = actualHeight / hisScale;
+                                his = Core.Tool.SmoothDimFix(his, 1);
+                                Point[] lumPoint = new Point[his.Length];
+                                for (int i = 0; i < lumPoint.Length; i++)
+                                {
+                                    lumPoint[i].X = (double)i / (double)lumPoint.Length * actualWidth;
+                                    lumPoint[i].Y = Math.Max(0, actualHeight - his[i] * heightScale);
+                                }
+
+                                // BeginInvoke is used here because the geometry is built on the UI
+                                // thread and this thread does not need to wait for it.
+                                LumBarHistogram.Dispatcher.BeginInvoke((Action)(() =>
+                                {
+                                    StreamGeometry sg = new StreamGeometry();
+                                    using (StreamGeometryContext sgc = sg.Open())
+                                    {
+                                        // The figure starts at the bottom-left corner and ends at the
+                                        // bottom-right corner, so the closed outline fills everything
+                                        // below the curve when used as a clip.
+                                        sgc.BeginFigure(new Point(0, LumBarHistogram.ActualHeight), true, true);
+                                        sgc.PolyLineTo(lumPoint, true, false);
+                                        sgc.LineTo(new Point(LumBarHistogram.ActualWidth, LumBarHistogram.ActualHeight), true, false);
+                                        // Notches at 25%, 50% and 75%, each Pixel1 wide and Pixel3
+                                        // tall, are cut into the bottom edge of the clip. They show as
+                                        // tick marks.
+                                        if (LumBarHistogram.PanelType == 1)
+                                        {
+                                            sgc.LineTo(new Point(LumBarHistogram.ActualWidth * 0.75, LumBarHistogram.ActualHeight), true, true);
+                                            sgc.LineTo(new Point(LumBarHistogram.ActualWidth * 0.75, LumBarHistogram.ActualHeight - Macro.Pixel3), true, true);
+                                            sgc.LineTo(new Point(LumBarHistogram.ActualWidth * 0.75 - Macro.Pixel1, LumBarHistogram.ActualHeight - Macro.Pixel3), true, true);
+                                            sgc.LineTo(new Point(LumBarHistogram.ActualWidth * 0.75 - Macro.Pixel1, LumBarHistogram.ActualHeight), true, true);
+                                            sgc.LineTo(new Point(LumBarHistogram.ActualWidth * 0.5, LumBarHistogram.ActualHeight), true, true);
+                                            sgc.LineTo(new Point(LumBarHistogram.ActualWidth * 0.5, LumBarHistogram.ActualHeight - Macro.Pixel3), true, true);
+                                            sgc.LineTo(new Point(LumBarHistogram.ActualWidth * 0.5 - Macro.Pixel1, LumBarHistogram.ActualHeight - Macro.Pixel3), true, true);
+                                            sgc.LineTo(new Point(LumBarHistogram.ActualWidth * 0.5 - Macro.Pixel1, LumBarHistogram.ActualHeight), true, true);
+                                            sgc.LineTo(new Point(LumBarHistogram.ActualWidth * 0.25, LumBarHistogram.ActualHeight), true, true);
+                                            sgc.LineTo(new Point(LumBarHistogram.ActualWidth * 0.25, LumBarHistogram.ActualHeight - Macro.Pixel3), true, true);
+                                            sgc.LineTo(new Point(LumBarHistogram.ActualWidth * 0.25 - Macro.Pixel1, LumBarHistogram.ActualHeight - Macro.Pixel3), true, true);
+                                            sgc.LineTo(new Point(LumBarHistogram.ActualWidth * 0.25 - Macro.Pixel1, LumBarHistogram.ActualHeight), true, true);
+                                        }
+                                    }
+                                    // The geometry is frozen so it can be shared and so WPF does not
+                                    // track changes to it.
+                                    sg.Freeze();
+                                    LumBarHistogram.LumRectangle.Clip = sg;
+                                }));
+                            }
+
+                            if (HueHistogram != null)
+                            {
+                                double actualSize = 1;
+                                HueHistogram.Dispatcher.Invoke((Action)(() =>
+                                {
+                                    actualSize = HueHistogram.ActualWidth;
+                                }));
+                                double[] his = Core.Tool.RecudeArray(hueHistogramLevel, Core.Tool.GetPhysicsSize(actualSize));
+                                // Same scaling idea as the luminance histogram, but full height stands
+                                // for GetSaftInt(7) times the average bin count.
+                                double hisScale = level * (double)Core.Tool.GetSaftInt(7) / his.Length;
+                                double heightScale = 1 / hisScale;
+                                his = Core.Tool.SmoothDimFix(his, 1);
+                                Point[] huePoint = new Point[his.Length];
+                                for (int i = 0; i < huePoint.Length; i++)
+                                {
+                                    // Bins are read in reverse, which makes the hue ring run in the
+                                    // opposite direction from the bin order.
+                                    int realIndex = his.Length - i - 1;
+                                    huePoint[i].X = (double)i / (double)huePoint.Length;
+                                    // The value is clamped to 1 and scaled by halfHeight, so each
+                                    // point lies between 0 and 0.35.
+                                    huePoint[i].Y = Math.Min(1, his[realIndex] * heightScale) * halfHeight;
+                                }
+
+                                HueHistogram.Dispatcher.BeginInvoke((Action)(() =>
+                                {
+                                    double centerX = HueHistogram.HueImage.Width / 2;
+                                    double centerY = HueHistogram.HueImage.Height / 2;
+                                    double halfSize = Math.Min(HueHistogram.HueImage.Width, HueHistogram.HueImage.Height) / 2;
+                                    double oneRadians = Math.PI * 2 / huePoint.Length;
+                                    StreamGeometry sg = new StreamGeometry();
+                                    using (StreamGeometryContext sgc = sg.Open())
+                                    {
+                                        for (int i = 0; i < huePoint.Length; i++)
+                                        {
+                                            // The outer edge radius runs from midV to midV +
+                                            // halfHeight of the half size, that is 0.65 to 1.0. The
+                                            // inner edge, built below, runs from 0.65 down to 0.3. A
+                                            // bin of zero therefore gives a band of zero width.
+                                            double vh = halfSize * (midV + huePoint[i].Y);
+                                            double thisX = Math.Sin(i * oneRadians) * vh;
+                                            double thisY = Math.Cos(i * oneRadians) * vh;
+                                            if (i == 0)
+                                            {
+                                                sgc.BeginFigure(new Point(thisX + centerX, thisY + centerY), true, true);
+                                            }
+                                            else
+                                            {
+                                                sgc.LineTo(new Point(thisX + centerX, thisY + centerY), true, true);
+                                            }
+                                        }
+                                    }
+                                    sg.Freeze();
+
+                                    StreamGeometry sg2 = new StreamGeometry();
+                                    using (StreamGeometryContext sgc = sg2.Open())
+                                    {
+                                        for (int i = 0; i < huePoint.Length; i++)
+                                        {
+                                            double vh = halfSize * (midV - huePoint[i].Y);
+                                            double thisX = Math.Sin(i * oneRadians) * vh;
+                                            double thisY = Math.Cos(i * oneRadians) * vh;
+                                            if (i == 0)
+                                            {
+                                                sgc.BeginFigure(new Point(thisX + centerX, thisY + centerY), true, true);
+                                            }
+                                            else
+                                            {
+                                                sgc.LineTo(new Point(thisX + centerX, thisY + centerY), true, true);
+                                            }
+                                        }
+                                    }
+                                    sg2.Freeze();
+
+                                    CombinedGeometry c = new CombinedGeometry();
+                                    // Excluding the inner outline from the outer one leaves only the
+                                    // band, which becomes the clip on the hue wheel image.
+                                    c.GeometryCombineMode = GeometryCombineMode.Exclude;
+                                    c.Geometry1 = sg;
+                                    c.Geometry2 = sg2;
+                                    c.Freeze();
+
+                                    HueHistogram.HueImage.Clip = c;
+                                }));
+                            }
+
+                            if (HueBarHistogram != null)
+                            {
+                                double actualWidth = 1, actualHeight = 1;
+                                HueBarHistogram.Dispatcher.Invoke((Action)(() =>
+                                {
+                                    actualWidth = HueBarHistogram.ActualWidth;
+                                    actualHeight = HueBarHistogram.ActualHeight;
+                                }));
+                                double[] his = Core.Tool.RecudeArray(hueHistogramLevel, Core.Tool.GetPhysicsSize(actualWidth));
+                                double hisScale = level * 4.0 / his.Length;
+                                double heightScale = 1 / hisScale;
+                                his = Core.Tool.SmoothDimFix(his, 1);
+                                Point[] barHuePoint = new Point[his.Length];
+                                // The walk starts at an offset given by GetSaftFloat(12) as a fraction
+                                // of the bins, then moves backwards and wraps from 0 to the last bin.
+                                // This rotates and reverses the hue bar so it lines up with its image.
+                                int j = (int)Math.Round((double)(his.Length * Core.Tool.GetSaftFloat(12)));
+                                for (int i = 0; i < barHuePoint.Length; i++)
+                                {
+                                    barHuePoint[i].X = (double)i / (double)barHuePoint.Length * actualWidth;
+                                    // Full height stands for four times the average bin count. The
+                                    // Math.Max keeps taller bins at the top.
+                                    barHuePoint[i].Y = Math.Max(0, 1 - his[j] * heightScale) * actualHeight;
+                                    j = j > 0 ? j - 1 : his.Length - 1;
+                                }
+
+                                HueBarHistogram.Dispatcher.BeginInvoke((Action)(() =>
+                                {
+                                    HueBarClipGeometry = new StreamGeometry();
+                                    using (StreamGeometryContext sgc = HueBarClipGeometry.Open())
+                                    {
+                                        sgc.BeginFigure(new Point(0, HueBarHistogram.ActualHeight), true, true);
+                                        sgc.PolyLineTo(barHuePoint, true, false);
+                                        sgc.LineTo(new Point(HueBarHistogram.ActualWidth, HueBarHistogram.ActualHeight), true, false);
+                                    }
+                                    HueBarClipGeometry.Freeze();
+
+                                    HueBarHistogram.HueImage.Clip = HueBarClipGeometry;
                                 }));
                             }
                         }
-
-                        if (HueHistogram != null || LumBarHistogram != null || HueBarHistogram != null)
+                        catch (Exception ex)
                         {
-                            // Histograms are skipped when another render is already queued,
-                            // because they would describe a frame that is about to be replaced.
-                            if (!UpdateEvent.WaitOne(0))
-                            {
-                                this.histogramEvent.Set();
-                            }
+                            Core.Tool.WriteEvent("Historgram update error.", ex);
                         }
                     }
-                    catch (OutOfMemoryException)
-                    {
-                        // On the first OutOfMemory, when the lock was not yet held, the lock is
-                        // taken, the image cache is cleared and a collection is forced. The
-                        // finally releases the lock. If the lock was already held, the cache could
-                        // not be freed, so the user is told.
-                        if (updateMemoryLock == false)
-                        {
-                            if (updateMemoryLock == false)
-                            {
-                                System.Threading.Monitor.Enter(Core.Tool.MemoryLocker);
-                                updateMemoryLock = true;
-                            }
-                            Core.Photo.ClearCacheImage();
-                            GC.Collect();
-                        }
-                        else
-                        {
-                            Core.Tool.ShowMessage(Core.Tool.GetStr("MemoryError"));
-                        }
-                    }
-                    catch (Exception ex)
-                    {
-                        Core.Tool.WriteEvent("ZoomViewport update error.", ex);
-                    }
-                    finally
-                    {
-                        if (updateMemoryLock)
-                        {
-                            System.Threading.Monitor.Exit(Core.Tool.MemoryLocker);
-                        }
-                    }
-                }
-            });
-            updateThread.IsBackground = true;
-            updateThread.Start();
-
-            histogramEvent = new ManualResetEvent(false);
-            new Thread(() =>
-            {
-                while (histogramEvent.WaitOne())
+                    histogramEvent.Dispose();
+                })
                 {
-                    histogramEvent.Reset();
-                    try
-                    {
-                        // The four scale values give the region of the frame to count, as
-                        // fractions: 0, 0, 1, 1 is the whole frame, and a drag narrows it to the
-                        // dragged rectangle.
-                        Core.DllProxy.GetHis(lumHistogramLevel, hueHistogramLevel, hisXscale, hisYscale, hisWscale, hisHscale);
-                        int level = 0;
-                        foreach (int i in lumHistogramLevel)
-                        {
-                            level += i;
-                        }
-                        // An all-zero luminance count means there is nothing to draw yet, so the
-                        // previous shapes are kept.
-                        if (level == 0)
-                        {
-                            continue;
-                        }
-
-                        if (LumBarHistogram != null)
-                        {
-                            double actualWidth = 1, actualHeight = 1;
-                            // ActualWidth and ActualHeight belong to the UI thread, so they are
-                            // read with a blocking Invoke. The 1 defaults apply only if the Invoke
-                            // does not run.
-                            LumBarHistogram.Dispatcher.Invoke((Action)(() =>
-                            {
-                                actualWidth = LumBarHistogram.ActualWidth;
-                                // Panel type 1 leaves Pixel2 at the bottom for the quarter tick
-                                // marks drawn below.
-                                actualHeight = LumBarHistogram.PanelType == 1 ? LumBarHistogram.ActualHeight - Macro.Pixel2 : LumBarHistogram.ActualHeight;
-                            }));
-                            double[] his = Core.Tool.RecudeArray(lumHistogramLevel, Core.Tool.GetPhysicsSize(actualWidth));
-                            // Full panel height stands for four times the average bin count. For
-                            // example, 1,000,000 counted pixels in 250 bins average 4,000, so a
-                            // bin of 16,000 reaches the top. Higher bins are clamped at the top by
-                            // the Math.Max.
-                            double hisScale = level * 4.0 / his.Length;
-                            double heightScale = actualHeight / hisScale;
-                            his = Core.Tool.SmoothDimFix(his, 1);
-                            Point[] lumPoint = new Point[his.Length];
-                            for (int i = 0; i < lumPoint.Length; i++)
-                            {
-                                lumPoint[i].X = (double)i / (double)lumPoint.Length * actualWidth;
-                                lumPoint[i].Y = Math.Max(0, actualHeight - his[i] * heightScale);
-                            }
-
-                            // BeginInvoke is used here because the geometry is built on the UI
-                            // thread and this thread does not need to wait for it.
-                            LumBarHistogram.Dispatcher.BeginInvoke((Action)(() =>
-                            {
-                                StreamGeometry sg = new StreamGeometry();
-                                using (StreamGeometryContext sgc = sg.Open())
-                                {
-                                    // The figure starts at the bottom-left corner and ends at the
-                                    // bottom-right corner, so the closed outline fills everything
-                                    // below the curve when used as a clip.
-                                    sgc.BeginFigure(new Point(0, LumBarHistogram.ActualHeight), true, true);
-                                    sgc.PolyLineTo(lumPoint, true, false);
-                                    sgc.LineTo(new Point(LumBarHistogram.ActualWidth, LumBarHistogram.ActualHeight), true, false);
-                                    // Notches at 25%, 50% and 75%, each Pixel1 wide and Pixel3
-                                    // tall, are cut into the bottom edge of the clip. They show as
-                                    // tick marks.
-                                    if (LumBarHistogram.PanelType == 1)
-                                    {
-                                        sgc.LineTo(new Point(LumBarHistogram.ActualWidth * 0.75, LumBarHistogram.ActualHeight), true, true);
-                                        sgc.LineTo(new Point(LumBarHistogram.ActualWidth * 0.75, LumBarHistogram.ActualHeight - Macro.Pixel3), true, true);
-                                        sgc.LineTo(new Point(LumBarHistogram.ActualWidth * 0.75 - Macro.Pixel1, LumBarHistogram.ActualHeight - Macro.Pixel3), true, true);
-                                        sgc.LineTo(new Point(LumBarHistogram.ActualWidth * 0.75 - Macro.Pixel1, LumBarHistogram.ActualHeight), true, true);
-                                        sgc.LineTo(new Point(LumBarHistogram.ActualWidth * 0.5, LumBarHistogram.ActualHeight), true, true);
-                                        sgc.LineTo(new Point(LumBarHistogram.ActualWidth * 0.5, LumBarHistogram.ActualHeight - Macro.Pixel3), true, true);
-                                        sgc.LineTo(new Point(LumBarHistogram.ActualWidth * 0.5 - Macro.Pixel1, LumBarHistogram.ActualHeight - Macro.Pixel3), true, true);
-                                        sgc.LineTo(new Point(LumBarHistogram.ActualWidth * 0.5 - Macro.Pixel1, LumBarHistogram.ActualHeight), true, true);
-                                        sgc.LineTo(new Point(LumBarHistogram.ActualWidth * 0.25, LumBarHistogram.ActualHeight), true, true);
-                                        sgc.LineTo(new Point(LumBarHistogram.ActualWidth * 0.25, LumBarHistogram.ActualHeight - Macro.Pixel3), true, true);
-                                        sgc.LineTo(new Point(LumBarHistogram.ActualWidth * 0.25 - Macro.Pixel1, LumBarHistogram.ActualHeight - Macro.Pixel3), true, true);
-                                        sgc.LineTo(new Point(LumBarHistogram.ActualWidth * 0.25 - Macro.Pixel1, LumBarHistogram.ActualHeight), true, true);
-                                    }
-                                }
-                                // The geometry is frozen so it can be shared and so WPF does not
-                                // track changes to it.
-                                sg.Freeze();
-                                LumBarHistogram.LumRectangle.Clip = sg;
-                            }));
-                        }
-
-                        if (HueHistogram != null)
-                        {
-                            double actualSize = 1;
-                            HueHistogram.Dispatcher.Invoke((Action)(() =>
-                            {
-                                actualSize = HueHistogram.ActualWidth;
-                            }));
-                            double[] his = Core.Tool.RecudeArray(hueHistogramLevel, Core.Tool.GetPhysicsSize(actualSize));
-                            // Same scaling idea as the luminance histogram, but full height stands
-                            // for GetSaftInt(7) times the average bin count.
-                            double hisScale = level * (double)Core.Tool.GetSaftInt(7) / his.Length;
-                            double heightScale = 1 / hisScale;
-                            his = Core.Tool.SmoothDimFix(his, 1);
-                            Point[] huePoint = new Point[his.Length];
-                            for (int i = 0; i < huePoint.Length; i++)
-                            {
-                                // Bins are read in reverse, which makes the hue ring run in the
-                                // opposite direction from the bin order.
-                                int realIndex = his.Length - i - 1;
-                                huePoint[i].X = (double)i / (double)huePoint.Length;
-                                // The value is clamped to 1 and scaled by halfHeight, so each
-                                // point lies between 0 and 0.35.
-                                huePoint[i].Y = Math.Min(1, his[realIndex] * heightScale) * halfHeight;
-                            }
-
-                            HueHistogram.Dispatcher.BeginInvoke((Action)(() =>
-                            {
-                                double centerX = HueHistogram.HueImage.Width / 2;
-                                double centerY = HueHistogram.HueImage.Height / 2;
-                                double halfSize = Math.Min(HueHistogram.HueImage.Width, HueHistogram.HueImage.Height) / 2;
-                                double oneRadians = Math.PI * 2 / huePoint.Length;
-                                StreamGeometry sg = new StreamGeometry();
-                                using (StreamGeometryContext sgc = sg.Open())
-                                {
-                                    for (int i = 0; i < huePoint.Length; i++)
-                                    {
-                                        // The outer edge radius runs from midV to midV +
-                                        // halfHeight of the half size, that is 0.65 to 1.0. The
-                                        // inner edge, built below, runs from 0.65 down to 0.3. A
-                                        // bin of zero therefore gives a band of zero width.
-                                        double vh = halfSize * (midV + huePoint[i].Y);
-                                        double thisX = Math.Sin(i * oneRadians) * vh;
-                                        double thisY = Math.Cos(i * oneRadians) * vh;
-                                        if (i == 0)
-                                        {
-                                            sgc.BeginFigure(new Point(thisX + centerX, thisY + centerY), true, true);
-                                        }
-                                        else
-                                        {
-                                            sgc.LineTo(new Point(thisX + centerX, thisY + centerY), true, true);
-                                        }
-                                    }
-                                }
-                                sg.Freeze();
-
-                                StreamGeometry sg2 = new StreamGeometry();
-                                using (StreamGeometryContext sgc = sg2.Open())
-                                {
-                                    for (int i = 0; i < huePoint.Length; i++)
-                                    {
-                                        double vh = halfSize * (midV - huePoint[i].Y);
-                                        double thisX = Math.Sin(i * oneRadians) * vh;
-                                        double thisY = Math.Cos(i * oneRadians) * vh;
-                                        if (i == 0)
-                                        {
-                                            sgc.BeginFigure(new Point(thisX + centerX, thisY + centerY), true, true);
-                                        }
-                                        else
-                                        {
-                                            sgc.LineTo(new Point(thisX + centerX, thisY + centerY), true, true);
-                                        }
-                                    }
-                                }
-                                sg2.Freeze();
-
-                                CombinedGeometry c = new CombinedGeometry();
-                                // Excluding the inner outline from the outer one leaves only the
-                                // band, which becomes the clip on the hue wheel image.
-                                c.GeometryCombineMode = GeometryCombineMode.Exclude;
-                                c.Geometry1 = sg;
-                                c.Geometry2 = sg2;
-                                c.Freeze();
-
-                                HueHistogram.HueImage.Clip = c;
-                            }));
-                        }
-
-                        if (HueBarHistogram != null)
-                        {
-                            double actualWidth = 1, actualHeight = 1;
-                            HueBarHistogram.Dispatcher.Invoke((Action)(() =>
-                            {
-                                actualWidth = HueBarHistogram.ActualWidth;
-                                actualHeight = HueBarHistogram.ActualHeight;
-                            }));
-                            double[] his = Core.Tool.RecudeArray(hueHistogramLevel, Core.Tool.GetPhysicsSize(actualWidth));
-                            double hisScale = level * 4.0 / his.Length;
-                            double heightScale = 1 / hisScale;
-                            his = Core.Tool.SmoothDimFix(his, 1);
-                            Point[] barHuePoint = new Point[his.Length];
-                            // The walk starts at an offset given by GetSaftFloat(12) as a fraction
-                            // of the bins, then moves backwards and wraps from 0 to the last bin.
-                            // This rotates and reverses the hue bar so it lines up with its image.
-                            int j = (int)Math.Round((double)(his.Length * Core.Tool.GetSaftFloat(12)));
-                            for (int i = 0; i < barHuePoint.Length; i++)
-                            {
-                                barHuePoint[i].X = (double)i / (double)barHuePoint.Length * actualWidth;
-                                // Full height stands for four times the average bin count. The
-                                // Math.Max keeps taller bins at the top.
-                                barHuePoint[i].Y = Math.Max(0, 1 - his[j] * heightScale) * actualHeight;
-                                j = j > 0 ? j - 1 : his.Length - 1;
-                            }
-
-                            HueBarHistogram.Dispatcher.BeginInvoke((Action)(() =>
-                            {
-                                HueBarClipGeometry = new StreamGeometry();
-                                using (StreamGeometryContext sgc = HueBarClipGeometry.Open())
-                                {
-                                    sgc.BeginFigure(new Point(0, HueBarHistogram.ActualHeight), true, true);
-                                    sgc.PolyLineTo(barHuePoint, true, false);
-                                    sgc.LineTo(new Point(HueBarHistogram.ActualWidth, HueBarHistogram.ActualHeight), true, false);
-                                }
-                                HueBarClipGeometry.Freeze();
-
-                                HueBarHistogram.HueImage.Clip = HueBarClipGeometry;
-                            }));
-                        }
-                    }
-                    catch (Exception ex)
-                    {
-                        Core.Tool.WriteEvent("Historgram update error.", ex);
-                    }
-                }
-            })
-            {
-                // Histograms are lower in priority than rendering, and both threads are background
-                // threads, so they never keep the process alive.
-                IsBackground = true,
-                Priority=ThreadPriority.Lowest
-            }.Start();
+                    // Histograms are lower in priority than rendering, and both threads are background
+                    // threads, so they never keep the process alive.
+                    IsBackground = true,
+                    Priority=ThreadPriority.Lowest
+                }.Start();
+            }
 
             // Position comes only from Margin and Width/Height, which is why the alignment is
             // pinned to top-left. The overlays copy these alignments so their margins share the
@@ -1309,10 +1317,10 @@ namespace Zalvovex
             {
                 MessageBox.Show(e.Message);
             }
-            // Maps the mouse into surface pixel coordinates, less one. Together with
-            // pixelCheckSize, the grid covers the pixels from xp - 1 to xp + 1.
-            int xp = (int)Math.Round(Core.DllProxy.IptSurfaceWidth * (ptMouse.X / Width)) - 1;
-            int yp = (int)Math.Round(Core.DllProxy.IptSurfaceHeight * (ptMouse.Y / Height)) - 1;
+            // Maps the mouse to the surface pixel under it. Together with pixelCheckSize, the grid
+            // covers the pixels from xp - 1 to xp + 1, with that pixel in the centre cell.
+            int xp = (int)Math.Floor(Core.DllProxy.IptSurfaceWidth * (ptMouse.X / Width));
+            int yp = (int)Math.Floor(Core.DllProxy.IptSurfaceHeight * (ptMouse.Y / Height));
 
             float* floatBuffer = (float*)Core.DllProxy.IptBuffer;
             const int pixelCheckSize = 1;
@@ -1638,13 +1646,14 @@ namespace Zalvovex
         }
 
         /// <summary>
-        /// Only the two wait handles are released here. Both worker threads are background threads
-        /// and end with the process.
+        /// Asks both worker threads to end; each wakes, sees the flag and disposes its own event.
         /// </summary>
         public void Dispose()
         {
-            UpdateEvent.Dispose();
-            histogramEvent.Dispose();
+            if (disposed) return;
+            disposed = true;
+            UpdateEvent.Set();
+            histogramEvent.Set();
         }
 
         System.Windows.Media.StreamGeometry HueBarClipGeometry;
