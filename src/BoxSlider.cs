@@ -132,7 +132,7 @@ namespace Zalvovex
                 double d;
                 // A lone sign or point is a partial entry, so it stays upright; any other text
                 // that does not parse is shown in italics.
-                textBox.FontStyle = str.Equals("-") || str.Equals("+") || str.Equals(".") || Double.TryParse(textBox.Text, out d) ? FontStyles.Normal : FontStyles.Italic;
+                textBox.FontStyle = str.Equals("-") || str.Equals("+") || str.Equals(".") || Double.TryParse(textBox.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out d) ? FontStyles.Normal : FontStyles.Italic;
             };       
             textBox.PreviewKeyDown += (s, e) =>
             {
@@ -289,7 +289,7 @@ namespace Zalvovex
         void TextBoxLostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
         {
             double val;
-            if(Double.TryParse(textBox.Text, out val))
+            if(Double.TryParse(textBox.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out val))
             {
                 // Forces a text update so an out-of-range entry shows the clamped value even when
                 // it changes nothing.

@@ -73,6 +73,8 @@ namespace Zalvovex {
                                     // Only the thumbnail selected in the main window starts out
                                     // selected; every other photo starts unselected.
                                     if (parentWindow.SelectedThumbnail == thumb) {
+                                        // A selected thumbnail carries the shadow.
+                                        eThumb.Effect = Macro.Shadow;
                                         SelectedPanel.Children.Add(eThumb);
                                     }
                                     else {

@@ -90,9 +90,12 @@ namespace Zalvovex
 			// leaves alpha alone.
 			int temp = this.Gray.Color.R - 123;
 			BitmapSource source = this.Source;
+			// Other formats are converted first, so the loop below always has 4 bytes per pixel.
+			if (source.Format != PixelFormats.Bgra32)
+				source = new FormatConvertedBitmap(source, PixelFormats.Bgra32, null, 0);
 			byte[] buffer = new byte[source.PixelWidth * source.PixelHeight * source.Format.BitsPerPixel / 8];
 			source.CopyPixels(buffer, source.PixelWidth * source.Format.BitsPerPixel / 8, 0);
-			// This assumes 4 bytes per pixel, such as Bgr32 or Bgra32, and rows with no padding.
+			// Bgra32 has 4 bytes per pixel, and rows are copied with no padding.
 			for (int i = 0; i < source.PixelWidth * source.PixelHeight; i++)
 			{
 				// 須注意buffer型態是沒有正負號的byte
@@ -111,6 +114,7 @@ namespace Zalvovex
 			// At 144 DPI the rate is 96/144 ≈ 0.667, so a 300-pixel image becomes 200 logical
 			// units wide.
 			dpiRate = 96 / graphics.DpiX;
+			graphics.Dispose();
 		}
 
 		public GrayImage()

@@ -119,7 +119,7 @@ namespace Zalvovex
                     // grid.
                     topGrid.Children.Add(textBlock);
                 }
-                else
+                else if (_Header is UIElement)
                     topGrid.Children.Add(_Header as UIElement);
 
                 // The decorative lines appear only when there is a header.
@@ -132,11 +132,15 @@ namespace Zalvovex
             get { return _Content; }
             set
             {
+                // The old content is taken out first, so null clears the panel.
+                if (_Content != null)
+                    bottomGrid.Children.Remove(_Content);
                 _Content = value;
+                if (_Content == null)
+                    return;
                 // A WrapPanel gets extra top space and sits flush left; other content is indented.
                 _Content.Margin = _Content is WrapPanel ? new Thickness(0, 20, 0, 0) : new Thickness(10, 8, 0, 0);
                 Grid.SetColumn(_Content, 1);
-                // As with Header, each assignment adds a new child without removing the old one.
                 bottomGrid.Children.Add(_Content);
             }
         }

@@ -103,7 +103,7 @@ namespace Zalvovex
 				double d;
                 // Italic marks unparsable text. A lone sign or point stays normal because it is a
                 // partial number while typing.
-                this.FontStyle=(tmpText.Equals("-") || tmpText.Equals("+") || tmpText.Equals(".") || double.TryParse(Text, out d))? FontStyles.Normal : FontStyles.Italic;
+                this.FontStyle=(tmpText.Equals("-") || tmpText.Equals("+") || tmpText.Equals(".") || double.TryParse(Text, NumberStyles.Float, CultureInfo.InvariantCulture, out d))? FontStyles.Normal : FontStyles.Italic;
             };
 			PreviewKeyDown+=TextKeyEventHandler;
 			// Each wheel notch steps by LargeChange in the direction of the delta, clamps, and
@@ -126,9 +126,8 @@ namespace Zalvovex
 
 		private void TextBoxLostKeyboardFocus(object sender , KeyboardFocusChangedEventArgs e) {
 			double val;
-			// Parses with the current culture, while UpdateText writes invariant text, so on a
-			// comma-decimal system a value shown as "1.5" may not parse back.
-			if(double.TryParse(Text, out val)){
+			// Parses invariant text, as UpdateText writes it, so "1.5" reads back on any system.
+			if(double.TryParse(Text, NumberStyles.Float, CultureInfo.InvariantCulture, out val)){
                 SetValue(val , true);
 			}else{
                 // Bad text is replaced by the last valid value, leaving the value unchanged.

@@ -425,6 +425,10 @@ namespace Zalvovex {
                         return;
                     } catch (Exception exp) {
                         Tool.WriteEvent("Don't view slideshow " + photo.Info.FullName, exp);
+                        // The photo that failed is skipped, so the loop does not retry it at once.
+                        mw.Dispatcher.Invoke((Action)delegate() {
+                            showThumb = GetNextThumb(showThumb);
+                        });
                     }
                 }
             });

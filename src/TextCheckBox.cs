@@ -59,8 +59,8 @@ namespace Zalvovex
 			set
 			{
 				_Content = value;
-				// Each set adds a fresh TextBlock and never removes the previous one, so setting
-				// Content twice stacks two labels in column 1.
+				// The label of an earlier Content is taken out, so only one label is in column 1.
+				if (viewTextBlock != null) Children.Remove(viewTextBlock);
 				viewTextBlock = new TextBlock();
 				// If the value names an application resource it is bound as a dynamic reference,
 				// so the text follows language switches; otherwise the value is shown literally.
@@ -73,6 +73,9 @@ namespace Zalvovex
 					viewTextBlock.Text = _Content;
 				}
 				if (FontName != null) viewTextBlock.FontFamily = FontName;
+				// Weight and the disabled italic may have been set before the label existed.
+				viewTextBlock.FontWeight = _TextWeight;
+				viewTextBlock.FontStyle = IsEnabled ? FontStyles.Normal : FontStyles.Italic;
 				viewTextBlock.HorizontalAlignment = HorizontalAlignment.Left;
 				viewTextBlock.VerticalAlignment = VerticalAlignment.Center;
 				viewTextBlock.Margin = new Thickness(6, 0, 0, 0);

@@ -82,13 +82,15 @@ namespace Zalvovex
                     if (_IsChecked) {
                         check.Visibility = Visibility.Visible;
                         shadow.Visibility = light.Visibility = Visibility.Hidden;
-                        // Checking requires the control to sit directly in a Panel.
-                        foreach (object c in (Parent as Panel).Children) {
-                            TextRadioBox rBox = c as TextRadioBox;
-                            if (rBox != null&& c!=this) {
-                                if (rBox.IsChecked) {
-                                    // Clearing a sibling raises that sibling's own Checked event.
-                                    rBox.IsChecked = false;
+                        // Siblings are cleared only when the control sits directly in a Panel.
+                        if (Parent is Panel) {
+                            foreach (object c in (Parent as Panel).Children) {
+                                TextRadioBox rBox = c as TextRadioBox;
+                                if (rBox != null&& c!=this) {
+                                    if (rBox.IsChecked) {
+                                        // Clearing a sibling raises that sibling's own Checked event.
+                                        rBox.IsChecked = false;
+                                    }
                                 }
                             }
                         }
@@ -114,6 +116,8 @@ namespace Zalvovex
             get { return _Content; }
             set {
                 _Content = value;
+                // The labels of an earlier Content are taken out; the ring canvas is child 0.
+                Children.RemoveRange(1, Children.Count - 1);
                 TextBlock back = new TextBlock();
                 if(Application.Current.Resources.Contains(_Content)) {
                     back.SetResourceReference(TextBlock.TextProperty, _Content);

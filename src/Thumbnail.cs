@@ -56,10 +56,9 @@ namespace Zalvovex {
         }
         public TargetPanel ParntPanel {
             get {
-                // Assumes the card sits directly in a WrapPanel whose parent is the TargetPanel;
-                // the cast throws if the card is not parented that way. ChangeTargetPanel and the
-                // context menu walk the tree through a Grid instead.
-                return (TargetPanel)((WrapPanel)this.Parent).Parent;
+                // The card sits in the group's WrapPanel, which TargetPanel holds in a Grid, as
+                // ChangeTargetPanel and the context menu walk it.
+                return (TargetPanel)((Grid)((WrapPanel)this.Parent).Parent).Parent;
             }
         }
         /// <summary>
@@ -262,15 +261,23 @@ namespace Zalvovex {
             this.fileName.Text = System.IO.Path.GetFileNameWithoutExtension(photo.Info.FullName);
             // Every keystroke renames the file on disk at once, and FullName is updated afterwards
             // so the next rename starts from the new path. MoveTo throws if the target already
-            // exists or the name is invalid, including an empty name. In that case FullName keeps
-            // the old path.
+            // exists or the name is invalid, including an empty name. The throw is caught, so the
+            // file and FullName keep the old path until a later keystroke gives a usable name.
             this.fileName.TextChanged += (TextChangedEventHandler)((S, E) =>
             {
                 FileInfo fileInfo = new FileInfo(photo.Info.FullName);
                 // The extension comes from fileExt, which is captured by the closure.
                 string str = fileInfo.DirectoryName + "\\" + this.fileName.Text + fileExt.Text;
-                fileInfo.MoveTo(str);
-                photo.Info.FullName = str;
+                string oldConfig = photo.Info.ConfigName;
+                try
+                {
+                    fileInfo.MoveTo(str);
+                    photo.Info.FullName = str;
+                    // The settings file goes with the photo, so its edits are read back under the
+                    // new name.
+                    if (File.Exists(oldConfig)) File.Move(oldConfig, photo.Info.ConfigName);
+                }
+                catch (Exception) { }
             });
             this.fileName.GotKeyboardFocus += (KeyboardFocusChangedEventHandler)((S, E) => this.fileName.Background = Macro.TextBoxEditingBrush);
             this.fileName.LostKeyboardFocus += (KeyboardFocusChangedEventHandler)((S, E) => this.fileName.Background = (System.Windows.Media.Brush)Brushes.Transparent);
@@ -342,6 +349,8 @@ namespace Zalvovex {
             MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
             if (this.Photo.ConfigInfo.TN != null) {
                 this.Photo.ConfigInfo.TN = (string)null;
+                // The config was written above while TN was still set, so it is written again.
+                Zalvovex.Core.Tool.WriteConfigFile(this.Photo);
                 mainWindow.UpdateTargetPanel();
             }
 
