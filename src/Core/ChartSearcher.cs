@@ -401,9 +401,7 @@ namespace Zalvovex.Core
                                 Point pt = searchStack.Pop();
                                 int posJ = pt.Y * img.Width + pt.X;
                                 int strip = posJ * 3;
-                                //have searched
-
-                                searchStatus[posJ] = true;
+                                // The pixel was marked as searched when it was pushed.
 
                                 minX = Math.Min(minX, pt.X);
                                 minY = Math.Min(minY, pt.Y);
@@ -506,11 +504,7 @@ namespace Zalvovex.Core
                                 sq.RightDistance = double.MaxValue;
                                 sq.Flag = false;
 
-                                // The list is shared by every band.
-                                lock (squareList)
-                                {
-                                    squareList.Add(sq);
-                                }
+                                squareList.Add(sq);
                             }
                         }
                     }
