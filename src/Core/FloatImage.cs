@@ -339,23 +339,23 @@ namespace Zalvovex.Core
         /// </summary>
         public void FillDataBits8(int step, byte[] array, int rOffset, int gOffset, int bOffset, ColorSpace icc)
         {
-            float[] tabel;
+            float[] table;
             switch (icc)
             {
                 case ColorSpace.Srgb:
-                    tabel = Srgb256Table;
+                    table = Srgb256Table;
                     break;
                 case ColorSpace.AdobeRgb:
-                    tabel = AdobeRgb256Table;
+                    table = AdobeRgb256Table;
                     break;
                 case ColorSpace.ProRgb:
-                    tabel = ProRgb256Table;
+                    table = ProRgb256Table;
                     break;
                 case ColorSpace.Gray8:
-                    tabel = Linear256Table;
+                    table = Linear256Table;
                     break;
                 default:
-                    tabel = Srgb256Table;
+                    table = Srgb256Table;
                     break;
             }
             // The buffer is reallocated, which replaces any data already stored. Width and Height
@@ -369,9 +369,9 @@ namespace Zalvovex.Core
                 {
                     int sourceOffset = (yOffset + x) * step;
                     int targetOffset = (yOffset + x) * 3;
-                    Data[targetOffset + 2] = tabel[(int)array[sourceOffset + bOffset]];
-                    Data[targetOffset + 1] = tabel[(int)array[sourceOffset + gOffset]];
-                    Data[targetOffset] = tabel[(int)array[sourceOffset + rOffset]];
+                    Data[targetOffset + 2] = table[array[sourceOffset + bOffset]];
+                    Data[targetOffset + 1] = table[array[sourceOffset + gOffset]];
+                    Data[targetOffset] = table[array[sourceOffset + rOffset]];
                 }
             });
         }
@@ -382,23 +382,23 @@ namespace Zalvovex.Core
         /// </summary>
         void FillDataBits16(int step, ushort[] array, int rOffset, int gOffset, int bOffset, ColorSpace ICC)
         {
-            float[] tabel;
+            float[] table;
             switch (ICC)
             {
                 case ColorSpace.Srgb:
-                    tabel = Srgb65536Table;
+                    table = Srgb65536Table;
                     break;
                 case ColorSpace.AdobeRgb:
-                    tabel = AdobeRgb65536Table;
+                    table = AdobeRgb65536Table;
                     break;
                 case ColorSpace.ProRgb:
-                    tabel = ProRgb65536Table;
+                    table = ProRgb65536Table;
                     break;
                 case ColorSpace.Gray8:
-                    tabel = Linear65536Table;
+                    table = Linear65536Table;
                     break;
                 default:
-                    tabel = Srgb65536Table;
+                    table = Srgb65536Table;
                     break;
             }
             Data = new float[Width * Height * 3];
@@ -409,9 +409,9 @@ namespace Zalvovex.Core
                 {
                     int sourceOffset = (yOffset + x) * step;
                     int targetOffset = (yOffset + x) * 3;
-                    Data[targetOffset] = tabel[(int)array[sourceOffset + rOffset]];
-                    Data[targetOffset + 1] = tabel[(int)array[sourceOffset + gOffset]];
-                    Data[targetOffset + 2] = tabel[(int)array[sourceOffset + bOffset]];
+                    Data[targetOffset] = table[array[sourceOffset + rOffset]];
+                    Data[targetOffset + 1] = table[array[sourceOffset + gOffset]];
+                    Data[targetOffset + 2] = table[array[sourceOffset + bOffset]];
                 }
             });
         }
