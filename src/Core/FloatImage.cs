@@ -518,10 +518,10 @@ namespace Zalvovex.Core
 
         /// <summary>
         /// Builds a haze depth map using the dark-channel prior and guided-filter refinement. The
-        /// result is 1 − t, remapped to [0.1, 1]. inputAtom = NaN estimates the atmospheric light,
+        /// result is 1 − t, remapped to [0.1, 1]. inputAtmosphere = NaN estimates the atmospheric light,
         /// and any other value is used directly.
         /// </summary>
-        public void FillDepth(double inputAtom, double fitScale)
+        public void FillDepth(double inputAtmosphere, double fitScale)
         {
 
             // The patch size scales with the shorter side divided by 25 × fitScale. For a
@@ -700,7 +700,7 @@ namespace Zalvovex.Core
 
             float rcpAtmo;
             int[] threadY;
-            if (double.IsNaN(inputAtom))
+            if (double.IsNaN(inputAtmosphere))
             {
                 // Atmospheric light estimate: the brightest 0.2% of dark-channel values, which is
                 // Width × Height / 500 pixels, are collected.
@@ -762,24 +762,24 @@ namespace Zalvovex.Core
                 // range. An empty set still gives atmoCount 0, and Atmosphere becomes NaN.
                 key = Math.Max(0, Math.Min(key, atmoIndex.Length - 1));
                 
-                double rAtomos = 0;
-                double gAtomos = 0;
-                double bAtomos=0;
+                double rSum = 0;
+                double gSum = 0;
+                double bSum=0;
                 for (int i = key; i < atmoIndex.Length; i++)
                 {
                     int temp = atmoIndex[i];
-                    rAtomos += Data[temp];
-                    gAtomos += Data[temp + 1];
-                    bAtomos += Data[temp + 2];
+                    rSum += Data[temp];
+                    gSum += Data[temp + 1];
+                    bSum += Data[temp + 2];
                 }
                 int atmoCount = atmoIndex.Length - key;
                 // The darkest channel of the mean is used, so the estimate is never brighter than
                 // any channel average.
-                Atmosphere = Math.Min(Math.Min(rAtomos / atmoCount, gAtomos / atmoCount), bAtomos / atmoCount);
+                Atmosphere = Math.Min(Math.Min(rSum / atmoCount, gSum / atmoCount), bSum / atmoCount);
             }
             else
             {
-                Atmosphere = inputAtom;
+                Atmosphere = inputAtmosphere;
             }
             // Atmosphere must be nonzero. A zero value makes rcpAtmo infinite and fills Depth with
             // NaN or infinity.
@@ -840,9 +840,9 @@ namespace Zalvovex.Core
                     // previous row, so each add below turns row sums into 2-D integral sums one
                     // column late.
                     int pindex = ptempv * tempOTemp * 13 - 13;
-                    int teampOOverY = tempv * tempOWidth * 4;
-                    int teampOOvery = tempp * tempOWidth * 4;
-                    int pteampOOverY = ptempv * tempOWidth * 4 - 4;
+                    int tempOOldRow = tempv * tempOWidth * 4;
+                    int tempONewRow = tempp * tempOWidth * 4;
+                    int tempOPrevRow = ptempv * tempOWidth * 4 - 4;
                     // The columns are padded by yDifp on the left and clamped, so box sums at the
                     // image edge replicate the border pixels.
                     for (int pnZ = 0; pnZ < tempOTemp; pnZ++)
@@ -858,7 +858,7 @@ namespace Zalvovex.Core
                         float bx = Data[cx3 + 2];
                         temp[tempOffsetCurrent] = depthX;
                         // Channel order in this record is depth, B, G, R. The reads below depend
-                        // on it: hab1 is R, mArr4 is G, and mArr3 is B.
+                        // on it: meanR reads slot 3, meanG slot 2, and meanB slot 1.
                         temp[tempOffsetCurrent + 1] = bx;
                         temp[tempOffsetCurrent + 2] = gx;
                         temp[tempOffsetCurrent + 3] = rx;
@@ -920,10 +920,10 @@ namespace Zalvovex.Core
 
                         // Box mean by inclusion and exclusion of the four integral corners, times
                         // 1/(2r+1)².
-                        float mArr2 = (temp[x3] - temp[x2] - temp[x1] + temp[x0x]) * scale;
-                        float mArr3 = (temp[x3 + 1] - temp[x2 + 1] - temp[x1 + 1] + temp[x0x + 1]) * scale;
-                        float mArr4 = (temp[x3 + 2] - temp[x2 + 2] - temp[x1 + 2] + temp[x0x + 2]) * scale;
-                        float hab1 = (temp[x3 + 3] - temp[x2 + 3] - temp[x1 + 3] + temp[x0x + 3]) * scale;
+                        float meanDepth = (temp[x3] - temp[x2] - temp[x1] + temp[x0x]) * scale;
+                        float meanB = (temp[x3 + 1] - temp[x2 + 1] - temp[x1 + 1] + temp[x0x + 1]) * scale;
+                        float meanG = (temp[x3 + 2] - temp[x2 + 2] - temp[x1 + 2] + temp[x0x + 2]) * scale;
+                        float meanR = (temp[x3 + 3] - temp[x2 + 3] - temp[x1 + 3] + temp[x0x + 3]) * scale;
                         float hab2 = (temp[x3 + 4] - temp[x2 + 4] - temp[x1 + 4] + temp[x0x + 4]) * scale;
                         float hab3 = (temp[x3 + 5] - temp[x2 + 5] - temp[x1 + 5] + temp[x0x + 5]) * scale;
                         float hab4 = (temp[x3 + 6] - temp[x2 + 6] - temp[x1 + 6] + temp[x0x + 6]) * scale;
@@ -935,33 +935,33 @@ namespace Zalvovex.Core
                         float hab10 = (temp[x3 + 12] - temp[x2 + 12] - temp[x1 + 12] + temp[x0x + 12]) * scale;
                         // Covariance diagonal terms get a regulariser of 0.002. It keeps the 3×3
                         // system invertible on flat colour regions, where the variance is 0.
-                        float hab11 = hab2 - (hab1 * hab1) + 0.002f;
-                        float hab12 = hab3 - (hab1 * mArr4);
-                        float hab13 = hab4 - (hab1 * mArr3);
-                        float hab14 = hab5 - (mArr4 * mArr4) + 0.002f;
-                        float hab15 = hab6 - (mArr4 * mArr3);
-                        float hab16 = hab7 - (mArr3 * mArr3) + 0.002f;
+                        float hab11 = hab2 - (meanR * meanR) + 0.002f;
+                        float hab12 = hab3 - (meanR * meanG);
+                        float hab13 = hab4 - (meanR * meanB);
+                        float hab14 = hab5 - (meanG * meanG) + 0.002f;
+                        float hab15 = hab6 - (meanG * meanB);
+                        float hab16 = hab7 - (meanB * meanB) + 0.002f;
                         // Reciprocal determinant of the symmetric covariance matrix, expanded by
                         // cofactors. A singular matrix is prevented only by the regulariser above.
                         float hab17 = 1.0f / ((hab11 * ((hab14 * hab16) - (hab15 * hab15))) + (hab12 * ((hab15 * hab13) - (hab12 * hab16))) + (hab13 * ((hab12 * hab15) - (hab14 * hab13))));
-                        float minv1 = (hab8 - (mArr2 * hab1)) * hab17;
-                        float minv2 = (hab9 - (mArr2 * mArr4)) * hab17;
-                        float minv3 = (hab10 - (mArr2 * mArr3)) * hab17;
+                        float minv1 = (hab8 - (meanDepth * meanR)) * hab17;
+                        float minv2 = (hab9 - (meanDepth * meanG)) * hab17;
+                        float minv3 = (hab10 - (meanDepth * meanB)) * hab17;
                         // a = Σ⁻¹ · cov(depth, RGB), written with the adjugate. These are the
                         // per-window linear coefficients of the guided filter.
-                        float mArr5 = (minv1 * ((hab14 * hab16) - (hab15 * hab15))) + (minv2 * ((hab15 * hab13) - (hab12 * hab16))) + (minv3 * ((hab12 * hab15) - (hab14 * hab13)));
-                        float mArr6 = (minv1 * ((hab15 * hab13) - (hab12 * hab16))) + (minv2 * ((hab11 * hab16) - (hab13 * hab13))) + (minv3 * ((hab12 * hab13) - (hab11 * hab15)));
-                        float mArr7 = (minv1 * ((hab12 * hab15) - (hab14 * hab13))) + (minv2 * ((hab12 * hab13) - (hab11 * hab15))) + (minv3 * ((hab11 * hab14) - (hab12 * hab12)));
+                        float aR = (minv1 * ((hab14 * hab16) - (hab15 * hab15))) + (minv2 * ((hab15 * hab13) - (hab12 * hab16))) + (minv3 * ((hab12 * hab15) - (hab14 * hab13)));
+                        float aG = (minv1 * ((hab15 * hab13) - (hab12 * hab16))) + (minv2 * ((hab11 * hab16) - (hab13 * hab13))) + (minv3 * ((hab12 * hab13) - (hab11 * hab15)));
+                        float aB = (minv1 * ((hab12 * hab15) - (hab14 * hab13))) + (minv2 * ((hab12 * hab13) - (hab11 * hab15))) + (minv3 * ((hab11 * hab14) - (hab12 * hab12)));
 
                         int sx2 = rx * 4;
-                        int ttx = teampOOvery + sx2;
-                        int pttx = pteampOOverY + sx2;
-                        tempO[ttx] = mArr5;
-                        tempO[ttx + 1] = mArr6;
-                        tempO[ttx + 2] = mArr7;
+                        int ttx = tempONewRow + sx2;
+                        int pttx = tempOPrevRow + sx2;
+                        tempO[ttx] = aR;
+                        tempO[ttx + 1] = aG;
+                        tempO[ttx + 2] = aB;
                         // b = mean(depth) − a · mean(RGB). The output is later a · I + b averaged
                         // over the windows.
-                        tempO[ttx + 3] = mArr2 - (mArr5 * hab1) - (mArr6 * mArr4) - (mArr7 * mArr3);
+                        tempO[ttx + 3] = meanDepth - (aR * meanR) - (aG * meanG) - (aB * meanB);
                         if (rx > 0)
                         {
                             tempO[ttx] += tempO[ttx - 4];
@@ -992,18 +992,18 @@ namespace Zalvovex.Core
                         {
                             int finalx2 = finalx * 4;
                             int pr1 = offstep + finalx2;
-                            int runx = teampOOvery + pr1;
-                            int runpx = teampOOvery + finalx2;
-                            int prunx = teampOOverY + pr1;
-                            int prunpx = teampOOverY + finalx2;
-                            float mArr8 = (tempO[runx] - tempO[prunx] - tempO[runpx] + tempO[prunpx]) * scale;
-                            float mArr9 = (tempO[runx + 1] - tempO[prunx + 1] - tempO[runpx + 1] + tempO[prunpx + 1]) * scale;
-                            float mArr10 = (tempO[runx + 2] - tempO[prunx + 2] - tempO[runpx + 2] + tempO[prunpx + 2]) * scale;
-                            float me = (tempO[runx + 3] - tempO[prunx + 3] - tempO[runpx + 3] + tempO[prunpx + 3]) * scale;
+                            int runx = tempONewRow + pr1;
+                            int runpx = tempONewRow + finalx2;
+                            int prunx = tempOOldRow + pr1;
+                            int prunpx = tempOOldRow + finalx2;
+                            float meanAR = (tempO[runx] - tempO[prunx] - tempO[runpx] + tempO[prunpx]) * scale;
+                            float meanAG = (tempO[runx + 1] - tempO[prunx + 1] - tempO[runpx + 1] + tempO[prunpx + 1]) * scale;
+                            float meanAB = (tempO[runx + 2] - tempO[prunx + 2] - tempO[runpx + 2] + tempO[prunpx + 2]) * scale;
+                            float meanOffset = (tempO[runx + 3] - tempO[prunx + 3] - tempO[runpx + 3] + tempO[prunpx + 3]) * scale;
                             int boff = offstep2 + finalx * 3;
                             // The refined depth is written to tempArray because Depth is still
                             // being read by other bands.
-                            tempArray[finaly * Width + finalx] = (mArr8 * Data[boff]) + (mArr9 * Data[boff + 1]) + (mArr10 * Data[boff + 2]) + me;
+                            tempArray[finaly * Width + finalx] = (meanAR * Data[boff]) + (meanAG * Data[boff + 1]) + (meanAB * Data[boff + 2]) + meanOffset;
                         }
                     }
                 }
