@@ -1061,7 +1061,7 @@ namespace Zalvovex.Core
 
             byte[] outputBuf8 = null;
             ushort[] outputBuf16 = null;
-            double[] constartLevel = null;
+            double[] contrastCurve = null;
 
             // A positive contrast needs a histogram of the adjusted luminance first. The method
             // calls itself with contrast 0 and the spatial filters off, builds a curve from that
@@ -1072,7 +1072,7 @@ namespace Zalvovex.Core
                 GetEffect(0, haze, black, exposure, isCorr, cat, rgb2Lms, style, 0, 0, 0, 0, 0, 0, 0, saturation, highlightsS, lightsS, darksS, shadowsS, greenS, magentaS, blueS, yellowS,
                     balanceP, balanceT, brightness, highlightsP, lightsP, darksP, shadowsP, highlightsT, lightsT, darksT, shadowsT, greenP, magentaP, blueP, yellowP, greenT, magentaT, blueT, yellowT,
                     highlights, lights, darks, shadows, greenBright, magentaBright, blueBright, yellowBright, 0, lumHis, outputColorspace, isBits8);
-                constartLevel = Tool.GetConstartCurve(lumHis, contrast);
+                contrastCurve = Tool.GetConstartCurve(lumHis, contrast);
                 // Resetting lumHis makes this pass allocate output buffers and render, instead of
                 // gathering again.
                 lumHis = null;
@@ -1142,11 +1142,11 @@ namespace Zalvovex.Core
                     int offsetY = y * Width;
                     for (int x = 0; x < Width; x++)
                     {
-                        int orginOff = offsetY + x;
+                        int bandOff = offsetY + x;
                         int realOff = (realY + x) * 3;
-                        tempBuf[orginOff].RC = Data[realOff];
-                        tempBuf[orginOff].GC = Data[realOff + 1];
-                        tempBuf[orginOff].BC = Data[realOff + 2];
+                        tempBuf[bandOff].RC = Data[realOff];
+                        tempBuf[bandOff].GC = Data[realOff + 1];
+                        tempBuf[bandOff].BC = Data[realOff + 2];
                     }
                 }
 
@@ -1164,7 +1164,7 @@ namespace Zalvovex.Core
                         // The threshold falls with level as exp(−2.6√(i+1)), normalised so that
                         // level 0 equals 0.8002 × noise. Level 1 gets about 0.31 of that.
                         float denoiseThreshold = (float)(Math.Exp(((-2.6) * Math.Sqrt(i + 1))) * (0.8002 / Math.Exp((-2.6))) * noise);
-                        bool isDenoise3 = i >= 4;
+                        bool isLastLevel = i >= 4;
                         for (int y = 0; y < height; y++)
                         {
                             int origOffy = y * Width;
@@ -1211,7 +1211,7 @@ namespace Zalvovex.Core
                                 {
                                     tempBuf[orgoffx].BC += bc - denoiseThreshold;
                                 }
-                                if (isDenoise3)
+                                if (isLastLevel)
                                 {
                                     // Only the last level adds back the residual low-pass. Without
                                     // it, the output would contain the thresholded details alone.
@@ -1422,8 +1422,8 @@ namespace Zalvovex.Core
                         {
                             for (int x = 0; x < size; x++)
                             {
-                                int dx = y - radius;
-                                int dy = x - radius;
+                                int dy = y - radius;
+                                int dx = x - radius;
                                 distance[y, x] = Math.Exp(-((dx * dx) + (dy * dy)) / (2.0 * blurRadius * blurRadius));
                             }
                         }
@@ -2023,17 +2023,17 @@ namespace Zalvovex.Core
                     {
                         // Looks up the contrast curve with linear interpolation. IC outside [0, 1]
                         // clamps to the end entries.
-                        var temp = ipt[i].IC * (constartLevel.Length - 1);
+                        var temp = ipt[i].IC * (contrastCurve.Length - 1);
                         int pos2 = (int)temp;
-                        pos2 = Math.Max(0, Math.Min(constartLevel.Length - 1, pos2));
-                        if (pos2 < constartLevel.Length - 1)
+                        pos2 = Math.Max(0, Math.Min(contrastCurve.Length - 1, pos2));
+                        if (pos2 < contrastCurve.Length - 1)
                         {
                             double offst = temp - pos2;
-                            ipt[i].IC = ((1 - offst) * constartLevel[pos2]) + (offst * constartLevel[pos2 + 1]);
+                            ipt[i].IC = ((1 - offst) * contrastCurve[pos2]) + (offst * contrastCurve[pos2 + 1]);
                         }
                         else
                         {
-                            ipt[i].IC = constartLevel[pos2];
+                            ipt[i].IC = contrastCurve[pos2];
                         }
                     }
                 }
