@@ -2254,12 +2254,12 @@ namespace Zalvovex.Core
 
             // Shifts the CA amounts so that the smallest is 0. Each channel then only shrinks its
             // sampling region, and none reads outside the image.
-            double redCAMinm = Math.Min(redCA, Math.Min(greenCA, blueCA));
-            if (redCAMinm < 0)
+            double minCA = Math.Min(redCA, Math.Min(greenCA, blueCA));
+            if (minCA < 0)
             {
-                redCA -= redCAMinm;
-                greenCA -= redCAMinm;
-                blueCA -= redCAMinm;
+                redCA -= minCA;
+                greenCA -= minCA;
+                blueCA -= minCA;
             }
 
             double spaceW, spaceH, scaleL, spaceWt, spaceHt, timgScale, spaceWb, spaceHb, spaceWScale;
@@ -2376,11 +2376,11 @@ namespace Zalvovex.Core
             float trapezia_WidthWithY_Add, trapezia_WidthWithY_Mul, trapeziaY2, trapeziaY1, trapeziaY0;
             if (trapezia > 1)
             {
-                var trapezia_WidthWithY_Sart = Width * trapezia;
+                var trapezia_WidthWithY_Start = Width * trapezia;
                 // Width / (Height − 1) divides by zero for a 1-pixel-tall image. The float result
                 // is infinite, not an exception.
-                trapezia_WidthWithY_Mul = (float)((Width - trapezia_WidthWithY_Sart) / (Height - 1));
-                trapezia_WidthWithY_Add = (float)(trapezia_WidthWithY_Sart);
+                trapezia_WidthWithY_Mul = (float)((Width - trapezia_WidthWithY_Start) / (Height - 1));
+                trapezia_WidthWithY_Add = (float)(trapezia_WidthWithY_Start);
                 var trapeziaScale = 2 - trapezia;
                 trapeziaY2 = (float)((1 - trapeziaScale) / Height);
                 trapeziaY1 = (float)(((1 - trapeziaScale) / Height) * -Height + trapeziaScale);
@@ -2401,9 +2401,9 @@ namespace Zalvovex.Core
             float horTrapezia_HeightWithX_Add, horTrapezia_HeightWithX_Mul, hortrapeziaX2, hortrapeziaX1, hortrapeziaX0;
             if (horTrapezia > 1)
             {
-                var horTrapezia_HeightWithX_Sart = Height * horTrapezia;
-                horTrapezia_HeightWithX_Mul = (float)((Height - horTrapezia_HeightWithX_Sart) / (Width - 1));
-                horTrapezia_HeightWithX_Add = (float)(horTrapezia_HeightWithX_Sart);
+                var horTrapezia_HeightWithX_Start = Height * horTrapezia;
+                horTrapezia_HeightWithX_Mul = (float)((Height - horTrapezia_HeightWithX_Start) / (Width - 1));
+                horTrapezia_HeightWithX_Add = (float)(horTrapezia_HeightWithX_Start);
                 double hortrapeziaScale = (float)(2 - horTrapezia);
                 hortrapeziaX2 = (float)((1 - hortrapeziaScale) / Width);
                 hortrapeziaX1 = (float)(((1 - hortrapeziaScale) / Width) * -Width + hortrapeziaScale);
@@ -2464,9 +2464,9 @@ namespace Zalvovex.Core
                     var yrealoffset = (int)((yreal - yOffset) * 100) * averageMaxLen;
                     for (int i = 0; i < averageMaxLen; i++)
                     {
-                        var curentOffset = y * averageMaxLen + i;
-                        yCoffTable[curentOffset] = averageTable[yrealoffset + i];
-                        ySourceTable[curentOffset] = Math.Min(height_1, Math.Max(0, yOffset + i)) * widthX3;
+                        var currentOffset = y * averageMaxLen + i;
+                        yCoffTable[currentOffset] = averageTable[yrealoffset + i];
+                        ySourceTable[currentOffset] = Math.Min(height_1, Math.Max(0, yOffset + i)) * widthX3;
                     }
                 });
 
@@ -2480,9 +2480,9 @@ namespace Zalvovex.Core
                     var xrealoffset = (int)((xreal - xOffset) * 100) * averageMaxLen;
                     for (int i = 0; i < averageMaxLen; i++)
                     {
-                        var curentOffset = x * averageMaxLen + i;
-                        xCoffTable[curentOffset] = averageTable[xrealoffset + i];
-                        xSourceTable[curentOffset] = Math.Min(width_1, Math.Max(0, xOffset + i)) * 3;
+                        var currentOffset = x * averageMaxLen + i;
+                        xCoffTable[currentOffset] = averageTable[xrealoffset + i];
+                        xSourceTable[currentOffset] = Math.Min(width_1, Math.Max(0, xOffset + i)) * 3;
                     }
                 });
 
@@ -2497,14 +2497,14 @@ namespace Zalvovex.Core
                         float R = 0, G = 0, B = 0;
                         for (int i = 0; i < averageMaxLen; i++)
                         {
-                            var magico = offsetY + i;
-                            var magicoffsetY = ySourceTable[magico];
-                            var magicyo = yCoffTable[magico];
+                            var yTableOffset = offsetY + i;
+                            var ySourceOffset = ySourceTable[yTableOffset];
+                            var yCoff = yCoffTable[yTableOffset];
                             for (int j = 0; j < averageMaxLen; j++)
                             {
-                                var magicx = offsetX + j;
-                                var averagePixOffset = magicoffsetY + xSourceTable[magicx];
-                                var surf = xCoffTable[magicx] * magicyo;
+                                var xTableOffset = offsetX + j;
+                                var averagePixOffset = ySourceOffset + xSourceTable[xTableOffset];
+                                var surf = xCoffTable[xTableOffset] * yCoff;
                                 // Labels are swapped relative to Data's R-first order. Since the
                                 // channels are written back to the same slots, the data is
                                 // unaffected.
@@ -2667,10 +2667,10 @@ namespace Zalvovex.Core
                         {
                             // The vignette radius is measured from the green channel's sample
                             // position.
-                            var hypotenuse = gsourceOffsetX - halfWidthF;
-                            var edge = gsourceOffsetY - halfHeightF;
-                            var sqrt = (float)Math.Sqrt(hypotenuse * hypotenuse + edge * edge);
-                            var radiusN = sqrt - vignetteStartRadius;
+                            var dx = gsourceOffsetX - halfWidthF;
+                            var dy = gsourceOffsetY - halfHeightF;
+                            var distance = (float)Math.Sqrt(dx * dx + dy * dy);
+                            var radiusN = distance - vignetteStartRadius;
                             if (radiusN > 0)
                             {
                                 var radiusNValu = radiusN * radiusN * vignetteCoff + 1;
