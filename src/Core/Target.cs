@@ -80,9 +80,9 @@ namespace Zalvovex.Core
             // One row per valid patch, so ValidNumber must equal the number of Valid cells. Fewer
             // than nine rows leaves the nine coefficients underdetermined.
             MatrixDouble aMatrix = new MatrixDouble(Chart.ValidNumber, PolynomialNumber);
-            MatrixDouble bRMatrix = new MatrixDouble(Chart.ValidNumber, 1);
-            MatrixDouble bGMatrix = new MatrixDouble(Chart.ValidNumber, 1);
-            MatrixDouble bBMatrix = new MatrixDouble(Chart.ValidNumber, 1);
+            MatrixDouble bXMatrix = new MatrixDouble(Chart.ValidNumber, 1);
+            MatrixDouble bYMatrix = new MatrixDouble(Chart.ValidNumber, 1);
+            MatrixDouble bZMatrix = new MatrixDouble(Chart.ValidNumber, 1);
             int index = 0;
             for (int row = 0; row < Chart.Row; row++) {
                 for (int column = 0; column < Chart.Column; column++) {
@@ -101,18 +101,16 @@ namespace Zalvovex.Core
                         aMatrix.SetElement(index, 7, g*g);
                         aMatrix.SetElement(index, 8, b*b);
                         XyzD65 xyz = Chart[row, column].Lab.ToXyz50().ToXyz65();
-                        // Despite their names, the R, G and B matrices hold the X, Y and Z
-                        // targets.
-                        bRMatrix.SetElement(index, 0, xyz.XC);
-                        bGMatrix.SetElement(index, 0, xyz.YC);
-                        bBMatrix.SetElement(index, 0, xyz.ZC);
+                        bXMatrix.SetElement(index, 0, xyz.XC);
+                        bYMatrix.SetElement(index, 0, xyz.YC);
+                        bZMatrix.SetElement(index, 0, xyz.ZC);
                         index++;
                     }
                 }
             }
-            double[] AX = GetListCoff(aMatrix, bRMatrix);
-            double[] AY = GetListCoff(aMatrix, bGMatrix);
-            double[] AZ = GetListCoff(aMatrix, bBMatrix);
+            double[] AX = GetCoefficients(aMatrix, bXMatrix);
+            double[] AY = GetCoefficients(aMatrix, bYMatrix);
+            double[] AZ = GetCoefficients(aMatrix, bZMatrix);
             CAT = new double[3, PolynomialNumber];
             for (int i=0;i< PolynomialNumber; i++) {
                 CAT[0, i] = AX[i];
@@ -150,14 +148,14 @@ namespace Zalvovex.Core
             return new XyzD65(X, Y, Z);
         }
 
-        static double[] GetListCoff(MatrixDouble aMatrix, MatrixDouble bMatrix) {
+        static double[] GetCoefficients(MatrixDouble aMatrix, MatrixDouble bMatrix) {
             LEquations le = new LEquations(aMatrix, bMatrix);
-            MatrixDouble x = new MatrixDouble();
-            MatrixDouble SO = new MatrixDouble();
-            MatrixDouble n = new MatrixDouble();
-            MatrixDouble Ginv = new MatrixDouble();
-            le.GetRootsetGinv(Ginv, x, SO, n, 1e-18);
-            return Ginv.GetData();
+            MatrixDouble ap = new MatrixDouble();
+            MatrixDouble u = new MatrixDouble();
+            MatrixDouble v = new MatrixDouble();
+            MatrixDouble result = new MatrixDouble();
+            le.GetRootsetGinv(result, ap, u, v, 1e-18);
+            return result.GetData();
         }
 
         static Ipt GetIPT(RawRgb rawRGB,double[] RGB2LMS) {
@@ -189,7 +187,7 @@ namespace Zalvovex.Core
         /// is applied, and CAT is replaced.
         /// </summary>
         public void MakeInvCorr(double[] rgb2Lms) {
-            MatrixDouble aMatrix = new MatrixDouble(Chart.ValidNumber, 9);
+            MatrixDouble aMatrix = new MatrixDouble(Chart.ValidNumber, PolynomialNumber);
             MatrixDouble bIMatrix = new MatrixDouble(Chart.ValidNumber, 1);
             MatrixDouble bPMatrix = new MatrixDouble(Chart.ValidNumber, 1);
             MatrixDouble bTMatrix = new MatrixDouble(Chart.ValidNumber, 1);
@@ -215,11 +213,11 @@ namespace Zalvovex.Core
                     }
                 }
             }
-            double[] AX = GetListCoff(aMatrix, bIMatrix);
-            double[] AY = GetListCoff(aMatrix, bPMatrix);
-            double[] AZ = GetListCoff(aMatrix, bTMatrix);
-            CAT = new double[3, 9];
-            for (int i = 0; i < 9; i++) {
+            double[] AX = GetCoefficients(aMatrix, bIMatrix);
+            double[] AY = GetCoefficients(aMatrix, bPMatrix);
+            double[] AZ = GetCoefficients(aMatrix, bTMatrix);
+            CAT = new double[3, PolynomialNumber];
+            for (int i = 0; i < PolynomialNumber; i++) {
                 CAT[0, i] = AX[i];
                 CAT[1, i] = AY[i];
                 CAT[2, i] = AZ[i];
