@@ -32,19 +32,19 @@ namespace Zalvovex.Core
             }
         }
 
-        public void AddThumbnail(Thumbnail thumbnial)
+        public void AddThumbnail(Thumbnail thumbnail)
         {
             // Insert before the first existing thumbnail that sorts after the new one, keeping the
             // panel ordered by CompareInfo.
             int i = 0;
             for (; i < ContPanel.Children.Count; i++)
-                if (thumbnial.Photo.Info.CompareInfo((ContPanel.Children[i] as Thumbnail).Photo.Info) < 0)
+                if (thumbnail.Photo.Info.CompareInfo((ContPanel.Children[i] as Thumbnail).Photo.Info) < 0)
                     break;
-            ContPanel.Children.Insert(i, thumbnial);
+            ContPanel.Children.Insert(i, thumbnail);
 
             // A thumbnail takes the reference photo's category, or none in the panel without a
             // reference.
-            thumbnial.Photo.SetCat(TargetPhoto == null ? null : TargetPhoto.Target.GetCat());
+            thumbnail.Photo.SetCat(TargetPhoto == null ? null : TargetPhoto.Target.GetCat());
         }
 
         /// <summary>
