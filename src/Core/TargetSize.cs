@@ -72,13 +72,13 @@ namespace Zalvovex.Core
             }
             else return false;
         }
-        public static bool operator ==(TargetSize Buffer_TargetSize, TargetSize CompareItem)
+        public static bool operator ==(TargetSize a, TargetSize b)
         {
-            return Buffer_TargetSize.Equals(CompareItem);
+            return a.Equals(b);
         }
-        public static bool operator !=(TargetSize Buffer_TargetSize, TargetSize CompareItem)
+        public static bool operator !=(TargetSize a, TargetSize b)
         {
-            return !Buffer_TargetSize.Equals(CompareItem);
+            return !a.Equals(b);
         }
     }
 }
