@@ -516,7 +516,7 @@ namespace Zalvovex.Core
             squareList.Sort(Square.AreaComparer);
 
             //find corr
-            double derivative = Tool.GetSaftFloat(8);
+            double maxDistanceFactor = Tool.GetSaftFloat(8);
             foreach (Square sq in squareList)
             {
                 // Candidates must lie strictly between 75% and 125% of this area. For an area of
@@ -526,7 +526,7 @@ namespace Zalvovex.Core
                 // (Width + Height) / 2 is integer division before scaling. For 21x20 this gives 20
                 // * 0.75 = 15 pixels as the smallest gap allowed between centers.
                 double minDistance = (sq.Width + sq.Height) / 2 * 0.75;
-                double maxDistance = (sq.Width + sq.Height) / 2 * derivative;
+                double maxDistance = (sq.Width + sq.Height) / 2 * maxDistanceFactor;
                 // Cheap box test first. The exact distance is computed only for squares inside it.
                 double minX = sq.CenterX - maxDistance, maxX = sq.CenterX + maxDistance;
                 double minY = sq.CenterY - maxDistance, maxY = sq.CenterY + maxDistance;
@@ -740,7 +740,7 @@ namespace Zalvovex.Core
             }
 
             // Minimum share of the grid's bounding rectangle that linked squares must fill.
-            double luckAreaLimit = Tool.GetSaftFloat(7);
+            double minFillRatio = Tool.GetSaftFloat(7);
             foreach (List<Square> corrSquareList in patchSquareList)
             {
                 //Set cordinate
@@ -809,7 +809,7 @@ namespace Zalvovex.Core
                 int validDimX = maxPreX - minPreX + 1;
                 // Example: 20 placed squares in a 5x6 rectangle is a fill of 0.67. If that is
                 // below the limit, the group is dropped.
-                if ((double)validPointNo / (double)(validDimX * validDimY) < luckAreaLimit)
+                if ((double)validPointNo / (double)(validDimX * validDimY) < minFillRatio)
                 {
                     continue;
                 }
@@ -829,13 +829,13 @@ namespace Zalvovex.Core
                 for (int retry = 0; retry < 3; retry++)
                 {
                     //Interpolation
-                    bool homo = false;
+                    bool hasHole = false;
                     foreach (Square sq in cutPatchArray)
                     {
                         //Have a hole.
                         if (sq == null)
                         {
-                            homo = true;
+                            hasHole = true;
                         }
                         else
                         {
@@ -847,7 +847,7 @@ namespace Zalvovex.Core
                     }
 
                     //No need to interpolation.
-                    if (!homo)
+                    if (!hasHole)
                     {
                         break;
                     }
@@ -860,20 +860,11 @@ namespace Zalvovex.Core
                             {
                                 // For the hole, find the nearest and second-nearest anchors on
                                 // each side along its row and along its column.
-                                int leftX = -1, rightX = -1,
-                                    leftRightX = -1, rightRightX = -1, upY = -1, downY = -1,
+                                int leftLeftX = -1, leftX = -1,
+                                    rightX = -1, rightRightX = -1, upY = -1, downY = -1,
                                     upUpY = -1, downDownY = -1;
 
                                 for (int i = dimX - 1; i >= 0; i--)
-                                {
-                                    if (cutPatchArray[dimY, i] != null &&
-                                        cutPatchArray[dimY, i].Flag)
-                                    {
-                                        rightX = i;
-                                        break;
-                                    }
-                                }
-                                for (int i = rightX - 1; i >= 0; i--)
                                 {
                                     if (cutPatchArray[dimY, i] != null &&
                                         cutPatchArray[dimY, i].Flag)
@@ -882,16 +873,25 @@ namespace Zalvovex.Core
                                         break;
                                     }
                                 }
+                                for (int i = leftX - 1; i >= 0; i--)
+                                {
+                                    if (cutPatchArray[dimY, i] != null &&
+                                        cutPatchArray[dimY, i].Flag)
+                                    {
+                                        leftLeftX = i;
+                                        break;
+                                    }
+                                }
                                 for (int i = dimX + 1; i < validDimX; i++)
                                 {
                                     if (cutPatchArray[dimY, i] != null &&
                                         cutPatchArray[dimY, i].Flag)
                                     {
-                                        leftRightX = i;
+                                        rightX = i;
                                         break;
                                     }
                                 }
-                                for (int i = leftRightX + 1; i < validDimX; i++)
+                                for (int i = rightX + 1; i < validDimX; i++)
                                 {
                                     if (cutPatchArray[dimY, i] != null &&
                                         cutPatchArray[dimY, i].Flag)
@@ -938,42 +938,25 @@ namespace Zalvovex.Core
                                 }
 
                                 //x find
-                                int preX = -1, preEndX = -1, preY = -1,
-                                    preEndY = -1, preArray = -1, preEndArray = -1,
-                                    interpolationX = -1;
+                                int startRow = -1, endRow = -1, preY = -1,
+                                    endColumn = -1, preArray = -1, preEndArray = -1,
+                                    startColumn = -1;
                                 // Six options: between the two nearest anchors, or extrapolating
                                 // from two anchors on one side, in either row or column.
                                 // Extrapolation costs twice the hole's distance to the far anchor,
                                 // and the cheapest option wins.
                                 int mindis = int.MaxValue;
 
-                                if (rightX >= 0 && leftRightX >= 0)
-                                {
-                                    int tempup = leftRightX - rightX;
-                                    if (mindis > tempup)
-                                    {
-                                        mindis = tempup;
-                                        interpolationX = rightX;
-                                        preX = dimY;
-                                        preEndY = leftRightX;
-                                        preEndX = dimY;
-
-                                        preArray = rightX;
-                                        preEndArray = leftRightX;
-                                        preY = dimX;
-                                    }
-                                }
-
                                 if (leftX >= 0 && rightX >= 0)
                                 {
-                                    int tempup = (dimX - leftX) * 2;
+                                    int tempup = rightX - leftX;
                                     if (mindis > tempup)
                                     {
                                         mindis = tempup;
-                                        interpolationX = leftX;
-                                        preX = dimY;
-                                        preEndY = rightX;
-                                        preEndX = dimY;
+                                        startColumn = leftX;
+                                        startRow = dimY;
+                                        endColumn = rightX;
+                                        endRow = dimY;
 
                                         preArray = leftX;
                                         preEndArray = rightX;
@@ -981,18 +964,35 @@ namespace Zalvovex.Core
                                     }
                                 }
 
-                                if (leftRightX >= 0 && rightRightX >= 0)
+                                if (leftLeftX >= 0 && leftX >= 0)
+                                {
+                                    int tempup = (dimX - leftLeftX) * 2;
+                                    if (mindis > tempup)
+                                    {
+                                        mindis = tempup;
+                                        startColumn = leftLeftX;
+                                        startRow = dimY;
+                                        endColumn = leftX;
+                                        endRow = dimY;
+
+                                        preArray = leftLeftX;
+                                        preEndArray = leftX;
+                                        preY = dimX;
+                                    }
+                                }
+
+                                if (rightX >= 0 && rightRightX >= 0)
                                 {
                                     int tempup = (rightRightX - dimX) * 2;
                                     if (mindis > tempup)
                                     {
                                         mindis = tempup;
-                                        interpolationX = leftRightX;
-                                        preX = dimY;
-                                        preEndY = rightRightX;
-                                        preEndX = dimY;
+                                        startColumn = rightX;
+                                        startRow = dimY;
+                                        endColumn = rightRightX;
+                                        endRow = dimY;
 
-                                        preArray = leftRightX;
+                                        preArray = rightX;
                                         preEndArray = rightRightX;
                                         preY = dimX;
                                     }
@@ -1005,10 +1005,10 @@ namespace Zalvovex.Core
                                     if (mindis > tempup)
                                     {
                                         mindis = tempup;
-                                        interpolationX = dimX;
-                                        preX = upY;
-                                        preEndY = dimX;
-                                        preEndX = downY;
+                                        startColumn = dimX;
+                                        startRow = upY;
+                                        endColumn = dimX;
+                                        endRow = downY;
 
                                         preArray = upY;
                                         preEndArray = downY;
@@ -1021,10 +1021,10 @@ namespace Zalvovex.Core
                                     if (mindis > tempup)
                                     {
                                         mindis = tempup;
-                                        interpolationX = dimX;
-                                        preX = upUpY;
-                                        preEndY = dimX;
-                                        preEndX = upY;
+                                        startColumn = dimX;
+                                        startRow = upUpY;
+                                        endColumn = dimX;
+                                        endRow = upY;
 
                                         preArray = upUpY;
                                         preEndArray = upY;
@@ -1038,10 +1038,10 @@ namespace Zalvovex.Core
                                     if (mindis > tempup)
                                     {
                                         mindis = tempup;
-                                        interpolationX = dimX;
-                                        preX = downY;
-                                        preEndY = dimX;
-                                        preEndX = downDownY;
+                                        startColumn = dimX;
+                                        startRow = downY;
+                                        endColumn = dimX;
+                                        endRow = downDownY;
 
                                         preArray = downY;
                                         preEndArray = downDownY;
@@ -1054,17 +1054,17 @@ namespace Zalvovex.Core
                                 {
                                     //middle.
                                     double tempCenterX = Tool.GetRangeValue(preArray, preEndArray, preY,
-                                        cutPatchArray[preX, interpolationX].CenterX,
-                                        cutPatchArray[preEndX, preEndY].CenterX);
+                                        cutPatchArray[startRow, startColumn].CenterX,
+                                        cutPatchArray[endRow, endColumn].CenterX);
                                     double tempCenterY = Tool.GetRangeValue(preArray, preEndArray, preY,
-                                        cutPatchArray[preX, interpolationX].CenterY,
-                                        cutPatchArray[preEndX, preEndY].CenterY);
+                                        cutPatchArray[startRow, startColumn].CenterY,
+                                        cutPatchArray[endRow, endColumn].CenterY);
                                     int width = (int)Tool.GetRangeValue(preArray, preEndArray, preY,
-                                        cutPatchArray[preX, interpolationX].Width,
-                                        cutPatchArray[preEndX, preEndY].Width);
+                                        cutPatchArray[startRow, startColumn].Width,
+                                        cutPatchArray[endRow, endColumn].Width);
                                     int height = (int)Tool.GetRangeValue(preArray, preEndArray, preY,
-                                        cutPatchArray[preX, interpolationX].Height,
-                                        cutPatchArray[preEndX, preEndY].Height);
+                                        cutPatchArray[startRow, startColumn].Height,
+                                        cutPatchArray[endRow, endColumn].Height);
 
                                     // Only the middle part of the estimated square is sampled, a
                                     // window of width/3 on each side. Example: width 30 gives a
