@@ -938,8 +938,8 @@ namespace Zalvovex.Core
                                 }
 
                                 //x find
-                                int startRow = -1, endRow = -1, preY = -1,
-                                    endColumn = -1, preArray = -1, preEndArray = -1,
+                                int startRow = -1, endRow = -1, holePos = -1,
+                                    endColumn = -1, startPos = -1, endPos = -1,
                                     startColumn = -1;
                                 // Six options: between the two nearest anchors, or extrapolating
                                 // from two anchors on one side, in either row or column.
@@ -958,9 +958,9 @@ namespace Zalvovex.Core
                                         endColumn = rightX;
                                         endRow = dimY;
 
-                                        preArray = leftX;
-                                        preEndArray = rightX;
-                                        preY = dimX;
+                                        startPos = leftX;
+                                        endPos = rightX;
+                                        holePos = dimX;
                                     }
                                 }
 
@@ -975,9 +975,9 @@ namespace Zalvovex.Core
                                         endColumn = leftX;
                                         endRow = dimY;
 
-                                        preArray = leftLeftX;
-                                        preEndArray = leftX;
-                                        preY = dimX;
+                                        startPos = leftLeftX;
+                                        endPos = leftX;
+                                        holePos = dimX;
                                     }
                                 }
 
@@ -992,9 +992,9 @@ namespace Zalvovex.Core
                                         endColumn = rightRightX;
                                         endRow = dimY;
 
-                                        preArray = rightX;
-                                        preEndArray = rightRightX;
-                                        preY = dimX;
+                                        startPos = rightX;
+                                        endPos = rightRightX;
+                                        holePos = dimX;
                                     }
                                 }
 
@@ -1010,9 +1010,9 @@ namespace Zalvovex.Core
                                         endColumn = dimX;
                                         endRow = downY;
 
-                                        preArray = upY;
-                                        preEndArray = downY;
-                                        preY = dimY;
+                                        startPos = upY;
+                                        endPos = downY;
+                                        holePos = dimY;
                                     }
                                 }
                                 if (upUpY >= 0 && upY >= 0)
@@ -1026,9 +1026,9 @@ namespace Zalvovex.Core
                                         endColumn = dimX;
                                         endRow = upY;
 
-                                        preArray = upUpY;
-                                        preEndArray = upY;
-                                        preY = dimY;
+                                        startPos = upUpY;
+                                        endPos = upY;
+                                        holePos = dimY;
                                     }
                                 }
 
@@ -1043,26 +1043,26 @@ namespace Zalvovex.Core
                                         endColumn = dimX;
                                         endRow = downDownY;
 
-                                        preArray = downY;
-                                        preEndArray = downDownY;
-                                        preY = dimY;
+                                        startPos = downY;
+                                        endPos = downDownY;
+                                        holePos = dimY;
                                     }
                                 }
 
                                 //array
-                                if (preY >= 0)
+                                if (holePos >= 0)
                                 {
                                     //middle.
-                                    double tempCenterX = Tool.GetRangeValue(preArray, preEndArray, preY,
+                                    double tempCenterX = Tool.GetRangeValue(startPos, endPos, holePos,
                                         cutPatchArray[startRow, startColumn].CenterX,
                                         cutPatchArray[endRow, endColumn].CenterX);
-                                    double tempCenterY = Tool.GetRangeValue(preArray, preEndArray, preY,
+                                    double tempCenterY = Tool.GetRangeValue(startPos, endPos, holePos,
                                         cutPatchArray[startRow, startColumn].CenterY,
                                         cutPatchArray[endRow, endColumn].CenterY);
-                                    int width = (int)Tool.GetRangeValue(preArray, preEndArray, preY,
+                                    int width = (int)Tool.GetRangeValue(startPos, endPos, holePos,
                                         cutPatchArray[startRow, startColumn].Width,
                                         cutPatchArray[endRow, endColumn].Width);
-                                    int height = (int)Tool.GetRangeValue(preArray, preEndArray, preY,
+                                    int height = (int)Tool.GetRangeValue(startPos, endPos, holePos,
                                         cutPatchArray[startRow, startColumn].Height,
                                         cutPatchArray[endRow, endColumn].Height);
 
