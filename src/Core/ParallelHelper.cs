@@ -10,7 +10,7 @@ namespace Zalvovex.Core {
             Func<TLocal> localInit, Func<int, TLocal, TLocal> body) {
             // Parallel.For runs bodies on pool threads, so the caller's priority is captured here
             // and applied to each worker in localInit.
-            ThreadPriority parnetThreadPriority = System.Threading.Thread.CurrentThread.Priority;
+            ThreadPriority parentThreadPriority = System.Threading.Thread.CurrentThread.Priority;
             Thread parentThread = System.Threading.Thread.CurrentThread;
 
             return Parallel.For<TLocal>(fromInclusive, toExclusive,
@@ -18,7 +18,7 @@ namespace Zalvovex.Core {
                     // localInit runs once per worker task, so the priority is set once per thread
                     // rather than per index; localFinally gives a pool thread back its Normal
                     // priority.
-                    System.Threading.Thread.CurrentThread.Priority = parnetThreadPriority;
+                    System.Threading.Thread.CurrentThread.Priority = parentThreadPriority;
                     return localInit();
                 },
                 (index, po, local) => {
@@ -30,12 +30,12 @@ namespace Zalvovex.Core {
 
         public static ParallelLoopResult For<TLocal>(int fromInclusive, int toExclusive,
             Func<TLocal> localInit, Func<int, TLocal, TLocal> body, Action<TLocal> final) {
-            ThreadPriority parnetThreadPriority = System.Threading.Thread.CurrentThread.Priority;
+            ThreadPriority parentThreadPriority = System.Threading.Thread.CurrentThread.Priority;
             Thread parentThread = System.Threading.Thread.CurrentThread;
 
             return Parallel.For<TLocal>(fromInclusive, toExclusive,
                 () => {
-                    System.Threading.Thread.CurrentThread.Priority = parnetThreadPriority;
+                    System.Threading.Thread.CurrentThread.Priority = parentThreadPriority;
                     return localInit();
                 },
                 (index, po, local) => {
@@ -46,19 +46,19 @@ namespace Zalvovex.Core {
         }
 
         public static ParallelLoopResult For(int fromInclusive, int toExclusive, Action<int> body) {
-            ThreadPriority parnetThreadPriority = System.Threading.Thread.CurrentThread.Priority;
+            ThreadPriority parentThreadPriority = System.Threading.Thread.CurrentThread.Priority;
             Thread parentThread = System.Threading.Thread.CurrentThread;
 
             // At Normal priority no adjustment is needed, so the plain overload avoids the
             // per-task local state.
-            if (parnetThreadPriority == ThreadPriority.Normal) {
+            if (parentThreadPriority == ThreadPriority.Normal) {
                 //Change Nothing Using Normal Function
                 return Parallel.For(fromInclusive, toExclusive, body);
             } else {
                 //Adapt Child Threads Priority
                 return Parallel.For<int>(fromInclusive, toExclusive,
                     () => {
-                        System.Threading.Thread.CurrentThread.Priority = parnetThreadPriority;
+                        System.Threading.Thread.CurrentThread.Priority = parentThreadPriority;
                         // The int local carries no data; it exists only so localInit can set the
                         // priority.
                         return 0;
@@ -82,12 +82,12 @@ namespace Zalvovex.Core {
         /// <param name="height">范围</param>
         public static int[] GetThreadArray(int height) {
             // Rows are split evenly by core count; the remainder goes to no start entry. For
-            // example, height 10 on 4 cores gives avergHeight 2 and starts 0, 2, 4, 6.
+            // example, height 10 on 4 cores gives averageHeight 2 and starts 0, 2, 4, 6.
             int processorCount = Environment.ProcessorCount;
-            int avergHeight = height / processorCount;
+            int averageHeight = height / processorCount;
             int[] array = new int[processorCount];
             for (int i = 0; i < processorCount; i++) {
-                array[i] = avergHeight * i;
+                array[i] = averageHeight * i;
             }
             return array;
         }
