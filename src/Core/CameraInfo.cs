@@ -199,13 +199,13 @@ namespace Zalvovex.Core {
         /// The three cache names share one hash and differ only by extension. Hex output keeps them
         /// free of a minus sign even when the hash is negative.
         /// </summary>
-        public string TargetThumbnialName {
+        public string TargetThumbnailName {
             get {
                 return string.Format(CultureInfo.InvariantCulture, "{0:X}.tcb", FileHashCode);
             }
         }
         
-        public string ThumbnialName {
+        public string ThumbnailName {
             get {
                 return string.Format(CultureInfo.InvariantCulture, "{0:X}.jpg", FileHashCode);
             }
@@ -521,17 +521,17 @@ namespace Zalvovex.Core {
                 "/ifd/exif/subifd:{ushort=40965}/subifd:{ushort=1}",
             };
 
-            var Profiles = ColorSpace.UnknownRgb;
+            var colorSpace = ColorSpace.UnknownRgb;
             foreach (string query in profileQueries) {
                 object val = QueryMetadata(query, meta);
                 String sval = val as String;
                 if (sval != null) {
                     if (sval.Equals("R98")) {
-                        Profiles = ColorSpace.Srgb;
+                        colorSpace = ColorSpace.Srgb;
                         break;
                     }
                     else if (sval.Equals("R03")) {
-                        Profiles = ColorSpace.AdobeRgb;
+                        colorSpace = ColorSpace.AdobeRgb;
                         break;
                     }
                 }
@@ -552,7 +552,7 @@ namespace Zalvovex.Core {
                 }
             }
 
-            return Profiles;
+            return colorSpace;
         }
         
         /// <summary>
@@ -573,9 +573,9 @@ namespace Zalvovex.Core {
         /// uint.MaxValue/value, the low 32 bits hold the numerator. Example: 2.0 gives denominator
         /// 2147483647 and numerator 4294967294.
         /// </summary>
-        public static ulong GetExitUInt64(double value) {
+        public static ulong GetExifUInt64(double value) {
             ulong ul = (ulong)(((Int64)(UInt32.MaxValue)) / value);
-            ulong low = (((ulong)((ulong)(ul * value))) & 0xffffffff);
+            ulong low = (((ulong)(ul * value)) & 0xffffffff);
             ulong high = (ul << 32);
             return (low | high);
         }
@@ -584,9 +584,9 @@ namespace Zalvovex.Core {
         /// Same layout as Rational.ToUInt64: av is the numerator in the low half and bv the
         /// denominator in the high half.
         /// </summary>
-        public static ulong GetExitUInt64(int av, int bv) {
-            ulong low = (((ulong)((ulong)av)) & 0xffffffff);
-            ulong high = (((ulong)((ulong)bv)) << 32);
+        public static ulong GetExifUInt64(int av, int bv) {
+            ulong low = (((ulong)av) & 0xffffffff);
+            ulong high = (((ulong)bv) << 32);
             return (low | high);
         }
         
