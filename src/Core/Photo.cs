@@ -35,8 +35,7 @@ namespace Zalvovex.Core {
         {
             // The hash mixes path, size and write time, so a file rewritten in place gets a new
             // hash.
-            int hash = ((Info.FullName.GetHashCode() * 33 + Info.Length.GetHashCode()) * 33 + Info.LastWriteTimeUtc.GetHashCode());
-            return hash;
+            return ((Info.FullName.GetHashCode() * 33 + Info.Length.GetHashCode()) * 33 + Info.LastWriteTimeUtc.GetHashCode());
         }
         public string NameString
         {
@@ -132,8 +131,7 @@ namespace Zalvovex.Core {
 								-0.2280, 0.0000, 0.0612,
 								 0.0000, 0.0000,  0.9184};
                 matrix1[4] = Tool.GetSaftFloat(1);
-                double[] rgb2lmsMatrix1 = matrix1;
-                double[] rgb2lmsMatrix_t = Tool.Matrix33Mul33(rgb2lmsMatrix1, t);
+                double[] rgb2lmsMatrix_t = Tool.Matrix33Mul33(matrix1, t);
 
 
                 ColorSpace cs = this.Info.Profiles;
@@ -147,8 +145,7 @@ namespace Zalvovex.Core {
 										 0.0000, 0.0000,  0.0000};
                         rgb2lmsMatrix[8] = Tool.GetSaftFloat(11);
                         double[] x0 = Tool.Matrix33Mul33(rgb2lmsMatrix, t);
-                        var rc1 = Info.GetCamMul();
-                        double[] rc_inv = Tool.FloatMatrix2DoubleMatrix(rc1);
+                        double[] rc_inv = Tool.FloatMatrix2DoubleMatrix(Info.GetCamMul());
                         matrix = Tool.Matrix33Mul33(x0, rc_inv);
                         break;
                     case ColorSpace.AdobeRgb:
@@ -220,7 +217,7 @@ namespace Zalvovex.Core {
                     // The key hashes the file and every geometry or lens setting that affects the
                     // resized image. A decode and resize happen only when it differs from the key
                     // currently on the GPU surface.
-                    int curidx = (((((((((((((Info.FullName.GetHashCode() * 33 + preset.CARedCyan.GetHashCode()) * 33 +
+                    int surfaceKey = (((((((((((((Info.FullName.GetHashCode() * 33 + preset.CARedCyan.GetHashCode()) * 33 +
                         preset.CAGreenPink.GetHashCode()) * 33 +
                         preset.CABlueYellow.GetHashCode()) * 33 +
                         targetRect.XP) * 33 +
@@ -235,7 +232,7 @@ namespace Zalvovex.Core {
 						+ preset.DarkStrengthParameter.GetHashCode()) * 33
 						+ preset.DarkCenterParameter.GetHashCode();
                     bool isChanged = false;
-                    if (DllProxy.CurSurfaceKey != curidx)
+                    if (DllProxy.CurSurfaceKey != surfaceKey)
                     {
                         lastFullSizeImage = FloatImage.Create(Info, false, false);
                         lastResizeImage = lastFullSizeImage.Resize(preset.CARedCyan, preset.CAGreenPink, preset.CABlueYellow, targetRect.XP, targetRect.YP, targetRect.Width, targetRect.Height, targetRect.Scale, surfaceRotate,
@@ -269,7 +266,7 @@ namespace Zalvovex.Core {
                         // The source is uploaded and the key stored only after every change, so an
                         // unchanged image is not sent again.
                         DllProxy.SetEffectSource(lastResizeImage, isFit);
-                        DllProxy.CurSurfaceKey = curidx;
+                        DllProxy.CurSurfaceKey = surfaceKey;
                     }
                     int catkey = 0;
                     double[] cat = null;
@@ -278,12 +275,12 @@ namespace Zalvovex.Core {
                         // The 3x9 chart matrix is repacked row-interleaved into 27 values. Its
                         // hash lets the GPU side skip re-uploading an unchanged matrix.
                         cat = new double[9 * 3];
-                        var curret = preset.GetCat();
+                        var presetCat = preset.GetCat();
                         for (int type = 0; type < 3; type++)
                         {
                             for (int ji = 0; ji < 9; ji++)
                             {
-                                cat[ji * 3 + type] = curret[type, ji];
+                                cat[ji * 3 + type] = presetCat[type, ji];
                             }
                         }
                         catkey = Tool.DoubleHash(cat);
@@ -425,9 +422,9 @@ namespace Zalvovex.Core {
         }
 
 
-        public Photo(CameraInfo camearInfo)
+        public Photo(CameraInfo cameraInfo)
         {
-            Info = camearInfo;
+            Info = cameraInfo;
             ConfigInfo = new CI();
         }
 
@@ -695,9 +692,9 @@ namespace Zalvovex.Core {
             // The colour space must be set before any GetRgb2Lms call, because the matrix choice
             // depends on it.
             Info.Profiles = Tool.GetColorSpace(Info.FullName);
-            var ds = DateTime.Now;
+            var decodeStart = DateTime.Now;
 			FloatImage full = FloatImage.Create(Info, isFast, true);
-            var dse = (DateTime.Now - ds).Duration();
+            var decodeTime = (DateTime.Now - decodeStart).Duration();
             FloatImage fit = full.Resize(1024, 1024);
 
             FloatImage smallImg = full.Resize(256, 256);
@@ -820,7 +817,7 @@ namespace Zalvovex.Core {
             }
             // IsFill marks that the automatic values above have been computed for this photo.
             Info.IsFill = true;
-            return dse;
+            return decodeTime;
         }
     }
 
