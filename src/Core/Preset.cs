@@ -449,17 +449,15 @@ namespace Zalvovex.Core {
 			}
 
 			// Both lists are measured first so every row can use the widest entry, aligning the
-			// columns. The variable names are swapped relative to what they measure: maxValueWidth
-			// holds the name column width and maxNameWidth the value column width, and they are
-			// used consistently that way below.
-			double maxValueWidth = Double.MinValue;
+			// columns.
 			double maxNameWidth = Double.MinValue;
+			double maxValueWidth = Double.MinValue;
 			for (int i = 0; i < nameList.Count; i++) {
 				nameList[i].Measure(Macro.MaxSize);
 				valueList[i].Measure(Macro.MaxSize);
 
-				maxValueWidth = Math.Max(nameList[i].DesiredSize.Width, maxValueWidth);
-				maxNameWidth = Math.Max(valueList[i].DesiredSize.Width, maxNameWidth);
+				maxNameWidth = Math.Max(nameList[i].DesiredSize.Width, maxNameWidth);
+				maxValueWidth = Math.Max(valueList[i].DesiredSize.Width, maxValueWidth);
 			}
 
 			StackPanel all = new StackPanel();
@@ -471,8 +469,8 @@ namespace Zalvovex.Core {
 				// Names are right-aligned against the value column with a 5 px gap.
 				nameList[i].TextAlignment = TextAlignment.Right;
 				nameList[i].Margin = new Thickness(0, 0, 5, 0);
-				nameList[i].Width = maxValueWidth;
-				valueList[i].Width = maxNameWidth;
+				nameList[i].Width = maxNameWidth;
+				valueList[i].Width = maxValueWidth;
 
 				one.Children.Add(nameList[i]);
 				one.Children.Add(valueList[i]);
