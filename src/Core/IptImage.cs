@@ -28,18 +28,18 @@ namespace Zalvovex.Core
 		public BitmapSource ToBgr32()
 		{
 			// The fourth byte of each pixel stays 0. Bgr32 ignores it.
-			byte[] argb = new byte[Width * Height * 4];
+			byte[] pixels = new byte[Width * Height * 4];
 			for (int i = 0; i < Width * Height; i++)
 			{
 				// Each pixel goes from IPT to XYZ (D65) and then to sRGB, with 8-bit channels
 				// written in B, G, R order.
 				var rgb = iptData[i].ToXyz65().ToSrgb();
 				int j = i * 4;
-				argb[j] = rgb.B8;
-				argb[j + 1] = rgb.G8;
-				argb[j + 2] = rgb.R8;
+				pixels[j] = rgb.B8;
+				pixels[j + 1] = rgb.G8;
+				pixels[j + 2] = rgb.R8;
 			}
-			return BitmapSource.Create(Width, Height, 96, 96, PixelFormats.Bgr32, null, argb, Width * 4);
+			return BitmapSource.Create(Width, Height, 96, 96, PixelFormats.Bgr32, null, pixels, Width * 4);
 		}
 	}
 }
