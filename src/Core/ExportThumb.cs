@@ -17,8 +17,8 @@ namespace Zalvovex.Core
             this.Width = Macro.ThumbnailWidth;
             this.Margin = Macro.ThumbnailMargin;
             this.VerticalAlignment = VerticalAlignment.Center;
-            ExactImage ct = new ExactImage(thumb.Photo.Info.Thumbnail);
-            this.Children.Add(ct);
+            ExactImage image = new ExactImage(thumb.Photo.Info.Thumbnail);
+            this.Children.Add(image);
 
             DockPanel dockPanel = new DockPanel();
             dockPanel.Margin = new Thickness(0, 6, 0, 0);
