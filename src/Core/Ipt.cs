@@ -67,8 +67,8 @@ namespace Zalvovex.Core
         /// Euclidean distance between two colors in the P–T plane; intensity is ignored. Example:
         /// (P, T) of (3, 0) and (0, 4) gives 5.
         /// </summary>
-        public double CA(Ipt bv){
-            return Math.Sqrt(Math.Pow(this.PC-bv.PC,2.0)+Math.Pow(this.TC-bv.TC,2.0));
+        public double CA(Ipt other){
+            return Math.Sqrt(Math.Pow(this.PC-other.PC,2.0)+Math.Pow(this.TC-other.TC,2.0));
         }
         /// <summary>
         /// Chroma is the radius in the P–T plane.
