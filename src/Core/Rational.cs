@@ -73,7 +73,7 @@ namespace Zalvovex.Core {
                     }
                     else {
                         this.Numerator = 1;
-                        this.Denominator = ((int)(Math.Round(((double)((1 / value))))));
+                        this.Denominator = ((int)(Math.Round((1 / value))));
                     }
                     break;
                 default:
@@ -82,8 +82,8 @@ namespace Zalvovex.Core {
         }
         
         public ulong ToUInt64() {
-            ulong low = (((ulong)((ulong)this.Numerator)) & 0xffffffff);
-            ulong high = (((ulong)((ulong)this.Denominator)) << 32);
+            ulong low = (((ulong)this.Numerator) & 0xffffffff);
+            ulong high = (((ulong)this.Denominator) << 32);
             return (low | high);
         }
         
