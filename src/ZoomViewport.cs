@@ -1561,7 +1561,7 @@ namespace Zalvovex
             int xr = Math.Max(0, Math.Min(lockedSource.Width - 1, realX + rectWidth));
             int yt = Math.Max(0, Math.Min(lockedSource.Height - 1, realY - rectHeight));
             int yb = Math.Max(0, Math.Min(lockedSource.Height - 1, realY + rectHeight));
-            Core.RawRgb gaussianRgb = lockedSource.GetRangePixel(xl, yt, xr, yb);
+            Core.RawRgb meanRgb = lockedSource.GetRangePixel(xl, yt, xr, yb);
             double[] toXyz;
             switch (ViewPhoto.Info.Profiles)
             {
@@ -1596,9 +1596,9 @@ namespace Zalvovex
                     break;
             }
             Core.Xyz sampleColor = new Core.Xyz(
-                gaussianRgb.RC * toXyz[0] + gaussianRgb.GC * toXyz[1] + gaussianRgb.BC * toXyz[2],
-                gaussianRgb.RC * toXyz[3] + gaussianRgb.GC * toXyz[4] + gaussianRgb.BC * toXyz[5],
-                gaussianRgb.RC * toXyz[6] + gaussianRgb.GC * toXyz[7] + gaussianRgb.BC * toXyz[8]
+                meanRgb.RC * toXyz[0] + meanRgb.GC * toXyz[1] + meanRgb.BC * toXyz[2],
+                meanRgb.RC * toXyz[3] + meanRgb.GC * toXyz[4] + meanRgb.BC * toXyz[5],
+                meanRgb.RC * toXyz[6] + meanRgb.GC * toXyz[7] + meanRgb.BC * toXyz[8]
                 );
             double lowTemp, highTemp;
             if (ViewPhoto.Info.ColorTemperature != null)
@@ -1613,7 +1613,7 @@ namespace Zalvovex
                 lowTemp = 1503;
                 highTemp = 11503;
             }
-            double minSateration = double.MaxValue, resultColor = 0;
+            double minSaturation = double.MaxValue, bestTemp = 0;
             // Coarse-to-fine search. Each round samples 8 temperatures and then narrows to one
             // step on each side of the best. The step shrinks fourfold per round, starting at 1250
             // in the absolute range, which gives about a thousandth of a kelvin after 10 rounds.
@@ -1622,26 +1622,26 @@ namespace Zalvovex
                 double delta = (highTemp - lowTemp) / 8;
                 for (int i = 0; i < 8; i++)
                 {
-                    double nowTemp = Core.Tool.GetSaturationWithColorTemperature(lowTemp + i * delta, sampleColor);
-                    if (minSateration > nowTemp)
+                    double saturation = Core.Tool.GetSaturationWithColorTemperature(lowTemp + i * delta, sampleColor);
+                    if (minSaturation > saturation)
                     {
-                        minSateration = nowTemp;
-                        resultColor = lowTemp + i * delta;
+                        minSaturation = saturation;
+                        bestTemp = lowTemp + i * delta;
                     }
                 }
-                lowTemp = resultColor - delta;
-                highTemp = resultColor + delta;
+                lowTemp = bestTemp - delta;
+                highTemp = bestTemp + delta;
             }
 
             if (ViewPhoto.Info.ColorTemperature != null)
             {
                 // The result is clamped to the slider range. The second argument, true, is passed
                 // to SetValue with each result.
-                TempSlider.SetValue(Math.Max(2000, Math.Min(12000, resultColor)), true);
+                TempSlider.SetValue(Math.Max(2000, Math.Min(12000, bestTemp)), true);
             }
             else
             {
-                TempSlider.SetValue(Math.Max(-5000, Math.Min(5000, resultColor - 6503)), true);
+                TempSlider.SetValue(Math.Max(-5000, Math.Min(5000, bestTemp - 6503)), true);
             }
         }
 
