@@ -966,10 +966,10 @@ namespace Zalvovex
                         // The rectangle size is converted from view units into source pixels of
                         // the part currently shown. The Math.Max calls keep a one-pixel minimum
                         // against division by zero.
-                        int getScaleW = (int)Core.Tool.GetRangeValue(0, Width, zoomWhiteRect.Width, 0, showSourceRight - showSourceLeft + 1);
-                        int getScaleH = (int)Core.Tool.GetRangeValue(0, Height, zoomWhiteRect.Height, 0, showSourceBottom - showSourceTop + 1);
-                        getScaleW = Math.Max(1, getScaleW);
-                        getScaleH = Math.Max(1, getScaleH);
+                        int sourceW = (int)Core.Tool.GetRangeValue(0, Width, zoomWhiteRect.Width, 0, showSourceRight - showSourceLeft + 1);
+                        int sourceH = (int)Core.Tool.GetRangeValue(0, Height, zoomWhiteRect.Height, 0, showSourceBottom - showSourceTop + 1);
+                        sourceW = Math.Max(1, sourceW);
+                        sourceH = Math.Max(1, sourceH);
 
                         // scale is the number of source pixels per physical slot pixel needed to
                         // fit the selection. When it is below 1, the image is magnified by an
@@ -977,15 +977,15 @@ namespace Zalvovex
                         // scale 0.3 gives viewScale 3 and render scale 1, so each source pixel
                         // becomes 3 by 3 screen pixels. scale 2 gives viewScale 1 and render scale
                         // 2.
-                        double scale = Math.Max(getScaleW / Core.Tool.GetPhysicsSizeDouble(viewSlot.Width), getScaleH / Core.Tool.GetPhysicsSizeDouble(viewSlot.Height));
+                        double scale = Math.Max(sourceW / Core.Tool.GetPhysicsSizeDouble(viewSlot.Width), sourceH / Core.Tool.GetPhysicsSizeDouble(viewSlot.Height));
                         int viewScale = Math.Max(1, (int)(1 / scale));
                         double viewNewScale = scale * viewScale;
                         if (viewScale > 1 && viewNewScale < 1)
                         {
                             viewNewScale = 1;
                         }
-                        int newPieceW = (int)(getScaleW / viewNewScale);
-                        int newPieceH = (int)(getScaleH / viewNewScale);
+                        int newPieceW = (int)(sourceW / viewNewScale);
+                        int newPieceH = (int)(sourceH / viewNewScale);
 
                         double realWidth = Core.Tool.GetLogicSize(newPieceW) * viewScale;
                         double realHeight = Core.Tool.GetLogicSize(newPieceH) * viewScale;
@@ -1230,28 +1230,28 @@ namespace Zalvovex
             if (needAnimation)
             {
                 UpdateViewLeft = Math.Max(0, animationToLeft);
-                double mouseRight = Math.Min(viewSlot.Width, animationToLeft + animationToWidth);
+                double actualRight = Math.Min(viewSlot.Width, animationToLeft + animationToWidth);
                 UpdateViewTop = Math.Max(0, animationToTop);
-                double mouseBottom = Math.Min(viewSlot.Height, animationToTop + animationToHeight);
+                double actualBottom = Math.Min(viewSlot.Height, animationToTop + animationToHeight);
                 double updateRectLeft = Math.Round(Core.Tool.GetRangeValue(
                     animationToLeft, animationToLeft + animationToWidth,
                     UpdateViewLeft, showSourceLeft, showSourceRight));
                 double updateRectRight = Math.Round(Core.Tool.GetRangeValue(
                     animationToLeft, animationToLeft + animationToWidth,
-                    mouseRight, showSourceLeft, showSourceRight));
+                    actualRight, showSourceLeft, showSourceRight));
                 double updateRectTop = Math.Round(Core.Tool.GetRangeValue(
                     animationToTop, animationToTop + animationToHeight,
                     UpdateViewTop, showSourceTop, showSourceBottom));
                 double updateRectBottom = Math.Round(Core.Tool.GetRangeValue(
                     animationToTop, animationToTop + animationToHeight,
-                    mouseBottom, showSourceTop, showSourceBottom));
+                    actualBottom, showSourceTop, showSourceBottom));
                 UpdateRect.XP = (int)updateRectLeft;
                 UpdateRect.YP = (int)updateRectTop;
                 // updateScale is the number of source pixels per physical pixel of the visible
                 // width. UpdateViewScale is its inverse rounded up and capped at 8, and the render
                 // scale absorbs the rest. For example, 300 source pixels over 1200 pixels gives
                 // 0.25, so the view scale is 4 and the render scale is 1.
-                double updateScale = (updateRectRight - updateRectLeft + 1) / Core.Tool.GetPhysicsSize(mouseRight - UpdateViewLeft);
+                double updateScale = (updateRectRight - updateRectLeft + 1) / Core.Tool.GetPhysicsSize(actualRight - UpdateViewLeft);
                 UpdateViewScale = Math.Min(8, Math.Ceiling(1 / updateScale));
                 UpdateRect.Scale = updateScale * UpdateViewScale;
                 UpdateRect.Width = (int)((updateRectRight - updateRectLeft) / UpdateRect.Scale);
