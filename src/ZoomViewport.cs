@@ -644,7 +644,7 @@ namespace Zalvovex
             pixelPanel.IsHitTestVisible = false;
             pixelPanel.Visibility = Visibility.Hidden;
             // The panel holds a 3 by 3 grid of 100-unit cells.
-            pixelPanel.Width = pixelPanel.Height = 3 * PixelGridSize;
+            pixelPanel.Width = pixelPanel.Height = PixelGridNumber * PixelGridSize;
             (Parent as Panel).Children.Add(pixelPanel);
             Grid.SetColumn(pixelPanel, 0);
             Grid.SetColumnSpan(pixelPanel, 2);
