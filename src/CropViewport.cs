@@ -51,7 +51,7 @@ namespace Zalvovex
         public RotateTransform ShadowControl { get; set; }
         public Action<ActCrop> CropEventHandler { get; set; }
         Border previewTextPanel;
-        TextBlock tbp;
+        TextBlock previewText;
         public double CropX { get; set; }
         public double CropY { get; set; }
         public double CropW { get; set; }
@@ -398,10 +398,10 @@ namespace Zalvovex
             previewTextPanel.Padding = new Thickness(8, 6, 8, 6);
             previewTextPanel.Visibility = Visibility.Collapsed;
 
-            this.tbp = new TextBlock();
-            tbp.Text = Tool.GetStr("PreviewTip");
-            tbp.FontSize = 18;
-            previewTextPanel.Child = tbp;
+            this.previewText = new TextBlock();
+            previewText.Text = Tool.GetStr("PreviewTip");
+            previewText.FontSize = 18;
+            previewTextPanel.Child = previewText;
             this.Children.Add(previewTextPanel);
         }
 
