@@ -126,7 +126,7 @@ namespace Zalvovex
                             // TryEnter does not block: a render proceeds even if another thread holds
                             // the memory lock, and the lock is released in finally only when it was
                             // actually taken here.
-                            bool lockedWhenError = Monitor.TryEnter(Tool.MemoryLocker);
+                            bool memoryLocked = Monitor.TryEnter(Tool.MemoryLocker);
                             try
                             {
                                 Photo photo = CropPhoto;
@@ -189,12 +189,12 @@ namespace Zalvovex
                                 // caches are dropped and a collection is forced; the loop then waits
                                 // for the next Set. A failure while the lock was already held shows
                                 // the memory message instead.
-                                if (!lockedWhenError)
+                                if (!memoryLocked)
                                 {
-                                    if (!lockedWhenError)
+                                    if (!memoryLocked)
                                     {
                                         Monitor.Enter(Tool.MemoryLocker);
-                                        lockedWhenError = true;
+                                        memoryLocked = true;
                                     }
                                     Photo.ClearCacheImage();
                                     GC.Collect();
@@ -208,7 +208,7 @@ namespace Zalvovex
                             }
                             finally
                             {
-                                if (lockedWhenError)
+                                if (memoryLocked)
                                     Monitor.Exit(Tool.MemoryLocker);
                             }
                         }
