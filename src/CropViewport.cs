@@ -581,10 +581,10 @@ namespace Zalvovex
                 int yrInt = (int)Math.Ceiling(yr);
                 // The width is extended by the fraction lost to ceiling the origin, so the pixel
                 // span covers the whole rectangle.
-                double wrInt = w * CropPhoto.Info.Width - (xr - xrInt);
-                int wrFloor = (int)Math.Floor(wrInt);
-                double hrInt = h * CropPhoto.Info.Height - (yr - yrInt);
-                int hrFloor = (int)Math.Floor(hrInt);
+                double wr = w * CropPhoto.Info.Width - (xr - xrInt);
+                int wrFloor = (int)Math.Floor(wr);
+                double hr = h * CropPhoto.Info.Height - (yr - yrInt);
+                int hrFloor = (int)Math.Floor(hr);
 
                 return xrInt > 0 && yrInt > 0 && (xrInt + wrFloor < CropPhoto.Info.Width) && (yrInt + hrFloor < CropPhoto.Info.Height) &&
                     inBound(MaskCanvas.TranslatePoint(rect.TopLeft, this))
@@ -629,33 +629,33 @@ namespace Zalvovex
                 bool my = Math.Abs(dy) > 0.001;
                 // X and Y steps alternate, so a rectangle blocked on one axis still slides along
                 // the other. An axis stops once a step would pass moveTo or leave the image.
-                for (bool oxorox = true; mx || my; oxorox = !oxorox)
+                for (bool stepX = true; mx || my; stepX = !stepX)
                 {
-                    if (oxorox && mx)
+                    if (stepX && mx)
                     {
-                        Rect moreThanBounds;
+                        Rect nextRect;
                         if (size.IsEmpty)
-                            moreThanBounds = new Rect(new Point(lastMove.X + dx, lastMove.Y), fix);
+                            nextRect = new Rect(new Point(lastMove.X + dx, lastMove.Y), fix);
                         else
-                            moreThanBounds = new Rect(new Point(lastMove.X + dx, lastMove.Y), size);
+                            nextRect = new Rect(new Point(lastMove.X + dx, lastMove.Y), size);
 
                         if ((ox && lastMove.X + dx <= moveTo.X) || (!ox && lastMove.X + dx >= moveTo.X))
-                            if (InCropViewport(moreThanBounds))
+                            if (InCropViewport(nextRect))
                             {
                                 lastMove.X += dx;
                                 continue;
                             }
                         mx = false;
                     }
-                    if (!oxorox && my)
+                    if (!stepX && my)
                     {
-                        Rect moreThanBounds;
+                        Rect nextRect;
                         if (size.IsEmpty)
-                            moreThanBounds = new Rect(new Point(lastMove.X, lastMove.Y + dy), fix);
+                            nextRect = new Rect(new Point(lastMove.X, lastMove.Y + dy), fix);
                         else
-                            moreThanBounds = new Rect(new Point(lastMove.X, lastMove.Y + dy), size);
+                            nextRect = new Rect(new Point(lastMove.X, lastMove.Y + dy), size);
                         if ((oy && lastMove.Y + dy <= moveTo.Y) || (!oy && lastMove.Y + dy >= moveTo.Y))
-                            if (InCropViewport(moreThanBounds))
+                            if (InCropViewport(nextRect))
                             {
                                 lastMove.Y += dy;
                                 continue;
@@ -912,11 +912,11 @@ namespace Zalvovex
         /// </summary>
         public static Size GetRatioSize(Size size, double ratio)
         {
-            double rr = 1 / ratio;
+            double inverse = 1 / ratio;
             double sr = size.Width / size.Height;
-            double visual = Math.Abs(sr - ratio);
-            double visual2 = Math.Abs(sr - rr);
-            double ratio2 = visual < visual2 ? ratio : rr;
+            double diff = Math.Abs(sr - ratio);
+            double inverseDiff = Math.Abs(sr - inverse);
+            double ratio2 = diff < inverseDiff ? ratio : inverse;
             if (sr > ratio2)
                 return new Size(size.Height * ratio2, size.Height);
             else
