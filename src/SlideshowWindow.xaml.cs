@@ -27,9 +27,9 @@ namespace Zalvovex {
         /// When set, the worker skips the interval wait and the next photo appears without a
         /// cross-fade.
         /// </summary>
-        private bool faseView;
+        private bool fastView;
         private FullViewport curViewport;
-        private FullViewport backroundViewport;
+        private FullViewport backgroundViewport;
         private Thumbnail presentThumb;
         private DoubleAnimation ani01;
         private DoubleAnimation ani10;
@@ -217,14 +217,14 @@ namespace Zalvovex {
             this.timer.Stop();
             this.timer.Start();
             // Resuming shows the next photo at once, without a fade.
-            this.faseView = true;
+            this.fastView = true;
             this.isPause = false;
             this.PlayButton.Visibility = Visibility.Collapsed;
             this.PauseButton.Visibility = Visibility.Visible;
         }
 
         private void Pre_Click(object sender, RoutedEventArgs e) {
-            this.faseView = true;
+            this.fastView = true;
             // Interrupts the worker wherever it is; the state selects the command handled in its
             // catch block.
             this.ShowThread.Abort(0);
@@ -232,16 +232,16 @@ namespace Zalvovex {
 
         private void Next_Click(object sender, RoutedEventArgs e) {
             // Only ends the current wait early; the worker then advances as usual.
-            this.faseView = true;
+            this.fastView = true;
         }
 
         private void Rotate_90_Click(object sender, RoutedEventArgs e) {
-            this.faseView = true;
+            this.fastView = true;
             this.ShowThread.Abort(1);
         }
 
         private void Rotate90_Click(object sender, RoutedEventArgs e) {
-            this.faseView = true;
+            this.fastView = true;
             this.ShowThread.Abort(2);
         }
 
@@ -293,19 +293,19 @@ namespace Zalvovex {
                         if (!photo.Info.IsFill) {
                             // The chart table is passed to ChartSearcher only when Macro.Ver is 0
                             // or 4 and the photo info is not yet filled.
-                            ChartSearcher changer = (Macro.Ver == 0 || Macro.Ver == 4) ? new ChartSearcher(WhiteBalanceStd) : null;
-                            photo.FillInfo(false, changer);
+                            ChartSearcher searcher = (Macro.Ver == 0 || Macro.Ver == 4) ? new ChartSearcher(WhiteBalanceStd) : null;
+                            photo.FillInfo(false, searcher);
                         }
                         Preset preset = photo.CreatePreset();
                         photo.GetEffect(PhotoObjectType.Surface, preset, true,
                             new TargetSize(photo, containerWidthP, containerHeightP, true, false), preset.Rotate, 0, 0, 1, ColorSpace.UnknownRgb, true);
 
-                        // Poll every millisecond. Pause holds the photo even when faseView is set,
+                        // Poll every millisecond. Pause holds the photo even when fastView is set,
                         // because && binds tighter than ||. Otherwise the wait lasts until the
-                        // current interval has passed since lastViewTime, unless faseView cuts it
+                        // current interval has passed since lastViewTime, unless fastView cuts it
                         // short. The interval is read again on each pass, so +/- takes effect
                         // during the current wait.
-                        while (this.isPause || !this.faseView && (TimeSpan.FromSeconds(SlideshowTimeSet[slideshowPtr]) > (DateTime.Now - lastViewTime)))
+                        while (this.isPause || !this.fastView && (TimeSpan.FromSeconds(SlideshowTimeSet[slideshowPtr]) > (DateTime.Now - lastViewTime)))
                             Thread.Sleep(1);
                         // Timing counts from when a photo is handed to the screen. Rendering the
                         // next photo at the top of the loop therefore uses up part of the interval
@@ -321,10 +321,10 @@ namespace Zalvovex {
                             // out, so the two alternate on every photo.
                             if (this.SlideshowFullViewportA.Opacity == 0) {
                                 curViewport = this.SlideshowFullViewportA;
-                                backroundViewport = this.SlideshowFullViewportB;
+                                backgroundViewport = this.SlideshowFullViewportB;
                             } else {
                                 curViewport = this.SlideshowFullViewportB;
-                                backroundViewport = this.SlideshowFullViewportA;
+                                backgroundViewport = this.SlideshowFullViewportA;
                             }
 
                             Int32Size sum = GetNumber(showThumb);
@@ -345,18 +345,18 @@ namespace Zalvovex {
 
                             // A running animation overrides a local Opacity value, so both
                             // animations are removed before the opacities are set. Clearing
-                            // faseView here lets the worker go on.
-                            if (faseView) {
+                            // fastView here lets the worker go on.
+                            if (fastView) {
                                 curViewport.BeginAnimation(OpacityProperty, null);
-                                backroundViewport.BeginAnimation(OpacityProperty, null);
+                                backgroundViewport.BeginAnimation(OpacityProperty, null);
                                 this.curViewport.Opacity = 1;
-                                this.backroundViewport.Opacity = 0;
-                                this.faseView = false;
+                                this.backgroundViewport.Opacity = 0;
+                                this.fastView = false;
                             } else {
                                 // SnapshotAndReplace starts each fade from the current value, so a
                                 // fade that is interrupted does not jump.
                                 curViewport.BeginAnimation(OpacityProperty, this.ani01, HandoffBehavior.SnapshotAndReplace);
-                                backroundViewport.BeginAnimation(OpacityProperty, this.ani10, HandoffBehavior.SnapshotAndReplace);
+                                backgroundViewport.BeginAnimation(OpacityProperty, this.ani10, HandoffBehavior.SnapshotAndReplace);
                             }
 
                             // The toolbar stays disabled until the first photo is shown.
@@ -370,7 +370,7 @@ namespace Zalvovex {
                             #endregion
                         }));
 
-                        while (this.faseView)
+                        while (this.fastView)
                             Thread.Sleep(1);
                         // Walking the thumbnail panels touches UI elements, so the next thumbnail
                         // is found on the main window's dispatcher.
@@ -401,19 +401,19 @@ namespace Zalvovex {
                                         Preset preset = this.presentThumb.Photo.CreatePreset();
                                         // Keep the angle in (-180, 180]. For example, -90 - 90 =
                                         // -180 becomes 180, and 180 + 90 = 270 becomes -90.
-                                        double currentRote = Tool.GetBaseAngle(preset.Rotate);
+                                        double currentAngle = Tool.GetBaseAngle(preset.Rotate);
                                         if (command == 1) {
-                                            currentRote -= 90;
-                                            if (currentRote <= -180)
-                                                currentRote += 360;
+                                            currentAngle -= 90;
+                                            if (currentAngle <= -180)
+                                                currentAngle += 360;
                                         } else {
-                                            currentRote += 90;
-                                            if (currentRote > 180)
-                                                currentRote -= 360;
+                                            currentAngle += 90;
+                                            if (currentAngle > 180)
+                                                currentAngle -= 360;
                                         }
                                         // The rotation is recorded on the photo itself, and its
                                         // EditedImage marker is made visible on the thumbnail.
-                                        this.presentThumb.Photo.AddAct(new ActRotate(currentRote, this.presentThumb.Photo));
+                                        this.presentThumb.Photo.AddAct(new ActRotate(currentAngle, this.presentThumb.Photo));
                                         this.presentThumb.EditedImage.Visibility = Visibility.Visible;
                                         showThumb = presentThumb;
                                     });
