@@ -36,7 +36,7 @@ namespace Zalvovex
 
             MainWindow win = Application.Current.MainWindow as MainWindow;
             int editNumber= 0;
-            int rejictNumber= 0;
+            int rejectedNumber= 0;
             EditedPanel.Children.Clear();
             RejectedPanel.Children.Clear();
             foreach(TargetPanel group in win.GroupStack.Children) {
@@ -60,7 +60,7 @@ namespace Zalvovex
                     }
                     //加载淘汰的图片
                     if (tn.Photo.ConfigInfo.RA < 0) {
-                        if (rejictNumber < 7) {
+                        if (rejectedNumber < 7) {
                             Image image = new Image();
                             image.Source = tn.SelectableImage.Source;
                             image.Effect = Macro.LastDirectoryShadowEffect;
@@ -70,16 +70,16 @@ namespace Zalvovex
                             image.HorizontalAlignment = HorizontalAlignment.Left;
                             RejectedPanel.Children.Add(image);
                         }
-                        rejictNumber++;
+                        rejectedNumber++;
                     }
                 }
             }
 
             // Each action is disabled when it has nothing to act on.
             ResetButton.IsEnabled = editNumber > 0;
-            RejectButton.IsEnabled = rejictNumber > 0;
+            RejectButton.IsEnabled = rejectedNumber > 0;
             EditedNumber.Text = "(" + editNumber + ")";
-            RejectNumber.Text = "(" + rejictNumber + ")";
+            RejectNumber.Text = "(" + rejectedNumber + ")";
 
 
 
@@ -141,7 +141,7 @@ namespace Zalvovex
             }
             UpdateView();
         }
-        public void DeleteRejictClick(object sender, RoutedEventArgs e) {
+        public void DeleteRejectClick(object sender, RoutedEventArgs e) {
             MainWindow win = Application.Current.MainWindow as MainWindow;
             try {
                 Tool.WriteConfigFile(null);
