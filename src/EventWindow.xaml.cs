@@ -20,10 +20,10 @@ namespace Zalvovex
             Height = Math.Max(ownerWindow.ActualHeight * 0.75, 600);
 
             StringBuilder content = new StringBuilder();
-            string[] content1 = Tool.EventQueue.ToArray();
+            string[] events = Tool.EventQueue.ToArray();
             // The queue order is reversed, so its last entry is listed first.
-            for(int i = content1.Length-1; i >= 0; i--) {
-                content.AppendLine(content1[i]);
+            for(int i = events.Length-1; i >= 0; i--) {
+                content.AppendLine(events[i]);
             }
             textBox.Text=textBox.Text+ content.ToString();
             // The whole log is copied to the clipboard every time the window opens.
