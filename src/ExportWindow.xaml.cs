@@ -53,7 +53,7 @@ namespace Zalvovex {
             new System.Threading.Thread(() => {
                 // Full paths already added to either panel, so repeat passes never add the same
                 // photo twice.
-                HashSet<string> unselectFileName = new HashSet<string>();
+                HashSet<string> addedFileNames = new HashSet<string>();
                 bool isEnd = false;
                 do {
                     // Panels and thumbnails belong to the UI thread, so all reads and changes
@@ -66,8 +66,8 @@ namespace Zalvovex {
                                 // Only visible thumbnails are offered. A photo skipped while
                                 // hidden is added in a later pass if it becomes visible before
                                 // loading ends.
-                                if (thumb.Visibility == Visibility.Visible && !unselectFileName.Contains(thumb.Photo.Info.FullName)) {
-                                    unselectFileName.Add(thumb.Photo.Info.FullName);
+                                if (thumb.Visibility == Visibility.Visible && !addedFileNames.Contains(thumb.Photo.Info.FullName)) {
+                                    addedFileNames.Add(thumb.Photo.Info.FullName);
                                     ExportThumb eThumb = new ExportThumb(thumb);
                                     eThumb.MouseDown += ExportThumbMouseDown;
                                     // Only the thumbnail selected in the main window starts out
@@ -219,7 +219,7 @@ namespace Zalvovex {
         }
 
 
-        public void ExportCustumAClick(object sender, RoutedEventArgs e) {
+        public void ExportCustomAClick(object sender, RoutedEventArgs e) {
             CheckFormat();
             // lastClickFormat is set after CheckFormat, so earlier edits go to the previously
             // chosen custom slot, not this one.
@@ -228,7 +228,7 @@ namespace Zalvovex {
         }
 
 
-        public void ExportCustumBClick(object sender, RoutedEventArgs e) {
+        public void ExportCustomBClick(object sender, RoutedEventArgs e) {
             CheckFormat();
             lastClickFormat = 2;
             SetExportFormat(Macro.Single.ExportCustumB);
@@ -355,13 +355,13 @@ namespace Zalvovex {
 
         public void ExportWindowKeyDown(object sender, KeyEventArgs e) {
             if (e.Key == Key.Escape) {
-                CanelButtonClick(null, null);
+                CancelButtonClick(null, null);
                 e.Handled = true;
             }
         }
 
 
-        public void CanelButtonClick(object sender, RoutedEventArgs e) {
+        public void CancelButtonClick(object sender, RoutedEventArgs e) {
             Close();
         }
 
