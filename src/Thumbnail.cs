@@ -54,7 +54,7 @@ namespace Zalvovex {
             get;
             set;
         }
-        public TargetPanel ParntPanel {
+        public TargetPanel ParentPanel {
             get {
                 // The card sits in the group's WrapPanel, which TargetPanel holds in a Grid, as
                 // ChangeTargetPanel and the context menu walk it.
@@ -233,8 +233,8 @@ namespace Zalvovex {
             // shown, for example 23 for 24,500,000 bytes. Below that, one decimal is shown, padded
             // to width 3, for example "3.4" for 3,600,000 bytes. The invariant culture keeps the
             // decimal point a dot.
-            long num = photo.Info.Length / 1024L / 1024L;
-            textBlock11.Text = num >= 10L ? num.ToString((IFormatProvider)CultureInfo.InvariantCulture) : string.Format((IFormatProvider)CultureInfo.InvariantCulture, "{0,3:0.0}", new object[1]
+            long megabytes = photo.Info.Length / 1024L / 1024L;
+            textBlock11.Text = megabytes >= 10L ? megabytes.ToString((IFormatProvider)CultureInfo.InvariantCulture) : string.Format((IFormatProvider)CultureInfo.InvariantCulture, "{0,3:0.0}", new object[1]
             {
         (object) ((double) photo.Info.Length / 1024.0 / 1024.0)
             });
@@ -267,12 +267,12 @@ namespace Zalvovex {
             {
                 FileInfo fileInfo = new FileInfo(photo.Info.FullName);
                 // The extension comes from fileExt, which is captured by the closure.
-                string str = fileInfo.DirectoryName + "\\" + this.fileName.Text + fileExt.Text;
+                string newPath = fileInfo.DirectoryName + "\\" + this.fileName.Text + fileExt.Text;
                 string oldConfig = photo.Info.ConfigName;
                 try
                 {
-                    fileInfo.MoveTo(str);
-                    photo.Info.FullName = str;
+                    fileInfo.MoveTo(newPath);
+                    photo.Info.FullName = newPath;
                     // The settings file goes with the photo, so its edits are read back under the
                     // new name.
                     if (File.Exists(oldConfig)) File.Move(oldConfig, photo.Info.ConfigName);
@@ -392,7 +392,7 @@ namespace Zalvovex {
             resetItem.SetResourceReference(HeaderedItemsControl.HeaderProperty, (object)"ResetMenu");
             resetItem.Click += new RoutedEventHandler((object S, RoutedEventArgs R) => this.Reset());
             contextMenu.Items.Add((object)resetItem);
-            int num;
+            int groupIndex;
             // Group moves are offered only when Macro.Ver is 0 or 4, and only when there is more
             // than one group.
             if (Macro.Ver == 0 || Macro.Ver == 4) {
@@ -400,7 +400,7 @@ namespace Zalvovex {
                 if (mainWindow.GroupStack.Children.Count > 1) {
                     TargetPanel targetPanel = (((this.Parent as WrapPanel).Parent as Grid).Parent as TargetPanel);
 
-                    num = mainWindow.GroupStack.Children.IndexOf((UIElement)targetPanel);
+                    groupIndex = mainWindow.GroupStack.Children.IndexOf((UIElement)targetPanel);
                     contextMenu.Items.Add((object)new Separator());
                     MenuItem menuItem1 = new MenuItem();
                     menuItem1.SetResourceReference(HeaderedItemsControl.HeaderProperty, (object)"PreviousMenu");
@@ -418,8 +418,8 @@ namespace Zalvovex {
                     });
                     // The first group disables Previous and the last group disables Next, matching
                     // the range check in ChangeTargetPanel.
-                    menuItem1.IsEnabled = num > 0;
-                    menuItem2.IsEnabled = num < mainWindow.GroupStack.Children.Count - 1;
+                    menuItem1.IsEnabled = groupIndex > 0;
+                    menuItem2.IsEnabled = groupIndex < mainWindow.GroupStack.Children.Count - 1;
                     contextMenu.Items.Add((object)menuItem1);
                     contextMenu.Items.Add((object)menuItem2);
                 }
@@ -503,10 +503,7 @@ namespace Zalvovex {
                 if (this.Photo.ConfigInfo.RA < (short)0)
                     this.rateImage.OpacityMaskBrush = "RejectBrush";
                 else {
-                    OpacityImage rateImage = this.rateImage;
-                    short ra = this.Photo.ConfigInfo.RA;
-                    string str = "RateBrush" + ra.ToString();
-                    rateImage.OpacityMaskBrush = str;
+                    this.rateImage.OpacityMaskBrush = "RateBrush" + this.Photo.ConfigInfo.RA.ToString();
                 }
                 this.rateImage.Visibility = Visibility.Visible;
             }
