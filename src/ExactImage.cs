@@ -237,15 +237,15 @@ namespace Zalvovex
                             DrawingContext dc = dv.RenderOpen();
                             dc.DrawImage(originalBmp, new Rect(0, 0, Tool.GetLogicSize(originalBmp.PixelWidth), Tool.GetLogicSize(originalBmp.PixelHeight)));
                             dc.DrawImage(previewBmp, new Rect(Tool.GetLogicSize(originalBmp.PixelWidth + 1), 0, Tool.GetLogicSize(previewBmp.PixelWidth), Tool.GetLogicSize(previewBmp.PixelHeight)));
-                            double cu = 0, cc = 0;
+                            double uncorrectedSum = 0, correctedSum = 0;
                             int finalCount = 0;
                             var zoneBase = ViewTargetPanel.TargetPhoto.Target.GetZones();
                             for (int dcr = 0; dcr < ViewTargetPanel.TargetPhoto.Target.Chart.Row; dcr++)
                                 for (int dcc = 0; dcc < ViewTargetPanel.TargetPhoto.Target.Chart.Column; dcc++)
                                     if (ViewTargetPanel.TargetPhoto.Target.Chart[dcr, dcc].Valid)
                                     {
-                                        Srgb ys = ViewTargetPanel.TargetPhoto.Target.Chart[dcr, dcc].Lab.ToXyz50().ToXyz65().ToSrgb();
-                                        SolidColorBrush scb = new SolidColorBrush(ys.Color);
+                                        Srgb referenceSrgb = ViewTargetPanel.TargetPhoto.Target.Chart[dcr, dcc].Lab.ToXyz50().ToXyz65().ToSrgb();
+                                        SolidColorBrush scb = new SolidColorBrush(referenceSrgb.Color);
                                         var zp = zoneBase[dcr, dcc];
                                         // Zone centres and sizes are fractions of the image, so
                                         // they are multiplied by the pixel size; the swatch radius
@@ -258,25 +258,25 @@ namespace Zalvovex
                                         // at the same spot, shifted by the left image width plus
                                         // the one-pixel gap.
                                         dc.DrawEllipse(scb, null, new Point(logicX + Tool.GetLogicSize(originalBmp.PixelWidth + 1), logicY), logicR, logicR);
-                                        Ipt yt = ViewTargetPanel.TargetPhoto.Target.Chart[dcr, dcc].Lab.ToXyz50().ToXyz65().ToIpt();
-                                        double[] cullx = targetPhoto.GetRgb2Lms(false, 0);
+                                        Ipt referenceIpt = ViewTargetPanel.TargetPhoto.Target.Chart[dcr, dcc].Lab.ToXyz50().ToXyz65().ToIpt();
+                                        double[] rgbToLms = targetPhoto.GetRgb2Lms(false, 0);
                                         // The raw zone RGB is clamped to 0..1 before both the
                                         // uncorrected and corrected error are computed.
                                         double mr = Math.Min(1, Math.Max(0, zp.Raw.RC)), mg = Math.Min(1, Math.Max(0, zp.Raw.GC)), mb = Math.Min(1, Math.Max(0, zp.Raw.BC));
-                                        double cr = cullx[0] * mr + cullx[1] * mg + cullx[2] * mb, cg = cullx[3] * mr + cullx[4] * mg + cullx[5] * mb, cb = cullx[6] * mr + cullx[7] * mg + cullx[8] * mb;
+                                        double cr = rgbToLms[0] * mr + rgbToLms[1] * mg + rgbToLms[2] * mb, cg = rgbToLms[3] * mr + rgbToLms[4] * mg + rgbToLms[5] * mb, cb = rgbToLms[6] * mr + rgbToLms[7] * mg + rgbToLms[8] * mb;
                                         // Signed powers keep negative LMS values negative instead
                                         // of producing NaN.
                                         double crs = cr < 0 ? -Math.Pow(-cr, 0.43) : Math.Pow(cr, 0.43), cgs = cg < 0 ? -Math.Pow(-cg, 0.43) : Math.Pow(cg, 0.43), cbs = cb < 0 ? -Math.Pow(-cb, 0.43) : Math.Pow(cb, 0.43);
                                         double cI = crs * 0.4 + cgs * 0.4 + cbs * 0.2, cP = crs * 4.455 + cgs * (-4.851) + cbs * 0.396, cT = crs * 0.8056 + cgs * 0.3572 + cbs * (-1.1628);
-                                        Ipt yy = new Ipt(cI, cP, cT);
-                                        cu += yt.CA(yy);
-                                        var ylz = ViewTargetPanel.TargetPhoto.Target.GetCat();
+                                        Ipt uncorrectedIpt = new Ipt(cI, cP, cT);
+                                        uncorrectedSum += referenceIpt.CA(uncorrectedIpt);
+                                        var cat = ViewTargetPanel.TargetPhoto.Target.GetCat();
                                         // Each output channel is a second-order polynomial of the
                                         // clamped RGB: three linear, three cross and three square
                                         // terms, with nine coefficients per row.
-                                        double k0 = ylz[0, 0] * mr + ylz[0, 1] * mg + ylz[0, 2] * mb + ylz[0, 3] * mr * mg + ylz[0, 4] * mr * mb + ylz[0, 5] * mg * mb + ylz[0, 6] * mr * mr + ylz[0, 7] * mg * mg + ylz[0, 8] * mb * mb;
-                                        double k1 = ylz[1, 0] * mr + ylz[1, 1] * mg + ylz[1, 2] * mb + ylz[1, 3] * mr * mg + ylz[1, 4] * mr * mb + ylz[1, 5] * mg * mb + ylz[1, 6] * mr * mr + ylz[1, 7] * mg * mg + ylz[1, 8] * mb * mb;
-                                        double k2 = ylz[2, 0] * mr + ylz[2, 1] * mg + ylz[2, 2] * mb + ylz[2, 3] * mr * mg + ylz[2, 4] * mr * mb + ylz[2, 5] * mg * mb + ylz[2, 6] * mr * mr + ylz[2, 7] * mg * mg + ylz[2, 8] * mb * mb;
+                                        double k0 = cat[0, 0] * mr + cat[0, 1] * mg + cat[0, 2] * mb + cat[0, 3] * mr * mg + cat[0, 4] * mr * mb + cat[0, 5] * mg * mb + cat[0, 6] * mr * mr + cat[0, 7] * mg * mg + cat[0, 8] * mb * mb;
+                                        double k1 = cat[1, 0] * mr + cat[1, 1] * mg + cat[1, 2] * mb + cat[1, 3] * mr * mg + cat[1, 4] * mr * mb + cat[1, 5] * mg * mb + cat[1, 6] * mr * mr + cat[1, 7] * mg * mg + cat[1, 8] * mb * mb;
+                                        double k2 = cat[2, 0] * mr + cat[2, 1] * mg + cat[2, 2] * mb + cat[2, 3] * mr * mg + cat[2, 4] * mr * mb + cat[2, 5] * mg * mb + cat[2, 6] * mr * mr + cat[2, 7] * mg * mg + cat[2, 8] * mb * mb;
                                         cr = k0 * 0.4002 + k1 * 0.7075 + k2 * (-0.0807);
                                         cg = k0 * (-0.228) + k1 * 1.15 + k2 * 0.0612;
                                         cb = k2 * 0.9184;
@@ -286,15 +286,15 @@ namespace Zalvovex
                                         cI = crs * 0.4 + cgs * 0.4 + cbs * 0.2;
                                         cP = crs * 4.455 + cgs * (-4.851) + cbs * 0.396;
                                         cT = crs * 0.8056 + cgs * 0.3572 + cbs * (-1.1628);
-                                        Ipt cz = new Ipt(cI, cP, cT);
-                                        cc += yt.CA(cz);
+                                        Ipt correctedIpt = new Ipt(cI, cP, cT);
+                                        correctedSum += referenceIpt.CA(correctedIpt);
                                         finalCount++;
                                     }
                             SolidColorBrush csb = new SolidColorBrush(Color.FromArgb(152, 255, 255, 255));
                             // If no chart cell is valid, finalCount is 0 and both scores are shown
                             // as NaN. The scores are the mean error times 100, rounded to three
                             // significant digits.
-                            string st1 = string.Format(System.Globalization.CultureInfo.InvariantCulture, Tool.GetStr("Uncorrected") + (cu / finalCount * 100).ToString("G3", System.Globalization.CultureInfo.InvariantCulture)), st2 = string.Format(System.Globalization.CultureInfo.InvariantCulture, Tool.GetStr("Corrected") + (cc / finalCount * 100).ToString("G3", System.Globalization.CultureInfo.InvariantCulture));
+                            string st1 = string.Format(System.Globalization.CultureInfo.InvariantCulture, Tool.GetStr("Uncorrected") + (uncorrectedSum / finalCount * 100).ToString("G3", System.Globalization.CultureInfo.InvariantCulture)), st2 = string.Format(System.Globalization.CultureInfo.InvariantCulture, Tool.GetStr("Corrected") + (correctedSum / finalCount * 100).ToString("G3", System.Globalization.CultureInfo.InvariantCulture));
                             FormattedText ft1 = new FormattedText(st1, System.Globalization.CultureInfo.CurrentUICulture, FlowDirection.LeftToRight, new Typeface("Segoe UI"), 18, csb), ft2 = new FormattedText(st2, System.Globalization.CultureInfo.CurrentUICulture, FlowDirection.LeftToRight, new Typeface("Segoe UI"), 18, csb);
                             dc.DrawText(ft1, new Point(10, Tool.GetLogicSize(originalBmp.PixelHeight) + 10));
                             dc.DrawText(ft2, new Point(Tool.GetLogicSize(originalBmp.PixelWidth) + 10, Tool.GetLogicSize(originalBmp.PixelHeight) + 10));
@@ -316,11 +316,7 @@ namespace Zalvovex
                                         {
                                             this.Source = rtb;
                                             this.InvalidateVisual();
-                                            ZoomViewport zv = mw.zoomView;
-                                            CropViewport cpv = mw.cropView;
-                                            ExactImage ti = mw.thumbnailView;
-                                            var tp = mw.viewTagPanel;
-                                            ti.Visibility = zv.Visibility = cpv.Visibility = tp.Visibility = Visibility.Hidden;
+                                            mw.thumbnailView.Visibility = mw.zoomView.Visibility = mw.cropView.Visibility = mw.viewTagPanel.Visibility = Visibility.Hidden;
                                             this.Visibility = Visibility.Visible;
                                             mw.CommonButton.IsEnabled = mw.TransformButton.IsEnabled = mw.DetailButton.IsEnabled = mw.SplitButton.IsEnabled = false;
                                         }
