@@ -88,7 +88,7 @@ namespace Zalvovex
 		{
 			// Red 123 is the neutral level. For example, red 133 brightens B, G and R by 10 and
 			// leaves alpha alone.
-			int temp = this.Gray.Color.R - 123;
+			int offset = this.Gray.Color.R - 123;
 			BitmapSource source = this.Source;
 			// Other formats are converted first, so the loop below always has 4 bytes per pixel.
 			if (source.Format != PixelFormats.Bgra32)
@@ -99,9 +99,9 @@ namespace Zalvovex
 			for (int i = 0; i < source.PixelWidth * source.PixelHeight; i++)
 			{
 				// 須注意buffer型態是沒有正負號的byte
-				buffer[i * 4] = (byte)Math.Max(0, Math.Min(buffer[i * 4] + temp, 255));
-				buffer[i * 4 + 1] = (byte)Math.Max(0, Math.Min(buffer[i * 4 + 1] + temp, 255));
-				buffer[i * 4 + 2] = (byte)Math.Max(0, Math.Min(buffer[i * 4 + 2] + temp, 255));
+				buffer[i * 4] = (byte)Math.Max(0, Math.Min(buffer[i * 4] + offset, 255));
+				buffer[i * 4 + 1] = (byte)Math.Max(0, Math.Min(buffer[i * 4 + 1] + offset, 255));
+				buffer[i * 4 + 2] = (byte)Math.Max(0, Math.Min(buffer[i * 4 + 2] + offset, 255));
 			}
 			this.ViewSource = BitmapSource.Create(source.PixelWidth, source.PixelHeight, 96, 96, source.Format, null, buffer, source.PixelWidth * source.Format.BitsPerPixel / 8);
 			base.InvalidateVisual();
@@ -109,8 +109,8 @@ namespace Zalvovex
 
 		public static void Init()
 		{
-			IntPtr ptr = new WindowInteropHelper(Application.Current.MainWindow).Handle;
-			System.Drawing.Graphics graphics = System.Drawing.Graphics.FromHwnd(ptr);
+			IntPtr hwnd = new WindowInteropHelper(Application.Current.MainWindow).Handle;
+			System.Drawing.Graphics graphics = System.Drawing.Graphics.FromHwnd(hwnd);
 			// At 144 DPI the rate is 96/144 ≈ 0.667, so a 300-pixel image becomes 200 logical
 			// units wide.
 			dpiRate = 96 / graphics.DpiX;
