@@ -29,7 +29,7 @@ namespace Zalvovex
         public Core.DropShadowTrack Track { get; set; }
         public double Default { get; set; }
         public string MaxLengthString { get; set; }
-        public bool CanelBold { get; set; }
+        public bool CancelBold { get; set; }
         string _KeyName;
         public string KeyName
         {
@@ -198,7 +198,7 @@ namespace Zalvovex
                 // Never narrower than the source image, so both end caps always fit.
                 int physicsWidth = Math.Max(Core.Tool.GetPhysicsSize(Track.ActualWidth), slider.PixelWidth);
                 byte[] disArray = new byte[4 * physicsWidth * slider.PixelHeight];
-                int moveRec = physicsWidth - slider.PixelWidth;
+                int rightCapShift = physicsWidth - slider.PixelWidth;
                 for(int i=0;i<slider.PixelHeight;i++)
                     for (int j = 0; j < physicsWidth; j++)
                     {
@@ -208,7 +208,7 @@ namespace Zalvovex
                         if (j < slider.PixelWidth / 2)
                             x = j;
                         else if (j >= physicsWidth - slider.PixelWidth / 2)
-                            x = j - moveRec;
+                            x = j - rightCapShift;
                         else
                             x = slider.PixelWidth / 2;
                         // A transparent StartColor means no gradient; the source blue channel is
@@ -247,7 +247,7 @@ namespace Zalvovex
             // culture keeps the decimal point fixed.
             double value = IsDouble ? Math.Round(DoubleValue, 2) : (int)Math.Round(DoubleValue);
             textBox.Text = value.ToString(CultureInfo.InvariantCulture);
-            if (!CanelBold)
+            if (!CancelBold)
                 textBox.FontWeight = DoubleValue == Default ? FontWeights.Normal : FontWeights.Bold;
             // The parent must be a Panel; the matching SliderTextBlock in it gets the same weight.
             foreach(UIElement uie in (this.Parent as Panel).Children)
@@ -302,10 +302,10 @@ namespace Zalvovex
         {
             // Maps the value onto the track's inner width and centres the thumb image on that
             // point.
-            Thickness newTick = new Thickness((DoubleValue - Minimum) / (Maximum - Minimum) * (Track.ActualWidth - 6) + Track.Margin.Left + 3 - Core.Tool.GetLogicSize(thumb.Source.PixelWidth) / 2, 0, 0, 0);
+            Thickness newMargin = new Thickness((DoubleValue - Minimum) / (Maximum - Minimum) * (Track.ActualWidth - 6) + Track.Margin.Left + 3 - Core.Tool.GetLogicSize(thumb.Source.PixelWidth) / 2, 0, 0, 0);
             if (isAnimation)
             {
-                ThicknessAnimation ani = new ThicknessAnimation(newTick, new Duration(TimeSpan.FromMilliseconds(100)));
+                ThicknessAnimation ani = new ThicknessAnimation(newMargin, new Duration(TimeSpan.FromMilliseconds(100)));
                 ani.Completed += (s, e) =>
                 {
                     // The animation is cleared on completion and the final margin set directly, so
@@ -317,7 +317,7 @@ namespace Zalvovex
                 thumb.BeginAnimation(MarginProperty, ani);
             }
             else
-                thumb.Margin = newTick;
+                thumb.Margin = newMargin;
         }
         double thumbX;
         double thumbStartValue;
