@@ -146,8 +146,8 @@ namespace Zalvovex
                     return;
                 }
                 double pa, pb;
-                StreamGeometry me = new StreamGeometry();
-                using (StreamGeometryContext c = me.Open())
+                StreamGeometry wedge = new StreamGeometry();
+                using (StreamGeometryContext c = wedge.Open())
                 {
                     c.BeginFigure(new Point(this.Width / 2, this.Height / 2), true, true);
                     //按斜率确定开始的象限与位置
@@ -157,48 +157,48 @@ namespace Zalvovex
                     // below stay finite.
                     if (sy == 0)
                         sy = 0.001;
-                    // cy and cx are the signed half-extents toward the press. yt is where the ray
-                    // from the centre meets the vertical edge at x = cy, and xt is where it meets
-                    // the horizontal edge at y = cx.
-                    double cy = Math.Sign(sx) * this.Width / 2, cx = Math.Sign(sy) * this.Height / 2;
-                    double yt = cy / (sx / sy), xt = cx * (sx / sy);
+                    // edgeX and edgeY are the signed half-extents toward the press. yt is where the ray
+                    // from the centre meets the vertical edge at x = edgeX, and xt is where it meets
+                    // the horizontal edge at y = edgeY.
+                    double edgeX = Math.Sign(sx) * this.Width / 2, edgeY = Math.Sign(sy) * this.Height / 2;
+                    double yt = edgeX / (sx / sy), xt = edgeY * (sx / sy);
                     //按距离画遮罩区域
                     if (yt * yt < xt * xt)
                     {
                         // Scaling by 100 pushes the wedge corner far outside the panel, so the
                         // wedge still covers the corners of the wheel's square.
-                        c.LineTo(new Point(cy * 100 + this.Width / 2, yt * 100 + this.Height / 2), false, false);
+                        c.LineTo(new Point(edgeX * 100 + this.Width / 2, yt * 100 + this.Height / 2), false, false);
                         // The start angle, normalised to 0..1 over the full circle.
-                        pa = Tool.GetRangeValue(-Math.PI, Math.PI, Math.Atan2(yt, cy), 0, 1);
+                        pa = Tool.GetRangeValue(-Math.PI, Math.PI, Math.Atan2(yt, edgeX), 0, 1);
                     }
                     else
                     {
-                        c.LineTo(new Point(xt * 100 + this.Width / 2, cx * 100 + this.Height / 2), false, false);
-                        pa = Tool.GetRangeValue(-Math.PI, Math.PI, Math.Atan2(cx, xt), 0, 1);
+                        c.LineTo(new Point(xt * 100 + this.Width / 2, edgeY * 100 + this.Height / 2), false, false);
+                        pa = Tool.GetRangeValue(-Math.PI, Math.PI, Math.Atan2(edgeY, xt), 0, 1);
                     }
                     //按斜率确定结束的象限与位置
                     double sx1 = ep.X - this.Width / 2;
                     double sy1 = ep.Y - this.Height / 2;
                     if (sy1 == 0)
                         sy1 = 0.001;
-                    double cy1 = Math.Sign(sx1) * this.Width / 2, cx1 = Math.Sign(sy1) * this.Height / 2;
-                    double yt1 = cy1 / (sx1 / sy1), xt1 = cx1 * (sx1 / sy1);
+                    double edgeX1 = Math.Sign(sx1) * this.Width / 2, edgeY1 = Math.Sign(sy1) * this.Height / 2;
+                    double yt1 = edgeX1 / (sx1 / sy1), xt1 = edgeY1 * (sx1 / sy1);
                     //按距离画遮罩区域
                     if (yt1 * yt1 < xt1 * xt1)
                     {
-                        c.LineTo(new Point(cy1 * 100 + this.Width / 2, yt1 * 100 + this.Height / 2), false, false);
-                        pb = Tool.GetRangeValue(-Math.PI, Math.PI, Math.Atan2(yt1, cy1), 0, 1);
+                        c.LineTo(new Point(edgeX1 * 100 + this.Width / 2, yt1 * 100 + this.Height / 2), false, false);
+                        pb = Tool.GetRangeValue(-Math.PI, Math.PI, Math.Atan2(yt1, edgeX1), 0, 1);
                     }
                     else
                     {
-                        c.LineTo(new Point(xt1 * 100 + this.Width / 2, cx1 * 100 + this.Height / 2), false, false);
-                        pb = Tool.GetRangeValue(-Math.PI, Math.PI, Math.Atan2(cx1, xt1), 0, 1);
+                        c.LineTo(new Point(xt1 * 100 + this.Width / 2, edgeY1 * 100 + this.Height / 2), false, false);
+                        pb = Tool.GetRangeValue(-Math.PI, Math.PI, Math.Atan2(edgeY1, xt1), 0, 1);
                     }
                 }
                 CombinedGeometry g = new CombinedGeometry();
                 g.GeometryCombineMode = GeometryCombineMode.Exclude;
                 g.Geometry1 = this.HueImage.Clip;
-                g.Geometry2 = me;
+                g.Geometry2 = wedge;
                 mask.Clip = g;
                 // Both positions are shifted by a quarter turn and wrapped back into [0, 1). For
                 // example, 0.9 becomes 1.15 and then 0.15.
@@ -284,20 +284,20 @@ namespace Zalvovex
                     {
                         // The angle is mapped to 0..8 around the circle, one unit for each pair of
                         // neighbouring colours.
-                        double alpha = Tool.GetRangeValue(-Math.PI, Math.PI, Math.Atan2(y - hiw, x - hiw), 0, 8);
-                        // At an angle of exactly π, alpha reaches 8. Clamping beta to 7 keeps the
-                        // index beta + 1 within the nine entries.
-                        int beta = Math.Min(7, (int)alpha);
+                        double hueIndex = Tool.GetRangeValue(-Math.PI, Math.PI, Math.Atan2(y - hiw, x - hiw), 0, 8);
+                        // At an angle of exactly π, hueIndex reaches 8. Clamping hueIndexInt to 7 keeps the
+                        // index hueIndexInt + 1 within the nine entries.
+                        int hueIndexInt = Math.Min(7, (int)hueIndex);
                         // The colour is interpolated linearly between the two neighbouring
                         // entries. The last entry repeats the first, so the wheel closes without a
                         // seam.
-                        Srgb gamma = new Srgb(Tool.GetRangeValue(beta, beta + 1, alpha, srgbAry[beta].RC, srgbAry[beta + 1].RC),
-											Tool.GetRangeValue(beta, beta + 1, alpha, srgbAry[beta].GC, srgbAry[beta + 1].GC),
-											Tool.GetRangeValue(beta, beta + 1, alpha, srgbAry[beta].BC, srgbAry[beta + 1].BC));
+                        Srgb srgb = new Srgb(Tool.GetRangeValue(hueIndexInt, hueIndexInt + 1, hueIndex, srgbAry[hueIndexInt].RC, srgbAry[hueIndexInt + 1].RC),
+											Tool.GetRangeValue(hueIndexInt, hueIndexInt + 1, hueIndex, srgbAry[hueIndexInt].GC, srgbAry[hueIndexInt + 1].GC),
+											Tool.GetRangeValue(hueIndexInt, hueIndexInt + 1, hueIndex, srgbAry[hueIndexInt].BC, srgbAry[hueIndexInt + 1].BC));
                         // Bytes are written in Bgra32 order: blue, green, red, then alpha.
-                        buf[(y * imgSize + x) * 4] = gamma.B8;
-                        buf[(y * imgSize + x) * 4 + 1] = gamma.G8;
-                        buf[(y * imgSize + x) * 4 + 2] = gamma.R8;
+                        buf[(y * imgSize + x) * 4] = srgb.B8;
+                        buf[(y * imgSize + x) * 4 + 1] = srgb.G8;
+                        buf[(y * imgSize + x) * 4 + 2] = srgb.R8;
                         // Every pixel gets the same fixed translucency.
                         buf[(y * imgSize + x) * 4 + 3] = 160;
                     }
