@@ -44,9 +44,9 @@ namespace Zalvovex
             // KeyName to its default; the label must sit directly in a Panel.
             this.MouseDown += delegate(object s, MouseButtonEventArgs e)
             {
-                foreach (var ch2 in (Parent as Panel).Children)
+                foreach (var child in (Parent as Panel).Children)
                 {
-                    var b = ch2 as BoxSlider;
+                    var b = child as BoxSlider;
                     if (b != null)
                         if (KeyName.Equals(b.KeyName))
                         {
@@ -54,7 +54,7 @@ namespace Zalvovex
                             break;
                         }
                         else continue;
-                    var n = ch2 as NumberBox;
+                    var n = child as NumberBox;
                     if (n != null)
                         if (KeyName.Equals(n.KeyName))
                         {
