@@ -197,7 +197,7 @@ namespace Zalvovex
                 slider.CopyPixels(srcArray, 4 * slider.PixelWidth, 0);
                 // Never narrower than the source image, so both end caps always fit.
                 int physicsWidth = Math.Max(Core.Tool.GetPhysicsSize(Track.ActualWidth), slider.PixelWidth);
-                byte[] disArray = new byte[4 * physicsWidth * slider.PixelHeight];
+                byte[] dstArray = new byte[4 * physicsWidth * slider.PixelHeight];
                 int rightCapShift = physicsWidth - slider.PixelWidth;
                 for(int i=0;i<slider.PixelHeight;i++)
                     for (int j = 0; j < physicsWidth; j++)
@@ -215,10 +215,10 @@ namespace Zalvovex
                         // used as alpha for a flat track colour.
                         if(StartColor.A == 0)
                         {
-                            disArray[(i * physicsWidth + j) * 4] = TrackColor.B;
-                            disArray[(i * physicsWidth + j) * 4 + 1] = TrackColor.G;
-                            disArray[(i * physicsWidth + j) * 4 + 2] = TrackColor.R;
-                            disArray[(i * physicsWidth + j) * 4 + 3] = srcArray[(i * slider.PixelWidth + x) * 4];
+                            dstArray[(i * physicsWidth + j) * 4] = TrackColor.B;
+                            dstArray[(i * physicsWidth + j) * 4 + 1] = TrackColor.G;
+                            dstArray[(i * physicsWidth + j) * 4 + 2] = TrackColor.R;
+                            dstArray[(i * physicsWidth + j) * 4 + 3] = srcArray[(i * slider.PixelWidth + x) * 4];
                         }
                         else
                         {
@@ -226,13 +226,13 @@ namespace Zalvovex
                             // colour, so the same image serves both modes.
                             float k = (float)j / physicsWidth;
                             Color newColor = (StartColor * (1 - k) + EndColor * k) * ((srcArray[(i * slider.PixelWidth + x) * 4 +3] - srcArray[(i * slider.PixelWidth + x) * 4]) / 255f);
-                            disArray[(i * physicsWidth + j) * 4] = newColor.B;
-                            disArray[(i * physicsWidth + j) * 4 + 1] = newColor.G;
-                            disArray[(i * physicsWidth + j) * 4 + 2] = newColor.R;
-                            disArray[(i * physicsWidth + j) * 4 + 3] = newColor.A;
+                            dstArray[(i * physicsWidth + j) * 4] = newColor.B;
+                            dstArray[(i * physicsWidth + j) * 4 + 1] = newColor.G;
+                            dstArray[(i * physicsWidth + j) * 4 + 2] = newColor.R;
+                            dstArray[(i * physicsWidth + j) * 4 + 3] = newColor.A;
                         }
                     }
-                Track.Source = BitmapSource.Create(physicsWidth, slider.PixelHeight, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null, disArray, physicsWidth * 4);
+                Track.Source = BitmapSource.Create(physicsWidth, slider.PixelHeight, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null, dstArray, physicsWidth * 4);
                 // Frozen so the shared bitmap in ObjectPool can be reused by other sliders.
                 Track.Source.Freeze();
                 Core.ObjectPool.Add(key, Track.Source);
