@@ -229,13 +229,13 @@ namespace Zalvovex
         /// </summary>
         public void MouseMoveMethod(object sender, MouseEventArgs e)
         {
-            ExactImage thumbnailView = sender as ExactImage;
-            Canvas thumbnail = thumbnailView.Parent as Canvas;
-            Point position = e.GetPosition(thumbnailView);
+            ExactImage image = sender as ExactImage;
+            Canvas thumbnail = image.Parent as Canvas;
+            Point position = e.GetPosition(image);
             ISelectable currentItem = GetSelectableParent(thumbnail.Parent as FrameworkElement);
             // The pointer must be more than 2 units inside the right and bottom edges before the
             // item is preselected. Further moves over the same item do nothing.
-            if (preselectedObject != currentItem && position.Y < (thumbnailView.Height - 2) && position.X < (thumbnailView.Width - 2))
+            if (preselectedObject != currentItem && position.Y < (image.Height - 2) && position.X < (image.Width - 2))
             {
                 // The selected item keeps its white effect. Only an unselected item gets the hover
                 // shadow.
@@ -248,11 +248,11 @@ namespace Zalvovex
                 // Moving the image up and left by one logical unit, with embedding off, gives the
                 // raised look. MouseLeaveMethod puts it back at 0,0 and embeds it again.
                 double move = Tool.GetLogicSize(1);
-                Canvas.SetLeft(thumbnailView, -move);
-                Canvas.SetTop(thumbnailView, -move);
+                Canvas.SetLeft(image, -move);
+                Canvas.SetTop(image, -move);
 
-                thumbnailView.IsEmbedded = false;
-                thumbnailView.InvalidateVisual();
+                image.IsEmbedded = false;
+                image.InvalidateVisual();
 
             }
         }
@@ -262,10 +262,10 @@ namespace Zalvovex
         /// </summary>
         public void MouseLeaveMethod(object sender, MouseEventArgs e)
         {
-            ExactImage thumbnailView = sender as ExactImage;
+            ExactImage image = sender as ExactImage;
             // This is cleared every time, so leaving any thumbnail ends preselection.
             preselectedObject = null;
-            Canvas thumbnail = thumbnailView.Parent as Canvas;
+            Canvas thumbnail = image.Parent as Canvas;
             ISelectable currentItem = GetSelectableParent(thumbnail.Parent as FrameworkElement);
             // As on hover, the selected item's effect is left in place.
             if (selectedObject != currentItem)
@@ -273,11 +273,11 @@ namespace Zalvovex
                 thumbnail.Effect = null;
             }
 
-            Canvas.SetLeft(thumbnailView, 0);
-            Canvas.SetTop(thumbnailView, 0);
+            Canvas.SetLeft(image, 0);
+            Canvas.SetTop(image, 0);
 
-            thumbnailView.IsEmbedded = true;
-            thumbnailView.InvalidateVisual();
+            image.IsEmbedded = true;
+            image.InvalidateVisual();
         }
 
         /// <summary>
@@ -611,7 +611,7 @@ namespace Zalvovex
             item.Expanded -= new RoutedEventHandler(OnExpanded);
             // The first visible subfolder was already added by AddItem, so it is skipped. This
             // relies on EnumerateDirectories returning the same order both times.
-            bool flag = true;
+            bool skipFirst = true;
 
             foreach (DirectoryInfo nextInfo in ((DirectoryInfo)item.Tag).EnumerateDirectories())
             {
@@ -620,9 +620,9 @@ namespace Zalvovex
                 {
                     if ((nextInfo.Attributes & FileAttributes.Hidden) == 0)
                     {
-                        if (flag)
+                        if (skipFirst)
                         {
-                            flag = false;
+                            skipFirst = false;
                             continue;
                         }
 
@@ -687,16 +687,16 @@ namespace Zalvovex
                     ItemCollection currentItems = rootItem.Items;
                     TreeViewItem currentItem = null;
 
-                    bool finded = false;
+                    bool found = false;
                     foreach (DirectoryInfo info1 in list)
                     {
-                        finded = false;
+                        found = false;
 
                         foreach (TreeViewItem item in currentItems)
                         {
                             if (info1.Name.Equals(((DirectoryInfo)item.Tag).Name))
                             {
-                                finded = true;
+                                found = true;
                                 // Expanding an item runs OnExpanded, which loads its remaining
                                 // subfolders before the next level is searched.
                                 item.IsExpanded = true;
@@ -707,11 +707,11 @@ namespace Zalvovex
                         }
 
                         // Stops at the first level that is not found in the tree.
-                        if (!finded)
+                        if (!found)
                             break;
                     }
 
-                    if (finded)
+                    if (found)
                     {
                         return currentItem;
                     }
@@ -734,16 +734,16 @@ namespace Zalvovex
             ItemCollection cItems = tv.Items;
             TreeViewItem cItem = null;
 
-            bool bFinded = false;
+            bool bFound = false;
             foreach (DirectoryInfo info1 in l)
             {
-                bFinded = false;
+                bFound = false;
 
                 foreach (TreeViewItem item in cItems)
                 {
                     if (info1.Name.Equals(((DirectoryInfo)item.Tag).Name))
                     {
-                        bFinded = true;
+                        bFound = true;
                         item.IsExpanded = true;
                         cItems = item.Items;
                         cItem = item;
@@ -751,11 +751,11 @@ namespace Zalvovex
                     }
                 }
 
-                if (!bFinded)
+                if (!bFound)
                     break;
             }
 
-            if (bFinded)
+            if (bFound)
             {
                 return cItem;
             }
