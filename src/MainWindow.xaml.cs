@@ -346,7 +346,7 @@ namespace Zalvovex
                 if (TransformPanel.IsVisible)
                 {
                     cropView.CropPhoto = SelectedThumbnail.Photo;
-                    cropTab_SetPhoto();
+                    FillTransformTab();
 
                     cropView.ViewCropFit(false);
                 }
@@ -355,15 +355,15 @@ namespace Zalvovex
                     zoomView.ViewPhoto = SelectedThumbnail.Photo;
                     if (CommonPanel.IsVisible)
                     {
-                        baseTab_SetPhoto();
+                        FillCommonTab();
                     }
                     else if (DetailPanel.IsVisible)
                     {
-                        lensTab_SetPhoto();
+                        FillDetailTab();
                     }
                     else if (SplitPanel.IsVisible)
                     {
-                        splitTab_SetPhoto();
+                        FillSplitTab();
                     }
                     zoomView.ViewFit();
                 }
@@ -446,7 +446,7 @@ namespace Zalvovex
 
             if (SelectedThumbnail != null)
             {
-                baseTab_SetPhoto();
+                FillCommonTab();
                 UpdateView();
                 SetHistoryAndEdited();
             }
@@ -1233,12 +1233,12 @@ namespace Zalvovex
             if (zoomView.Visibility == Visibility.Visible)
             {
                 zoomView.UpdateZoomView(true);
-                TabControl_SelectionChanged();
+                ShowSelectedTab();
             }
             else if (cropView.Visibility == Visibility.Visible)
             {
                 cropView.ViewCropFit(false);
-                TabControl_SelectionChanged();
+                ShowSelectedTab();
             }
         }
 
@@ -1281,13 +1281,13 @@ namespace Zalvovex
             TransformPanel.Visibility = TransformButton.IsChecked ? Visibility.Visible : Visibility.Collapsed;
             DetailPanel.Visibility = DetailButton.IsChecked ? Visibility.Visible : Visibility.Collapsed;
             SplitPanel.Visibility = SplitButton.IsChecked ? Visibility.Visible : Visibility.Collapsed;
-            TabControl_SelectionChanged();
+            ShowSelectedTab();
         }
 
         /// <summary>
         /// 切换到选项卡对应的视图，并刷新显示的选项卡
         /// </summary>
-        private void TabControl_SelectionChanged()
+        private void ShowSelectedTab()
         {
             if (SelectedThumbnail == null || !SelectedThumbnail.Photo.Info.IsFill)
             {
@@ -1303,7 +1303,7 @@ namespace Zalvovex
                     cropView.CropPhoto = photo;
                     cropView.ViewCropFit(false);
                 }
-                cropTab_SetPhoto();
+                FillTransformTab();
             }
             else
             {
@@ -1314,15 +1314,15 @@ namespace Zalvovex
                 }
                 if (CommonPanel.Visibility == Visibility.Visible)
                 {
-                    baseTab_SetPhoto();
+                    FillCommonTab();
                 }
                 else if (DetailPanel.Visibility == Visibility.Visible)
                 {
-                    lensTab_SetPhoto();
+                    FillDetailTab();
                 }
                 else
                 {
-                    splitTab_SetPhoto();
+                    FillSplitTab();
                 }
             }
         }
@@ -1349,7 +1349,7 @@ namespace Zalvovex
         /// <summary>
         /// 基本选项卡：预置、色调、颜色与细节
         /// </summary>
-        private void baseTab_SetPhoto()
+        private void FillCommonTab()
         {
             Photo photo = SelectedThumbnail.Photo;
             Preset preset = photo.CreatePreset();
@@ -1395,7 +1395,7 @@ namespace Zalvovex
         /// <summary>
         /// 细节选项卡：锐化、模糊与镜头
         /// </summary>
-        private void lensTab_SetPhoto()
+        private void FillDetailTab()
         {
             SetSliders(DetailPanel, SelectedThumbnail.Photo.CreatePreset());
         }
@@ -1403,7 +1403,7 @@ namespace Zalvovex
         /// <summary>
         /// 分离色调选项卡
         /// </summary>
-        private void splitTab_SetPhoto()
+        private void FillSplitTab()
         {
             SetSliders(SplitPanel, SelectedThumbnail.Photo.CreatePreset());
         }
@@ -1411,7 +1411,7 @@ namespace Zalvovex
         /// <summary>
         /// 变换选项卡：比例、旋转、透视与色卡校正
         /// </summary>
-        private void cropTab_SetPhoto()
+        private void FillTransformTab()
         {
             Photo photo = SelectedThumbnail.Photo;
             Preset preset = photo.CreatePreset();
