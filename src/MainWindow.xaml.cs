@@ -435,8 +435,7 @@ namespace Zalvovex
             // restore and the reload only run after the dialog closes.
             Tool.FastDoubleAnimation(this, OpacityProperty, 0.5, 250);
 
-            PresetWindow pw = new PresetWindow(this);
-            pw.ShowDialog();
+            new PresetWindow(this).ShowDialog();
 
             Tool.FastDoubleAnimation(this, OpacityProperty, 1, 250);
 
@@ -544,7 +543,7 @@ namespace Zalvovex
         /// </summary>
         /// <param name="root">树形视图的指定节点集合。</param>
         /// <param name="dirInfo">要添加的项所包装的对象。</param>
-        public void AddItem(ItemCollection root, string diskBrush, string name, bool isKey, DirectoryInfo dirInfo)
+        public void AddItem(ItemCollection root, string brushKey, string name, bool isKey, DirectoryInfo dirInfo)
         {
             // The item is added to the collection before its header and children are built.
             TreeViewItem item = new TreeViewItem();
@@ -557,7 +556,7 @@ namespace Zalvovex
             OpacityImage image = new OpacityImage();
             image.SnapsToDevicePixels = image.UseLayoutRounding = true;
             image.SetResourceReference(Shape.FillProperty, "ButtonBackround");
-            image.OpacityMaskBrush = diskBrush;
+            image.OpacityMaskBrush = brushKey;
             image.VerticalAlignment = VerticalAlignment.Center;
             DockPanel.SetDock(image, Dock.Left);
             panel.Children.Add(image);
@@ -1048,8 +1047,7 @@ namespace Zalvovex
             BoxSlider slider = sender as BoxSlider;
             // The act is recorded on the photo of whichever view is visible. With neither view
             // visible it is not recorded.
-            AD da = new AD(slider.KeyName, slider.DoubleValue);
-            AddViewAct(da);
+            AddViewAct(new AD(slider.KeyName, slider.DoubleValue));
         }
 
         /// <summary>
@@ -1101,8 +1099,7 @@ namespace Zalvovex
             {
                 tbsA[i].Measure(Macro.MaxSize);
                 tbsV[i].Measure(Macro.MaxSize);
-                Size a = tbsA[i].DesiredSize;
-                length1 = Math.Max(a.Width, length1);
+                length1 = Math.Max(tbsA[i].DesiredSize.Width, length1);
                 length2 = Math.Max(tbsV[i].DesiredSize.Width, length2);
             }
 
