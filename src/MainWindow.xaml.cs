@@ -496,11 +496,11 @@ namespace Zalvovex
                 try
                 {
                     item = null;
-                    foreach (TreeViewItem comItem in tv.Items)
+                    foreach (TreeViewItem rootItem in tv.Items)
                     {
-                        if (drive.Name.Equals(((DirectoryInfo)comItem.Tag).Name))
+                        if (drive.Name.Equals(((DirectoryInfo)rootItem.Tag).Name))
                         {
-                            item = comItem;
+                            item = rootItem;
                             break;
                         }
                     }
@@ -1590,7 +1590,7 @@ namespace Zalvovex
         }
 
         #endregion
-        #region Just Do It.
+        #region Navigation
 
         /// <summary>
         /// 获取第一张可见的缩略图
