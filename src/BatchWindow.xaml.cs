@@ -42,7 +42,7 @@ namespace Zalvovex
             foreach(TargetPanel group in win.GroupStack.Children) {
                 foreach(Thumbnail tn in group.ContPanel.Children) {
                     //加载修改的图片
-                    if(!tn.Photo.ConfigInfo.IsEmtry) {
+                    if(!tn.Photo.ConfigInfo.IsEmpty) {
                         // Counting continues past seven, so the label shows every edited photo,
                         // not just those previewed.
                         if (editNumber < 7) {
@@ -130,7 +130,7 @@ namespace Zalvovex
             win.UpdateTargetPanel();
             foreach(TargetPanel group in win.GroupStack.Children) {
                 foreach(Thumbnail tn in group.ContPanel.Children) {
-                    if (!tn.Photo.ConfigInfo.IsEmtry) {
+                    if (!tn.Photo.ConfigInfo.IsEmpty) {
                         tn.Reset();
                         try {
                             Tool.WriteConfigFile(tn.Photo);

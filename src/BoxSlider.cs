@@ -95,12 +95,12 @@ namespace Zalvovex
             this.MouseLeave += (s, e) =>
             {
                 if(Application.Current.MainWindow != null)
-                    Keyboard.Focus((Application.Current.MainWindow as MainWindow).EmtryFocusTextBox);
+                    Keyboard.Focus((Application.Current.MainWindow as MainWindow).EmptyFocusTextBox);
             };
 
             Track = new Core.DropShadowTrack() { SnapsToDevicePixels=true, UseLayoutRounding=true, HorizontalAlignment=HorizontalAlignment.Stretch, VerticalAlignment=VerticalAlignment.Center };
             RenderOptions.SetBitmapScalingMode(Track, BitmapScalingMode.NearestNeighbor);
-            (Application.Current.MainWindow as MainWindow).BackroundChange += new RoutedEventHandler(TrackSizeChanged);
+            (Application.Current.MainWindow as MainWindow).BackgroundChange += new RoutedEventHandler(TrackSizeChanged);
             Track.SizeChanged += new SizeChangedEventHandler(TrackSizeChanged);
             SetColumn(Track, 0);
             this.Children.Add(Track);

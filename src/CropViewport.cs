@@ -526,7 +526,7 @@ namespace Zalvovex
                 Photo photo = new Photo(fi);
                 photo.ConfigInfo = CropPhoto.ConfigInfo;
                 photo.Info = CropPhoto.Info.Clone();
-                photo.SetCat(this.CropPhoto.ReadCA());
+                photo.SetCat(this.CropPhoto.GetCat());
                 using (FileStream stream = new FileStream(fileFullName, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.RandomAccess))
                 {
                     // DelayCreation reads only the header, giving the cached image's pixel size

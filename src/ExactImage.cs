@@ -269,7 +269,7 @@ namespace Zalvovex
                                         double crs = cr < 0 ? -Math.Pow(-cr, 0.43) : Math.Pow(cr, 0.43), cgs = cg < 0 ? -Math.Pow(-cg, 0.43) : Math.Pow(cg, 0.43), cbs = cb < 0 ? -Math.Pow(-cb, 0.43) : Math.Pow(cb, 0.43);
                                         double cI = crs * 0.4 + cgs * 0.4 + cbs * 0.2, cP = crs * 4.455 + cgs * (-4.851) + cbs * 0.396, cT = crs * 0.8056 + cgs * 0.3572 + cbs * (-1.1628);
                                         Ipt uncorrectedIpt = new Ipt(cI, cP, cT);
-                                        uncorrectedSum += referenceIpt.CA(uncorrectedIpt);
+                                        uncorrectedSum += referenceIpt.ChromaDistance(uncorrectedIpt);
                                         var cat = ViewTargetPanel.TargetPhoto.Target.GetCat();
                                         // Each output channel is a second-order polynomial of the
                                         // clamped RGB: three linear, three cross and three square
@@ -287,7 +287,7 @@ namespace Zalvovex
                                         cP = crs * 4.455 + cgs * (-4.851) + cbs * 0.396;
                                         cT = crs * 0.8056 + cgs * 0.3572 + cbs * (-1.1628);
                                         Ipt correctedIpt = new Ipt(cI, cP, cT);
-                                        correctedSum += referenceIpt.CA(correctedIpt);
+                                        correctedSum += referenceIpt.ChromaDistance(correctedIpt);
                                         finalCount++;
                                     }
                             SolidColorBrush csb = new SolidColorBrush(Color.FromArgb(152, 255, 255, 255));

@@ -40,7 +40,7 @@ namespace Zalvovex
         /// <summary>
         /// Raised when the window background changes; every BoxSlider redraws its track then.
         /// </summary>
-        public event RoutedEventHandler BackroundChange;
+        public event RoutedEventHandler BackgroundChange;
 
         /// <summary>
         /// The ratings (ConfigInfo.RA) whose cards are shown.
@@ -75,7 +75,7 @@ namespace Zalvovex
             FloatImage.Init();
             ExactImage.Init();
             GrayImage.Init();
-            VisiblitySource.Init();
+            VisibilitySource.Init();
             Thumbnail.Init();
             ShowSet = new HashSet<int> { -1, 0, 1, 2, 3 };
 
@@ -148,7 +148,7 @@ namespace Zalvovex
             // The arrows move between the cards only while a card, the window or the spare text
             // box (where the sliders leave the focus) has it; text boxes, lists and the folder
             // tree keep them.
-            if (!(e.OriginalSource is Canvas) && e.OriginalSource != this && e.OriginalSource != EmtryFocusTextBox)
+            if (!(e.OriginalSource is Canvas) && e.OriginalSource != this && e.OriginalSource != EmptyFocusTextBox)
             {
                 return;
             }
@@ -1029,10 +1029,10 @@ namespace Zalvovex
         /// </summary>
         private void ShowElementChange(object sender, RoutedEventArgs e)
         {
-            UIElement element = sender == rateCheck ? VisiblitySource.Rate
-                : sender == exposureCheck ? VisiblitySource.ExposureElement
-                : sender == originalCheck ? VisiblitySource.OriginalElement
-                : VisiblitySource.FileElement;
+            UIElement element = sender == rateCheck ? VisibilitySource.Rate
+                : sender == exposureCheck ? VisibilitySource.ExposureElement
+                : sender == originalCheck ? VisibilitySource.OriginalElement
+                : VisibilitySource.FileElement;
             element.Visibility = (sender as TextCheckBox).IsChecked ? Visibility.Visible : Visibility.Collapsed;
         }
 
@@ -1433,7 +1433,7 @@ namespace Zalvovex
             }
             // The correction needs the chart found for the photo's group.
             correctionCheck.IsChecked = preset.IsCorrection;
-            correctionCheck.IsEnabled = photo.ReadCA() != null;
+            correctionCheck.IsEnabled = photo.GetCat() != null;
             settingPhoto = false;
         }
 

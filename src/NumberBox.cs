@@ -73,7 +73,7 @@ namespace Zalvovex
 			// Moves keyboard focus to a spare text box on leave, which makes LostKeyboardFocus
 			// commit the typed value. It casts to MainWindow, so it needs that type as the main
 			// window.
-			MouseLeave+=(s,e)=>{if(((Application.Current.MainWindow as MainWindow)).IsActive)Keyboard.Focus((Application.Current.MainWindow as MainWindow).EmtryFocusTextBox);};
+			MouseLeave+=(s,e)=>{if(((Application.Current.MainWindow as MainWindow)).IsActive)Keyboard.Focus((Application.Current.MainWindow as MainWindow).EmptyFocusTextBox);};
 
 			Loaded+=(s,e)=>{
 				var TmpText=Text;

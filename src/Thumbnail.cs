@@ -15,7 +15,7 @@ namespace Zalvovex {
     /// <summary>
     /// One card in the culling view: thumbnail image, rate row, exposure grid, size row, editable
     /// file name, capture date row and tags row, stacked top to bottom. Each info row binds its
-    /// Visibility to a shared VisiblitySource element, so all cards show or hide a row together.
+    /// Visibility to a shared VisibilitySource element, so all cards show or hide a row together.
     /// </summary>
     public class Thumbnail : StackPanel, ISelectable {
         private DockPanel ratePanel;
@@ -106,7 +106,7 @@ namespace Zalvovex {
             this.ratePanel = new DockPanel();
             this.ratePanel.Margin = new System.Windows.Thickness(0.0, 6.0, 0.0, 0.0);
             this.ratePanel.LastChildFill = false;
-            this.ratePanel.SetBinding(System.Windows.UIElement.VisibilityProperty, (BindingBase)VisiblitySource.RateBind);
+            this.ratePanel.SetBinding(System.Windows.UIElement.VisibilityProperty, (BindingBase)VisibilitySource.RateBind);
             this.Children.Add((System.Windows.UIElement)this.ratePanel);
             this.EditedImage = new OpacityImage();
             this.EditedImage.SetResourceReference(Shape.FillProperty, (object)"ButtonBackround");
@@ -118,7 +118,7 @@ namespace Zalvovex {
             // so the main window must already exist here.
             this.SetRate(photo.ConfigInfo.RA);
             Grid grid = new Grid();
-            grid.SetBinding(System.Windows.UIElement.VisibilityProperty, (BindingBase)VisiblitySource.ExposureBind);
+            grid.SetBinding(System.Windows.UIElement.VisibilityProperty, (BindingBase)VisibilitySource.ExposureBind);
             grid.Margin = new System.Windows.Thickness(0.0, 6.0, 0.0, 0.0);
             this.Children.Add((System.Windows.UIElement)grid);
             // Columns: label, value (takes the remaining width), second label, second value. EV
@@ -215,7 +215,7 @@ namespace Zalvovex {
             DockPanel dockPanel1 = new DockPanel();
             dockPanel1.Margin = new System.Windows.Thickness(0.0, 6.0, 0.0, 0.0);
             dockPanel1.LastChildFill = false;
-            dockPanel1.SetBinding(System.Windows.UIElement.VisibilityProperty, (BindingBase)VisiblitySource.FileBind);
+            dockPanel1.SetBinding(System.Windows.UIElement.VisibilityProperty, (BindingBase)VisibilitySource.FileBind);
             this.Children.Add((System.Windows.UIElement)dockPanel1);
             TextBlock textBlock9 = new TextBlock();
             textBlock9.Text = photo.Info.Width.ToString() + " x " + photo.Info.Height.ToString();
@@ -243,7 +243,7 @@ namespace Zalvovex {
             dockPanel1.Children.Add((System.Windows.UIElement)textBlock11);
             StackPanel stackPanel = new StackPanel();
             stackPanel.Orientation = System.Windows.Controls.Orientation.Horizontal;
-            stackPanel.SetBinding(System.Windows.UIElement.VisibilityProperty, (BindingBase)VisiblitySource.FileBind);
+            stackPanel.SetBinding(System.Windows.UIElement.VisibilityProperty, (BindingBase)VisibilitySource.FileBind);
             this.Children.Add((System.Windows.UIElement)stackPanel);
             TextBox fileExt = new TextBox();
             fileExt.FontSize = thumbnailFontSize;
@@ -286,7 +286,7 @@ namespace Zalvovex {
             DockPanel dockPanel2 = new DockPanel();
             dockPanel2.LastChildFill = false;
             dockPanel2.Margin = new System.Windows.Thickness(0.0, 6.0, 0.0, 0.0);
-            dockPanel2.SetBinding(System.Windows.UIElement.VisibilityProperty, (BindingBase)VisiblitySource.OriginalBind);
+            dockPanel2.SetBinding(System.Windows.UIElement.VisibilityProperty, (BindingBase)VisibilitySource.OriginalBind);
             this.Children.Add((System.Windows.UIElement)dockPanel2);
             TextBlock textBlock12 = new TextBlock();
             textBlock12.Text = photo.Info.OriginalDate;
@@ -300,7 +300,7 @@ namespace Zalvovex {
             dockPanel2.Children.Add((System.Windows.UIElement)textBlock13);
             DockPanel dockPanel3 = new DockPanel();
             dockPanel3.Margin = new System.Windows.Thickness(0.0, 6.0, 0.0, 0.0);
-            dockPanel3.SetBinding(System.Windows.UIElement.VisibilityProperty, (BindingBase)VisiblitySource.OriginalBind);
+            dockPanel3.SetBinding(System.Windows.UIElement.VisibilityProperty, (BindingBase)VisibilitySource.OriginalBind);
             this.Children.Add((System.Windows.UIElement)dockPanel3);
             OpacityImage iv = new OpacityImage();
             iv.SetResourceReference(Shape.FillProperty, (object)"ButtonBackround");

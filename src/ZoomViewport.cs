@@ -374,7 +374,7 @@ namespace Zalvovex
                                     // marks drawn below.
                                     actualHeight = LumBarHistogram.PanelType == 1 ? LumBarHistogram.ActualHeight - Macro.Pixel2 : LumBarHistogram.ActualHeight;
                                 }));
-                                double[] his = Core.Tool.RecudeArray(lumHistogramLevel, Core.Tool.GetPhysicsSize(actualWidth));
+                                double[] his = Core.Tool.ReduceArray(lumHistogramLevel, Core.Tool.GetPhysicsSize(actualWidth));
                                 // Full panel height stands for four times the average bin count. For
                                 // example, 1,000,000 counted pixels in 250 bins average 4,000, so a
                                 // bin of 16,000 reaches the top. Higher bins are clamped at the top by
@@ -435,7 +435,7 @@ namespace Zalvovex
                                 {
                                     actualSize = HueHistogram.ActualWidth;
                                 }));
-                                double[] his = Core.Tool.RecudeArray(hueHistogramLevel, Core.Tool.GetPhysicsSize(actualSize));
+                                double[] his = Core.Tool.ReduceArray(hueHistogramLevel, Core.Tool.GetPhysicsSize(actualSize));
                                 // Same scaling idea as the luminance histogram, but full height stands
                                 // for GetSaftInt(7) times the average bin count.
                                 double hisScale = level * (double)Core.Tool.GetSaftInt(7) / his.Length;
@@ -523,7 +523,7 @@ namespace Zalvovex
                                     actualWidth = HueBarHistogram.ActualWidth;
                                     actualHeight = HueBarHistogram.ActualHeight;
                                 }));
-                                double[] his = Core.Tool.RecudeArray(hueHistogramLevel, Core.Tool.GetPhysicsSize(actualWidth));
+                                double[] his = Core.Tool.ReduceArray(hueHistogramLevel, Core.Tool.GetPhysicsSize(actualWidth));
                                 double hisScale = level * 4.0 / his.Length;
                                 double heightScale = 1 / hisScale;
                                 his = Core.Tool.SmoothDimFix(his, 1);
@@ -820,7 +820,7 @@ namespace Zalvovex
                 // file's own size, name, length and time.
                 cachePhoto.Info = ViewPhoto.Info.Clone();
 
-                cachePhoto.SetCat(ViewPhoto.ReadCA());
+                cachePhoto.SetCat(ViewPhoto.GetCat());
 
                 using (FileStream fileCache = new FileStream(cachePath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.RandomAccess))
                 {

@@ -53,7 +53,7 @@ namespace Zalvovex.Core
         {
         }
 
-        public bool IsEmtry
+        public bool IsEmpty
         {
             // This is true only when nothing was set. AI is not considered.
             get { return LA == null && RA == 0 && TA == null && TN == null; }

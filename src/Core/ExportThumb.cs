@@ -6,7 +6,7 @@ namespace Zalvovex.Core
 {
     /// <summary>
     /// Export list tile: the photo thumbnail, with a badge row below that shows edit and rating
-    /// marks and whose visibility follows VisiblitySource.RateBind.
+    /// marks and whose visibility follows VisibilitySource.RateBind.
     /// </summary>
     public class ExportThumb : StackPanel
     {
@@ -24,7 +24,7 @@ namespace Zalvovex.Core
             dockPanel.Margin = new Thickness(0, 6, 0, 0);
             // No fill, so the edit badge stays at the right edge and the rating badge at the left.
             dockPanel.LastChildFill = false;
-            dockPanel.SetBinding(VisibilityProperty, VisiblitySource.RateBind);
+            dockPanel.SetBinding(VisibilityProperty, VisibilitySource.RateBind);
             this.Children.Add(dockPanel);
             if (thumb.Photo.ConfigInfo.IsEdited)
             {

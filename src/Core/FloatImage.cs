@@ -261,7 +261,7 @@ namespace Zalvovex.Core
                             dc.DrawImage(photo, new Rect(0, 0, Tool.GetLogicSize(photo.PixelWidth), Tool.GetLogicSize(photo.PixelHeight)));
                             foreach (var ht in Macro.HelpData[Path.GetFileName(cInfo.FullName)])
                             {
-                                dc.DrawText(ht.Text, ht.TextPoing);
+                                dc.DrawText(ht.Text, ht.TextPoint);
                             }
                             dc.Close();
                             var rt = new RenderTargetBitmap(photo.PixelWidth, photo.PixelHeight, 96.0 * Tool.DpiRatio, 96.0 * Tool.DpiRatio, PixelFormats.Pbgra32);
@@ -1072,7 +1072,7 @@ namespace Zalvovex.Core
                 GetEffect(0, haze, black, exposure, isCorr, cat, rgb2Lms, style, 0, 0, 0, 0, 0, 0, 0, saturation, highlightsS, lightsS, darksS, shadowsS, greenS, magentaS, blueS, yellowS,
                     balanceP, balanceT, brightness, highlightsP, lightsP, darksP, shadowsP, highlightsT, lightsT, darksT, shadowsT, greenP, magentaP, blueP, yellowP, greenT, magentaT, blueT, yellowT,
                     highlights, lights, darks, shadows, greenBright, magentaBright, blueBright, yellowBright, 0, lumHis, outputColorspace, isBits8);
-                contrastCurve = Tool.GetConstartCurve(lumHis, contrast);
+                contrastCurve = Tool.GetContrastCurve(lumHis, contrast);
                 // Resetting lumHis makes this pass allocate output buffers and render, instead of
                 // gathering again.
                 lumHis = null;

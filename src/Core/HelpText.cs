@@ -31,7 +31,7 @@ namespace Zalvovex.Core
         /// <summary>
         /// 获取字符串左上角坐标（已转换过逻辑系统）
         /// </summary>
-        public Point TextPoing { get { return new Point(Core.Tool.GetLogicSize(_x), Core.Tool.GetLogicSize(_y)); } }
+        public Point TextPoint { get { return new Point(Core.Tool.GetLogicSize(_x), Core.Tool.GetLogicSize(_y)); } }
         /// <summary>
         /// 构造函数
         /// </summary>

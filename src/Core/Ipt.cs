@@ -67,7 +67,7 @@ namespace Zalvovex.Core
         /// Euclidean distance between two colors in the P–T plane; intensity is ignored. Example:
         /// (P, T) of (3, 0) and (0, 4) gives 5.
         /// </summary>
-        public double CA(Ipt other){
+        public double ChromaDistance(Ipt other){
             return Math.Sqrt(Math.Pow(this.PC-other.PC,2.0)+Math.Pow(this.TC-other.TC,2.0));
         }
         /// <summary>

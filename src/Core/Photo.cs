@@ -22,7 +22,7 @@ namespace Zalvovex.Core {
         {
             _CA = val;
         }
-        public double[,] ReadCA()
+        public double[,] GetCat()
         {
             return _CA;
         }
@@ -458,9 +458,9 @@ namespace Zalvovex.Core {
                             // ordinary image format.
                             if (stream.ReadByte() == 0x50 && stream.ReadByte() == 0x36 && stream.ReadByte() == 0x0A)
                             {
-								int width = Tool.GetString(stream);
-								int height = Tool.GetString(stream);
-								int max = Tool.GetString(stream);
+								int width = Tool.ReadPpmNumber(stream);
+								int height = Tool.ReadPpmNumber(stream);
+								int max = Tool.ReadPpmNumber(stream);
 								if (width * height * 3 == stream.Length - stream.Position && max == 255)
 								{
 									byte[] pixels = new byte[stream.Length - stream.Position];

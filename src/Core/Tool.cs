@@ -150,7 +150,7 @@ namespace Zalvovex.Core
         /// Resamples the bins to count values; each output takes the share of the input bins it
         /// covers, so the total stays the same.
         /// </summary>
-        public static double[] RecudeArray(int[] bins, int count)
+        public static double[] ReduceArray(int[] bins, int count)
         {
             double[] result = new double[Math.Max(0, count)];
             double step = (double)bins.Length / result.Length;
@@ -192,7 +192,7 @@ namespace Zalvovex.Core
         /// It blends the straight line with the histogram-equalising curve of lumHis by contrast
         /// (0..1), so 1 equalises fully. The first bin maps to 0 and the last to 1.
         /// </summary>
-        public static double[] GetConstartCurve(int[] lumHis, double contrast)
+        public static double[] GetContrastCurve(int[] lumHis, double contrast)
         {
             double[] curve = new double[lumHis.Length];
             double total = 0;
@@ -344,7 +344,7 @@ namespace Zalvovex.Core
         /// Reads the next ASCII decimal of a PPM header, skipping whitespace before it, and
         /// consumes the one character that ends it.
         /// </summary>
-        public static int GetString(Stream stream)
+        public static int ReadPpmNumber(Stream stream)
         {
             int value = 0;
             int c = stream.ReadByte();

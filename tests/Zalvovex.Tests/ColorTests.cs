@@ -43,7 +43,7 @@ namespace Zalvovex.Tests
             Ipt gray = new XyzD65(0.9505, 1.0, 1.089).ToIpt();
             Assert.Equal(0, gray.PC, 2);
             Assert.Equal(0, gray.TC, 2);
-            Assert.Equal(5.0, new Ipt(0.5, 3, 0).CA(new Ipt(0.2, 0, 4)), 9);
+            Assert.Equal(5.0, new Ipt(0.5, 3, 0).ChromaDistance(new Ipt(0.2, 0, 4)), 9);
         }
 
         [Fact]

@@ -52,12 +52,12 @@ namespace Zalvovex.Tests
         }
 
         [Fact]
-        public void RecudeArrayKeepsTheTotal()
+        public void ReduceArrayKeepsTheTotal()
         {
             int[] bins = Enumerable.Range(0, 256).Select(i => i % 7 * 10).ToArray();
             foreach (int count in new[] { 100, 256, 333 })
             {
-                double[] reduced = Tool.RecudeArray(bins, count);
+                double[] reduced = Tool.ReduceArray(bins, count);
                 Assert.Equal(count, reduced.Length);
                 Assert.Equal(bins.Sum(), reduced.Sum(), 6);
             }
@@ -71,10 +71,10 @@ namespace Zalvovex.Tests
             {
                 his[i] = 3;
             }
-            double[] flat = Tool.GetConstartCurve(his, 0);
+            double[] flat = Tool.GetContrastCurve(his, 0);
             Assert.Equal(1000.0 / 4095, flat[1000], 10);
 
-            double[] full = Tool.GetConstartCurve(his, 1);
+            double[] full = Tool.GetContrastCurve(his, 1);
             Assert.Equal(0.0, full[0]);
             Assert.Equal(1.0, full[4095]);
             Assert.Equal(0.5, full[2000], 2);
@@ -100,9 +100,9 @@ namespace Zalvovex.Tests
             using (MemoryStream stream = new MemoryStream(data))
             {
                 stream.Position = 3;
-                Assert.Equal(160, Tool.GetString(stream));
-                Assert.Equal(120, Tool.GetString(stream));
-                Assert.Equal(255, Tool.GetString(stream));
+                Assert.Equal(160, Tool.ReadPpmNumber(stream));
+                Assert.Equal(120, Tool.ReadPpmNumber(stream));
+                Assert.Equal(255, Tool.ReadPpmNumber(stream));
                 // Only the one whitespace after the number is consumed: the pixels follow.
                 Assert.Equal(7, stream.ReadByte());
             }

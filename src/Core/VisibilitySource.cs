@@ -7,7 +7,7 @@ namespace Zalvovex.Core {
     /// matching row. Changing one element's Visibility shows or hides that row on all thumbnails at
     /// once. Init must run before any Thumbnail binds to these, or the bindings are null.
     /// </summary>
-    public sealed class VisiblitySource {
+    public sealed class VisibilitySource {
         private static UIElement _Rate;
         private static UIElement _ExposureElement;
         private static UIElement _OriginalElement;
@@ -19,52 +19,52 @@ namespace Zalvovex.Core {
 
         public static UIElement Rate {
             get {
-                return VisiblitySource._Rate;
+                return VisibilitySource._Rate;
             }
         }
 
         public static Binding RateBind {
             get {
-                return VisiblitySource._RateBind;
+                return VisibilitySource._RateBind;
             }
         }
         public static UIElement ExposureElement {
             get {
-                return VisiblitySource._ExposureElement;
+                return VisibilitySource._ExposureElement;
             }
         }
 
         public static Binding ExposureBind {
             get {
-                return VisiblitySource._ExposureBind;
+                return VisibilitySource._ExposureBind;
             }
         }
 
         public static UIElement OriginalElement {
             get {
-                return VisiblitySource._OriginalElement;
+                return VisibilitySource._OriginalElement;
             }
         }
 
         public static Binding OriginalBind {
             get {
-                return VisiblitySource._OriginalBind;
+                return VisibilitySource._OriginalBind;
             }
         }
 
         public static UIElement FileElement {
             get {
-                return VisiblitySource._FileElement;
+                return VisibilitySource._FileElement;
             }
         }
 
         public static Binding FileBind {
             get {
-                return VisiblitySource._FileBind;
+                return VisibilitySource._FileBind;
             }
         }
 
-        private VisiblitySource() {
+        private VisibilitySource() {
         }
 
         /// <summary>
@@ -72,22 +72,22 @@ namespace Zalvovex.Core {
         /// collapsed. The same Binding instance is shared by every card.
         /// </summary>
         public static void Init() {
-            VisiblitySource._RateBind = new Binding("Visibility");
-            VisiblitySource._Rate = new UIElement();
-            VisiblitySource._Rate.Visibility = Visibility.Visible;
-            VisiblitySource._RateBind.Source = VisiblitySource.Rate;
-            VisiblitySource._ExposureBind = new Binding("Visibility");
-            VisiblitySource._ExposureElement = new UIElement();
-            VisiblitySource._ExposureElement.Visibility = Visibility.Collapsed;
-            VisiblitySource._ExposureBind.Source = VisiblitySource.ExposureElement;
-            VisiblitySource._OriginalBind = new Binding("Visibility");
-            VisiblitySource._OriginalElement = new UIElement();
-            VisiblitySource._OriginalElement.Visibility = Visibility.Collapsed;
-            VisiblitySource._OriginalBind.Source = VisiblitySource.OriginalElement;
-            VisiblitySource._FileBind = new Binding("Visibility");
-            VisiblitySource._FileElement = new UIElement();
-            VisiblitySource._FileElement.Visibility = Visibility.Collapsed;
-            VisiblitySource._FileBind.Source = VisiblitySource.FileElement;
+            VisibilitySource._RateBind = new Binding("Visibility");
+            VisibilitySource._Rate = new UIElement();
+            VisibilitySource._Rate.Visibility = Visibility.Visible;
+            VisibilitySource._RateBind.Source = VisibilitySource.Rate;
+            VisibilitySource._ExposureBind = new Binding("Visibility");
+            VisibilitySource._ExposureElement = new UIElement();
+            VisibilitySource._ExposureElement.Visibility = Visibility.Collapsed;
+            VisibilitySource._ExposureBind.Source = VisibilitySource.ExposureElement;
+            VisibilitySource._OriginalBind = new Binding("Visibility");
+            VisibilitySource._OriginalElement = new UIElement();
+            VisibilitySource._OriginalElement.Visibility = Visibility.Collapsed;
+            VisibilitySource._OriginalBind.Source = VisibilitySource.OriginalElement;
+            VisibilitySource._FileBind = new Binding("Visibility");
+            VisibilitySource._FileElement = new UIElement();
+            VisibilitySource._FileElement.Visibility = Visibility.Collapsed;
+            VisibilitySource._FileBind.Source = VisibilitySource.FileElement;
         }
     }
 }
