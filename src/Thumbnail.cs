@@ -74,7 +74,7 @@ namespace Zalvovex {
             while (thumbnailFontSize > 0.0) {
                 textBlock.FontSize = thumbnailFontSize;
                 textBlock.Measure(Macro.MaxSize);
-                if (textBlock.DesiredSize.Width <= (double)Macro.ThumbnailWidth)
+                if (textBlock.DesiredSize.Width <= Macro.ThumbnailWidth)
                     break;
                 thumbnailFontSize -= 0.125;
             }
@@ -85,7 +85,7 @@ namespace Zalvovex {
         /// </summary>
         public Thumbnail(Zalvovex.Core.Photo photo) {
             this.Photo = photo;
-            this.Width = (double)Macro.ThumbnailWidth;
+            this.Width = Macro.ThumbnailWidth;
             this.Margin = Macro.ThumbnailMargin;
             this.VerticalAlignment = System.Windows.VerticalAlignment.Center;
             this.SelectableImage = new ExactImage(photo.Info.Thumbnail);
@@ -101,26 +101,26 @@ namespace Zalvovex {
             // explicitly.
             this.ImagePanel.Width = this.SelectableImage.Width;
             this.ImagePanel.Height = this.SelectableImage.Height;
-            this.ImagePanel.Children.Add((System.Windows.UIElement)this.SelectableImage);
-            this.Children.Add((System.Windows.UIElement)this.ImagePanel);
+            this.ImagePanel.Children.Add(this.SelectableImage);
+            this.Children.Add(this.ImagePanel);
             this.ratePanel = new DockPanel();
             this.ratePanel.Margin = new System.Windows.Thickness(0.0, 6.0, 0.0, 0.0);
             this.ratePanel.LastChildFill = false;
-            this.ratePanel.SetBinding(System.Windows.UIElement.VisibilityProperty, (BindingBase)VisibilitySource.RateBind);
-            this.Children.Add((System.Windows.UIElement)this.ratePanel);
+            this.ratePanel.SetBinding(System.Windows.UIElement.VisibilityProperty, VisibilitySource.RateBind);
+            this.Children.Add(this.ratePanel);
             this.EditedImage = new OpacityImage();
-            this.EditedImage.SetResourceReference(Shape.FillProperty, (object)"ButtonBackround");
+            this.EditedImage.SetResourceReference(Shape.FillProperty, "ButtonBackround");
             this.EditedImage.OpacityMaskBrush = "EditedBrush";
             this.EditedImage.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
-            DockPanel.SetDock((System.Windows.UIElement)this.EditedImage, Dock.Right);
-            this.ratePanel.Children.Add((System.Windows.UIElement)this.EditedImage);
+            DockPanel.SetDock(this.EditedImage, Dock.Right);
+            this.ratePanel.Children.Add(this.EditedImage);
             // SetRate also writes the config file and updates visibility through the main window,
             // so the main window must already exist here.
             this.SetRate(photo.ConfigInfo.RA);
             Grid grid = new Grid();
-            grid.SetBinding(System.Windows.UIElement.VisibilityProperty, (BindingBase)VisibilitySource.ExposureBind);
+            grid.SetBinding(System.Windows.UIElement.VisibilityProperty, VisibilitySource.ExposureBind);
             grid.Margin = new System.Windows.Thickness(0.0, 6.0, 0.0, 0.0);
-            this.Children.Add((System.Windows.UIElement)grid);
+            this.Children.Add(grid);
             // Columns: label, value (takes the remaining width), second label, second value. EV
             // and ISO go in columns 0-1, aperture and shutter in columns 2-3.
             grid.ColumnDefinitions.Add(new ColumnDefinition()
@@ -154,46 +154,46 @@ namespace Zalvovex {
             textBlock1.Text = "EV ";
             textBlock1.FontStyle = System.Windows.FontStyles.Italic;
             textBlock1.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
-            Grid.SetColumn((System.Windows.UIElement)textBlock1, 0);
-            Grid.SetRow((System.Windows.UIElement)textBlock1, 0);
-            grid.Children.Add((System.Windows.UIElement)textBlock1);
+            Grid.SetColumn(textBlock1, 0);
+            Grid.SetRow(textBlock1, 0);
+            grid.Children.Add(textBlock1);
             TextBlock textBlock2 = new TextBlock();
             textBlock2.FontSize = thumbnailFontSize;
             textBlock2.Text = photo.Info.EVString;
             textBlock2.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
-            Grid.SetColumn((System.Windows.UIElement)textBlock2, 1);
-            Grid.SetRow((System.Windows.UIElement)textBlock2, 0);
-            grid.Children.Add((System.Windows.UIElement)textBlock2);
+            Grid.SetColumn(textBlock2, 1);
+            Grid.SetRow(textBlock2, 0);
+            grid.Children.Add(textBlock2);
             TextBlock textBlock3 = new TextBlock();
             textBlock3.FontSize = thumbnailFontSize;
             textBlock3.Text = "ISO ";
             textBlock3.FontStyle = System.Windows.FontStyles.Italic;
             textBlock3.FontSize = Math.Round(thumbnailFontSize * 0.75);
             textBlock3.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
-            Grid.SetColumn((System.Windows.UIElement)textBlock3, 0);
-            Grid.SetRow((System.Windows.UIElement)textBlock3, 1);
-            grid.Children.Add((System.Windows.UIElement)textBlock3);
+            Grid.SetColumn(textBlock3, 0);
+            Grid.SetRow(textBlock3, 1);
+            grid.Children.Add(textBlock3);
             TextBlock textBlock4 = new TextBlock();
             textBlock4.FontSize = thumbnailFontSize;
             textBlock4.Text = photo.Info.IsoString;
             textBlock4.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
-            Grid.SetColumn((System.Windows.UIElement)textBlock4, 1);
-            Grid.SetRow((System.Windows.UIElement)textBlock4, 1);
-            grid.Children.Add((System.Windows.UIElement)textBlock4);
+            Grid.SetColumn(textBlock4, 1);
+            Grid.SetRow(textBlock4, 1);
+            grid.Children.Add(textBlock4);
             TextBlock textBlock5 = new TextBlock();
             textBlock5.FontSize = Math.Round(thumbnailFontSize * 0.75);
             textBlock5.Text = "ƒ";
             textBlock5.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
-            Grid.SetColumn((System.Windows.UIElement)textBlock5, 2);
-            Grid.SetRow((System.Windows.UIElement)textBlock5, 0);
-            grid.Children.Add((System.Windows.UIElement)textBlock5);
+            Grid.SetColumn(textBlock5, 2);
+            Grid.SetRow(textBlock5, 0);
+            grid.Children.Add(textBlock5);
             TextBlock textBlock6 = new TextBlock();
             textBlock6.Text = photo.Info.ApertureString;
             textBlock6.FontSize = thumbnailFontSize;
             textBlock6.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
-            Grid.SetColumn((System.Windows.UIElement)textBlock6, 3);
-            Grid.SetRow((System.Windows.UIElement)textBlock6, 0);
-            grid.Children.Add((System.Windows.UIElement)textBlock6);
+            Grid.SetColumn(textBlock6, 3);
+            Grid.SetRow(textBlock6, 0);
+            grid.Children.Add(textBlock6);
             // The "1/" prefix only appears for shutter times shorter than one second. Otherwise
             // the label cell at column 2, row 1 stays empty.
             if (photo.Info.ShutterLessOne) {
@@ -201,61 +201,61 @@ namespace Zalvovex {
                 textBlock7.Text = "1/";
                 textBlock7.FontSize = Math.Round(thumbnailFontSize * 0.75);
                 textBlock7.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
-                Grid.SetColumn((System.Windows.UIElement)textBlock7, 2);
-                Grid.SetRow((System.Windows.UIElement)textBlock7, 1);
-                grid.Children.Add((System.Windows.UIElement)textBlock7);
+                Grid.SetColumn(textBlock7, 2);
+                Grid.SetRow(textBlock7, 1);
+                grid.Children.Add(textBlock7);
             }
             TextBlock textBlock8 = new TextBlock();
             textBlock8.Text = photo.Info.ShutterString;
             textBlock8.FontSize = thumbnailFontSize;
             textBlock8.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
-            Grid.SetColumn((System.Windows.UIElement)textBlock8, 3);
-            Grid.SetRow((System.Windows.UIElement)textBlock8, 1);
-            grid.Children.Add((System.Windows.UIElement)textBlock8);
+            Grid.SetColumn(textBlock8, 3);
+            Grid.SetRow(textBlock8, 1);
+            grid.Children.Add(textBlock8);
             DockPanel dockPanel1 = new DockPanel();
             dockPanel1.Margin = new System.Windows.Thickness(0.0, 6.0, 0.0, 0.0);
             dockPanel1.LastChildFill = false;
-            dockPanel1.SetBinding(System.Windows.UIElement.VisibilityProperty, (BindingBase)VisibilitySource.FileBind);
-            this.Children.Add((System.Windows.UIElement)dockPanel1);
+            dockPanel1.SetBinding(System.Windows.UIElement.VisibilityProperty, VisibilitySource.FileBind);
+            this.Children.Add(dockPanel1);
             TextBlock textBlock9 = new TextBlock();
             textBlock9.Text = photo.Info.Width.ToString() + " x " + photo.Info.Height.ToString();
             textBlock9.FontSize = thumbnailFontSize;
-            DockPanel.SetDock((System.Windows.UIElement)textBlock9, Dock.Left);
-            dockPanel1.Children.Add((System.Windows.UIElement)textBlock9);
+            DockPanel.SetDock(textBlock9, Dock.Left);
+            dockPanel1.Children.Add(textBlock9);
             TextBlock textBlock10 = new TextBlock();
             textBlock10.Text = "MB";
             textBlock10.FontSize = Math.Round(thumbnailFontSize * 0.75);
             textBlock10.FontStyle = System.Windows.FontStyles.Italic;
-            DockPanel.SetDock((System.Windows.UIElement)textBlock10, Dock.Right);
-            dockPanel1.Children.Add((System.Windows.UIElement)textBlock10);
+            DockPanel.SetDock(textBlock10, Dock.Right);
+            dockPanel1.Children.Add(textBlock10);
             TextBlock textBlock11 = new TextBlock();
             // Integer megabytes are used to choose the format. From 10 MB up, whole megabytes are
             // shown, for example 23 for 24,500,000 bytes. Below that, one decimal is shown, padded
             // to width 3, for example "3.4" for 3,600,000 bytes. The invariant culture keeps the
             // decimal point a dot.
             long megabytes = photo.Info.Length / 1024L / 1024L;
-            textBlock11.Text = megabytes >= 10L ? megabytes.ToString((IFormatProvider)CultureInfo.InvariantCulture) : string.Format((IFormatProvider)CultureInfo.InvariantCulture, "{0,3:0.0}", new object[1]
+            textBlock11.Text = megabytes >= 10L ? megabytes.ToString(CultureInfo.InvariantCulture) : string.Format(CultureInfo.InvariantCulture, "{0,3:0.0}", new object[1]
             {
-        (object) ((double) photo.Info.Length / 1024.0 / 1024.0)
+        (photo.Info.Length / 1024.0 / 1024.0)
             });
             textBlock11.FontSize = thumbnailFontSize;
-            DockPanel.SetDock((System.Windows.UIElement)textBlock11, Dock.Right);
-            dockPanel1.Children.Add((System.Windows.UIElement)textBlock11);
+            DockPanel.SetDock(textBlock11, Dock.Right);
+            dockPanel1.Children.Add(textBlock11);
             StackPanel stackPanel = new StackPanel();
             stackPanel.Orientation = System.Windows.Controls.Orientation.Horizontal;
-            stackPanel.SetBinding(System.Windows.UIElement.VisibilityProperty, (BindingBase)VisibilitySource.FileBind);
-            this.Children.Add((System.Windows.UIElement)stackPanel);
+            stackPanel.SetBinding(System.Windows.UIElement.VisibilityProperty, VisibilitySource.FileBind);
+            this.Children.Add(stackPanel);
             TextBox fileExt = new TextBox();
             fileExt.FontSize = thumbnailFontSize;
             // The extension is shown but cannot be clicked, so only the base name can be edited.
             // It is appended again on rename.
             fileExt.IsHitTestVisible = false;
-            fileExt.Background = (System.Windows.Media.Brush)Brushes.Transparent;
+            fileExt.Background = Brushes.Transparent;
             fileExt.BorderThickness = Macro.Thickness0;
             fileExt.Text = System.IO.Path.GetExtension(photo.Info.FullName);
             this.fileName = new TextBox();
             this.fileName.FontSize = thumbnailFontSize;
-            this.fileName.Background = (System.Windows.Media.Brush)Brushes.Transparent;
+            this.fileName.Background = Brushes.Transparent;
             this.fileName.BorderThickness = Macro.Thickness0;
             this.fileName.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
             this.fileName.Text = System.IO.Path.GetFileNameWithoutExtension(photo.Info.FullName);
@@ -280,44 +280,44 @@ namespace Zalvovex {
                 catch (Exception) { }
             });
             this.fileName.GotKeyboardFocus += (KeyboardFocusChangedEventHandler)((S, E) => this.fileName.Background = Macro.TextBoxEditingBrush);
-            this.fileName.LostKeyboardFocus += (KeyboardFocusChangedEventHandler)((S, E) => this.fileName.Background = (System.Windows.Media.Brush)Brushes.Transparent);
-            stackPanel.Children.Add((System.Windows.UIElement)this.fileName);
-            stackPanel.Children.Add((System.Windows.UIElement)fileExt);
+            this.fileName.LostKeyboardFocus += (KeyboardFocusChangedEventHandler)((S, E) => this.fileName.Background = Brushes.Transparent);
+            stackPanel.Children.Add(this.fileName);
+            stackPanel.Children.Add(fileExt);
             DockPanel dockPanel2 = new DockPanel();
             dockPanel2.LastChildFill = false;
             dockPanel2.Margin = new System.Windows.Thickness(0.0, 6.0, 0.0, 0.0);
-            dockPanel2.SetBinding(System.Windows.UIElement.VisibilityProperty, (BindingBase)VisibilitySource.OriginalBind);
-            this.Children.Add((System.Windows.UIElement)dockPanel2);
+            dockPanel2.SetBinding(System.Windows.UIElement.VisibilityProperty, VisibilitySource.OriginalBind);
+            this.Children.Add(dockPanel2);
             TextBlock textBlock12 = new TextBlock();
             textBlock12.Text = photo.Info.OriginalDate;
             textBlock12.FontSize = thumbnailFontSize;
-            DockPanel.SetDock((System.Windows.UIElement)textBlock12, Dock.Left);
-            dockPanel2.Children.Add((System.Windows.UIElement)textBlock12);
+            DockPanel.SetDock(textBlock12, Dock.Left);
+            dockPanel2.Children.Add(textBlock12);
             TextBlock textBlock13 = new TextBlock();
             textBlock13.Text = photo.Info.OriginalTime;
             textBlock13.FontSize = thumbnailFontSize;
-            DockPanel.SetDock((System.Windows.UIElement)textBlock13, Dock.Right);
-            dockPanel2.Children.Add((System.Windows.UIElement)textBlock13);
+            DockPanel.SetDock(textBlock13, Dock.Right);
+            dockPanel2.Children.Add(textBlock13);
             DockPanel dockPanel3 = new DockPanel();
             dockPanel3.Margin = new System.Windows.Thickness(0.0, 6.0, 0.0, 0.0);
-            dockPanel3.SetBinding(System.Windows.UIElement.VisibilityProperty, (BindingBase)VisibilitySource.OriginalBind);
-            this.Children.Add((System.Windows.UIElement)dockPanel3);
+            dockPanel3.SetBinding(System.Windows.UIElement.VisibilityProperty, VisibilitySource.OriginalBind);
+            this.Children.Add(dockPanel3);
             OpacityImage iv = new OpacityImage();
-            iv.SetResourceReference(Shape.FillProperty, (object)"ButtonBackround");
+            iv.SetResourceReference(Shape.FillProperty, "ButtonBackround");
             iv.OpacityMaskBrush = "TagsBrush";
-            DockPanel.SetDock((System.Windows.UIElement)iv, Dock.Left);
+            DockPanel.SetDock(iv, Dock.Left);
             iv.VerticalAlignment = System.Windows.VerticalAlignment.Center;
             // Clicking the tags icon moves keyboard focus into the tags box. TagsEdit is assigned
             // below, before any click can happen.
             iv.MouseDown += (MouseButtonEventHandler)((s, e) => Keyboard.Focus((IInputElement)this.TagsEdit));
-            iv.SetResourceReference(FrameworkElement.ToolTipProperty, (object)"Tags");
-            dockPanel3.Children.Add((System.Windows.UIElement)iv);
+            iv.SetResourceReference(FrameworkElement.ToolTipProperty, "Tags");
+            dockPanel3.Children.Add(iv);
             this.TagsEdit = new TextBox();
             this.TagsEdit.FontSize = thumbnailFontSize;
             this.TagsEdit.Text = photo.ConfigInfo.TA;
             this.TagsEdit.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
             this.TagsEdit.VerticalAlignment = System.Windows.VerticalAlignment.Center;
-            this.TagsEdit.Background = (System.Windows.Media.Brush)Brushes.Transparent;
+            this.TagsEdit.Background = Brushes.Transparent;
             this.TagsEdit.BorderThickness = new System.Windows.Thickness(0.0);
             this.TagsEdit.TextChanged += (TextChangedEventHandler)((sender, e) =>
             {
@@ -328,9 +328,9 @@ namespace Zalvovex {
                 Tool.WriteConfigFile(photo);
             });
             this.TagsEdit.GotKeyboardFocus += (KeyboardFocusChangedEventHandler)((S, E) => this.TagsEdit.Background = Macro.TextBoxEditingBrush);
-            this.TagsEdit.LostKeyboardFocus += (KeyboardFocusChangedEventHandler)((S, E) => this.TagsEdit.Background = (System.Windows.Media.Brush)Brushes.Transparent);
-            DockPanel.SetDock((System.Windows.UIElement)this.TagsEdit, Dock.Right);
-            dockPanel3.Children.Add((System.Windows.UIElement)this.TagsEdit);
+            this.TagsEdit.LostKeyboardFocus += (KeyboardFocusChangedEventHandler)((S, E) => this.TagsEdit.Background = Brushes.Transparent);
+            DockPanel.SetDock(this.TagsEdit, Dock.Right);
+            dockPanel3.Children.Add(this.TagsEdit);
             // The menu is rebuilt each time it opens, so the enabled state of the group moves
             // matches the current position.
             this.SelectableImage.ContextMenuOpening += new ContextMenuEventHandler(this.SelectableImage_ContextMenuOpening);
@@ -361,7 +361,7 @@ namespace Zalvovex {
             // Re-runs the selection handler with null event args so the main window redisplays the
             // photo whose state just changed. This happens only when this card is the selected
             // one.
-            mainWindow.LeftButtonDown((object)this.SelectableImage, (MouseButtonEventArgs)null);
+            mainWindow.LeftButtonDown(this.SelectableImage, null);
         }
         /// <summary>
         /// Moves the photo to the neighbouring group, move positions away in GroupStack; -1 is the
@@ -370,7 +370,7 @@ namespace Zalvovex {
         public void ChangeTargetPanel(int move) {
             TargetPanel targetPanel = (((this.Parent as WrapPanel).Parent as Grid).Parent as TargetPanel);
             MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
-            int i = mainWindow.GroupStack.Children.IndexOf((UIElement)targetPanel) + move;
+            int i = mainWindow.GroupStack.Children.IndexOf(targetPanel) + move;
             if (i < 0 || i >= mainWindow.GroupStack.Children.Count)
                 return;
             TargetPanel child = mainWindow.GroupStack.Children[i] as TargetPanel;
@@ -383,15 +383,15 @@ namespace Zalvovex {
             mainWindow.UpdateTargetPanel();
             if (mainWindow.SelectedThumbnail != this)
                 return;
-            mainWindow.LeftButtonDown((object)this.SelectableImage, (MouseButtonEventArgs)null);
+            mainWindow.LeftButtonDown(this.SelectableImage, null);
         }
         private void SelectableImage_ContextMenuOpening(object sender, ContextMenuEventArgs e) {
             ContextMenu contextMenu = new ContextMenu();
             contextMenu.HasDropShadow = true;
             MenuItem resetItem = new MenuItem();
-            resetItem.SetResourceReference(HeaderedItemsControl.HeaderProperty, (object)"ResetMenu");
+            resetItem.SetResourceReference(HeaderedItemsControl.HeaderProperty, "ResetMenu");
             resetItem.Click += new RoutedEventHandler((object S, RoutedEventArgs R) => this.Reset());
-            contextMenu.Items.Add((object)resetItem);
+            contextMenu.Items.Add(resetItem);
             int groupIndex;
             // Group moves are offered only when Macro.Ver is 0 or 4, and only when there is more
             // than one group.
@@ -400,12 +400,12 @@ namespace Zalvovex {
                 if (mainWindow.GroupStack.Children.Count > 1) {
                     TargetPanel targetPanel = (((this.Parent as WrapPanel).Parent as Grid).Parent as TargetPanel);
 
-                    groupIndex = mainWindow.GroupStack.Children.IndexOf((UIElement)targetPanel);
-                    contextMenu.Items.Add((object)new Separator());
+                    groupIndex = mainWindow.GroupStack.Children.IndexOf(targetPanel);
+                    contextMenu.Items.Add(new Separator());
                     MenuItem menuItem1 = new MenuItem();
-                    menuItem1.SetResourceReference(HeaderedItemsControl.HeaderProperty, (object)"PreviousMenu");
+                    menuItem1.SetResourceReference(HeaderedItemsControl.HeaderProperty, "PreviousMenu");
                     MenuItem menuItem2 = new MenuItem();
-                    menuItem2.SetResourceReference(HeaderedItemsControl.HeaderProperty, (object)"NextMenu");
+                    menuItem2.SetResourceReference(HeaderedItemsControl.HeaderProperty, "NextMenu");
                     menuItem1.Click += new RoutedEventHandler((object S, RoutedEventArgs R) =>
                     {
                         this.ChangeTargetPanel(-1);
@@ -420,21 +420,21 @@ namespace Zalvovex {
                     // the range check in ChangeTargetPanel.
                     menuItem1.IsEnabled = groupIndex > 0;
                     menuItem2.IsEnabled = groupIndex < mainWindow.GroupStack.Children.Count - 1;
-                    contextMenu.Items.Add((object)menuItem1);
-                    contextMenu.Items.Add((object)menuItem2);
+                    contextMenu.Items.Add(menuItem1);
+                    contextMenu.Items.Add(menuItem2);
                 }
             }
-            contextMenu.Items.Add((object)new Separator());
+            contextMenu.Items.Add(new Separator());
 
             MenuItem menuItem3 = new MenuItem();
-            menuItem3.SetResourceReference(HeaderedItemsControl.HeaderProperty, (object)"RejectMenu");
+            menuItem3.SetResourceReference(HeaderedItemsControl.HeaderProperty, "RejectMenu");
             menuItem3.Click += new RoutedEventHandler((object S, RoutedEventArgs R) => this.SetRate((short)-1));
-            contextMenu.Items.Add((object)menuItem3);
+            contextMenu.Items.Add(menuItem3);
 
             MenuItem menuItem4 = new MenuItem();
-            menuItem4.SetResourceReference(HeaderedItemsControl.HeaderProperty, (object)"NoneMenu");
+            menuItem4.SetResourceReference(HeaderedItemsControl.HeaderProperty, "NoneMenu");
             menuItem4.Click += new RoutedEventHandler((object S, RoutedEventArgs R) => this.SetRate((short)0));
-            contextMenu.Items.Add((object)menuItem4);
+            contextMenu.Items.Add(menuItem4);
 
             MenuItem menuItem5 = new MenuItem();
             Grid grid1 = new Grid();
@@ -443,37 +443,37 @@ namespace Zalvovex {
             // same Grid cell.
             textBlock1.FontFamily = new System.Windows.Media.FontFamily("Wingdings");
             textBlock1.Text = "«";
-            grid1.Children.Add((UIElement)textBlock1);
+            grid1.Children.Add(textBlock1);
             TextBlock textBlock2 = new TextBlock();
             textBlock2.Text = "\t\t1";
-            grid1.Children.Add((UIElement)textBlock2);
-            menuItem5.Header = (object)grid1;
+            grid1.Children.Add(textBlock2);
+            menuItem5.Header = grid1;
             menuItem5.Click += new RoutedEventHandler((object S, RoutedEventArgs R) => this.SetRate((short)1));
-            contextMenu.Items.Add((object)menuItem5);
+            contextMenu.Items.Add(menuItem5);
             MenuItem menuItem6 = new MenuItem();
             Grid grid2 = new Grid();
             TextBlock textBlock3 = new TextBlock();
             textBlock3.FontFamily = new System.Windows.Media.FontFamily("Wingdings");
             textBlock3.Text = "««";
-            grid2.Children.Add((UIElement)textBlock3);
+            grid2.Children.Add(textBlock3);
             TextBlock textBlock4 = new TextBlock();
             textBlock4.Text = "\t\t2";
-            grid2.Children.Add((UIElement)textBlock4);
-            menuItem6.Header = (object)grid2;
+            grid2.Children.Add(textBlock4);
+            menuItem6.Header = grid2;
             menuItem6.Click += new RoutedEventHandler((object S, RoutedEventArgs R) => this.SetRate((short)2));
-            contextMenu.Items.Add((object)menuItem6);
+            contextMenu.Items.Add(menuItem6);
             MenuItem menuItem7 = new MenuItem();
             Grid grid3 = new Grid();
             TextBlock textBlock5 = new TextBlock();
             textBlock5.FontFamily = new System.Windows.Media.FontFamily("Wingdings");
             textBlock5.Text = "«««";
-            grid3.Children.Add((UIElement)textBlock5);
+            grid3.Children.Add(textBlock5);
             TextBlock textBlock6 = new TextBlock();
             textBlock6.Text = "\t\t3";
-            grid3.Children.Add((UIElement)textBlock6);
-            menuItem7.Header = (object)grid3;
+            grid3.Children.Add(textBlock6);
+            menuItem7.Header = grid3;
             menuItem7.Click += new RoutedEventHandler((object S, RoutedEventArgs R) => this.SetRate((short)3));
-            contextMenu.Items.Add((object)menuItem7);
+            contextMenu.Items.Add(menuItem7);
             // The menu is opened explicitly because it is created during the opening event. It is
             // then attached to the sender for later opens.
             contextMenu.IsOpen = true;
@@ -495,10 +495,10 @@ namespace Zalvovex {
             else {
                 if (this.rateImage == null) {
                     this.rateImage = new OpacityImage();
-                    this.rateImage.SetResourceReference(Shape.FillProperty, (object)"ButtonBackround");
+                    this.rateImage.SetResourceReference(Shape.FillProperty, "ButtonBackround");
                     this.rateImage.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
-                    DockPanel.SetDock((System.Windows.UIElement)this.rateImage, Dock.Left);
-                    this.ratePanel.Children.Add((System.Windows.UIElement)this.rateImage);
+                    DockPanel.SetDock(this.rateImage, Dock.Left);
+                    this.ratePanel.Children.Add(this.rateImage);
                 }
                 if (this.Photo.ConfigInfo.RA < (short)0)
                     this.rateImage.OpacityMaskBrush = "RejectBrush";
