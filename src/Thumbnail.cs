@@ -147,100 +147,100 @@ namespace Zalvovex {
             {
                 Height = new GridLength(0.0, GridUnitType.Auto)
             });
-            TextBlock textBlock1 = new TextBlock();
+            TextBlock evLabel = new TextBlock();
             // Unit labels are drawn at three quarters of the value size, rounded; for a 12.0 size
             // that gives 9.
-            textBlock1.FontSize = Math.Round(thumbnailFontSize * 0.75);
-            textBlock1.Text = "EV ";
-            textBlock1.FontStyle = System.Windows.FontStyles.Italic;
-            textBlock1.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
-            Grid.SetColumn(textBlock1, 0);
-            Grid.SetRow(textBlock1, 0);
-            grid.Children.Add(textBlock1);
-            TextBlock textBlock2 = new TextBlock();
-            textBlock2.FontSize = thumbnailFontSize;
-            textBlock2.Text = photo.Info.EVString;
-            textBlock2.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
-            Grid.SetColumn(textBlock2, 1);
-            Grid.SetRow(textBlock2, 0);
-            grid.Children.Add(textBlock2);
-            TextBlock textBlock3 = new TextBlock();
-            textBlock3.FontSize = thumbnailFontSize;
-            textBlock3.Text = "ISO ";
-            textBlock3.FontStyle = System.Windows.FontStyles.Italic;
-            textBlock3.FontSize = Math.Round(thumbnailFontSize * 0.75);
-            textBlock3.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
-            Grid.SetColumn(textBlock3, 0);
-            Grid.SetRow(textBlock3, 1);
-            grid.Children.Add(textBlock3);
-            TextBlock textBlock4 = new TextBlock();
-            textBlock4.FontSize = thumbnailFontSize;
-            textBlock4.Text = photo.Info.IsoString;
-            textBlock4.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
-            Grid.SetColumn(textBlock4, 1);
-            Grid.SetRow(textBlock4, 1);
-            grid.Children.Add(textBlock4);
-            TextBlock textBlock5 = new TextBlock();
-            textBlock5.FontSize = Math.Round(thumbnailFontSize * 0.75);
-            textBlock5.Text = "ƒ";
-            textBlock5.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
-            Grid.SetColumn(textBlock5, 2);
-            Grid.SetRow(textBlock5, 0);
-            grid.Children.Add(textBlock5);
-            TextBlock textBlock6 = new TextBlock();
-            textBlock6.Text = photo.Info.ApertureString;
-            textBlock6.FontSize = thumbnailFontSize;
-            textBlock6.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
-            Grid.SetColumn(textBlock6, 3);
-            Grid.SetRow(textBlock6, 0);
-            grid.Children.Add(textBlock6);
+            evLabel.FontSize = Math.Round(thumbnailFontSize * 0.75);
+            evLabel.Text = "EV ";
+            evLabel.FontStyle = System.Windows.FontStyles.Italic;
+            evLabel.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+            Grid.SetColumn(evLabel, 0);
+            Grid.SetRow(evLabel, 0);
+            grid.Children.Add(evLabel);
+            TextBlock evText = new TextBlock();
+            evText.FontSize = thumbnailFontSize;
+            evText.Text = photo.Info.EVString;
+            evText.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            Grid.SetColumn(evText, 1);
+            Grid.SetRow(evText, 0);
+            grid.Children.Add(evText);
+            TextBlock isoLabel = new TextBlock();
+            isoLabel.FontSize = thumbnailFontSize;
+            isoLabel.Text = "ISO ";
+            isoLabel.FontStyle = System.Windows.FontStyles.Italic;
+            isoLabel.FontSize = Math.Round(thumbnailFontSize * 0.75);
+            isoLabel.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+            Grid.SetColumn(isoLabel, 0);
+            Grid.SetRow(isoLabel, 1);
+            grid.Children.Add(isoLabel);
+            TextBlock isoText = new TextBlock();
+            isoText.FontSize = thumbnailFontSize;
+            isoText.Text = photo.Info.IsoString;
+            isoText.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            Grid.SetColumn(isoText, 1);
+            Grid.SetRow(isoText, 1);
+            grid.Children.Add(isoText);
+            TextBlock apertureLabel = new TextBlock();
+            apertureLabel.FontSize = Math.Round(thumbnailFontSize * 0.75);
+            apertureLabel.Text = "ƒ";
+            apertureLabel.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+            Grid.SetColumn(apertureLabel, 2);
+            Grid.SetRow(apertureLabel, 0);
+            grid.Children.Add(apertureLabel);
+            TextBlock apertureText = new TextBlock();
+            apertureText.Text = photo.Info.ApertureString;
+            apertureText.FontSize = thumbnailFontSize;
+            apertureText.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            Grid.SetColumn(apertureText, 3);
+            Grid.SetRow(apertureText, 0);
+            grid.Children.Add(apertureText);
             // The "1/" prefix only appears for shutter times shorter than one second. Otherwise
             // the label cell at column 2, row 1 stays empty.
             if (photo.Info.ShutterLessOne) {
-                TextBlock textBlock7 = new TextBlock();
-                textBlock7.Text = "1/";
-                textBlock7.FontSize = Math.Round(thumbnailFontSize * 0.75);
-                textBlock7.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
-                Grid.SetColumn(textBlock7, 2);
-                Grid.SetRow(textBlock7, 1);
-                grid.Children.Add(textBlock7);
+                TextBlock shutterLabel = new TextBlock();
+                shutterLabel.Text = "1/";
+                shutterLabel.FontSize = Math.Round(thumbnailFontSize * 0.75);
+                shutterLabel.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+                Grid.SetColumn(shutterLabel, 2);
+                Grid.SetRow(shutterLabel, 1);
+                grid.Children.Add(shutterLabel);
             }
-            TextBlock textBlock8 = new TextBlock();
-            textBlock8.Text = photo.Info.ShutterString;
-            textBlock8.FontSize = thumbnailFontSize;
-            textBlock8.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
-            Grid.SetColumn(textBlock8, 3);
-            Grid.SetRow(textBlock8, 1);
-            grid.Children.Add(textBlock8);
-            DockPanel dockPanel1 = new DockPanel();
-            dockPanel1.Margin = new System.Windows.Thickness(0.0, 6.0, 0.0, 0.0);
-            dockPanel1.LastChildFill = false;
-            dockPanel1.SetBinding(System.Windows.UIElement.VisibilityProperty, VisibilitySource.FileBind);
-            this.Children.Add(dockPanel1);
-            TextBlock textBlock9 = new TextBlock();
-            textBlock9.Text = photo.Info.Width.ToString() + " x " + photo.Info.Height.ToString();
-            textBlock9.FontSize = thumbnailFontSize;
-            DockPanel.SetDock(textBlock9, Dock.Left);
-            dockPanel1.Children.Add(textBlock9);
-            TextBlock textBlock10 = new TextBlock();
-            textBlock10.Text = "MB";
-            textBlock10.FontSize = Math.Round(thumbnailFontSize * 0.75);
-            textBlock10.FontStyle = System.Windows.FontStyles.Italic;
-            DockPanel.SetDock(textBlock10, Dock.Right);
-            dockPanel1.Children.Add(textBlock10);
-            TextBlock textBlock11 = new TextBlock();
+            TextBlock shutterText = new TextBlock();
+            shutterText.Text = photo.Info.ShutterString;
+            shutterText.FontSize = thumbnailFontSize;
+            shutterText.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            Grid.SetColumn(shutterText, 3);
+            Grid.SetRow(shutterText, 1);
+            grid.Children.Add(shutterText);
+            DockPanel filePanel = new DockPanel();
+            filePanel.Margin = new System.Windows.Thickness(0.0, 6.0, 0.0, 0.0);
+            filePanel.LastChildFill = false;
+            filePanel.SetBinding(System.Windows.UIElement.VisibilityProperty, VisibilitySource.FileBind);
+            this.Children.Add(filePanel);
+            TextBlock dimensionText = new TextBlock();
+            dimensionText.Text = photo.Info.Width.ToString() + " x " + photo.Info.Height.ToString();
+            dimensionText.FontSize = thumbnailFontSize;
+            DockPanel.SetDock(dimensionText, Dock.Left);
+            filePanel.Children.Add(dimensionText);
+            TextBlock megabyteLabel = new TextBlock();
+            megabyteLabel.Text = "MB";
+            megabyteLabel.FontSize = Math.Round(thumbnailFontSize * 0.75);
+            megabyteLabel.FontStyle = System.Windows.FontStyles.Italic;
+            DockPanel.SetDock(megabyteLabel, Dock.Right);
+            filePanel.Children.Add(megabyteLabel);
+            TextBlock megabyteText = new TextBlock();
             // Integer megabytes are used to choose the format. From 10 MB up, whole megabytes are
             // shown, for example 23 for 24,500,000 bytes. Below that, one decimal is shown, padded
             // to width 3, for example "3.4" for 3,600,000 bytes. The invariant culture keeps the
             // decimal point a dot.
             long megabytes = photo.Info.Length / 1024L / 1024L;
-            textBlock11.Text = megabytes >= 10L ? megabytes.ToString(CultureInfo.InvariantCulture) : string.Format(CultureInfo.InvariantCulture, "{0,3:0.0}", new object[1]
+            megabyteText.Text = megabytes >= 10L ? megabytes.ToString(CultureInfo.InvariantCulture) : string.Format(CultureInfo.InvariantCulture, "{0,3:0.0}", new object[1]
             {
         (photo.Info.Length / 1024.0 / 1024.0)
             });
-            textBlock11.FontSize = thumbnailFontSize;
-            DockPanel.SetDock(textBlock11, Dock.Right);
-            dockPanel1.Children.Add(textBlock11);
+            megabyteText.FontSize = thumbnailFontSize;
+            DockPanel.SetDock(megabyteText, Dock.Right);
+            filePanel.Children.Add(megabyteText);
             StackPanel stackPanel = new StackPanel();
             stackPanel.Orientation = System.Windows.Controls.Orientation.Horizontal;
             stackPanel.SetBinding(System.Windows.UIElement.VisibilityProperty, VisibilitySource.FileBind);
@@ -283,25 +283,25 @@ namespace Zalvovex {
             this.fileName.LostKeyboardFocus += (KeyboardFocusChangedEventHandler)((S, E) => this.fileName.Background = Brushes.Transparent);
             stackPanel.Children.Add(this.fileName);
             stackPanel.Children.Add(fileExt);
-            DockPanel dockPanel2 = new DockPanel();
-            dockPanel2.LastChildFill = false;
-            dockPanel2.Margin = new System.Windows.Thickness(0.0, 6.0, 0.0, 0.0);
-            dockPanel2.SetBinding(System.Windows.UIElement.VisibilityProperty, VisibilitySource.OriginalBind);
-            this.Children.Add(dockPanel2);
-            TextBlock textBlock12 = new TextBlock();
-            textBlock12.Text = photo.Info.OriginalDate;
-            textBlock12.FontSize = thumbnailFontSize;
-            DockPanel.SetDock(textBlock12, Dock.Left);
-            dockPanel2.Children.Add(textBlock12);
-            TextBlock textBlock13 = new TextBlock();
-            textBlock13.Text = photo.Info.OriginalTime;
-            textBlock13.FontSize = thumbnailFontSize;
-            DockPanel.SetDock(textBlock13, Dock.Right);
-            dockPanel2.Children.Add(textBlock13);
-            DockPanel dockPanel3 = new DockPanel();
-            dockPanel3.Margin = new System.Windows.Thickness(0.0, 6.0, 0.0, 0.0);
-            dockPanel3.SetBinding(System.Windows.UIElement.VisibilityProperty, VisibilitySource.OriginalBind);
-            this.Children.Add(dockPanel3);
+            DockPanel originalPanel = new DockPanel();
+            originalPanel.LastChildFill = false;
+            originalPanel.Margin = new System.Windows.Thickness(0.0, 6.0, 0.0, 0.0);
+            originalPanel.SetBinding(System.Windows.UIElement.VisibilityProperty, VisibilitySource.OriginalBind);
+            this.Children.Add(originalPanel);
+            TextBlock dateText = new TextBlock();
+            dateText.Text = photo.Info.OriginalDate;
+            dateText.FontSize = thumbnailFontSize;
+            DockPanel.SetDock(dateText, Dock.Left);
+            originalPanel.Children.Add(dateText);
+            TextBlock timeText = new TextBlock();
+            timeText.Text = photo.Info.OriginalTime;
+            timeText.FontSize = thumbnailFontSize;
+            DockPanel.SetDock(timeText, Dock.Right);
+            originalPanel.Children.Add(timeText);
+            DockPanel tagsPanel = new DockPanel();
+            tagsPanel.Margin = new System.Windows.Thickness(0.0, 6.0, 0.0, 0.0);
+            tagsPanel.SetBinding(System.Windows.UIElement.VisibilityProperty, VisibilitySource.OriginalBind);
+            this.Children.Add(tagsPanel);
             OpacityImage iv = new OpacityImage();
             iv.SetResourceReference(Shape.FillProperty, "ButtonBackround");
             iv.OpacityMaskBrush = "TagsBrush";
@@ -311,7 +311,7 @@ namespace Zalvovex {
             // below, before any click can happen.
             iv.MouseDown += (MouseButtonEventHandler)((s, e) => Keyboard.Focus((IInputElement)this.TagsEdit));
             iv.SetResourceReference(FrameworkElement.ToolTipProperty, "Tags");
-            dockPanel3.Children.Add(iv);
+            tagsPanel.Children.Add(iv);
             this.TagsEdit = new TextBox();
             this.TagsEdit.FontSize = thumbnailFontSize;
             this.TagsEdit.Text = photo.ConfigInfo.TA;
@@ -330,7 +330,7 @@ namespace Zalvovex {
             this.TagsEdit.GotKeyboardFocus += (KeyboardFocusChangedEventHandler)((S, E) => this.TagsEdit.Background = Macro.TextBoxEditingBrush);
             this.TagsEdit.LostKeyboardFocus += (KeyboardFocusChangedEventHandler)((S, E) => this.TagsEdit.Background = Brushes.Transparent);
             DockPanel.SetDock(this.TagsEdit, Dock.Right);
-            dockPanel3.Children.Add(this.TagsEdit);
+            tagsPanel.Children.Add(this.TagsEdit);
             // The menu is rebuilt each time it opens, so the enabled state of the group moves
             // matches the current position.
             this.SelectableImage.ContextMenuOpening += new ContextMenuEventHandler(this.SelectableImage_ContextMenuOpening);
@@ -402,78 +402,78 @@ namespace Zalvovex {
 
                     groupIndex = mainWindow.GroupStack.Children.IndexOf(targetPanel);
                     contextMenu.Items.Add(new Separator());
-                    MenuItem menuItem1 = new MenuItem();
-                    menuItem1.SetResourceReference(HeaderedItemsControl.HeaderProperty, "PreviousMenu");
-                    MenuItem menuItem2 = new MenuItem();
-                    menuItem2.SetResourceReference(HeaderedItemsControl.HeaderProperty, "NextMenu");
-                    menuItem1.Click += new RoutedEventHandler((object S, RoutedEventArgs R) =>
+                    MenuItem previousItem = new MenuItem();
+                    previousItem.SetResourceReference(HeaderedItemsControl.HeaderProperty, "PreviousMenu");
+                    MenuItem nextItem = new MenuItem();
+                    nextItem.SetResourceReference(HeaderedItemsControl.HeaderProperty, "NextMenu");
+                    previousItem.Click += new RoutedEventHandler((object S, RoutedEventArgs R) =>
                     {
                         this.ChangeTargetPanel(-1);
                         this.SetEdited();
                     });
-                    menuItem2.Click += new RoutedEventHandler((object S, RoutedEventArgs R) =>
+                    nextItem.Click += new RoutedEventHandler((object S, RoutedEventArgs R) =>
                     {
                         this.ChangeTargetPanel(1);
                         this.SetEdited();
                     });
                     // The first group disables Previous and the last group disables Next, matching
                     // the range check in ChangeTargetPanel.
-                    menuItem1.IsEnabled = groupIndex > 0;
-                    menuItem2.IsEnabled = groupIndex < mainWindow.GroupStack.Children.Count - 1;
-                    contextMenu.Items.Add(menuItem1);
-                    contextMenu.Items.Add(menuItem2);
+                    previousItem.IsEnabled = groupIndex > 0;
+                    nextItem.IsEnabled = groupIndex < mainWindow.GroupStack.Children.Count - 1;
+                    contextMenu.Items.Add(previousItem);
+                    contextMenu.Items.Add(nextItem);
                 }
             }
             contextMenu.Items.Add(new Separator());
 
-            MenuItem menuItem3 = new MenuItem();
-            menuItem3.SetResourceReference(HeaderedItemsControl.HeaderProperty, "RejectMenu");
-            menuItem3.Click += new RoutedEventHandler((object S, RoutedEventArgs R) => this.SetRate((short)-1));
-            contextMenu.Items.Add(menuItem3);
+            MenuItem rejectItem = new MenuItem();
+            rejectItem.SetResourceReference(HeaderedItemsControl.HeaderProperty, "RejectMenu");
+            rejectItem.Click += new RoutedEventHandler((object S, RoutedEventArgs R) => this.SetRate((short)-1));
+            contextMenu.Items.Add(rejectItem);
 
-            MenuItem menuItem4 = new MenuItem();
-            menuItem4.SetResourceReference(HeaderedItemsControl.HeaderProperty, "NoneMenu");
-            menuItem4.Click += new RoutedEventHandler((object S, RoutedEventArgs R) => this.SetRate((short)0));
-            contextMenu.Items.Add(menuItem4);
+            MenuItem noneItem = new MenuItem();
+            noneItem.SetResourceReference(HeaderedItemsControl.HeaderProperty, "NoneMenu");
+            noneItem.Click += new RoutedEventHandler((object S, RoutedEventArgs R) => this.SetRate((short)0));
+            contextMenu.Items.Add(noneItem);
 
-            MenuItem menuItem5 = new MenuItem();
-            Grid grid1 = new Grid();
-            TextBlock textBlock1 = new TextBlock();
+            MenuItem rate1Item = new MenuItem();
+            Grid rate1Header = new Grid();
+            TextBlock rate1Stars = new TextBlock();
             // Each rating item shows Wingdings glyphs with the number tab-aligned over them in the
             // same Grid cell.
-            textBlock1.FontFamily = new System.Windows.Media.FontFamily("Wingdings");
-            textBlock1.Text = "«";
-            grid1.Children.Add(textBlock1);
-            TextBlock textBlock2 = new TextBlock();
-            textBlock2.Text = "\t\t1";
-            grid1.Children.Add(textBlock2);
-            menuItem5.Header = grid1;
-            menuItem5.Click += new RoutedEventHandler((object S, RoutedEventArgs R) => this.SetRate((short)1));
-            contextMenu.Items.Add(menuItem5);
-            MenuItem menuItem6 = new MenuItem();
-            Grid grid2 = new Grid();
-            TextBlock textBlock3 = new TextBlock();
-            textBlock3.FontFamily = new System.Windows.Media.FontFamily("Wingdings");
-            textBlock3.Text = "««";
-            grid2.Children.Add(textBlock3);
-            TextBlock textBlock4 = new TextBlock();
-            textBlock4.Text = "\t\t2";
-            grid2.Children.Add(textBlock4);
-            menuItem6.Header = grid2;
-            menuItem6.Click += new RoutedEventHandler((object S, RoutedEventArgs R) => this.SetRate((short)2));
-            contextMenu.Items.Add(menuItem6);
-            MenuItem menuItem7 = new MenuItem();
-            Grid grid3 = new Grid();
-            TextBlock textBlock5 = new TextBlock();
-            textBlock5.FontFamily = new System.Windows.Media.FontFamily("Wingdings");
-            textBlock5.Text = "«««";
-            grid3.Children.Add(textBlock5);
-            TextBlock textBlock6 = new TextBlock();
-            textBlock6.Text = "\t\t3";
-            grid3.Children.Add(textBlock6);
-            menuItem7.Header = grid3;
-            menuItem7.Click += new RoutedEventHandler((object S, RoutedEventArgs R) => this.SetRate((short)3));
-            contextMenu.Items.Add(menuItem7);
+            rate1Stars.FontFamily = new System.Windows.Media.FontFamily("Wingdings");
+            rate1Stars.Text = "«";
+            rate1Header.Children.Add(rate1Stars);
+            TextBlock rate1Number = new TextBlock();
+            rate1Number.Text = "\t\t1";
+            rate1Header.Children.Add(rate1Number);
+            rate1Item.Header = rate1Header;
+            rate1Item.Click += new RoutedEventHandler((object S, RoutedEventArgs R) => this.SetRate((short)1));
+            contextMenu.Items.Add(rate1Item);
+            MenuItem rate2Item = new MenuItem();
+            Grid rate2Header = new Grid();
+            TextBlock rate2Stars = new TextBlock();
+            rate2Stars.FontFamily = new System.Windows.Media.FontFamily("Wingdings");
+            rate2Stars.Text = "««";
+            rate2Header.Children.Add(rate2Stars);
+            TextBlock rate2Number = new TextBlock();
+            rate2Number.Text = "\t\t2";
+            rate2Header.Children.Add(rate2Number);
+            rate2Item.Header = rate2Header;
+            rate2Item.Click += new RoutedEventHandler((object S, RoutedEventArgs R) => this.SetRate((short)2));
+            contextMenu.Items.Add(rate2Item);
+            MenuItem rate3Item = new MenuItem();
+            Grid rate3Header = new Grid();
+            TextBlock rate3Stars = new TextBlock();
+            rate3Stars.FontFamily = new System.Windows.Media.FontFamily("Wingdings");
+            rate3Stars.Text = "«««";
+            rate3Header.Children.Add(rate3Stars);
+            TextBlock rate3Number = new TextBlock();
+            rate3Number.Text = "\t\t3";
+            rate3Header.Children.Add(rate3Number);
+            rate3Item.Header = rate3Header;
+            rate3Item.Click += new RoutedEventHandler((object S, RoutedEventArgs R) => this.SetRate((short)3));
+            contextMenu.Items.Add(rate3Item);
             // The menu is opened explicitly because it is created during the opening event. It is
             // then attached to the sender for later opens.
             contextMenu.IsOpen = true;
