@@ -924,34 +924,34 @@ namespace Zalvovex.Core
                         float meanB = (temp[x3 + 1] - temp[x2 + 1] - temp[x1 + 1] + temp[x0x + 1]) * scale;
                         float meanG = (temp[x3 + 2] - temp[x2 + 2] - temp[x1 + 2] + temp[x0x + 2]) * scale;
                         float meanR = (temp[x3 + 3] - temp[x2 + 3] - temp[x1 + 3] + temp[x0x + 3]) * scale;
-                        float hab2 = (temp[x3 + 4] - temp[x2 + 4] - temp[x1 + 4] + temp[x0x + 4]) * scale;
-                        float hab3 = (temp[x3 + 5] - temp[x2 + 5] - temp[x1 + 5] + temp[x0x + 5]) * scale;
-                        float hab4 = (temp[x3 + 6] - temp[x2 + 6] - temp[x1 + 6] + temp[x0x + 6]) * scale;
-                        float hab5 = (temp[x3 + 7] - temp[x2 + 7] - temp[x1 + 7] + temp[x0x + 7]) * scale;
-                        float hab6 = (temp[x3 + 8] - temp[x2 + 8] - temp[x1 + 8] + temp[x0x + 8]) * scale;
-                        float hab7 = (temp[x3 + 9] - temp[x2 + 9] - temp[x1 + 9] + temp[x0x + 9]) * scale;
-                        float hab8 = (temp[x3 + 10] - temp[x2 + 10] - temp[x1 + 10] + temp[x0x + 10]) * scale;
-                        float hab9 = (temp[x3 + 11] - temp[x2 + 11] - temp[x1 + 11] + temp[x0x + 11]) * scale;
-                        float hab10 = (temp[x3 + 12] - temp[x2 + 12] - temp[x1 + 12] + temp[x0x + 12]) * scale;
+                        float meanRR = (temp[x3 + 4] - temp[x2 + 4] - temp[x1 + 4] + temp[x0x + 4]) * scale;
+                        float meanRG = (temp[x3 + 5] - temp[x2 + 5] - temp[x1 + 5] + temp[x0x + 5]) * scale;
+                        float meanRB = (temp[x3 + 6] - temp[x2 + 6] - temp[x1 + 6] + temp[x0x + 6]) * scale;
+                        float meanGG = (temp[x3 + 7] - temp[x2 + 7] - temp[x1 + 7] + temp[x0x + 7]) * scale;
+                        float meanGB = (temp[x3 + 8] - temp[x2 + 8] - temp[x1 + 8] + temp[x0x + 8]) * scale;
+                        float meanBB = (temp[x3 + 9] - temp[x2 + 9] - temp[x1 + 9] + temp[x0x + 9]) * scale;
+                        float meanDR = (temp[x3 + 10] - temp[x2 + 10] - temp[x1 + 10] + temp[x0x + 10]) * scale;
+                        float meanDG = (temp[x3 + 11] - temp[x2 + 11] - temp[x1 + 11] + temp[x0x + 11]) * scale;
+                        float meanDB = (temp[x3 + 12] - temp[x2 + 12] - temp[x1 + 12] + temp[x0x + 12]) * scale;
                         // Covariance diagonal terms get a regulariser of 0.002. It keeps the 3×3
                         // system invertible on flat colour regions, where the variance is 0.
-                        float hab11 = hab2 - (meanR * meanR) + 0.002f;
-                        float hab12 = hab3 - (meanR * meanG);
-                        float hab13 = hab4 - (meanR * meanB);
-                        float hab14 = hab5 - (meanG * meanG) + 0.002f;
-                        float hab15 = hab6 - (meanG * meanB);
-                        float hab16 = hab7 - (meanB * meanB) + 0.002f;
+                        float covRR = meanRR - (meanR * meanR) + 0.002f;
+                        float covRG = meanRG - (meanR * meanG);
+                        float covRB = meanRB - (meanR * meanB);
+                        float covGG = meanGG - (meanG * meanG) + 0.002f;
+                        float covGB = meanGB - (meanG * meanB);
+                        float covBB = meanBB - (meanB * meanB) + 0.002f;
                         // Reciprocal determinant of the symmetric covariance matrix, expanded by
                         // cofactors. A singular matrix is prevented only by the regulariser above.
-                        float hab17 = 1.0f / ((hab11 * ((hab14 * hab16) - (hab15 * hab15))) + (hab12 * ((hab15 * hab13) - (hab12 * hab16))) + (hab13 * ((hab12 * hab15) - (hab14 * hab13))));
-                        float minv1 = (hab8 - (meanDepth * meanR)) * hab17;
-                        float minv2 = (hab9 - (meanDepth * meanG)) * hab17;
-                        float minv3 = (hab10 - (meanDepth * meanB)) * hab17;
+                        float invDet = 1.0f / ((covRR * ((covGG * covBB) - (covGB * covGB))) + (covRG * ((covGB * covRB) - (covRG * covBB))) + (covRB * ((covRG * covGB) - (covGG * covRB))));
+                        float covDRPerDet = (meanDR - (meanDepth * meanR)) * invDet;
+                        float covDGPerDet = (meanDG - (meanDepth * meanG)) * invDet;
+                        float covDBPerDet = (meanDB - (meanDepth * meanB)) * invDet;
                         // a = Σ⁻¹ · cov(depth, RGB), written with the adjugate. These are the
                         // per-window linear coefficients of the guided filter.
-                        float aR = (minv1 * ((hab14 * hab16) - (hab15 * hab15))) + (minv2 * ((hab15 * hab13) - (hab12 * hab16))) + (minv3 * ((hab12 * hab15) - (hab14 * hab13)));
-                        float aG = (minv1 * ((hab15 * hab13) - (hab12 * hab16))) + (minv2 * ((hab11 * hab16) - (hab13 * hab13))) + (minv3 * ((hab12 * hab13) - (hab11 * hab15)));
-                        float aB = (minv1 * ((hab12 * hab15) - (hab14 * hab13))) + (minv2 * ((hab12 * hab13) - (hab11 * hab15))) + (minv3 * ((hab11 * hab14) - (hab12 * hab12)));
+                        float aR = (covDRPerDet * ((covGG * covBB) - (covGB * covGB))) + (covDGPerDet * ((covGB * covRB) - (covRG * covBB))) + (covDBPerDet * ((covRG * covGB) - (covGG * covRB)));
+                        float aG = (covDRPerDet * ((covGB * covRB) - (covRG * covBB))) + (covDGPerDet * ((covRR * covBB) - (covRB * covRB))) + (covDBPerDet * ((covRG * covRB) - (covRR * covGB)));
+                        float aB = (covDRPerDet * ((covRG * covGB) - (covGG * covRB))) + (covDGPerDet * ((covRG * covRB) - (covRR * covGB))) + (covDBPerDet * ((covRR * covGG) - (covRG * covRG)));
 
                         int sx2 = rx * 4;
                         int ttx = tempONewRow + sx2;
