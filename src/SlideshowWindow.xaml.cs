@@ -166,7 +166,7 @@ namespace Zalvovex {
             }
         }
 
-        private void TextBox_TextChanged(object sender, TextChangedEventArgs e) {
+        private void TagsTextBox_TextChanged(object sender, TextChangedEventArgs e) {
             // Empty text is stored as null. Whitespace-only text trims to an empty string, not
             // null. The config file is written on every change.
             this.presentThumb.Photo.ConfigInfo.TA = this.presentThumb.TagsEdit.Text =
@@ -223,7 +223,7 @@ namespace Zalvovex {
             this.PauseButton.Visibility = Visibility.Visible;
         }
 
-        private void Pre_Click(object sender, RoutedEventArgs e) {
+        private void Previous_Click(object sender, RoutedEventArgs e) {
             this.fastView = true;
             // Interrupts the worker wherever it is; the state selects the command handled in its
             // catch block.
@@ -235,12 +235,12 @@ namespace Zalvovex {
             this.fastView = true;
         }
 
-        private void Rotate_90_Click(object sender, RoutedEventArgs e) {
+        private void RotateLeft_Click(object sender, RoutedEventArgs e) {
             this.fastView = true;
             this.ShowThread.Abort(1);
         }
 
-        private void Rotate90_Click(object sender, RoutedEventArgs e) {
+        private void RotateRight_Click(object sender, RoutedEventArgs e) {
             this.fastView = true;
             this.ShowThread.Abort(2);
         }
@@ -559,7 +559,7 @@ namespace Zalvovex {
                     break;
                 case Key.Left:
                 case Key.Up:
-                    this.Pre_Click(null, null);
+                    this.Previous_Click(null, null);
                     e.Handled = true;
                     break;
                 case Key.Right:
@@ -580,11 +580,11 @@ namespace Zalvovex {
                     e.Handled = true;
                     break;
                 case Key.S:
-                    this.Rotate_90_Click(null, null);
+                    this.RotateLeft_Click(null, null);
                     e.Handled = true;
                     break;
                 case Key.F:
-                    this.Rotate90_Click(null, null);
+                    this.RotateRight_Click(null, null);
                     e.Handled = true;
                     break;
                 case Key.Delete:
