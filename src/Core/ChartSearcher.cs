@@ -945,14 +945,14 @@ namespace Zalvovex.Core
                                 // from two anchors on one side, in either row or column.
                                 // Extrapolation costs twice the hole's distance to the far anchor,
                                 // and the cheapest option wins.
-                                int mindis = int.MaxValue;
+                                int minCost = int.MaxValue;
 
                                 if (leftX >= 0 && rightX >= 0)
                                 {
-                                    int tempup = rightX - leftX;
-                                    if (mindis > tempup)
+                                    int cost = rightX - leftX;
+                                    if (minCost > cost)
                                     {
-                                        mindis = tempup;
+                                        minCost = cost;
                                         startColumn = leftX;
                                         startRow = dimY;
                                         endColumn = rightX;
@@ -966,10 +966,10 @@ namespace Zalvovex.Core
 
                                 if (leftLeftX >= 0 && leftX >= 0)
                                 {
-                                    int tempup = (dimX - leftLeftX) * 2;
-                                    if (mindis > tempup)
+                                    int cost = (dimX - leftLeftX) * 2;
+                                    if (minCost > cost)
                                     {
-                                        mindis = tempup;
+                                        minCost = cost;
                                         startColumn = leftLeftX;
                                         startRow = dimY;
                                         endColumn = leftX;
@@ -983,10 +983,10 @@ namespace Zalvovex.Core
 
                                 if (rightX >= 0 && rightRightX >= 0)
                                 {
-                                    int tempup = (rightRightX - dimX) * 2;
-                                    if (mindis > tempup)
+                                    int cost = (rightRightX - dimX) * 2;
+                                    if (minCost > cost)
                                     {
-                                        mindis = tempup;
+                                        minCost = cost;
                                         startColumn = rightX;
                                         startRow = dimY;
                                         endColumn = rightRightX;
@@ -1001,10 +1001,10 @@ namespace Zalvovex.Core
                                 //y find
                                 if (upY >= 0 && downY >= 0)
                                 {
-                                    int tempup = downY - upY;
-                                    if (mindis > tempup)
+                                    int cost = downY - upY;
+                                    if (minCost > cost)
                                     {
-                                        mindis = tempup;
+                                        minCost = cost;
                                         startColumn = dimX;
                                         startRow = upY;
                                         endColumn = dimX;
@@ -1017,10 +1017,10 @@ namespace Zalvovex.Core
                                 }
                                 if (upUpY >= 0 && upY >= 0)
                                 {
-                                    int tempup = (dimY - upUpY) * 2;
-                                    if (mindis > tempup)
+                                    int cost = (dimY - upUpY) * 2;
+                                    if (minCost > cost)
                                     {
-                                        mindis = tempup;
+                                        minCost = cost;
                                         startColumn = dimX;
                                         startRow = upUpY;
                                         endColumn = dimX;
@@ -1034,10 +1034,10 @@ namespace Zalvovex.Core
 
                                 if (downY >= 0 && downDownY >= 0)
                                 {
-                                    int tempup = (downDownY - dimY) * 2;
-                                    if (mindis > tempup)
+                                    int cost = (downDownY - dimY) * 2;
+                                    if (minCost > cost)
                                     {
-                                        mindis = tempup;
+                                        minCost = cost;
                                         startColumn = dimX;
                                         startRow = downY;
                                         endColumn = dimX;
